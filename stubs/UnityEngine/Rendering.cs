@@ -1,0 +1,162 @@
+// Stand-in for the Unity engine: rendering, sound, particles and animation. Nothing is drawn or
+// heard; the state the code sets is kept. An Animator fires the animation events its clips hold
+// (clipEvents, as data) at once when a clip plays.
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public class Renderer : Behaviour
+    {
+        public bool isVisible { get { return go.activeInHierarchy && enabled; } }
+    }
+
+    public class SpriteRenderer : Renderer
+    {
+        public Sprite sprite;
+        public Color color = Color.white;
+    }
+
+    public class MeshRenderer : Renderer
+    {
+    }
+
+    public class CanvasRenderer : Component
+    {
+        public Color color = Color.white;
+
+        public void SetColor(Color c)
+        {
+            color = c;
+        }
+    }
+
+    /// <summary>No projection: screen points are world points.</summary>
+    public class Camera : Behaviour
+    {
+        public RenderTexture targetTexture;
+
+        public Vector3 ScreenToWorldPoint(Vector3 position)
+        {
+            return position;
+        }
+
+        public Vector3 WorldToScreenPoint(Vector3 position)
+        {
+            return position;
+        }
+
+        public void Render()
+        {
+        }
+    }
+
+    public static class Gizmos
+    {
+        public static Color color;
+
+        public static void DrawLine(Vector3 from, Vector3 to)
+        {
+        }
+    }
+
+    public class ParticleSystem : Component
+    {
+        public bool enableEmission = true;
+        public float emissionRate;
+        public Color startColor = Color.white;
+
+        public void Emit(int count)
+        {
+        }
+    }
+
+    public class AudioSource : Behaviour
+    {
+        public AudioClip clip;
+        public float volume = 1, pitch = 1;
+
+        public void Play()
+        {
+        }
+
+        public void PlayOneShot(AudioClip clip)
+        {
+        }
+    }
+
+    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
+
+    public class Animator : Behaviour
+    {
+        /// <summary>Stand-in data: clip (trigger name, "" for the entry clip) → the animation
+        /// events it fires, sent as messages to this object.</summary>
+        public Dictionary<string, string[]> clipEvents = new Dictionary<string, string[]>();
+        public float speed = 1;
+        public AnimatorCullingMode cullingMode;
+        internal readonly HashSet<string> triggers = new HashSet<string>();
+        internal readonly Dictionary<string, bool> bools = new Dictionary<string, bool>();
+
+        public void SetTrigger(string name)
+        {
+            triggers.Add(name);
+            Play(name);
+        }
+
+        public void ResetTrigger(string name)
+        {
+            triggers.Remove(name);
+        }
+
+        public void SetBool(string name, bool value)
+        {
+            bools[name] = value;
+        }
+
+        void OnEnable()
+        {
+            Play("");
+        }
+
+        void Play(string clip)
+        {
+            string[] events;
+            if (clipEvents.TryGetValue(clip, out events))
+                foreach (var e in events)
+                    go.SendMessage(e, SendMessageOptions.DontRequireReceiver);
+        }
+    }
+
+    public class Animation : Behaviour
+    {
+        public AnimationClip clip;
+
+        public bool Play()
+        {
+            return clip != null;
+        }
+    }
+
+    public class GUIContent
+    {
+        public string text;
+
+        public GUIContent(string text)
+        {
+            this.text = text;
+        }
+    }
+
+    /// <summary>There is no clipboard: Copy does nothing.</summary>
+    public class TextEditor
+    {
+        public GUIContent content;
+
+        public void SelectAll()
+        {
+        }
+
+        public void Copy()
+        {
+        }
+    }
+}

@@ -1,0 +1,42 @@
+// Stand-in for the Unity engine: UnityEngine.Events. Listeners added at run time, called in order.
+using System.Collections.Generic;
+
+namespace UnityEngine.Events
+{
+    public delegate void UnityAction();
+    public delegate void UnityAction<T0>(T0 arg0);
+
+    [System.Serializable]
+    public class UnityEvent
+    {
+        readonly List<UnityAction> listeners = new List<UnityAction>();
+
+        public void AddListener(UnityAction call)
+        {
+            listeners.Add(call);
+        }
+
+        public void Invoke()
+        {
+            foreach (var l in listeners.ToArray())
+                l();
+        }
+    }
+
+    [System.Serializable]
+    public class UnityEvent<T0>
+    {
+        readonly List<UnityAction<T0>> listeners = new List<UnityAction<T0>>();
+
+        public void AddListener(UnityAction<T0> call)
+        {
+            listeners.Add(call);
+        }
+
+        public void Invoke(T0 arg0)
+        {
+            foreach (var l in listeners.ToArray())
+                l(arg0);
+        }
+    }
+}
