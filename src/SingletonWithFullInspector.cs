@@ -1,0 +1,15 @@
+using UnityEngine;
+
+/// <summary>
+/// A Singleton whose inspector state FullInspector keeps: Awake sets Instance.
+/// </summary>
+public class SingletonWithFullInspector<T> : FullInspector.BaseBehavior where T : MonoBehaviour
+{
+    public static T Instance;
+
+    protected override void Awake()
+    {
+        base.Awake();
+        Instance = this as T;
+    }
+}
