@@ -1,0 +1,265 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+
+/// <summary>
+/// The commands the start reads, one a line. Each plays the player's part (or the editor's, for
+/// `button` and `set`) and runs the frames it takes. The tests drive scenes with the same commands.
+/// </summary>
+public class Commands
+{
+    readonly TextWriter output;
+    string scene = "";
+    GameObject hovered;
+
+    public bool Quit { get; private set; }
+
+    public Commands(TextWriter output)
+    {
+        this.output = output;
+    }
+
+    public void Run(string line)
+    {
+        var words = line.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+        if (words.Length == 0 || words[0].StartsWith("#"))
+            return;
+        try
+        {
+            Execute(words[0], words.Skip(1).ToArray());
+        }
+        catch (Exception e)
+        {
+            output.WriteLine("error: " + e.Message);
+        }
+        if (EngineHost.QuitRequested && !Quit)
+            Execute("quit", new string[0]);
+        if (Application.loadedLevelName != scene)
+        {
+            scene = Application.loadedLevelName;
+            output.WriteLine("scene " + scene);
+        }
+    }
+
+    static string Rest(string[] args, int from)
+    {
+        return string.Join(" ", args.Skip(from));
+    }
+
+    static float Number(string s)
+    {
+        return float.Parse(s, CultureInfo.InvariantCulture);
+    }
+
+    void Execute(string command, string[] args)
+    {
+        switch (command)
+        {
+            case "frames":
+                EngineHost.Frames(int.Parse(args[0]));
+                break;
+            case "wait":
+                EngineHost.Seconds(Number(args[0]));
+                break;
+            case "scene":
+                EngineHost.LoadScene(Rest(args, 0));
+                EngineHost.Seconds(2);
+                break;
+            case "click":
+                Click(Find(args[0]));
+                break;
+            case "hover":
+                Hover(Find(args[0]));
+                break;
+            case "type":
+                Type(Find(args[0]), Rest(args, 1));
+                break;
+            case "select":
+                Find(args[0]).GetComponent<Dropdown>().value = int.Parse(args[1]);
+                EngineHost.Frames(1);
+                break;
+            case "toggle":
+                var toggle = Find(args[0]).GetComponent<Toggle>();
+                toggle.isOn = !toggle.isOn;
+                EngineHost.Frames(1);
+                break;
+            case "key":
+                Hold(Keys(args[0]), 0);
+                break;
+            case "hold":
+                Hold(Keys(args[0]), Number(args[1]));
+                break;
+            case "mouse":
+                EngineHost.MoveMouse(new Vector3(Number(args[0]), Number(args[1])));
+                if (args.Length > 2)
+                    Hold(new[] { KeyCode.Mouse0 + int.Parse(args[2]) }, args.Length > 3 ? Number(args[3]) : 0);
+                else
+                    EngineHost.Frames(1);
+                break;
+            case "button":
+                InspectorButton(Find(args[0]), args[1]);
+                break;
+            case "set":
+                Set(Find(args[0]), args[1], Rest(args, 2));
+                break;
+            case "show":
+                Show();
+                break;
+            case "quit":
+                EngineHost.Quit();
+                Quit = true;
+                break;
+            default:
+                output.WriteLine("unknown command: " + command);
+                break;
+        }
+    }
+
+    static KeyCode[] Keys(string keys)
+    {
+        return keys.Split('+').Select(k => (KeyCode)Enum.Parse(typeof(KeyCode), k, true)).ToArray();
+    }
+
+    /// <summary>Down in one frame, held the given seconds, up in the next frame.</summary>
+    static void Hold(KeyCode[] keys, float seconds)
+    {
+        EngineHost.Press(keys);
+        EngineHost.Frames(1);
+        EngineHost.Seconds(seconds - 1f / 60);
+        EngineHost.Release(keys);
+        EngineHost.Frames(1);
+    }
+
+    static string PathOf(GameObject go)
+    {
+        var t = go.transform;
+        return t.parent == null ? go.name : PathOf(t.parent.gameObject) + "/" + go.name;
+    }
+
+    /// <summary>An active object by its path (`Root/Child/Button`), the end of its path, or its name.</summary>
+    static GameObject Find(string path)
+    {
+        var found = EngineHost.Objects.Where(g => g.activeInHierarchy && (PathOf(g) == path || PathOf(g).EndsWith("/" + path))).ToList();
+        if (found.Count == 1)
+            return found[0];
+        if (found.Count == 0)
+            throw new ArgumentException("no active object " + path);
+        throw new ArgumentException(path + " is ambiguous: " + string.Join(", ", found.Select(PathOf)));
+    }
+
+    /// <summary>NGUI's OnClick message (UIEventListener too), a uGUI Button, OnMouseUpAsButton.</summary>
+    static void Click(GameObject go)
+    {
+        go.SendMessage("OnClick", SendMessageOptions.DontRequireReceiver);
+        var button = go.GetComponent<Button>();
+        if (button != null && button.interactable)
+            button.onClick.Invoke();
+        go.SendMessage("OnMouseUpAsButton", SendMessageOptions.DontRequireReceiver);
+        EngineHost.Frames(1);
+    }
+
+    void Hover(GameObject go)
+    {
+        if (hovered != null && hovered != go)
+        {
+            hovered.SendMessage("OnHover", false, SendMessageOptions.DontRequireReceiver);
+            hovered.SendMessage("OnMouseExit", SendMessageOptions.DontRequireReceiver);
+        }
+        hovered = go;
+        go.SendMessage("OnHover", true, SendMessageOptions.DontRequireReceiver);
+        go.SendMessage("OnMouseEnter", SendMessageOptions.DontRequireReceiver);
+        EngineHost.Frames(1);
+    }
+
+    static void Type(GameObject go, string text)
+    {
+        var input = go.GetComponent<UIInput>();
+        var field = go.GetComponent<InputField>();
+        if (input != null)
+            input.value = text;
+        else
+        {
+            field.text = text;
+            field.onEndEdit.Invoke(text);
+        }
+        EngineHost.Frames(1);
+    }
+
+    static void InspectorButton(GameObject go, string method)
+    {
+        foreach (var c in go.GetComponents<Component>())
+        {
+            var m = c.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, System.Type.EmptyTypes, null);
+            if (m != null && m.IsDefined(typeof(FullInspector.InspectorButtonAttribute), true))
+            {
+                m.Invoke(c, null);
+                return;
+            }
+        }
+        throw new ArgumentException("no [InspectorButton] " + method + " on " + PathOf(go));
+    }
+
+    /// <summary>VALUE is JSON (a number, true, a quoted string, an object) or else plain text.</summary>
+    static void Set(GameObject go, string member, string value)
+    {
+        JToken token;
+        try
+        {
+            token = JToken.Parse(value);
+        }
+        catch (Exception)
+        {
+            token = value;
+        }
+        const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public;
+        var c = go.GetComponents<Component>().FirstOrDefault(x => x.GetType().GetField(member, flags) != null || x.GetType().GetProperty(member, flags) != null);
+        if (c == null)
+            throw new ArgumentException("no inspector field " + member + " on " + PathOf(go));
+        EngineHost.Populate(c, new JObject { { member, token } }.ToString());
+    }
+
+    /// <summary>What a player would see: the texts, buttons, inputs and the movie of the active objects.</summary>
+    void Show()
+    {
+        output.WriteLine("scene " + Application.loadedLevelName);
+        foreach (var go in EngineHost.Objects.Where(g => g.transform.parent == null))
+            Show(go);
+    }
+
+    void Show(GameObject go)
+    {
+        if (!go.activeInHierarchy)
+            return;
+        var seen = new List<string>();
+        var label = go.GetComponent<UILabel>();
+        if (label != null && label.enabled && label.text != "")
+            seen.Add("\"" + label.text + "\"");
+        var text = go.GetComponent<Text>();
+        if (text != null && text.enabled && text.text != "")
+            seen.Add("\"" + text.text + "\"");
+        if (go.GetComponent<UIButton>() != null || go.GetComponent<Button>() != null || go.GetComponent<UIEventListener>() != null)
+            seen.Add("[button]");
+        if (go.GetComponent<UIInput>() != null)
+            seen.Add("[input \"" + go.GetComponent<UIInput>().value + "\"]");
+        if (go.GetComponent<InputField>() != null)
+            seen.Add("[input \"" + go.GetComponent<InputField>().text + "\"]");
+        if (go.GetComponent<Toggle>() != null)
+            seen.Add(go.GetComponent<Toggle>().isOn ? "[x]" : "[ ]");
+        var dropdown = go.GetComponent<Dropdown>();
+        if (dropdown != null)
+            seen.Add("[" + (dropdown.options.Count > dropdown.value ? dropdown.options[dropdown.value].text : "") + " v]");
+        var movie = go.GetComponent<MoviePlayer>();
+        if (movie != null)
+            seen.Add(movie.play ? "[movie playing]" : "[movie stopped]");
+        if (seen.Count > 0)
+            output.WriteLine("  " + PathOf(go) + ": " + string.Join(" ", seen));
+        for (int i = 0; i < go.transform.childCount; i++)
+            Show(go.transform.GetChild(i).gameObject);
+    }
+}
