@@ -227,9 +227,13 @@ public class Commands
     /// <summary>What a player would see: the texts, buttons, inputs and the movie of the active objects.</summary>
     void Show()
     {
-        output.WriteLine("scene " + Application.loadedLevelName);
         foreach (var go in EngineHost.Objects.Where(g => g.transform.parent == null))
             Show(go);
+    }
+
+    static string Quote(string text)
+    {
+        return "\"" + text.Replace("\n", "\\n") + "\"";
     }
 
     void Show(GameObject go)
@@ -239,10 +243,10 @@ public class Commands
         var seen = new List<string>();
         var label = go.GetComponent<UILabel>();
         if (label != null && label.enabled && label.text != "")
-            seen.Add("\"" + label.text + "\"");
+            seen.Add(Quote(label.text));
         var text = go.GetComponent<Text>();
         if (text != null && text.enabled && text.text != "")
-            seen.Add("\"" + text.text + "\"");
+            seen.Add(Quote(text.text));
         if (go.GetComponent<UIButton>() != null || go.GetComponent<Button>() != null || go.GetComponent<UIEventListener>() != null)
             seen.Add("[button]");
         if (go.GetComponent<UIInput>() != null)

@@ -29,7 +29,8 @@ namespace UnityEngine
             return Load(path, typeof(Object));
         }
 
-        /// <summary>The same path and type give the same asset; a missing prefab gives null.</summary>
+        /// <summary>The same path and type give the same asset. Art of a given type is a placeholder even
+        /// when its file is missing; a missing prefab, or nothing at an untyped path, gives null.</summary>
         public static Object Load(string path, Type type)
         {
             string key = path + "|" + type.FullName;
@@ -41,21 +42,28 @@ namespace UnityEngine
             var files = Directory.Exists(dir) ? Directory.GetFiles(dir, Path.GetFileName(full) + ".*") : new string[0];
             var json = files.FirstOrDefault(f => f.EndsWith(".json"));
             var text = files.FirstOrDefault(f => TextFiles.Contains(Path.GetExtension(f)));
-            if (json != null && type != typeof(TextAsset))
+            if (json != null && type != typeof(TextAsset) && type != typeof(GameObject))
             {
-                var go = SceneData.BuildPrefab(JObject.Parse(File.ReadAllText(json)), path);
-                asset = type == typeof(GameObject) || type == typeof(Object) ? go : go.components.FirstOrDefault(type.IsInstanceOfType);
+                var prefab = (GameObject)Load(path, typeof(GameObject));
+                return cache[key] = type == typeof(Object) || prefab == null ? prefab : prefab.components.FirstOrDefault(type.IsInstanceOfType);
             }
+            if (json != null && type == typeof(GameObject))
+                asset = SceneData.BuildPrefab(JObject.Parse(File.ReadAllText(json)));
             else if (text != null && type.IsAssignableFrom(typeof(TextAsset)))
                 asset = new TextAsset { text = File.ReadAllText(text) };
-            else if (!typeof(Component).IsAssignableFrom(type) && type != typeof(GameObject))
-                asset = (Object)Activator.CreateInstance(type == typeof(Object) ? typeof(Texture2D) : type, true);
+            else if (IsArt(type) || (files.Length > 0 && type == typeof(Object)))
+                asset = (Object)Activator.CreateInstance(IsArt(type) ? type : typeof(Texture2D), true);
             if (asset != null)
             {
                 asset.name = Path.GetFileName(path);
                 asset.resourcePath = path;
             }
             return cache[key] = asset;
+        }
+
+        static bool IsArt(Type type)
+        {
+            return !typeof(Component).IsAssignableFrom(type) && type != typeof(GameObject) && type != typeof(Object) && type != typeof(TextAsset);
         }
 
         /// <summary>Every asset in the folder and below it.</summary>

@@ -60,14 +60,13 @@ namespace UnityEngine
         }
 
         /// <summary>Builds a prefab asset from `{ "name", "components": { "Type": { fields } }, "children": [...] }`.</summary>
-        internal static GameObject BuildPrefab(JObject json, string path)
+        internal static GameObject BuildPrefab(JObject json)
         {
             Engine.makingAssets++;
             try
             {
                 var added = new List<Component>();
                 var root = BuildObject(json, null, added);
-                root.resourcePath = path;
                 FillBlanks(added);
                 return root;
             }
@@ -230,11 +229,6 @@ namespace UnityEngine
                 var path = token.Type == JTokenType.String ? (string)token : null;
                 if (string.IsNullOrEmpty(path))
                     return null;
-                if (typeof(Component).IsAssignableFrom(objectType))
-                {
-                    var prefab = Resources.Load<GameObject>(path);
-                    return prefab == null ? null : prefab.components.FirstOrDefault(objectType.IsInstanceOfType);
-                }
                 return Resources.Load(path, objectType);
             }
 
