@@ -814,7 +814,7 @@ public class SaveGameManager : Singleton<SaveGameManager>
             return s.Restore();
         } else
         {
-            return new System.Random();
+            return new SaveableRandom();
         }
     }
 
