@@ -23,4 +23,9 @@ public static class CryptoPlayerPrefsX
     }
 }
 
-namespace ZKWCryptoPlayerPrefs { }
+namespace ZKWCryptoPlayerPrefs
+{
+    internal class NamespaceMarker
+    {
+    }
+}

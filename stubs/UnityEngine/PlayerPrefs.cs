@@ -42,6 +42,17 @@ namespace UnityEngine
             Set(key, value);
         }
 
+        public static bool HasKey(string key)
+        {
+            return Values.ContainsKey(key);
+        }
+
+        public static string GetString(string key, string defaultValue = "")
+        {
+            object v;
+            return Values.TryGetValue(key, out v) ? Convert.ToString(v) : defaultValue;
+        }
+
         public static void SetString(string key, string value)
         {
             Set(key, value);
