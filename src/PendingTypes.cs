@@ -21,14 +21,6 @@ public class SaveGameManager
     }
 }
 
-public enum ResourceTypes
-{
-    Frag,
-    Food,
-    Dust,
-    Rune
-}
-
 public class MapCrateHandle
 {
     public ResourceTypes Type;
