@@ -1,0 +1,7 @@
+/// <summary>
+/// Heals Amonth health.
+/// </summary>
+public class HealEffect : EffectBase
+{
+    public int Amonth;
+}

@@ -1,0 +1,7 @@
+/// <summary>
+/// Removes every stack of one condition.
+/// </summary>
+public class RemoveEffect : EffectBase
+{
+    public ConditionType ConditionType;
+}
