@@ -1,0 +1,41 @@
+using System.Collections.Generic;
+
+namespace Google2u
+{
+    /// <summary>
+    /// The enemy packs an encounter's Inhabitant names: per pack id and difficulty, up to seven
+    /// characters and the number of monster traits they get. Generated-style table; the rows live
+    /// here.
+    /// </summary>
+    public sealed class Inhabitants
+    {
+        public enum rowIds
+        {
+            VORN_1, VORN_2, VORN_3, TROLL_1, TROLL_2, BANDITS_1
+        }
+
+        public List<InhabitantsRow> Rows = new List<InhabitantsRow>();
+
+        static readonly Inhabitants instance = new Inhabitants();
+
+        public static Inhabitants Instance
+        {
+            get { return instance; }
+        }
+
+        private Inhabitants()
+        {
+            Rows.Add(new InhabitantsRow("VORN_1", "Pack_vorn", "1", "0", "VikingThrall", "VikingThrall", "", "", "", "", ""));
+            Rows.Add(new InhabitantsRow("VORN_2", "Pack_vorn", "2", "1", "VikingHuskarl", "VikingThrall", "VikingThrall", "", "", "", ""));
+            Rows.Add(new InhabitantsRow("VORN_3", "Pack_vorn", "3", "2", "VikingHersir", "VikingHuskarl", "VikingThrall", "VikingThrall", "", "", ""));
+            Rows.Add(new InhabitantsRow("TROLL_1", "Pack_troll", "1", "0", "ForestTroll", "", "", "", "", "", ""));
+            Rows.Add(new InhabitantsRow("TROLL_2", "Pack_troll|Pack_cave", "2", "1", "CaveTroll", "ForestTroll", "", "", "", "", ""));
+            Rows.Add(new InhabitantsRow("BANDITS_1", "Pack_bandits", "1", "0", "Outlaw", "Outlaw_r", "NPCVillager_n", "", "", "", ""));
+        }
+
+        public InhabitantsRow GetRow(rowIds rowID)
+        {
+            return Rows[(int)rowID];
+        }
+    }
+}
