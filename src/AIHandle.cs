@@ -150,7 +150,7 @@ public class AIHandle : MonoBehaviour {
             foreach (Power power in AttackPowers)
             {
                 IEnumerable<HexTileHandler> hexesToLookAt;
-                if (power.Target == PowerHexTarget.Self)
+                if (power.Target == PowerTarget.self)
                     hexesToLookAt = new HexTileHandler[] { moveTile.tile };
                 else
                 {
@@ -545,13 +545,13 @@ public class AIHandle : MonoBehaviour {
 
 
             DamageCache.Clear();
-            if (power.ModifiedRange == 0 && power.Target != PowerHexTarget.Self)
+            if (power.ModifiedRange == 0 && power.Target != PowerTarget.self)
             {
                 //Nothing because it returns nothing
             }else
             {
                 IEnumerable<HexTileHandler> hexesToLookAt;
-                if (power.Target == PowerHexTarget.Self)
+                if (power.Target == PowerTarget.self)
                     hexesToLookAt = new HexTileHandler[] { charInside.CurrentHex };
                 else
                 {

@@ -234,7 +234,7 @@ public class AchievementManager : SingletonWithFullInspector<AchievementManager>
                 if (TurnManager.CurrentPlayer == chr)
                 {
                     var cond = chr.ActiveConditons.FirstOrDefault(
-                        x => x.ConditionApplied.Type.IsDotCondition() ||
+                        x => ConditionManager.IsDotCondition(x.ConditionApplied.Type) ||
                         x.ConditionApplied.Type == ConditionType.Tormented ||
                         x.ConditionApplied.Type == ConditionType.BonePore);
                     if (cond != null)

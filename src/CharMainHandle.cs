@@ -627,8 +627,8 @@ public class CharMainHandle : MonoBehaviour
 		}
 		else
 		{
-			if (SaveData.CharSide == CharacterSide.Hero && TurnManager.CurrentPhase == TurnManager.TurnPhases.Movement) {
-				SaveGameManager.SetEncounterVariable("UsedMobility", false, true);
+			if (SaveData.CharSide == CharacterSide.Player && TurnManager.CurrentPhase == TurnManager.TurnPhases.Movement) {
+				SaveGameManager.SetEncounterVariable("UsedMobility", false);
 			}
             Singleton<HistoryHandle>.Instance.AddCombatLog(name + " casts " + CurrentActivePower.Name, true);
             Singleton<BattleUIManager>.Instance.RemoveAttackButtons();
@@ -1660,7 +1660,7 @@ public class CharMainHandle : MonoBehaviour
 	private int GetCriticalModifier()
 	{
 
-        if (TurnManager.CurrentPlayer.SaveData.CharSide != CharacterSide.Hero && SaveGameManager.IsOnBoardingGame())
+        if (TurnManager.CurrentPlayer.SaveData.CharSide != CharacterSide.Player && SaveGameManager.IsOnBoardingGame())
         {
             return 2;
         }
@@ -2004,7 +2004,7 @@ public class CharMainHandle : MonoBehaviour
 			SingletonWithFullInspector<CharacterManager>.Instance.ShowDieFX(transform.position);
 			ClearRewindFX ();
 			Singleton<HistoryHandle>.Instance.AddCombatLog("[FFBE0A]" + name + " is resting in pieces![-]", true);
-			if (SaveData.CharSide == CharacterSide.Hero) {
+			if (SaveData.CharSide == CharacterSide.Player) {
 				if (ConditionToShow == ConditionType.Retaliation || ConditionToShow == ConditionType.BonePore) {
 					Singleton<SteamAchievementsHandle>.Instance.SendAchivementUnlock("diewithreturn");
 				}
@@ -2144,7 +2144,7 @@ public class CharMainHandle : MonoBehaviour
 			Singleton<BattleUIManager>.Instance.ShowHeal (transform.position, CurrentHealth - before, Mathf.Max (0, flyOkTime - Time.time));
 			Singleton<HistoryHandle>.Instance.AddCombatLog ("-[D4D117]" + name + " takes " + heal + " heal[-]", true);
 			flyOkTime = Time.time + FlyAnimation;
-			if (SaveData.CharSide == CharacterSide.Hero) {
+			if (SaveData.CharSide == CharacterSide.Player) {
 				SingletonWithFullInspector<AchievementManager>.Instance.CountHealForUnlock (shown);
 			}
 		}
@@ -2376,7 +2376,7 @@ public class CharMainHandle : MonoBehaviour
 
     public CharacterSide GetOppositeSide(CharacterSide side)
     {
-        return side == CharacterSide.Hero ? CharacterSide.Enemy : CharacterSide.Hero;
+        return side == CharacterSide.Player ? CharacterSide.Enemy : CharacterSide.Player;
     }
 
     private SpriteRenderer[] allSprites;

@@ -88,7 +88,7 @@ public class ConditionManager : Singleton<ConditionManager>
             var type = cond.ConditionApplied.Type;
             switch(cond.ConditionApplied.ReduceMoment)
             {
-                case ConditionReduceTime.AppliedTurnStart:
+                case ConditionReduceTime.Execute:
                 Singleton<HistoryHandle>.Instance.AddCombatLog("[2EE615]" + type + " executing on " + cond.Target.name + "[-]", true);
                 break;
             }
@@ -155,9 +155,9 @@ public class ConditionManager : Singleton<ConditionManager>
                 });
                 yield return new WaitForSeconds(1f);
             }
-            // Only AppliedTurnStart conditions count down here. Other reduce moments are handled
+            // Only Execute conditions count down here. Other reduce moments are handled
             // by ReduceConditionDurations.
-            if (cond.ConditionApplied.ReduceMoment == ConditionReduceTime.AppliedTurnStart)
+            if (cond.ConditionApplied.ReduceMoment == ConditionReduceTime.Execute)
             {
                 cond.RoundsRemaining--;
 
@@ -362,7 +362,7 @@ public class ConditionManager : Singleton<ConditionManager>
         var presentCondition = target.ActiveConditons.Find(x => x.ConditionApplied.Type == type);
         if (presentCondition != null)
         {
-            // Turn stacking adds the full duration to the rounds left, while Duration stacking
+            // Turn stacking adds the full duration to the rounds left, while None (no stacking)
             // resets them. Both move ownership to the new caster's CastedConditions so the
             // applier-side countdown follows the latest caster. Other stack types, such as
             // Intensity, fall through and add a separate instance.
@@ -377,7 +377,7 @@ public class ConditionManager : Singleton<ConditionManager>
                 return;
 
             }
-            if (condition.StackType == ConditionStackType.Duration)
+            if (condition.StackType == ConditionStackType.None)
             {
                 presentCondition.RoundsRemaining = condition.Duration + TraitManager.GetCondDurationModifier(owner, target, type);
                 presentCondition.Caster.CastedConditions.Remove(presentCondition);
@@ -405,7 +405,7 @@ public class ConditionManager : Singleton<ConditionManager>
         Casted.RoundsRemaining += TraitManager.GetCondDurationModifier(owner, target, type);
         // The end of the current mobility phase would otherwise count as one of this condition's
         // rounds straight away, so an extra round is added.
-        if (condition.ReduceMoment == ConditionReduceTime.MobilityPhaseEnd && TurnManager.CurrentPhase == TurnPhase.Mobility)
+        if (condition.ReduceMoment == ConditionReduceTime.MobilityPhaseEnd && TurnManager.CurrentPhase == TurnManager.TurnPhases.Movement)
         {
             Casted.RoundsRemaining++; 
         }
@@ -754,9 +754,9 @@ public class ConditionManager : Singleton<ConditionManager>
 
     public static IEnumerable<HexTileHandler> GetNonTargatableHex()
     {
-        foreach (var pl in GameManager.EnemiesDictionary.Values)
+        foreach (var pl in BattleSetter.Instance.Enemies)
         {
-            if (TurnChecker.UntargatbleCharacters.Contains(pl))
+            if (pl.isInvisible)
             {
                 continue;
             }
@@ -768,9 +768,9 @@ public class ConditionManager : Singleton<ConditionManager>
                 yield return charCond.Caster.CurrentHex;
             }
         }
-        foreach (var pl in GameManager.PlayersDictionary.Values)
+        foreach (var pl in PartyManager.AllParty)
         {
-            if (TurnChecker.UntargatbleCharacters.Contains(pl))
+            if (pl.isInvisible)
             {
                 continue;
             }

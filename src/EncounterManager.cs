@@ -1269,9 +1269,9 @@ public class EncounterManager : Singleton<EncounterManager>
                 else
                 {
                     var characterType = Enum<AnimatedClassType>.Parse(val);
-                    // Relies on enum order. Values before Companion are player classes. Companion
+                    // Relies on enum order. Values before DontUse are player classes. DontUse
                     // and later values are companions, which also raise CompanionUnlocked.
-                    if (characterType < AnimatedClassType.Companion)
+                    if (characterType < AnimatedClassType.DontUse)
                     {
                         rewardText = Localization.Format("职业解锁 {0}", MyExtensions.SplitCamelCase(val));
                     }

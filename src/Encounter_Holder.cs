@@ -161,7 +161,7 @@ public class Encounter_Holder : RequirementHolder
         item.EncounterChance = EncounterChance;
 
         if (Dialogs != null)
-            item.Dialogs = Dialogs.Select(x=>x.Clone()).ToArray();
+            item.Dialogs = Dialogs.Select(x=>x.Clone(null)).ToArray();
 
         // The list reference is shared, so changing it in either copy affects both. Dialogs and
         // Requirements get new arrays.

@@ -89,8 +89,8 @@ public class HexTileHandler : MonoBehaviour
         }
         if (PauseMenu.IsPaused)
             return;
-        // A power is finished on any tile state other than these four, including Disabled.
-        if (CurrentHexState != HexState.Defaultable && CurrentHexState != HexState.DisabledFromMap && CurrentHexState != HexState.StartingTile && CurrentHexState != HexState.InRangeEmpty)
+        // A power is finished on any tile state other than these four.
+        if (CurrentHexState != HexState.Disabled && CurrentHexState != HexState.DisabledFromMap && CurrentHexState != HexState.StartingTile && CurrentHexState != HexState.InRangeEmpty)
             TurnManager.CurrentPlayer.FinishPower(this);
     }
 
@@ -149,14 +149,14 @@ public class HexTileHandler : MonoBehaviour
         {
             charInside.ProfileHandle.OpenFull(true);
             UIManager.Instance.SetMouseType(
-                charInside.SaveData.CharSide == CharacterSide.Player ? MouseType.AllyClick : MouseType.EnemyClick);
+                charInside.SaveData.CharSide == CharacterSide.Player ? MouseType.Ally : MouseType.Enemy);
         }
         else
         {
             UIManager.Instance.SetMouseType(MouseType.Normal);
         }
 
-        if (CurrentHexState == HexState.Defaultable || CurrentHexState == HexState.DisabledFromMap || CurrentHexState == HexState.InRangeEmpty) //{ } allowed states
+        if (CurrentHexState == HexState.Disabled || CurrentHexState == HexState.DisabledFromMap || CurrentHexState == HexState.InRangeEmpty) //{ } allowed states
             return;
         
         ButtonImage.sprite = HexManager.Instance.HexTargetSprite;
@@ -177,7 +177,7 @@ public class HexTileHandler : MonoBehaviour
             radious = EffectRadious.TargetOnly;
 
         bool EnemyEffect = false, AllyEffect = false;
-        var e = CharMainHandle.CurrentActivePower.Effects.GetEnumerator();
+        var e = CharMainHandle.CurrentActivePower.Effects.AsEnumerable().GetEnumerator();
         while (e.MoveNext())
         {
             if (e.Current.Allience == PowerAllience.Both)
@@ -266,7 +266,7 @@ public class HexTileHandler : MonoBehaviour
 
         
         // These states keep their sprite and colour when the cursor leaves.
-        if (CurrentHexState == HexState.Defaultable || CurrentHexState == HexState.InRangeEmpty) 
+        if (CurrentHexState == HexState.Disabled || CurrentHexState == HexState.InRangeEmpty) 
             return;
 
         ButtonImage.sprite = HexManager.Instance.HexColoredSprite;
@@ -458,7 +458,7 @@ public class HexTileHandler : MonoBehaviour
         // If the cursor is already on this tile when its state becomes a highlightable one, the
         // enter logic is re-run shortly after so the hover look matches. This is skipped while a
         // forced highlight is active.
-        if (mouseInside && MouseEnterForced == null && !(CurrentHexState == HexState.Defaultable || CurrentHexState == HexState.DisabledFromMap || CurrentHexState == HexState.InRangeEmpty))
+        if (mouseInside && MouseEnterForced == null && !(CurrentHexState == HexState.Disabled || CurrentHexState == HexState.DisabledFromMap || CurrentHexState == HexState.InRangeEmpty))
         {
             Invoke("ReClickMouse", 0.05f);
         }

@@ -633,7 +633,7 @@ public class MapGenerator : SingletonWithFullInspector<MapGenerator> {
 				continue;
 			}
 			// Altars do not grow until the good altar has been requested.
-			if(item.Catagory == EncounterCategory.Altar && !SaveGameManager.Data.GoodAltarRecuested) {
+			if(item.Catagory == EncounterCategory.Altar && !ResurectQuestGiven) {
 				continue;
 			}
 			// Non-Vorn shipyards drop a bonus per tick. For example, alliance score 2 gives 1 + 2

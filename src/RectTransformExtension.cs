@@ -266,7 +266,9 @@ public enum ChoiceTypes
     Duel,
     DuelFriendly,
     Random3,
-    GameEnd
+    GameEnd,
+    LeaveDialog,
+    Vanish
 }
 
 /// <summary>

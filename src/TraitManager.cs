@@ -572,7 +572,7 @@ public class TraitManager : SingletonWithFullInspector<TraitManager>
             }
             else
             {
-                if (ConditionGroupToUse == ConditionGroup.None)
+                if (ConditionGroupToUse == ConditionGroup.All)
                 {
                     return true;
                 }
@@ -674,7 +674,7 @@ public class TraitManager : SingletonWithFullInspector<TraitManager>
                 }
                 else
                 {
-                    if (ConditionGroupToUse == ConditionGroup.None)
+                    if (ConditionGroupToUse == ConditionGroup.All)
                     {
                         return true;
                     }
@@ -1141,7 +1141,7 @@ public class TraitManager : SingletonWithFullInspector<TraitManager>
         }
         else
         {
-            if (c.ConditionGroupToUse == ConditionGroup.None)
+            if (c.ConditionGroupToUse == ConditionGroup.All)
             {
                 return true;
             }
@@ -1318,7 +1318,7 @@ public class TraitManager : SingletonWithFullInspector<TraitManager>
                 var aura = ((Aura)u.Trigger);
                 // This applies whenever IgnoreHeroes is set, even with Allience Enemy, where the
                 // inspector hides the field.
-                if (aura.IgnoreHeroes && chr.SaveData.isHero) continue;
+                if (aura.IgnoreHeroes && PartyManager.IsItHero(chr)) continue;
                 if (!CheckAllientie(c, chr, aura.Allience)) continue;
 
                 if (Zalrinix.Hexagons.HexCoord.Distance(c.CurrentHex.HexCoordInside, chr.CurrentHex.HexCoordInside) > aura.Range) continue;
