@@ -167,8 +167,8 @@ public class PartyManager : SingletonWithFullInspector<PartyManager>
     }
 
     /// <summary>
-    /// A companion of this class joins, if a slot is free. Null when none is free or the class is
-    /// not one (DontUse).
+    /// A companion of this class joins, if a slot is free, and takes the party's next start tile.
+    /// Null when no slot is free or the class is not one (DontUse).
     /// </summary>
     public CharMainHandle AddCompanion(AnimatedClassType type)
     {
@@ -179,6 +179,7 @@ public class PartyManager : SingletonWithFullInspector<PartyManager>
         var companion = SingletonWithFullInspector<CharacterManager>.Instance.GetCharControllerByClass(type, CharacterSide.Player);
         Companions.Add(companion);
         AllParty.Add(companion);
+        companion.TeleportToHex(Singleton<HexManager>.Instance.GetHexByStartIndex(AllParty.Count - 1, true));
         return companion;
     }
 
