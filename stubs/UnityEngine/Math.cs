@@ -199,6 +199,8 @@ namespace UnityEngine
         public static int Abs(int v) { return Math.Abs(v); }
         public static float Sin(float v) { return (float)Math.Sin(v); }
         public static float Cos(float v) { return (float)Math.Cos(v); }
+        public static float Atan2(float y, float x) { return (float)Math.Atan2(y, x); }
+        public const float Rad2Deg = (float)(180 / Math.PI);
         public static int Clamp(int v, int min, int max) { return v < min ? min : v > max ? max : v; }
         public static float Clamp(float v, float min, float max) { return v < min ? min : v > max ? max : v; }
         public static float Clamp01(float v) { return Clamp(v, 0, 1); }
