@@ -78,7 +78,7 @@ public class CharacterSelecterStart : MonoBehaviour
 		// Activation is held until the screen is black, so the heroes are reparented under
 		// CharacterManager before the new scene takes over.
 		handle.allowSceneActivation = false;
-		Singleton<MenuLoadingHandler>.Instance.GoToBlack(delegate
+		Singleton<LoadingCloudHandle>.Instance.GoToBlack(delegate
 		{
 			foreach (CharMainHandle item in BattleSetter.StaticPlayersSpawned)
 			{

@@ -13,6 +13,14 @@ public class UpgradeEnchantHandle : MonoBehaviour {
     private WeaponManager.Weapon currentWeapon;
 
     CharMainHandle CurrentChar;
+
+    /// <summary>
+    /// A "{Trade_<type>}" shop of the dialog: it sells to Player1, or to Player2 when Player1 is dead.
+    /// </summary>
+    public void SetUpShop(string type, Action callback) {
+        SetUpUpgrades(PartyManager.Instance.Player1IsDead ? PartyManager.Instance.Player2 : PartyManager.Instance.Player1, type, callback);
+    }
+
     public void SetUpUpgrades(CharMainHandle character, string type, Action callback) {
         gameObject.SetActive(true);
         currentWeapon = character.CurrentWeapon;
