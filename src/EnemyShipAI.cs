@@ -52,7 +52,7 @@ public partial class EnemyShipAI : QuestableObject
     public IslandHandler IslandTarget;
     private IslandHandler LastTargetIsland;
 
-    public NotifyWhenNotSeen VisiblityChecker;
+    public VisibilityTracker VisiblityChecker;
 
     public SpriteRenderer SpriteToRender;
 

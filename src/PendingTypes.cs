@@ -1,7 +1,7 @@
 /// <summary>
 /// Temporary, only so that GameSettings.cs (and through it PlayIntroVideo and VersionNumberDisplay)
-/// compiles before the files that hold these types come into the build: SaveGameManager.cs,
-/// ResourceTypes and MapCrateHandle. Delete each one here when its real type comes in.
+/// compiles before the files that hold these types come into the build: SaveGameManager.cs and
+/// ResourceTypes. Delete each one here when its real type comes in.
 /// </summary>
 public class SaveGameManager
 {
@@ -27,10 +27,4 @@ public enum ResourceTypes
     Food,
     Dust,
     Rune
-}
-
-public class MapCrateHandle
-{
-    public ResourceTypes Type;
-    public int Amonth;
 }
