@@ -5,6 +5,7 @@ public class AreYouSureHandle : MonoBehaviour
 {
     public GameObject YesButton;
     public GameObject NoButton;
+    public UILabel QuestionLabel;
 
     private Action<bool> cb;
 
@@ -22,6 +23,15 @@ public class AreYouSureHandle : MonoBehaviour
     {
         cb = callback;
         this.gameObject.SetActive(true);
+    }
+
+    /// <summary>
+    /// CheckYesNo with the question shown; a null question asks the plain "Are you sure?".
+    /// </summary>
+    public void AreYouSure(Action<bool> callback, string question)
+    {
+        QuestionLabel.text = question ?? "Are you sure?";
+        CheckYesNo(callback);
     }
 
     /// <summary>

@@ -1125,7 +1125,7 @@ public class StoryBuilderHandle : MonoBehaviour
             string errorText = error.Length > 35 ? error.Substring(0, 35) + "..." : error;
             text.text = errorText;
             error_Rect.anchoredPosition = new Vector2(0, error_Rect.rect.height * -i - 10f);
-            error_Rect.GetComponent<ShowUGUITooltip>().text = error;
+            error_Rect.GetComponent<ShowTooltip>().Tooltip = error;
         }
 
         // 30 units per error plus 10, so 3 errors give 100.
