@@ -1,13 +1,16 @@
 // Stand-in for the Unity engine's serialization: what a scene or prefab file would hold for a
 // component. Inspector data comes from Resources/Data/<Type>.json, prefabs from Resources/<path>.json;
-// a string where a field holds a UnityEngine.Object names a Resources path. Still-empty references
-// get blank objects. Instantiate copies the serialized fields the same way.
+// a string where a field holds a UnityEngine.Object names a Resources path ("/Child/Path" in a prefab:
+// its own object there, "/" its root). Still-empty references get blank objects, except those the
+// data sets to null. An abstract-typed member names its class in "$type" ("HealEffect, Game").
+// Instantiate copies the serialized fields the same way.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Serialization;
@@ -24,7 +27,11 @@ namespace UnityEngine
             Converters = { new ObjectConverter() },
             ReferenceLoopHandling = ReferenceLoopHandling.Ignore,
             Formatting = Formatting.Indented,
+            TypeNameHandling = TypeNameHandling.Auto,
         };
+
+        // The reference fields a component's data sets to null: they stay empty, as in a prefab file.
+        static readonly ConditionalWeakTable<object, HashSet<string>> keptNull = new ConditionalWeakTable<object, HashSet<string>>();
 
         static readonly Dictionary<string, Type> types = new Dictionary<string, Type>();
 
@@ -42,6 +49,8 @@ namespace UnityEngine
 
         internal static void Populate(object target, string json)
         {
+            foreach (var p in JObject.Parse(json).Properties().Where(p => p.Value.Type == JTokenType.Null))
+                keptNull.GetOrCreateValue(target).Add(p.Name);
             JsonConvert.PopulateObject(json, target, Settings);
         }
 
@@ -66,7 +75,10 @@ namespace UnityEngine
             try
             {
                 var added = new List<Component>();
-                var root = BuildObject(json, null, added);
+                var inner = new List<Action<GameObject>>();
+                var root = BuildObject(json, null, added, inner);
+                foreach (var set in inner)
+                    set(root);
                 FillBlanks(added);
                 return root;
             }
@@ -76,7 +88,7 @@ namespace UnityEngine
             }
         }
 
-        static GameObject BuildObject(JObject json, Transform parent, List<Component> added)
+        static GameObject BuildObject(JObject json, Transform parent, List<Component> added, List<Action<GameObject>> inner)
         {
             var go = new GameObject((string)json["name"] ?? "Prefab");
             go.transform.SetParent(parent, false);
@@ -86,13 +98,25 @@ namespace UnityEngine
                 foreach (var entry in comps.Properties())
                 {
                     var c = go.AddComponent(FindType(entry.Name));
-                    Populate(c, entry.Value.ToString());
+                    var fields = (JObject)entry.Value;
+                    foreach (var p in fields.Properties().Where(p => p.Value.Type == JTokenType.String && ((string)p.Value).StartsWith("/")).ToList())
+                    {
+                        p.Remove();
+                        var f = c.GetType().GetField(p.Name);
+                        var path = ((string)p.Value).Substring(1);
+                        inner.Add(root =>
+                        {
+                            var t = path == "" ? root.transform : root.transform.Find(path);
+                            f.SetValue(c, f.FieldType == typeof(GameObject) ? (object)t.gameObject : t.gameObject.components.FirstOrDefault(f.FieldType.IsInstanceOfType));
+                        });
+                    }
+                    Populate(c, fields.ToString());
                     added.Add(c);
                 }
             var children = json["children"] as JArray;
             if (children != null)
                 foreach (JObject child in children)
-                    BuildObject(child, go.transform, added);
+                    BuildObject(child, go.transform, added, inner);
             return go;
         }
 
@@ -132,7 +156,9 @@ namespace UnityEngine
                 foreach (var f in SerializedFields(c.GetType()))
                 {
                     var type = f.FieldType;
-                    if (!typeof(Object).IsAssignableFrom(type) || type.IsAbstract || f.IsDefined(typeof(HideInInspector)) || (Object)f.GetValue(c) != null || chain.Contains(type))
+                    HashSet<string> nulls;
+                    if (!typeof(Object).IsAssignableFrom(type) || type.IsAbstract || f.IsDefined(typeof(HideInInspector)) || (Object)f.GetValue(c) != null || chain.Contains(type)
+                        || (keptNull.TryGetValue(c, out nulls) && nulls.Contains(f.Name)))
                         continue;
                     Object blank;
                     if (type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type))
