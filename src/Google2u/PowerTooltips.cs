@@ -10,7 +10,7 @@ namespace Google2u
     {
         public enum rowIds
         {
-            Move, Strike, Mend
+            Move, Strike, Mend, Leap, Rally, FireBolt, SecondWind, HeavyBlow, Sweep
         }
 
         public List<PowerTooltipsRow> Rows = new List<PowerTooltipsRow>();
@@ -27,6 +27,12 @@ namespace Google2u
             Rows.Add(new PowerTooltipsRow("Move", "Move", "Walk to a free tile in reach."));
             Rows.Add(new PowerTooltipsRow("Strike", "Strike", "Hit an enemy next to you with your weapon."));
             Rows.Add(new PowerTooltipsRow("Mend", "Mend", "Heal yourself or an ally nearby."));
+            Rows.Add(new PowerTooltipsRow("Leap", "Leap", "Jump to a free tile, over anyone in the way."));
+            Rows.Add(new PowerTooltipsRow("Rally", "Rally", "Give an ally nearby Vigor."));
+            Rows.Add(new PowerTooltipsRow("FireBolt", "Fire Bolt", "Burn an enemy from afar."));
+            Rows.Add(new PowerTooltipsRow("SecondWind", "Second Wind", "Catch your breath and heal yourself."));
+            Rows.Add(new PowerTooltipsRow("HeavyBlow", "Heavy Blow", "A slow, hard hit on an enemy next to you."));
+            Rows.Add(new PowerTooltipsRow("Sweep", "Sweep", "Hit an enemy and those around it."));
         }
 
         public PowerTooltipsRow GetRow(rowIds rowID)
