@@ -224,7 +224,8 @@ public class Commands
         EngineHost.Populate(c, new JObject { { member, token } }.ToString());
     }
 
-    /// <summary>What a player would see: the texts, buttons, inputs and the movie of the active objects.</summary>
+    /// <summary>What a player would see: the texts, pictures (2D sprites the data names; "dim" when greyed),
+    /// buttons, inputs and the movie of the active objects.</summary>
     void Show()
     {
         foreach (var go in EngineHost.Objects.Where(g => g.transform.parent == null))
@@ -247,8 +248,12 @@ public class Commands
         var text = go.GetComponent<Text>();
         if (text != null && text.enabled && text.text != "")
             seen.Add(Quote(text.text));
-        if (go.GetComponent<UIButton>() != null || go.GetComponent<Button>() != null || go.GetComponent<UIEventListener>() != null)
-            seen.Add("[button]");
+        var sprite = go.GetComponent<UI2DSprite>();
+        if (sprite != null && sprite.sprite2D != null && EngineHost.ResourcePath(sprite.sprite2D) != null)
+            seen.Add("[" + sprite.sprite2D.name + (!sprite.color.Equals(Color.white) ? " dim]" : "]"));
+        var uiButton = go.GetComponent<UIButton>();
+        if (uiButton != null || go.GetComponent<Button>() != null || go.GetComponent<UIEventListener>() != null)
+            seen.Add(uiButton != null && !uiButton.defaultColor.Equals(Color.white) ? "[button dim]" : "[button]");
         if (go.GetComponent<UIInput>() != null)
             seen.Add("[input \"" + go.GetComponent<UIInput>().value + "\"]");
         if (go.GetComponent<InputField>() != null)

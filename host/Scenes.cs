@@ -1,3 +1,4 @@
+using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -15,6 +16,9 @@ public static class Scenes
     {
         EngineHost.RegisterScene("00Intro", Intro);
         EngineHost.RegisterScene("01MainMenu", MainMenu);
+        EngineHost.RegisterScene("02CharacterSelector", CharacterSelector);
+        EngineHost.RegisterScene("03LoadingScene", LoadingScene);
+        EngineHost.RegisterScene("04Game", Game);
     }
 
     static GameObject Make(string name, GameObject parent = null)
@@ -34,6 +38,49 @@ public static class Scenes
         if (onClick != null)
             UIEventListener.Get(go).onClick += onClick;
         return go;
+    }
+
+    /// <summary>A manager that lives through scene loads: the first scene that needs it makes it (while
+    /// no instance lives) and keeps it with DontDestroyOnLoad.</summary>
+    static void Persistent<T>() where T : Component
+    {
+        if (Object.FindObjectOfType<T>() != null)
+            return;
+        var go = Make(typeof(T).Name);
+        go.AddComponent<T>();
+        Object.DontDestroyOnLoad(go);
+    }
+
+    /// <summary>The hero classes, weapons and trinkets, and CharacterManager, under which the heroes
+    /// picked in the character selector travel into the game.</summary>
+    static void HeroManagers()
+    {
+        Persistent<SaveGameManager>();
+        Persistent<MainClassHolder>();
+        Persistent<WeaponManager>();
+        Persistent<TraitManager>();
+        Persistent<CharacterManager>();
+    }
+
+    /// <summary>The scene's one tooltip box (MyToolTip), hidden until something shows it.</summary>
+    static void Tooltip()
+    {
+        var tip = Make("Tooltip").AddComponent<MyToolTip>();
+        tip.Box = Make("Box", tip.gameObject);
+        tip.Label = Make("Text", tip.Box).AddComponent<UILabel>();
+        tip.Box.SetActive(false);
+    }
+
+    /// <summary>The loading clouds; in a scene that is only a loading screen they cover it from the
+    /// start and it moves on to nextScene.</summary>
+    static LoadingCloudHandle LoadingClouds(string nextScene = null)
+    {
+        var handle = Make("LoadingClouds").AddComponent<LoadingCloudHandle>();
+        handle.Clouds = Make("Clouds", handle.gameObject);
+        Make("Label", handle.Clouds).AddComponent<UILabel>().text = "Loading...";
+        handle.Clouds.SetActive(nextScene != null);
+        handle.NextScene = nextScene;
+        return handle;
     }
 
     static void Intro()
@@ -81,5 +128,90 @@ public static class Scenes
             if (yes)
                 Application.Quit();
         }));
+    }
+
+    static void CharacterSelector()
+    {
+        HeroManagers();
+        Tooltip();
+        LoadingClouds();
+        var screen = Make("CharacterSelector");
+        Make("Title", screen).AddComponent<UILabel>().text = "Choose your two heroes";
+        var hacked = Make("HackedText", screen);
+        hacked.AddComponent<UILabel>().text = "This copy could not be verified: the hero picks are locked.";
+        hacked.SetActive(false);
+        var panel1 = HeroPanel("Player1", screen, true, hacked);
+        var panel2 = HeroPanel("Player2", screen, false, hacked);
+        panel1.OtherPanel = panel2;
+        panel2.OtherPanel = panel1;
+
+        var difficulty = Make("Difficulty", screen).AddComponent<DifficultySelection>();
+        difficulty.Buttons = new[] { "Easy", "Normal", "Hard" }.Select(n => Button(n, difficulty.gameObject, n).GetComponent<UIButton>()).ToArray();
+        difficulty.DisabledColor = new Color(0.5f, 0.5f, 0.5f);
+
+        var start = Button("Start", screen, "Start");
+        start.AddComponent<Animator>();
+        var starter = start.AddComponent<CharacterSelecterStart>();
+        starter.panel1 = panel1;
+        starter.panel2 = panel2;
+        starter.Difficulty = difficulty;
+        Button("UnlockAll", screen, "Unlock all").AddComponent<UnlockAllButton>();
+    }
+
+    /// <summary>One player's picks: the selectors (frame with the pick's icon as its first child) open
+    /// the panel's drop-down menu; stats, the attack powers and the move power show what the class
+    /// and weapon give.</summary>
+    static CharacterSelectionPanelController HeroPanel(string name, GameObject parent, bool isPlayer1, GameObject hacked)
+    {
+        var go = Make(name, parent);
+        var panel = go.AddComponent<CharacterSelectionPanelController>();
+        panel.IsPlayer1 = isPlayer1;
+        panel.ClassSelector = Selector("Class", go);
+        panel.WeaponSelector = Selector("Weapon", go);
+        panel.SkillSelectors = Enumerable.Range(1, 3).Select(i => Selector("Power" + i, go)).ToArray();
+        panel.TrinketSelectors = Enumerable.Range(1, 3).Select(i => Selector("Trinket" + i, go)).ToArray();
+        panel.MovementSkill = Shown("Move", go);
+        panel.WeaponSkills = Enumerable.Range(1, 3).Select(i => Shown("Attack" + i, go)).ToArray();
+        var stats = Make("Stats", go);
+        panel.Stats = new[] { "Attack", "Defense", "Crit", "Speed", "Initiative", "Health" }.Select(n => Make(n, stats).AddComponent<UILabel>()).ToArray();
+        panel.CharacterAvatarPos = Make("Avatar", go).transform;
+        panel.NameEnterLabel = Make("Name", go).AddComponent<UIInput>();
+        panel.NameDice = Make("Dice", go).AddComponent<UI2DSprite>();
+        panel.BackCatch = Make("BackCatch", go).AddComponent<UISprite>();
+        panel.ClassSelect = Make("Menu", go).AddComponent<CharacterClassSelectionController>();
+        panel.ClassSelect.gameObject.SetActive(false);
+        panel.HackedText = hacked;
+        return panel;
+    }
+
+    /// <summary>A picture that shows its tooltip (ShowTooltip) while hovered.</summary>
+    static UI2DSprite Shown(string name, GameObject parent)
+    {
+        var sprite = Make(name, parent).AddComponent<UI2DSprite>();
+        sprite.gameObject.AddComponent<ShowTooltip>();
+        return sprite;
+    }
+
+    static UI2DSprite Selector(string name, GameObject parent)
+    {
+        var frame = Shown(name, parent);
+        Make("Icon", frame.gameObject).AddComponent<UI2DSprite>();
+        return frame;
+    }
+
+    /// <summary>The loading screen: clouds and a random tip, then the game loads.</summary>
+    static void LoadingScene()
+    {
+        Persistent<SaveGameManager>();
+        var clouds = LoadingClouds("04Game");
+        var tip = Make("Tip", clouds.Clouds);
+        tip.AddComponent<RandomToolTipGiver>().label = tip.AddComponent<UILabel>();
+    }
+
+    /// <summary>The game: the sea map, dialogs and battles are states of UIManager. So far it holds the
+    /// persistent managers; the heroes arrive under CharacterManager's Player Group.</summary>
+    static void Game()
+    {
+        HeroManagers();
     }
 }

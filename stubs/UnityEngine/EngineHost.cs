@@ -87,6 +87,12 @@ namespace UnityEngine
             SceneData.Populate(component, json);
         }
 
+        /// <summary>The Resources path an asset came from; null for a blank placeholder.</summary>
+        public static string ResourcePath(Object asset)
+        {
+            return asset.resourcePath;
+        }
+
         /// <summary>True once the game called Application.Quit.</summary>
         public static bool QuitRequested
         {
