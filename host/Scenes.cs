@@ -24,6 +24,29 @@ public static class Scenes
         return go;
     }
 
+    /// <summary>
+    /// The managers that outlive their scene (saves, Steam, analytics, error reports): every builder
+    /// calls this first, and only the first scene played makes them. The save manager wakes first, as
+    /// the others read the saves.
+    /// </summary>
+    static void Managers()
+    {
+        Keep<SaveGameManager>();
+        Keep<SteamHandle>();
+        Keep<AnalyticsManager>();
+        Keep<ParseHandle>();
+    }
+
+    /// <summary>Looked up, not read from Instance: AnalyticsManager's own Awake never sets it.</summary>
+    static void Keep<T>() where T : MonoBehaviour
+    {
+        if (Object.FindObjectOfType<T>() != null)
+            return;
+        var go = Make(typeof(T).Name);
+        go.AddComponent<T>();
+        Object.DontDestroyOnLoad(go);
+    }
+
     /// <summary>An NGUI button with a caption; the scene's wiring goes to onClick.</summary>
     static GameObject Button(string name, GameObject parent, string caption, UIEventListener.VoidDelegate onClick = null)
     {
@@ -38,6 +61,7 @@ public static class Scenes
 
     static void Intro()
     {
+        Managers();
         var video = Make("IntroVideo");
         video.AddComponent<MoviePlayer>().lengthSeconds = 15;
         video.AddComponent<PlayIntroVideo>();
@@ -46,6 +70,7 @@ public static class Scenes
     /// <summary>The menu has no controller in the code: its buttons call what the scene wired.</summary>
     static void MainMenu()
     {
+        Managers();
         var menu = Make("MainMenu");
         menu.AddComponent<MenuMousePointer>();
         var version = Make("Version", menu);
