@@ -89,5 +89,7 @@ public class SaveTests : SceneTest
 
         Assert.True(InputControl.GetButtonDown(Controls.buttons.ShipBoost));
         Assert.False(InputControl.GetButtonDown(Controls.buttons.SkipPhase));
+        // The bindings are static: the tests after this one play with the defaults.
+        Controls.Reset();
     }
 }
