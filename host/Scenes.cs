@@ -26,8 +26,8 @@ public static class Scenes
 
     /// <summary>
     /// The managers that outlive their scene (saves, Steam, analytics, error reports): every builder
-    /// calls this first, and only the first scene played makes them. The save manager wakes first, as
-    /// the others read the saves.
+    /// calls this first, and only the first scene played makes them. They wake in this order, before the
+    /// scene's own objects, which read the saves.
     /// </summary>
     static void Managers()
     {
