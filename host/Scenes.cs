@@ -35,20 +35,10 @@ public static class Scenes
     /// </summary>
     static void Managers()
     {
-        Keep<SaveGameManager>();
-        Keep<SteamHandle>();
-        Keep<AnalyticsManager>();
-        Keep<ParseHandle>();
-    }
-
-    /// <summary>Looked up, not read from Instance: AnalyticsManager's own Awake never sets it.</summary>
-    static void Keep<T>() where T : MonoBehaviour
-    {
-        if (Object.FindObjectOfType<T>() != null)
-            return;
-        var go = Make(typeof(T).Name);
-        go.AddComponent<T>();
-        Object.DontDestroyOnLoad(go);
+        Persistent<SaveGameManager>();
+        Persistent<SteamHandle>();
+        Persistent<AnalyticsManager>();
+        Persistent<ParseHandle>();
     }
 
     /// <summary>An NGUI button with a caption; the scene's wiring goes to onClick.</summary>
@@ -64,7 +54,8 @@ public static class Scenes
     }
 
     /// <summary>A manager that lives through scene loads: the first scene that needs it makes it (while
-    /// no instance lives) and keeps it with DontDestroyOnLoad.</summary>
+    /// no instance lives) and keeps it with DontDestroyOnLoad. Looked up, not read from Instance:
+    /// AnalyticsManager's own Awake never sets it.</summary>
     static void Persistent<T>() where T : Component
     {
         if (Object.FindObjectOfType<T>() != null)
@@ -78,7 +69,7 @@ public static class Scenes
     /// picked in the character selector travel into the game.</summary>
     static void HeroManagers()
     {
-        Persistent<SaveGameManager>();
+        Managers();
         Persistent<MainClassHolder>();
         Persistent<WeaponManager>();
         Persistent<TraitManager>();
@@ -227,7 +218,7 @@ public static class Scenes
     /// <summary>The loading screen: clouds and a random tip, then the game loads.</summary>
     static void LoadingScene()
     {
-        Persistent<SaveGameManager>();
+        Managers();
         var clouds = LoadingClouds("04Game");
         var tip = Make("Tip", clouds.Clouds);
         tip.AddComponent<RandomToolTipGiver>().label = tip.AddComponent<UILabel>();
