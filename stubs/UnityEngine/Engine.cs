@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine: the player loop. Holds the scene's objects, calls the messages by
-// reflection (private ones too), runs frames (Start, FixedUpdate, Update, Invoke, coroutines,
+// reflection (private ones too), runs frames (Start, FixedUpdate, collisions, Update, Invoke, coroutines,
 // LateUpdate, end of frame, Destroy, scene loads) and builds scenes through the host's builders.
 using System;
 using System.Collections;
@@ -47,6 +47,7 @@ namespace UnityEngine
             building = null;
             makingAssets = 0;
             quitRequested = false;
+            Collisions.Reset();
         }
 
         // ---- messages ----
@@ -290,6 +291,7 @@ namespace UnityEngine
                     Send(c, "Start");
                 }
             Each("FixedUpdate");
+            Collisions.Step();
             Each("Update");
             RunInvokes();
             RunCoroutines(false);

@@ -99,10 +99,24 @@ namespace UnityEngine
             get { return Engine.quitRequested; }
         }
 
-        /// <summary>Sends OnApplicationQuit to every active component.</summary>
+        static GameObject Root(GameObject g)
+        {
+            return g.transform.parent == null ? g : Root(g.transform.parent.gameObject);
+        }
+
+        /// <summary>Destroys every object now, the persistent ones too, as Unity does when the player
+        /// leaves (OnDisable, OnDestroy): the objects take back what they gave to static events.</summary>
+        public static void DestroyAll()
+        {
+            foreach (var g in Engine.objects.Where(g => g.transform.parent == null).ToArray())
+                Engine.DestroyNow(g);
+        }
+
+        /// <summary>Sends OnApplicationQuit to every active component: the loaded scene's first, then those
+        /// kept with DontDestroyOnLoad (Unity holds them in a scene of their own, after the loaded one).</summary>
         public static void Quit()
         {
-            foreach (var g in Engine.objects.ToArray())
+            foreach (var g in Engine.objects.OrderBy(g => Root(g).persistent).ToArray())
                 if (g.activeInHierarchy)
                     g.SendMessage("OnApplicationQuit", SendMessageOptions.DontRequireReceiver);
         }

@@ -5,9 +5,21 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
+    /// <summary>Every camera sees everything: a renderer is visible while it is active and enabled,
+    /// and tells its object so (OnBecameVisible / OnBecameInvisible).</summary>
     public class Renderer : Behaviour
     {
         public bool isVisible { get { return go.activeInHierarchy && enabled; } }
+
+        void OnEnable()
+        {
+            go.SendMessage("OnBecameVisible", SendMessageOptions.DontRequireReceiver);
+        }
+
+        void OnDisable()
+        {
+            go.SendMessage("OnBecameInvisible", SendMessageOptions.DontRequireReceiver);
+        }
     }
 
     public class SpriteRenderer : Renderer

@@ -1,8 +1,9 @@
 // Stand-in for the Unity engine's serialization: what a scene or prefab file would hold for a
 // component. Inspector data comes from Resources/Data/<Type>.json, prefabs from Resources/<path>.json;
 // a string where a field holds a UnityEngine.Object names a Resources path ("/Child/Path" in a prefab:
-// its own object there, "/" its root). Still-empty references get blank objects, except those the
-// data sets to null. An abstract-typed member names its class in "$type" ("HealEffect, Game").
+// its own object there, "/" its root). Still-empty references get blank objects, and empty strings,
+// lists, arrays and [Serializable] objects as Unity's serializer makes them, except those the data
+// sets to null. An abstract-typed member names its class in "$type" ("HealEffect, Game").
 // Instantiate copies the serialized fields the same way.
 using System;
 using System.Collections;
@@ -68,7 +69,7 @@ namespace UnityEngine
             File.WriteAllText(DataFile(c.GetType()), data.ToString());
         }
 
-        /// <summary>Builds a prefab asset from `{ "name", "components": { "Type": { fields } }, "children": [...] }`.</summary>
+        /// <summary>Builds a prefab asset from `{ "name", "tag", "active", "components": { "Type": { fields } }, "children": [...] }`.</summary>
         internal static GameObject BuildPrefab(JObject json)
         {
             Engine.makingAssets++;
@@ -93,6 +94,7 @@ namespace UnityEngine
             var go = new GameObject((string)json["name"] ?? "Prefab");
             go.transform.SetParent(parent, false);
             go.activeSelfField = (bool?)json["active"] ?? true;
+            go.tag = (string)json["tag"] ?? go.tag;
             var comps = json["components"] as JObject;
             if (comps != null)
                 foreach (var entry in comps.Properties())
@@ -153,12 +155,14 @@ namespace UnityEngine
                     chain = new[] { c.GetType() };
                 if (chain.Length > MaxBlankDepth)
                     continue;
+                HashSet<string> nulls;
+                keptNull.TryGetValue(c, out nulls);
+                FillEmpty(c, 0, nulls);
                 foreach (var f in SerializedFields(c.GetType()))
                 {
                     var type = f.FieldType;
-                    HashSet<string> nulls;
                     if (!typeof(Object).IsAssignableFrom(type) || type.IsAbstract || f.IsDefined(typeof(HideInInspector)) || (Object)f.GetValue(c) != null || chain.Contains(type)
-                        || (keptNull.TryGetValue(c, out nulls) && nulls.Contains(f.Name)))
+                        || (nulls != null && nulls.Contains(f.Name)))
                         continue;
                     Object blank;
                     if (type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type))
@@ -184,6 +188,34 @@ namespace UnityEngine
                     }
                     f.SetValue(c, blank);
                 }
+            }
+        }
+
+        /// <summary>As Unity's serializer leaves them, null serialized fields that are not references get
+        /// a value: "" for a string, an empty list or array, a new [Serializable] object of the game's
+        /// (its own fields filled the same way).</summary>
+        static void FillEmpty(object target, int depth, HashSet<string> nulls = null)
+        {
+            foreach (var f in SerializedFields(target.GetType()))
+            {
+                var type = f.FieldType;
+                if (typeof(Object).IsAssignableFrom(type) || f.GetValue(target) != null || (nulls != null && nulls.Contains(f.Name)))
+                    continue;
+                object value = null;
+                if (type == typeof(string))
+                    value = "";
+                else if (type.IsArray)
+                    value = Array.CreateInstance(type.GetElementType(), 0);
+                else if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
+                    value = Activator.CreateInstance(type);
+                else if (depth < MaxBlankDepth && type.IsClass && !type.IsAbstract && type.IsDefined(typeof(SerializableAttribute), false)
+                    && (type.Namespace == null || !type.Namespace.StartsWith("System")) && type.GetConstructor(Type.EmptyTypes) != null)
+                {
+                    value = Activator.CreateInstance(type);
+                    FillEmpty(value, depth + 1);
+                }
+                if (value != null)
+                    f.SetValue(target, value);
             }
         }
 
@@ -230,14 +262,16 @@ namespace UnityEngine
             return obj;
         }
 
-        /// <summary>Inspector members: as Json.NET sees them, less the engine's own (name, tag, ...).</summary>
+        /// <summary>Inspector members: as Json.NET sees them, less the engine's own (name, tag, ...) but
+        /// a Behaviour's enabled.</summary>
         class Resolver : DefaultContractResolver
         {
             static readonly Type[] EngineTypes = { typeof(Object), typeof(Component), typeof(Behaviour), typeof(MonoBehaviour), typeof(Transform) };
 
             protected override List<MemberInfo> GetSerializableMembers(Type objectType)
             {
-                return base.GetSerializableMembers(objectType).Where(m => !EngineTypes.Contains(m.DeclaringType)).ToList();
+                // A Behaviour's enabled flag is kept, as a scene or prefab file keeps it.
+                return base.GetSerializableMembers(objectType).Where(m => !EngineTypes.Contains(m.DeclaringType) || m.Name == "enabled").ToList();
             }
         }
 
