@@ -738,7 +738,7 @@ public class EncounterManager : Singleton<EncounterManager>
         // Choice rewards are given before the choice's action, for every choice type.
         GetAndGiveReward(choice.Rewards);
 
-        if (choice.type == ChoiceTypes.LeaveDialog)
+        if (choice.type == ChoiceTypes.Sail)
         {
             if (GameSettings.ForceEncounterFromBuilder)
             {

@@ -222,6 +222,40 @@ public class MapGenerator : SingletonWithFullInspector<MapGenerator> {
 		MapRoot.SetActive(false);
 	}
 
+	/// <summary>
+	/// A new run draws the map's seed (SaveMap keeps it); a saved run builds the same map from its
+	/// seed and puts back what changed on it, the ships and the map time. The ships' tooltip texts are
+	/// read once, and the ships' shared state starts afresh.
+	/// </summary>
+	private void Start() {
+		if(ShipBehaviorTexts == null) {
+			// "Key,text" lines; a key's lines are the texts the tooltip picks from.
+			ShipBehaviorTexts = Resources.Load<TextAsset>("ShipBehaviorTexts").text.Split('\n').Where(x => x.Contains(","))
+				.GroupBy(x => x.Substring(0, x.IndexOf(','))).ToDictionary(x => x.Key, x => x.Select(y => y.Substring(y.IndexOf(',') + 1).Trim()).ToArray());
+		}
+		EnemyShipAI.ResetStatics();
+		LoadingSave = SaveGameManager.HasSavedState();
+		MapSeed = LoadingSave ? SaveGameManager.GetMapSeed() : UnityEngine.Random.Range(0, int.MaxValue);
+		RandomMap = new System.Random(MapSeed);
+		GenerateTheMap();
+		if(LoadingSave) {
+			SaveGameManager.RestoreMap();
+			foreach(string ship in SaveGameManager.GetMapShipData()) {
+				string[] data = ship.Split('_');
+				SummonEnemyShip((ShipPrefType)int.Parse(data[0]), float.Parse(data[4]), float.Parse(data[5])).ApplySave(data);
+			}
+			SaveGameManager.RestoreShipQuests();
+			SaveGameManager.RestoreAlliences();
+			StartingDelta = SaveGameManager.GetMapTime();
+		} else {
+			foreach(IslandHandler docks in IslandList.Where(x => x.HasShipYard).ToList()) {
+				for(int i = 0; i < ShipPerRaceCount; i++) {
+					CreateRandomShip(GetShipByRace(docks.RaceInside));
+				}
+			}
+		}
+	}
+
 	int counter = 0;
 
 	private EnemyShipAI CreateRandomShip(ShipPrefType ShipAI, float MinDist = 10) {

@@ -267,7 +267,6 @@ public enum ChoiceTypes
     DuelFriendly,
     Random3,
     GameEnd,
-    LeaveDialog,
     Vanish
 }
 

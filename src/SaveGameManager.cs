@@ -1216,6 +1216,7 @@ public class SaveGameManager : Singleton<SaveGameManager>
 /// </summary>
     public static void SaveMap()
     {
+        SetMapSeed(SingletonWithFullInspector<MapGenerator>.Instance.MapSeed);
 
 
         List<IslandHandler> islands = SingletonWithFullInspector<MapGenerator>.Instance.IslandList;
