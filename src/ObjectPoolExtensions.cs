@@ -4,8 +4,8 @@ using UnityEngine;
 /// <summary>
 /// Pools of copies, one per prefab. Spawn reuses a recycled copy of the prefab (it comes back as a
 /// fresh copy would: no parent, the prefab's position, rotation and scale) or clones a new one into
-/// the scene, and activates it. Recycle deactivates a spawned copy and gives it back to its pool; an
-/// object that was not spawned is destroyed.
+/// the scene, and activates it. Recycle deactivates a spawned copy, takes it from its parent and gives
+/// it back to its pool; an object that was not spawned is destroyed.
 /// </summary>
 public static class ObjectPoolExtensions
 {
@@ -60,6 +60,8 @@ public static class ObjectPoolExtensions
             return;
         }
         obj.gameObject.SetActive(false);
+        // Back in the pool it belongs to no parent, so the scene no longer finds it there.
+        obj.transform.SetParent(null, false);
         if (!pools[prefab].Contains(obj.gameObject))
             pools[prefab].Add(obj.gameObject);
     }

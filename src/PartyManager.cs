@@ -54,11 +54,12 @@ public class PartyManager : SingletonWithFullInspector<PartyManager>
     {
         base.Awake();
         AllParty = new List<CharMainHandle>();
-        // A run in progress carries its resources over; a new run keeps the starting amounts.
-        Frag = SaveGameManager.pPrefs.GetValue<int>(SaveGameManager.Frag, Frag);
-        Food = SaveGameManager.pPrefs.GetValue<int>(SaveGameManager.Food, Food);
-        Dust = SaveGameManager.pPrefs.GetValue<int>(SaveGameManager.Dust, Dust);
-        Rune = SaveGameManager.pPrefs.GetValue<int>(SaveGameManager.Rune, Rune);
+        // A run in progress carries its resources over; a new run starts with GameSettings' amounts.
+        var settings = SingletonWithFullInspector<GameSettings>.Instance;
+        Frag = SaveGameManager.pPrefs.GetValue<int>(SaveGameManager.Frag, settings.StartingFrags);
+        Food = SaveGameManager.pPrefs.GetValue<int>(SaveGameManager.Food, settings.StartingFood);
+        Dust = SaveGameManager.pPrefs.GetValue<int>(SaveGameManager.Dust, settings.StartingDust);
+        Rune = SaveGameManager.pPrefs.GetValue<int>(SaveGameManager.Rune, settings.StartingRune);
         if (AllienceChart == null)
         {
             AllienceChart = Enum.GetValues(typeof(Race)).Cast<Race>().ToDictionary(x => x, x => 0f);

@@ -1,7 +1,8 @@
 using UnityEngine;
 
 /// <summary>
-/// A Singleton whose inspector state FullInspector keeps: Awake sets Instance.
+/// A Singleton whose inspector state FullInspector keeps: Awake sets Instance, also the one callers
+/// reach as Singleton&lt;T&gt;.Instance (BattleSetter reads GameSettings that way).
 /// </summary>
 public class SingletonWithFullInspector<T> : FullInspector.BaseBehavior where T : MonoBehaviour
 {
@@ -11,5 +12,6 @@ public class SingletonWithFullInspector<T> : FullInspector.BaseBehavior where T 
     {
         base.Awake();
         Instance = this as T;
+        Singleton<T>.Instance = Instance;
     }
 }

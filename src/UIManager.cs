@@ -49,11 +49,7 @@ public class UIManager : Singleton<UIManager>
     public void ChangeToState(GameState state)
     {
         if (state != GameState.Dialog)
-        {
             DialogUI.CloseUI();
-            // Hidden once its slide-out is over (or sooner, when the loading clouds are black).
-            DialogUI.Invoke("CloseHelper", 2f);
-        }
         if (state != GameState.Battle)
             BattleUI.CloseUI();
         if (state != GameState.Map)
@@ -69,6 +65,12 @@ public class UIManager : Singleton<UIManager>
             DialogUI.OpenUI();
         else
             BattleUI.OpenUI();
+        if (state != GameState.Dialog)
+        {
+            // Hidden once its slide-out is over, in real time, after the map's slow motion has begun
+            // (or sooner, when the loading clouds are black).
+            DialogUI.Invoke("CloseHelper", 2f * Time.timeScale);
+        }
 
         CurrentState = state;
         if (UIChanged != null)
