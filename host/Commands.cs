@@ -230,6 +230,40 @@ public class Commands
     {
         foreach (var go in EngineHost.Objects.Where(g => g.transform.parent == null))
             Show(go);
+        var map = SingletonWithFullInspector<MapGenerator>.Instance;
+        if (map != null && map.transform.GetChild(0).gameObject.activeInHierarchy)
+            ShowMap(map);
+    }
+
+    /// <summary>The sea map as the player sees it: the day, the ship, the party's resources, the islands
+    /// and ships in sight (10 units, nearest first) and the quests on the map.</summary>
+    void ShowMap(MapGenerator map)
+    {
+        var ship = Singleton<PlayerShipHandle>.Instance.transform.position;
+        var party = SingletonWithFullInspector<PartyManager>.Instance;
+        output.WriteLine("  map: day {0}, ship at {1}; Frag {2}, Food {3}, Dust {4}, Rune {5}",
+            (int)((map.MapTime + 0.5f) / map.OneDayInSeconds) + 1, At(ship), party.Frag, party.Food, party.Dust, party.Rune);
+        var things = map.IslandList.Where(x => x != null).Select(x => (QuestableObject)x).Concat(map.EnemyList.Where(x => x != null && x.gameObject.activeInHierarchy));
+        foreach (var thing in things.Where(x => (x.transform.position - ship).magnitude < 10).OrderBy(x => (x.transform.position - ship).magnitude).Take(12))
+            output.WriteLine("  {0} {1}, {2:0.0} away: {3}", thing.name, At(thing.transform.position), (thing.transform.position - ship).magnitude, Describe(thing));
+        foreach (var quest in things.Where(x => x.PreSetEncounter != null))
+            output.WriteLine("  quest \"{0}\": {1} {2}", quest.PreSetEncounter.EncounterName, quest.name, At(quest.transform.position));
+    }
+
+    static string At(Vector3 p)
+    {
+        return string.Format(CultureInfo.InvariantCulture, "({0:0.0}, {1:0.0})", p.x, p.z);
+    }
+
+    static string Describe(QuestableObject thing)
+    {
+        var island = thing as IslandHandler;
+        if (island != null)
+            return string.Join(", ", new[] { island.RaceInside.ToString(), island.FloraHere.ToString(),
+                island.Catagory == EncounterCategory.NotAssigned ? null : island.Catagory.ToString(), island.HasShipYard ? "shipyard" : null, island.VisitedMark.enabled ? "visited" : null,
+                "resources " + island.CurrentResource }.Where(x => x != null));
+        var ship = (EnemyShipAI)thing;
+        return string.Format("{0} ship, {1}, health {2}/{3}, cargo {4}/{5}", ship.ShipRace, ship.ShipAI, ship.currentHealth, ship.MaxHealth, ship.CurrentResource, ship.MaxResource);
     }
 
     static string Quote(string text)
@@ -252,7 +286,8 @@ public class Commands
         if (sprite != null && sprite.sprite2D != null && EngineHost.ResourcePath(sprite.sprite2D) != null)
             seen.Add("[" + sprite.sprite2D.name + (!sprite.color.Equals(Color.white) ? " dim]" : "]"));
         var uiButton = go.GetComponent<UIButton>();
-        if (uiButton != null || go.GetComponent<Button>() != null || go.GetComponent<UIEventListener>() != null)
+        var listener = go.GetComponent<UIEventListener>();
+        if (uiButton != null || go.GetComponent<Button>() != null || (listener != null && listener.onClick != null))
             seen.Add(uiButton != null && !uiButton.defaultColor.Equals(Color.white) ? "[button dim]" : "[button]");
         if (go.GetComponent<UIInput>() != null)
             seen.Add("[input \"" + go.GetComponent<UIInput>().value + "\"]");

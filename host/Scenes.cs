@@ -208,10 +208,163 @@ public static class Scenes
         tip.AddComponent<RandomToolTipGiver>().label = tip.AddComponent<UILabel>();
     }
 
-    /// <summary>The game: the sea map, dialogs and battles are states of UIManager. So far it holds the
-    /// persistent managers; the heroes arrive under CharacterManager's Player Group.</summary>
+    /// <summary>The game: the sea map, dialogs and battles are states of UIManager. The heroes arrive
+    /// under CharacterManager's Player Group (or come from the save, or from BattleSetter's data); the
+    /// hex grid's start places them and opens the portal's dialog, the saved run or a forced encounter.
+    /// </summary>
     static void Game()
     {
         HeroManagers();
+        Persistent<EncounterDatabase>();
+        var managers = Make("GameManagers");
+        // GameSettings first: the party's starting resources come from it.
+        managers.AddComponent<GameSettings>();
+        foreach (var type in new[] { typeof(PartyManager), typeof(EncounterManager), typeof(TurnManager), typeof(BattleSetter),
+            typeof(ConditionManager), typeof(IconListHolder), typeof(EnemyClassHolder), typeof(NpcClassHolder), typeof(AchievementManager),
+            typeof(SteamAchievementsHandle), typeof(FXManager), typeof(MarkAnimationTrigger), typeof(BackgroundManager) })
+            managers.AddComponent(type);
+        var sound = managers.AddComponent<SoundManager>();
+        sound.FXSource = managers.AddComponent<AudioSource>();
+        sound.MapSource = Make("MapSound", managers).AddComponent<AudioSource>();
+        managers.AddComponent<MusicManager>().Source = Make("Music", managers).AddComponent<AudioSource>();
+        Make("Hexes").AddComponent<HexManager>();
+        Make("Cameras").AddComponent<CameraHandles>().MapCameraHandle = Map();
+        Tooltip();
+        LoadingClouds();
+
+        var ui = Make("UI").AddComponent<UIManager>();
+        // The log's panel stays closed (the History key would open it); the log itself is kept.
+        var history = Make("History", ui.gameObject).AddComponent<HistoryHandle>();
+        history.AllHistory = Make("Log", Make("Panel", history.gameObject)).AddComponent<UILabel>();
+        history.AllHistory.transform.parent.gameObject.SetActive(false);
+        ui.MapUI = MapHud(ui.gameObject);
+        ui.DialogUI = DialogPanel(ui.gameObject);
+        ui.BattleUI = Panel<BattleUIManager>("Battle", ui.gameObject);
+        ui.BattleUI.TopBar = Make("TopBar", ui.BattleUI.gameObject).AddComponent<TopBarGUIHandle>();
+        ui.Trade = Panel<UpgradeEnchantHandle>("Trade", ui.gameObject);
+        ui.CompanionSelect = Panel<CompanionSelectHandle>("CompanionSelect", ui.gameObject);
+        ui.UpgradeMaster = Panel<UpgradeMasterHandle>("UpgradeMaster", ui.gameObject);
+        ui.EndGameScreen = Panel<EndGameScreenHandle>("EndGame", ui.gameObject);
+        ui.Pause = Panel<PauseMenu>("Pause", ui.gameObject);
+        var help = Make("Help", ui.gameObject).AddComponent<HelpScreenHandle>();
+        help.HelpScreen = Make("Screen", help.gameObject);
+        help.HelpScreen.SetActive(false);
+        var tip = Make("ShipTooltip", ui.gameObject).AddComponent<ShipToolTipHandle>();
+        tip.Box = Make("Box", tip.gameObject);
+        tip.Label = Make("Text", tip.Box).AddComponent<UILabel>();
+        tip.Box.SetActive(false);
+    }
+
+    /// <summary>A screen of the game's UI that its state or a dialog opens; hidden until then.</summary>
+    static T Panel<T>(string name, GameObject parent) where T : Component
+    {
+        var panel = Make(name, parent);
+        panel.SetActive(false);
+        return panel.AddComponent<T>();
+    }
+
+    /// <summary>The sea map: its root (child 0) holds the islands, the ships, the player's ship, the
+    /// portal and the map's camera, and is shown only while the map is open.</summary>
+    static Camera Map()
+    {
+        var map = Make("Map").AddComponent<MapGenerator>();
+        var root = Make("MapRoot", map.gameObject);
+        map.IslandRoot = Make("Islands", root).transform;
+        map.EnemyRoot = Make("Ships", root).transform;
+        map.PortalSpawnAnim = Make("Portal", root).AddComponent<Animation>();
+        var ship = Make("PlayerShip", root);
+        ship.tag = "Ship";
+        Make("Sprite", ship).AddComponent<SpriteRenderer>();
+        ship.AddComponent<Rigidbody>().drag = 4;
+        ship.AddComponent<SphereCollider>().radius = 0.3f;
+        ship.AddComponent<SlowMoSoundHandle>().Sources.Add(ship.AddComponent<AudioSource>());
+        ship.AddComponent<PlayerShipHandle>().DustEmition = ship.AddComponent<ParticleSystem>();
+        var camera = Make("MapCamera", root);
+        camera.AddComponent<MapFollowCamera>();
+        // Hidden in the scene: MapGenerator's Awake turns it on once so that its objects wake.
+        root.SetActive(false);
+        return camera.AddComponent<Camera>();
+    }
+
+    /// <summary>The map's HUD: the flying resource texts, the quest arrows and the party's heads (name,
+    /// health, heal one / heal all, the food packet, the sheet), with the options and help buttons.</summary>
+    static MapUIHandle MapHud(GameObject parent)
+    {
+        var hud = Panel<MapUIHandle>("MapUI", parent);
+        hud.FlyingTextRoot = Make("FlyingTexts", hud.gameObject).transform;
+        hud.QuestArrowRoot = Make("QuestArrows", hud.gameObject).transform;
+        var heads = Make("Heads", hud.gameObject).AddComponent<MapCharacterHeadHandle>();
+        const int slots = 4;
+        heads.Names = new UILabel[slots];
+        heads.Healths = new UILabel[slots];
+        heads.HealOne = new BoxCollider2D[slots];
+        heads.HealAll = new BoxCollider2D[slots];
+        heads.FoodPacket = new GameObject[slots];
+        heads.ProfilePic = new UITexture[slots];
+        heads.Stones = new Transform[slots];
+        heads.HealthSliders = new UISlider[slots];
+        heads.SheetControls = new SheetController[slots];
+        heads.Wings = new GameObject[slots];
+        heads.CompanionStones = new BoxCollider2D[slots - 2];
+        for (int i = 0; i < slots; i++)
+        {
+            var slot = Make("Slot" + (i + 1), heads.gameObject);
+            heads.Stones[i] = Make("Stone", slot).transform;
+            var stone = heads.Stones[i].gameObject;
+            heads.Names[i] = Make("Name", stone).AddComponent<UILabel>();
+            heads.Healths[i] = Make("Health", stone).AddComponent<UILabel>();
+            // The food packet shows while the member can eat; its buttons heal.
+            heads.FoodPacket[i] = Make("Food", stone);
+            heads.HealOne[i] = Make("HealOne", heads.FoodPacket[i]).AddComponent<BoxCollider2D>();
+            heads.HealAll[i] = Make("HealAll", heads.FoodPacket[i]).AddComponent<BoxCollider2D>();
+            // Over the face, the hero's sheet opens.
+            heads.ProfilePic[i] = Make("Face", stone).AddComponent<UITexture>();
+            heads.SheetControls[i] = heads.ProfilePic[i].gameObject.AddComponent<SheetController>();
+            heads.SheetControls[i].Sheet = Make("Sheet", heads.ProfilePic[i].gameObject);
+            heads.SheetControls[i].SheetLabel = Make("Text", heads.SheetControls[i].Sheet).AddComponent<UILabel>();
+            heads.HealthSliders[i] = Make("HealthBar", stone).AddComponent<UISlider>();
+            Make("Back", heads.HealthSliders[i].gameObject).AddComponent<UI2DSprite>();
+            Make("Fill", heads.HealthSliders[i].gameObject).AddComponent<UI2DSprite>();
+            heads.Wings[i] = Make("Wings", stone);
+            if (i >= 2)
+                heads.CompanionStones[i - 2] = slot.AddComponent<BoxCollider2D>();
+        }
+        heads.OptionsButton = Make("Options", heads.gameObject).AddComponent<BoxCollider2D>();
+        heads.AltButton = Make("Help", heads.gameObject).AddComponent<BoxCollider2D>();
+        return hud;
+    }
+
+    /// <summary>The dialog: the story text, the party's resources, and eight choice bubbles that attach
+    /// to the party member who makes the choice (a bubble: its animator, a spine of two sprites, the
+    /// icon in a frame, its sparkle).</summary>
+    static DialogManager DialogPanel(GameObject parent)
+    {
+        var dialog = Panel<DialogManager>("Dialog", parent);
+        dialog.DialogRoot = Make("Window", dialog.gameObject);
+        dialog.StoryLabel = Make("Story", dialog.DialogRoot).AddComponent<UILabel>();
+        var resources = Make("Resources", dialog.DialogRoot);
+        dialog.Fragment = Make("Frag", resources).AddComponent<UILabel>();
+        dialog.Food = Make("Food", resources).AddComponent<UILabel>();
+        dialog.Dust = Make("Dust", resources).AddComponent<UILabel>();
+        dialog.Rune = Make("Rune", resources).AddComponent<UILabel>();
+        dialog.AuthorRoot = Make("Author", dialog.DialogRoot);
+        dialog.AuthorLabel = Make("Label", dialog.AuthorRoot).AddComponent<UILabel>();
+        var bubbles = Make("Choices", dialog.gameObject);
+        const int count = 8;
+        dialog.DialogSprites = new UI2DSprite[count];
+        dialog.DialogCharAttachs = new Transform[count];
+        dialog.DialogFX = new ParticleSystem[count];
+        for (int i = 0; i < count; i++)
+        {
+            var bubble = Make("Choice" + (i + 1), bubbles);
+            bubble.AddComponent<Animator>();
+            dialog.DialogCharAttachs[i] = bubble.transform;
+            dialog.DialogFX[i] = bubble.AddComponent<ParticleSystem>();
+            var spine = Make("Spine", bubble);
+            Make("Left", spine).AddComponent<UI2DSprite>();
+            Make("Right", spine).AddComponent<UI2DSprite>();
+            dialog.DialogSprites[i] = Make("Icon", Make("Frame", bubble)).AddComponent<UI2DSprite>();
+        }
+        return dialog;
     }
 }
