@@ -1,5 +1,9 @@
 using System;
 using System.IO;
+using System.Reflection;
+using System.Threading;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -13,14 +17,32 @@ using Xunit;
 public abstract class SceneTest : IDisposable
 {
     protected readonly StringWriter Output = new StringWriter();
-    readonly Commands commands;
-    readonly string folder = Path.Combine(Path.GetTempPath(), "scene-test-" + Guid.NewGuid().ToString("N"));
+    Commands commands;
+    protected readonly string Folder = Path.Combine(Path.GetTempPath(), "scene-test-" + Guid.NewGuid().ToString("N"));
 
     protected SceneTest()
     {
-        EngineHost.Reset(folder);
+        Start();
+    }
+
+    /// <summary>As a new process would: the save manager's static stores are read again on its Awake.</summary>
+    void Start()
+    {
+        EngineHost.Reset(Folder);
+        SaveGameManager.pPrefs = SaveGameManager.GlobalPrefs = null;
+        SaveGameManager.Data = null;
+        SaveGameManager.EncounterVariables = null;
+        // A save still pending when the last run quit (quitting on the map saves it) is done with.
+        typeof(SaveGameManager).GetField("saving", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
         Scenes.Register();
         commands = new Commands(Output);
+    }
+
+    /// <summary>Quits and starts again on the same application folder.</summary>
+    protected void Restart()
+    {
+        Run("quit");
+        Start();
     }
 
     protected void Run(params string[] lines)
@@ -29,8 +51,38 @@ public abstract class SceneTest : IDisposable
             commands.Run(line);
     }
 
+    /// <summary>A file of Saves/ as the store wrote it.</summary>
+    protected JObject Read(string saveFile)
+    {
+        return JObject.Parse(File.ReadAllText(Path.Combine(Folder, "Saves", saveFile)));
+    }
+
+    /// <summary>
+    /// SaveGameManager.Save writes the run from a background thread half a second later: runs the
+    /// frames, then waits until Save1.savj holds what the store holds. A test that saves waits before
+    /// it ends, or the thread may write while the folder is deleted.
+    /// </summary>
+    protected void WaitForSave()
+    {
+        Run("wait 1");
+        Assert.True(SpinWait.SpinUntil(() =>
+        {
+            try
+            {
+                return File.ReadAllText(Path.Combine(Folder, "Saves", "Save1.savj"))
+                    == JsonConvert.SerializeObject(SaveGameManager.pPrefs.library, Formatting.Indented);
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }, 5000));
+    }
+
     public void Dispose()
     {
-        Directory.Delete(folder, true);
+        // As the process would end: the scene's objects take back their handlers from static events.
+        EngineHost.DestroyAll();
+        Directory.Delete(Folder, true);
     }
 }
