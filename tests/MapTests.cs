@@ -111,6 +111,9 @@ public class MapTests : SceneTest
         Run("key Space");
         Assert.Equal(2, Party.Dust);
         Assert.Equal(1, SaveGameManager.GetVariableCount("dustUsed"));
+        Party.Dust = 0;
+        Run("key Space");
+        Assert.Equal(0, Party.Dust);
         Saved();
         Assert.Empty(Read("Save1.savj")["MapCrateA"]);
     }
@@ -157,6 +160,29 @@ public class MapTests : SceneTest
         Assert.Equal(14, Party.Player2.CurrentHealth);
         Saved();
         Assert.Equal(new[] { 22, 14 }, Read("Save1.savj")["TeamHealth"].ToObject<int[]>());
+    }
+
+    [Fact]
+    public void AnIslandOrShipWithAQuestPlaysItsEncounterAndLosesItsMark()
+    {
+        NewRunOnTheMap();
+        var cargo = EncounterDatabase.EncounterData[EncounterCategory.Quest].Single();
+        var island = Map.GetFollowUpIslandForEncounter(cargo);
+        island.SetQuest(cargo);
+        Ship.position = island.transform.position + new Vector3(-1.5f, 0, 0);
+        Run("hold D 1", "wait 1", "show");
+        Assert.Contains("Story: \"A crate of supplies was washed ashore here", Output.ToString());
+        Assert.Null(island.PreSetEncounter);
+
+        Run("click Choice1/Frame/Icon", "wait 2");
+        var elf = Map.EnemyList.First(x => x.ShipRace == Race.Elf);
+        elf.SetQuest(cargo);
+        elf.transform.position = Ship.position + new Vector3(0, 0, 1.5f);
+        Run("hold W 1", "wait 1");
+        Assert.Equal(UIManager.GameState.Dialog, UIManager.CurrentState);
+        Assert.Equal("Lost Cargo", Singleton<EncounterManager>.Instance.CurrentEncounter.EncounterName);
+        Assert.Null(elf.PreSetEncounter);
+        Saved();
     }
 
     [Theory]
@@ -219,6 +245,14 @@ public class MapTests : SceneTest
         var altar = Map.IslandList.First(x => x.Catagory == EncounterCategory.Altar);
         Ship.position = altar.transform.position + new Vector3(-1.5f, 0, 0);
         Run("hold D 1", "wait 1", "click Choice1/Frame/Icon", "wait 2", "hold S 1", "wait 1");
+        // A quest waiting on an island, a crate floating on the sea.
+        var quest = Map.IslandList.First(x => x.Catagory == EncounterCategory.NotAssigned);
+        quest.SetQuest(EncounterDatabase.EncounterData[EncounterCategory.Quest].Single());
+        SaveGameManager.SaveQuests();
+        var crate = Map.CratePref.Spawn();
+        crate.transform.SetParent(Map.EnemyRoot, false);
+        crate.transform.localPosition = new Vector3(30, 0, 30);
+        SaveGameManager.SaveMapCrates();
         Saved();
         var layout = Layout();
         var ship = Ship.position;
@@ -233,6 +267,8 @@ public class MapTests : SceneTest
         Assert.InRange((Ship.position - ship).magnitude, 0, 0.01f);
         Assert.InRange(Map.MapTime, time, time + 1);
         Assert.Equal(6, Map.EnemyList.Count);
+        Assert.Equal("Lost Cargo", Map.IslandList[quest.index].PreSetEncounter.EncounterName);
+        Assert.Equal(new Vector3(30, 0, 30), Map.EnemyRoot.GetComponentInChildren<MapCrateHandle>().transform.localPosition);
         Saved();
     }
 }
