@@ -279,6 +279,8 @@ public class MapGenerator : SingletonWithFullInspector<MapGenerator> {
 			// open.
 			SaveGameManager.SetMapTime(__lastTime);
 			SaveGameManager.SaveMap();
+			// What the party ate, found or burnt at sea is saved with the map.
+			SaveGameManager.SaveResources();
 			SaveGameManager.ForceSave();
 		}
 	}

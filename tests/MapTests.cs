@@ -244,7 +244,7 @@ public class MapTests : SceneTest
         NewRunOnTheMap();
         var altar = Map.IslandList.First(x => x.Catagory == EncounterCategory.Altar);
         Ship.position = altar.transform.position + new Vector3(-1.5f, 0, 0);
-        Run("hold D 1", "wait 1", "click Choice1/Frame/Icon", "wait 2", "hold S 1", "wait 1");
+        Run("hold D 1", "wait 1", "click Choice1/Frame/Icon", "wait 2", "hold S 1", "key Space", "wait 1");
         // A quest waiting on an island, a crate floating on the sea.
         var quest = Map.IslandList.First(x => x.Catagory == EncounterCategory.NotAssigned);
         quest.SetQuest(EncounterDatabase.EncounterData[EncounterCategory.Quest].Single());
@@ -267,6 +267,7 @@ public class MapTests : SceneTest
         Assert.InRange((Ship.position - ship).magnitude, 0, 0.01f);
         Assert.InRange(Map.MapTime, time, time + 1);
         Assert.Equal(6, Map.EnemyList.Count);
+        Assert.Equal(2, Party.Dust);
         Assert.Equal("Lost Cargo", Map.IslandList[quest.index].PreSetEncounter.EncounterName);
         Assert.Equal(new Vector3(30, 0, 30), Map.EnemyRoot.GetComponentInChildren<MapCrateHandle>().transform.localPosition);
         Saved();
