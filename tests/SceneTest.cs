@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -31,6 +32,8 @@ public abstract class SceneTest : IDisposable
         SaveGameManager.pPrefs = SaveGameManager.GlobalPrefs = null;
         SaveGameManager.Data = null;
         SaveGameManager.EncounterVariables = null;
+        // A save still pending when the last run quit (quitting on the map saves it) is done with.
+        typeof(SaveGameManager).GetField("saving", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
         Scenes.Register();
         commands = new Commands(Output);
     }
@@ -78,6 +81,8 @@ public abstract class SceneTest : IDisposable
 
     public void Dispose()
     {
+        // As the process would end: the scene's objects take back their handlers from static events.
+        EngineHost.DestroyAll();
         Directory.Delete(Folder, true);
     }
 }
