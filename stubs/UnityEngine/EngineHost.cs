@@ -87,6 +87,12 @@ namespace UnityEngine
             SceneData.Populate(component, json);
         }
 
+        /// <summary>An inspector member's value on one line, written as the data files hold it (the editor's part).</summary>
+        public static string Inspect(object value)
+        {
+            return Newtonsoft.Json.JsonConvert.SerializeObject(value, Newtonsoft.Json.Formatting.None, SceneData.Settings);
+        }
+
         /// <summary>The Resources path an asset came from; null for a blank placeholder.</summary>
         public static string ResourcePath(Object asset)
         {

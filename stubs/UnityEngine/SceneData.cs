@@ -14,6 +14,7 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Serialization;
 
 namespace UnityEngine
@@ -25,7 +26,7 @@ namespace UnityEngine
         internal static readonly JsonSerializerSettings Settings = new JsonSerializerSettings
         {
             ContractResolver = new Resolver(),
-            Converters = { new ObjectConverter() },
+            Converters = { new ObjectConverter(), new StringEnumConverter() },
             ReferenceLoopHandling = ReferenceLoopHandling.Ignore,
             Formatting = Formatting.Indented,
             TypeNameHandling = TypeNameHandling.Auto,
@@ -63,10 +64,19 @@ namespace UnityEngine
             foreach (var p in contract.Properties.Where(p => !p.Ignored && p.Readable && p.Writable))
             {
                 var value = p.ValueProvider.GetValue(c);
+                // A scene object or a blank is not an asset: the scene gives it again, as its file keeps it.
+                if (value is Object && (Object)value != null && AssetPath((Object)value) == null)
+                    continue;
                 data[p.PropertyName] = value == null ? JValue.CreateNull() : JToken.FromObject(value, serializer);
             }
             Directory.CreateDirectory(Path.GetDirectoryName(DataFile(c.GetType())));
             File.WriteAllText(DataFile(c.GetType()), data.ToString());
+        }
+
+        /// <summary>The Resources path of an asset (or of the prefab a component belongs to); null for the rest.</summary>
+        static string AssetPath(Object o)
+        {
+            return o is Component ? ((Component)o).go.resourcePath : o.resourcePath;
         }
 
         /// <summary>Builds a prefab asset from `{ "name", "tag", "active", "components": { "Type": { fields } }, "children": [...] }`.</summary>
@@ -273,6 +283,15 @@ namespace UnityEngine
                 // A Behaviour's enabled flag is kept, as a scene or prefab file keeps it.
                 return base.GetSerializableMembers(objectType).Where(m => !EngineTypes.Contains(m.DeclaringType) || m.Name == "enabled").ToList();
             }
+
+            protected override JsonProperty CreateProperty(MemberInfo member, MemberSerialization memberSerialization)
+            {
+                var p = base.CreateProperty(member, memberSerialization);
+                // A list in data is the whole list, as an array is: it replaces the one there, it is not added to.
+                if (typeof(IList).IsAssignableFrom(p.PropertyType) && !p.PropertyType.IsArray)
+                    p.ObjectCreationHandling = ObjectCreationHandling.Replace;
+                return p;
+            }
         }
 
         /// <summary>A UnityEngine.Object in data is its Resources path.</summary>
@@ -294,8 +313,7 @@ namespace UnityEngine
 
             public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
             {
-                var o = (Object)value;
-                writer.WriteValue(o is Component ? ((Component)o).go.resourcePath : o.resourcePath);
+                writer.WriteValue(AssetPath((Object)value));
             }
         }
     }
