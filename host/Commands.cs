@@ -108,6 +108,9 @@ public class Commands
             case "set":
                 Set(Find(args[0]), args[1], Rest(args, 2));
                 break;
+            case "get":
+                output.WriteLine(args[1] + " = " + Get(Find(args[0]), args[1]));
+                break;
             case "show":
                 Show();
                 break;
@@ -198,7 +201,14 @@ public class Commands
             var m = c.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, System.Type.EmptyTypes, null);
             if (m != null && m.IsDefined(typeof(FullInspector.InspectorButtonAttribute), true))
             {
-                m.Invoke(c, null);
+                try
+                {
+                    m.Invoke(c, null);
+                }
+                catch (TargetInvocationException e)
+                {
+                    throw e.InnerException;
+                }
                 return;
             }
         }
@@ -217,11 +227,26 @@ public class Commands
         {
             token = value;
         }
-        const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public;
-        var c = go.GetComponents<Component>().FirstOrDefault(x => x.GetType().GetField(member, flags) != null || x.GetType().GetProperty(member, flags) != null);
+        EngineHost.Populate(Inspected(go, member), new JObject { { member, token } }.ToString());
+    }
+
+    const BindingFlags InspectorMembers = BindingFlags.Instance | BindingFlags.Public;
+
+    /// <summary>The first component of the object with that inspector field.</summary>
+    static Component Inspected(GameObject go, string member)
+    {
+        var c = go.GetComponents<Component>().FirstOrDefault(x => x.GetType().GetField(member, InspectorMembers) != null || x.GetType().GetProperty(member, InspectorMembers) != null);
         if (c == null)
             throw new ArgumentException("no inspector field " + member + " on " + PathOf(go));
-        EngineHost.Populate(c, new JObject { { member, token } }.ToString());
+        return c;
+    }
+
+    /// <summary>An inspector field's value as the inspector shows it, in the data files' form.</summary>
+    static string Get(GameObject go, string member)
+    {
+        var c = Inspected(go, member);
+        var field = c.GetType().GetField(member, InspectorMembers);
+        return EngineHost.Inspect(field != null ? field.GetValue(c) : c.GetType().GetProperty(member, InspectorMembers).GetValue(c));
     }
 
     /// <summary>What a player would see: the texts, pictures (2D sprites the data names; "dim" when greyed),

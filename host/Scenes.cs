@@ -269,6 +269,14 @@ public static class Scenes
         tip.Box = Make("Box", tip.gameObject);
         tip.Label = Make("Text", tip.Box).AddComponent<UILabel>();
         tip.Box.SetActive(false);
+
+        // The editor's tools: the class and power editor over the holders here, and the effects recorder,
+        // switched off until its inspector switches it on.
+        var modifier = Make("CharacterModifier").AddComponent<CharacterModifier>();
+        modifier.ManagerLink = Object.FindObjectOfType<CharacterManager>();
+        modifier.MainClassLink = Object.FindObjectOfType<MainClassHolder>();
+        modifier.EnemyLink = managers.GetComponent<EnemyClassHolder>();
+        Make("FXRecorder").AddComponent<FXRecorder>().enabled = false;
     }
 
     /// <summary>A screen of the game's UI that its state or a dialog opens; hidden until then.</summary>
