@@ -1447,6 +1447,9 @@ public class SaveGameManager : Singleton<SaveGameManager>
 
     public static void SetHistory(string text)
     {
+        if (GameSettings.ForceEncounterFromBuilder)
+            return;
+
         directory = Application.dataPath + Path.DirectorySeparatorChar + "Saves" + Path.DirectorySeparatorChar;
         string name = History + currentProfile + ".txt";
         FileInfo file = new FileInfo(directory + name);

@@ -108,7 +108,7 @@ public class StoryBuilderHandle : MonoBehaviour
         Encounters = CurrentPack.Encounters;
         EncounterDropdown.options = Encounters.Select(x => new Dropdown.OptionData(x.EncounterName)).ToList();
 
-        if (CurrentEnc != null)
+        if (CurrentEnc != null && Encounters.Contains(CurrentEnc))
         {
             EncounterDropdown.value = Encounters.IndexOf(CurrentEnc);
             LoadEncounter(CurrentEnc, forceRefresh: true);
@@ -204,11 +204,16 @@ public class StoryBuilderHandle : MonoBehaviour
                         // The file is written right after the delete. With nothing left, a new
                         // encounter replaces the deleted one.
                         Encounters.Remove(CurrentEnc);
-                        EncounterDropdown.options = EncounterDropdown.options.Where(x => x.text != CurrentEnc.EncounterName).ToList();
+                        EncounterDropdown.options = Encounters.Select(x => new Dropdown.OptionData(x.EncounterName)).ToList();
                         if (Encounters.Count == 0)
                             NewEncounterButtonClick();
                         else
+                        {
+                            // The dropdown tells only of a changed value: the first encounter is
+                            // loaded here when it was already at 0, or when it asked about changes.
                             EncounterDropdown.value = 0;
+                            LoadEncounter(Encounters[0]);
+                        }
                         SaveCurrentFile();
                     }
                 },
@@ -612,8 +617,6 @@ public class StoryBuilderHandle : MonoBehaviour
     {
         RewardSelector.Close();
         RequirmentSelector.Close();
-        // Stays true until the frame after the fields are filled, see MoveTextEnd_NextFrame.
-        ChangingSelectedNode = true;
 
         //Handle Siblings
         if (SiblingWaitingNode != null)
@@ -625,7 +628,7 @@ public class StoryBuilderHandle : MonoBehaviour
                 if (SiblingWaitingNode.ItemType != but.ItemType)
                 {
                     CreateSavePoint();
-                    SiblingWaitingNode.AddOutOfOrderPath(but);
+                    SiblingWaitingNode.AddOutOfOrderPath(but, true);
                     SiblingWaitingNode = null;
                     Order();
                 }
@@ -669,6 +672,9 @@ public class StoryBuilderHandle : MonoBehaviour
         }
 
 
+        // Stays true until the frame after the fields are filled, see MoveTextEnd_NextFrame. Set after
+        // the link or move above, so that their save points are kept.
+        ChangingSelectedNode = true;
         currentNode = but;
         if (but.ItemType == StoryBuilderNode.NodeType.Dialog)
         {
