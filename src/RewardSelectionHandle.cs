@@ -6,7 +6,14 @@ public class RewardSelectionHandle : RequirementSelectorHandle
 {
     public void SetUp(RewardHolder holder)
     {
+        this.holder = holder;
         Show(holder.Rewards);
+    }
+
+    protected override void Add(string item)
+    {
+        Singleton<StoryBuilderMasterHandle>.Instance.NodeBuilderScene.AddReward(item);
+        Show(((RewardHolder)holder).Rewards);
     }
 
     protected override void Write(string[] list)

@@ -1,10 +1,10 @@
 // Stand-in for Steamworks.NET's CallResult<T>. No Steam client runs, so no call completes and the
-// callback is never run. A value type here: SteamHandle creates its call results only when Steam is
-// initialised, and SendWorkshop sets them regardless; an empty call result then simply never
-// completes, where a null one would throw.
+// callback is never run. A class, as in the library: SteamHandle creates its call results only when
+// Steam is initialised, so offline they stay null and nothing may set them (the Workshop publish button
+// checks SteamHandle.SteamConnected first).
 namespace Steamworks
 {
-    public struct CallResult<T>
+    public class CallResult<T>
     {
         public delegate void APIDispatchDelegate(T param, bool bIOFailure);
 
