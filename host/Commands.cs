@@ -12,7 +12,7 @@ using UnityEngine.UI;
 /// The commands the start reads, one a line. Each plays the player's part (or the editor's, for
 /// `button` and `set`) and runs the frames it takes. The tests drive scenes with the same commands.
 /// </summary>
-public class Commands
+public partial class Commands
 {
     readonly TextWriter output;
     string scene = "";
@@ -72,10 +72,10 @@ public class Commands
                 EngineHost.Seconds(2);
                 break;
             case "click":
-                Click(Find(args[0]));
+                Click(Find(Rest(args, 0)));
                 break;
             case "hover":
-                Hover(Find(args[0]));
+                Hover(Find(Rest(args, 0)));
                 break;
             case "type":
                 Type(Find(args[0]), Rest(args, 1));
@@ -142,15 +142,31 @@ public class Commands
         return t.parent == null ? go.name : PathOf(t.parent.gameObject) + "/" + go.name;
     }
 
-    /// <summary>An active object by its path (`Root/Child/Button`), the end of its path, or its name.</summary>
+    /// <summary>An active object by its path (`Root/Child/Button`), the end of its path, or its name;
+    /// `PATH#N` is the N-th (from 0) of several, in the order `show` prints them.</summary>
     static GameObject Find(string path)
     {
-        var found = EngineHost.Objects.Where(g => g.activeInHierarchy && (PathOf(g) == path || PathOf(g).EndsWith("/" + path))).ToList();
-        if (found.Count == 1)
+        int pick = -1;
+        int hash = path.LastIndexOf('#');
+        if (hash > 0 && int.TryParse(path.Substring(hash + 1), out pick))
+            path = path.Substring(0, hash);
+        var found = EngineHost.Objects.Where(g => g.transform.parent == null).SelectMany(Tree)
+            .Where(g => g.activeInHierarchy && (PathOf(g) == path || PathOf(g).EndsWith("/" + path))).ToList();
+        if (found.Count == 1 && pick < 0)
             return found[0];
-        if (found.Count == 0)
-            throw new ArgumentException("no active object " + path);
-        throw new ArgumentException(path + " is ambiguous: " + string.Join(", ", found.Select(PathOf)));
+        if (pick >= 0 && pick < found.Count)
+            return found[pick];
+        if (found.Count == 0 || pick >= 0)
+            throw new ArgumentException("no active object " + path + (pick >= 0 ? "#" + pick : ""));
+        throw new ArgumentException(path + " is ambiguous (PATH#N picks one): " + string.Join(", ", found.Select(PathOf)));
+    }
+
+    static IEnumerable<GameObject> Tree(GameObject go)
+    {
+        yield return go;
+        for (int i = 0; i < go.transform.childCount; i++)
+            foreach (var child in Tree(go.transform.GetChild(i).gameObject))
+                yield return child;
     }
 
     /// <summary>NGUI's OnClick message (UIEventListener too), a uGUI Button, OnMouseUpAsButton.</summary>
@@ -181,6 +197,8 @@ public class Commands
     {
         var input = go.GetComponent<UIInput>();
         var field = go.GetComponent<InputField>();
+        // "\n" in the text is a line break.
+        text = text.Replace("\\n", "\n");
         if (input != null)
             input.value = text;
         else
@@ -233,6 +251,9 @@ public class Commands
         var map = SingletonWithFullInspector<MapGenerator>.Instance;
         if (map != null && map.transform.GetChild(0).gameObject.activeInHierarchy)
             ShowMap(map);
+        var stage = UnityEngine.Object.FindObjectOfType<EditDialogMaster>();
+        if (stage != null && stage.gameObject.activeInHierarchy)
+            ShowStage();
     }
 
     /// <summary>The sea map as the player sees it: the day, the ship, the party's resources, the islands
@@ -275,6 +296,14 @@ public class Commands
     {
         if (!go.activeInHierarchy)
             return;
+        var node = go.GetComponent<StoryBuilderNode>();
+        if (node != null)
+        {
+            // The tree is shown from its first node; a node's buttons are left out.
+            if (node.Parent == null)
+                ShowTree(node);
+            return;
+        }
         var seen = new List<string>();
         var label = go.GetComponent<UILabel>();
         if (label != null && label.enabled && label.text != "")
@@ -290,14 +319,14 @@ public class Commands
         if (uiButton != null || go.GetComponent<Button>() != null || (listener != null && listener.onClick != null))
             seen.Add(uiButton != null && !uiButton.defaultColor.Equals(Color.white) ? "[button dim]" : "[button]");
         if (go.GetComponent<UIInput>() != null)
-            seen.Add("[input \"" + go.GetComponent<UIInput>().value + "\"]");
+            seen.Add("[input " + Quote(go.GetComponent<UIInput>().value) + "]");
         if (go.GetComponent<InputField>() != null)
-            seen.Add("[input \"" + go.GetComponent<InputField>().text + "\"]");
+            seen.Add("[input " + Quote(go.GetComponent<InputField>().text) + "]");
         if (go.GetComponent<Toggle>() != null)
             seen.Add(go.GetComponent<Toggle>().isOn ? "[x]" : "[ ]");
         var dropdown = go.GetComponent<Dropdown>();
         if (dropdown != null)
-            seen.Add("[" + (dropdown.options.Count > dropdown.value ? dropdown.options[dropdown.value].text : "") + " v]");
+            seen.Add("[" + (dropdown.options.Count > dropdown.value ? dropdown.options[dropdown.value].text : "") + " v] " + string.Join(", ", dropdown.options.Select((o, i) => i + " " + o.text)));
         var movie = go.GetComponent<MoviePlayer>();
         if (movie != null)
             seen.Add(movie.play ? "[movie playing]" : "[movie stopped]");

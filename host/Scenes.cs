@@ -7,7 +7,7 @@ using UnityEngine.UI;
 /// the objects and adds the components; their inspector data comes from Resources/Data, the
 /// references it leaves empty get blank objects, and Awake runs once the whole scene stands.
 /// </summary>
-public static class Scenes
+public static partial class Scenes
 {
     public const string First = "00Intro";
 
@@ -19,6 +19,7 @@ public static class Scenes
         EngineHost.RegisterScene("02CharacterSelector", CharacterSelector);
         EngineHost.RegisterScene("03LoadingScene", LoadingScene);
         EngineHost.RegisterScene("04Game", Game);
+        EngineHost.RegisterScene("Story Builder", StoryBuilder);
     }
 
     static GameObject Make(string name, GameObject parent = null)
@@ -232,9 +233,10 @@ public static class Scenes
     {
         HeroManagers();
         Persistent<EncounterDatabase>();
+        // GameSettings first: the party's starting resources come from it. Kept: the Story Builder
+        // names the encounter its test play forces.
+        Persistent<GameSettings>();
         var managers = Make("GameManagers");
-        // GameSettings first: the party's starting resources come from it.
-        managers.AddComponent<GameSettings>();
         foreach (var type in new[] { typeof(PartyManager), typeof(EncounterManager), typeof(TurnManager), typeof(BattleSetter),
             typeof(ConditionManager), typeof(IconListHolder), typeof(EnemyClassHolder), typeof(NpcClassHolder), typeof(AchievementManager),
             typeof(SteamAchievementsHandle), typeof(FXManager), typeof(MarkAnimationTrigger), typeof(BackgroundManager) })
@@ -269,6 +271,8 @@ public static class Scenes
         tip.Box = Make("Box", tip.gameObject);
         tip.Label = Make("Text", tip.Box).AddComponent<UILabel>();
         tip.Box.SetActive(false);
+        // Only in a Story Builder test play: it removes itself otherwise.
+        Button("BackToStoryMaker", ui.gameObject, "Back to the Story Builder").AddComponent<BackToStoryMaker>();
     }
 
     /// <summary>A screen of the game's UI that its state or a dialog opens; hidden until then.</summary>
