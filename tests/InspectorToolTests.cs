@@ -106,7 +106,7 @@ public class InspectorToolTests : SceneTest, IDisposable
         var pairCode = (int)Read("Save1.savj")["_PairCode"];
         Assert.NotNull(Read("Save1.savj")["MapSeed"]);
 
-        Run("button GameManagers NewGame");
+        Run("button GameSettings NewGame");
         WaitForSave();
         var run = Read("Save1.savj");
         Assert.Null(run["MapSeed"]);
@@ -115,7 +115,7 @@ public class InspectorToolTests : SceneTest, IDisposable
         Assert.Equal(run["_PairCode"], Read("Player1.savj")["_PairCode"]);
         Assert.Equal("", SaveGameManager.GetHistory());
 
-        Run("button GameManagers ClearEverything");
+        Run("button GameSettings ClearEverything");
         Assert.Empty(Read("Save1.savj").Properties());
         WaitForSave();
     }
