@@ -28,6 +28,8 @@ public abstract class SceneTest : IDisposable
     /// <summary>As a new process would: the save manager's static stores are read again on its Awake.</summary>
     void Start()
     {
+        // The user's home (and its Documents, made by Reset) is the test's folder.
+        Environment.SetEnvironmentVariable("HOME", Folder);
         EngineHost.Reset(Folder);
         SaveGameManager.pPrefs = SaveGameManager.GlobalPrefs = null;
         SaveGameManager.Data = null;
@@ -42,6 +44,7 @@ public abstract class SceneTest : IDisposable
     protected void Restart()
     {
         Run("quit");
+        EngineHost.DestroyAll();
         Start();
     }
 
