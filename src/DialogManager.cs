@@ -594,12 +594,14 @@ public class DialogManager : MonoBehaviour
                         EnemyDialogRoot.transform.position = pos;
                         EnemyDialogLabel.text = speakerText;
                         EnemyDialogLabelREV.text = string.Empty;
+                        EnemyDialogRoot.gameObject.SetActive(true);
                     }
                     else
                     {
                         EnemyDialogRootREV.transform.position = pos;
                         EnemyDialogLabelREV.text = speakerText;
                         EnemyDialogLabel.text = string.Empty;
+                        EnemyDialogRootREV.gameObject.SetActive(true);
                     }
 
                 }

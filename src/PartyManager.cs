@@ -168,8 +168,9 @@ public class PartyManager : SingletonWithFullInspector<PartyManager>
     }
 
     /// <summary>
-    /// A companion of this class joins, if a slot is free, and takes the party's next start tile.
-    /// Null when no slot is free or the class is not one (DontUse).
+    /// A companion of this class joins, if a slot is free, and takes the party's next start tile; the
+    /// run remembers it was found (Companion_&lt;class&gt;: the companion select greys it). Null when no
+    /// slot is free or the class is not one (DontUse).
     /// </summary>
     public CharMainHandle AddCompanion(AnimatedClassType type)
     {
@@ -180,6 +181,7 @@ public class PartyManager : SingletonWithFullInspector<PartyManager>
         var companion = SingletonWithFullInspector<CharacterManager>.Instance.GetCharControllerByClass(type, CharacterSide.Player);
         Companions.Add(companion);
         AllParty.Add(companion);
+        SaveGameManager.SetEncounterVariable("Companion_" + type.ToStringFast(), false);
         companion.TeleportToHex(Singleton<HexManager>.Instance.GetHexByStartIndex(AllParty.Count - 1, true));
         return companion;
     }

@@ -73,6 +73,8 @@ public class UIManager : Singleton<UIManager>
         }
 
         CurrentState = state;
+        // The run goes on in this state after a restart (Continue).
+        SaveGameManager.SaveCurrentGameState(state);
         if (UIChanged != null)
             UIChanged(state);
     }

@@ -25,12 +25,12 @@ namespace Google2u
 
         private Inhabitants()
         {
-            Rows.Add(new InhabitantsRow("VORN_1", "Pack_vorn", "1", "0", "VikingThrall", "VikingThrall", "", "", "", "", ""));
-            Rows.Add(new InhabitantsRow("VORN_2", "Pack_vorn", "2", "1", "VikingHuskarl", "VikingThrall", "VikingThrall", "", "", "", ""));
-            Rows.Add(new InhabitantsRow("VORN_3", "Pack_vorn", "3", "2", "VikingHersir", "VikingHuskarl", "VikingThrall", "VikingThrall", "", "", ""));
-            Rows.Add(new InhabitantsRow("TROLL_1", "Pack_troll", "1", "0", "ForestTroll", "", "", "", "", "", ""));
-            Rows.Add(new InhabitantsRow("TROLL_2", "Pack_troll|Pack_cave", "2", "1", "CaveTroll", "ForestTroll", "", "", "", "", ""));
-            Rows.Add(new InhabitantsRow("BANDITS_1", "Pack_bandits", "1", "0", "Outlaw", "Outlaw_r", "NPCVillager_n", "", "", "", ""));
+            Rows.Add(new InhabitantsRow("VORN_1", "vorn", "1", "0", "VikingThrall", "VikingThrall", "", "", "", "", ""));
+            Rows.Add(new InhabitantsRow("VORN_2", "vorn", "2", "1", "VikingHuskarl", "VikingThrall", "VikingThrall", "", "", "", ""));
+            Rows.Add(new InhabitantsRow("VORN_3", "vorn", "3", "2", "VikingHersir", "VikingHuskarl", "VikingThrall", "VikingThrall", "", "", ""));
+            Rows.Add(new InhabitantsRow("TROLL_1", "troll", "1", "0", "ForestTroll", "", "", "", "", "", ""));
+            Rows.Add(new InhabitantsRow("TROLL_2", "troll|cave", "2", "1", "CaveTroll", "ForestTroll", "", "", "", "", ""));
+            Rows.Add(new InhabitantsRow("BANDITS_1", "bandits", "1", "0", "Outlaw", "Outlaw_r", "NPCVillager_n", "", "", "", ""));
         }
 
         public InhabitantsRow GetRow(rowIds rowID)
