@@ -156,7 +156,10 @@ public class Commands
     /// <summary>NGUI's OnClick message (UIEventListener too), a uGUI Button, OnMouseUpAsButton.</summary>
     static void Click(GameObject go)
     {
-        go.SendMessage("OnClick", SendMessageOptions.DontRequireReceiver);
+        // A disabled NGUI button takes no click.
+        var uiButton = go.GetComponent<UIButton>();
+        if (uiButton == null || uiButton.isEnabled)
+            go.SendMessage("OnClick", SendMessageOptions.DontRequireReceiver);
         var button = go.GetComponent<Button>();
         if (button != null && button.interactable)
             button.onClick.Invoke();
@@ -250,6 +253,25 @@ public class Commands
             output.WriteLine("  quest \"{0}\": {1} {2}", quest.PreSetEncounter.EncounterName, quest.name, At(quest.transform.position));
     }
 
+    /// <summary>A choice bubble the player can click (one that waits off screen is left out): its icon,
+    /// its text as written (hovering shows it filled in) and the party member it stands beside, who
+    /// makes the choice.</summary>
+    void ShowChoice(DialogManager dialog, GameObject bubble)
+    {
+        var icon = dialog.DialogSprites[System.Array.IndexOf(dialog.DialogCharAttachs, bubble.transform)];
+        var listener = icon.GetComponent<UIEventListener>();
+        if (listener == null || listener.onClick == null)
+            return;
+        const BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic;
+        var choices = (Dictionary<GameObject, Choice_Holder>)typeof(DialogManager).GetField("ChoiceDic", flags).GetValue(dialog);
+        Choice_Holder choice;
+        var text = !(bool)typeof(DialogManager).GetField("PartyChooserInAction", flags).GetValue(dialog) && choices.TryGetValue(icon.gameObject, out choice)
+            ? " " + Quote(choice.ToolTip) : "";
+        var at = bubble.transform.position;
+        var who = PartyManager.AllParty.FirstOrDefault(x => Math.Abs(x.transform.position.x - at.x) + Math.Abs(x.transform.position.y - at.y) < 0.01f);
+        output.WriteLine("  {0}: [{1}]{2}{3}", PathOf(bubble), icon.sprite2D == null ? "" : icon.sprite2D.name, text, who == null ? "" : " (" + who.name + ")");
+    }
+
     static string At(Vector3 p)
     {
         return string.Format(CultureInfo.InvariantCulture, "({0:0.0}, {1:0.0})", p.x, p.z);
@@ -275,7 +297,16 @@ public class Commands
     {
         if (!go.activeInHierarchy)
             return;
+        var dialog = go.transform.parent == null ? null : go.transform.parent.GetComponentInParent<DialogManager>();
+        if (dialog != null && dialog.DialogCharAttachs.Contains(go.transform))
+        {
+            ShowChoice(dialog, go);
+            return;
+        }
         var seen = new List<string>();
+        var reward = go.GetComponent<DialogRewardBox>();
+        if (reward != null)
+            seen.Add(Quote(reward.GetComponent<ShowTooltip>().Tooltip));
         var label = go.GetComponent<UILabel>();
         if (label != null && label.enabled && label.text != "")
             seen.Add(Quote(label.text));
@@ -288,7 +319,7 @@ public class Commands
         var uiButton = go.GetComponent<UIButton>();
         var listener = go.GetComponent<UIEventListener>();
         if (uiButton != null || go.GetComponent<Button>() != null || (listener != null && listener.onClick != null))
-            seen.Add(uiButton != null && !uiButton.defaultColor.Equals(Color.white) ? "[button dim]" : "[button]");
+            seen.Add(uiButton != null && (!uiButton.defaultColor.Equals(Color.white) || !uiButton.isEnabled) ? "[button dim]" : "[button]");
         if (go.GetComponent<UIInput>() != null)
             seen.Add("[input \"" + go.GetComponent<UIInput>().value + "\"]");
         if (go.GetComponent<InputField>() != null)

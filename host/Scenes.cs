@@ -257,9 +257,10 @@ public static class Scenes
         ui.DialogUI = DialogPanel(ui.gameObject);
         ui.BattleUI = Panel<BattleUIManager>("Battle", ui.gameObject);
         ui.BattleUI.TopBar = Make("TopBar", ui.BattleUI.gameObject).AddComponent<TopBarGUIHandle>();
-        ui.Trade = Panel<UpgradeEnchantHandle>("Trade", ui.gameObject);
-        ui.CompanionSelect = Panel<CompanionSelectHandle>("CompanionSelect", ui.gameObject);
-        ui.UpgradeMaster = Panel<UpgradeMasterHandle>("UpgradeMaster", ui.gameObject);
+        ui.Trade = Shop(ui.gameObject);
+        ui.CompanionSelect = CompanionSelect(ui.gameObject);
+        ui.UpgradeMaster = Smith(ui.gameObject);
+        ui.gameObject.AddComponent<TutorialHandle>().RootofUI = ui.transform;
         ui.EndGameScreen = Panel<EndGameScreenHandle>("EndGame", ui.gameObject);
         ui.Pause = Panel<PauseMenu>("Pause", ui.gameObject);
         var help = Make("Help", ui.gameObject).AddComponent<HelpScreenHandle>();
@@ -277,6 +278,74 @@ public static class Scenes
         var panel = Make(name, parent);
         panel.SetActive(false);
         return panel.AddComponent<T>();
+    }
+
+    /// <summary>The shop of a {Trade_} dialog: up to four upgrades of one kind for a hero's weapon, and
+    /// a close button (the scene's button message calls the panel's DialogClicked).</summary>
+    static UpgradeEnchantHandle Shop(GameObject parent)
+    {
+        var shop = Panel<UpgradeEnchantHandle>("Trade", parent);
+        shop.Header = Make("Header", shop.gameObject).AddComponent<UILabel>();
+        shop.Upgrades = Enumerable.Range(1, 4).Select(i => UpgradeButton("Option" + i, shop.gameObject)).ToArray();
+        Button("Close", shop.gameObject, "Close", go => shop.SendMessage("DialogClicked", go));
+        return shop;
+    }
+
+    /// <summary>An upgrade to buy (click it): its text, and its price while it can be bought (Buy) or
+    /// not afforded (TooDear), or the mark that the weapon has it (Current).</summary>
+    static UpgradeButtonHandle UpgradeButton(string name, GameObject parent)
+    {
+        var button = Make(name, parent).AddComponent<UpgradeButtonHandle>();
+        button.Button = button.gameObject.AddComponent<BoxCollider2D>();
+        button.Description = Make("Text", button.gameObject).AddComponent<UILabel>();
+        button.CurrentFolder = Make("Current", button.gameObject);
+        Make("Label", button.CurrentFolder).AddComponent<UILabel>().text = "On the weapon";
+        button.SelectFolder = Make("Buy", button.gameObject);
+        button.PriceLabel = Make("Price", button.SelectFolder).AddComponent<UILabel>();
+        button.InsufficientFolder = Make("TooDear", button.gameObject);
+        button.InsufPriceLabel = Make("Price", button.InsufficientFolder).AddComponent<UILabel>();
+        button.SelectHover = Make("Hover", button.gameObject).AddComponent<UI2DSprite>();
+        return button;
+    }
+
+    /// <summary>The companions to look for ({CompanionSelect}): a grid of slots (an open one takes a
+    /// click), the chosen one's speed and powers, and Choose.</summary>
+    static CompanionSelectHandle CompanionSelect(GameObject parent)
+    {
+        var select = Panel<CompanionSelectHandle>("CompanionSelect", parent);
+        select.SummonRoot = Make("Grid", select.gameObject).transform;
+        var powers = Make("Powers", select.gameObject);
+        select.PowerIcons = Enumerable.Range(0, 8).Select(i => Make(i == 0 ? "Speed" : "Power" + i, powers).AddComponent<UI2DSprite>()).ToArray();
+        select.PowerTooltipFields = select.PowerIcons.Select(x => x.gameObject).ToArray();
+        select.ChooseButton = Button("Choose", select.gameObject, "Choose");
+        return select;
+    }
+
+    /// <summary>The smith of an {Upgrade_} dialog: each hero (a copy of the model, or a tombstone, and a
+    /// button to pick him), the picked hero's head and hilt upgrades, the enchantment on his weapon and
+    /// the roll for another (Roll, then Accept), and Close.</summary>
+    static UpgradeMasterHandle Smith(GameObject parent)
+    {
+        var smith = Panel<UpgradeMasterHandle>("UpgradeMaster", parent);
+        var go = smith.gameObject;
+        var heroes = new[] { Make("Hero1", go), Make("Hero2", go) };
+        smith.CharPos = heroes.Select(x => Make("Model", x).transform).ToArray();
+        smith.CharTombs = heroes.Select(x => Make("Tomb", x).AddComponent<UI2DSprite>()).ToArray();
+        smith.CharButtons = heroes.Select(x => Button("Pick", x, "Pick").GetComponent<UIButton>()).ToArray();
+        smith.Head = Make("Weapon", go).AddComponent<UpgradeHeadHandler>();
+        smith.Head.HeadUpgrades = new[] { UpgradeButton("Head1", smith.Head.gameObject), UpgradeButton("Head2", smith.Head.gameObject) };
+        smith.Head.HiltUpgrades = new[] { UpgradeButton("Hilt1", smith.Head.gameObject), UpgradeButton("Hilt2", smith.Head.gameObject) };
+        var enchantment = Make("Enchantment", go);
+        smith.EnchantmentBottom = Make("Current", enchantment).AddComponent<UILabel>();
+        smith.EnchantmentTop = Make("Rolled", enchantment).AddComponent<UILabel>();
+        smith.EnchantmentRoll = Make("Roll", enchantment).AddComponent<BoxCollider2D>();
+        smith.RollButton = Make("Price", smith.EnchantmentRoll.gameObject);
+        smith.EnchantementPrice = smith.RollButton.AddComponent<UILabel>();
+        smith.RollButtonInsufficient = Make("TooDear", smith.EnchantmentRoll.gameObject);
+        smith.EnchantementPriceInsf = smith.RollButtonInsufficient.AddComponent<UILabel>();
+        smith.EnchantmentAccept = Button("Accept", enchantment, "Accept").GetComponent<UIButton>();
+        smith.CloseButton = new[] { Button("Close", go, "Close").AddComponent<BoxCollider2D>() };
+        return smith;
     }
 
     /// <summary>The sea map: its root (child 0) holds the islands, the ships, the player's ship, the
@@ -365,6 +434,12 @@ public static class Scenes
         dialog.Rune = Make("Rune", resources).AddComponent<UILabel>();
         dialog.AuthorRoot = Make("Author", dialog.DialogRoot);
         dialog.AuthorLabel = Make("Label", dialog.AuthorRoot).AddComponent<UILabel>();
+        // The reward boxes line up under the story; a speaker's words stand beside the speaker.
+        dialog.RewardPlace = Make("Rewards", dialog.DialogRoot).transform;
+        dialog.EnemyDialogRoot = Make("Speaker", dialog.gameObject).transform;
+        dialog.EnemyDialogLabel = Make("Text", dialog.EnemyDialogRoot.gameObject).AddComponent<UILabel>();
+        dialog.EnemyDialogRootREV = Make("SpeakerLeft", dialog.gameObject).transform;
+        dialog.EnemyDialogLabelREV = Make("Text", dialog.EnemyDialogRootREV.gameObject).AddComponent<UILabel>();
         var bubbles = Make("Choices", dialog.gameObject);
         const int count = 8;
         dialog.DialogSprites = new UI2DSprite[count];
