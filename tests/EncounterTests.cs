@@ -1,0 +1,288 @@
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+/// <summary>
+/// Encounters and dialog: the encounter files a run starts with, reading a dialog and choosing, the
+/// rewards, hiring a companion, the smith and the shop, and Continue back into a dialog. An encounter
+/// is reached as an island's quest the ship sails into.
+/// </summary>
+public class EncounterTests : SceneTest
+{
+    public EncounterTests()
+    {
+        // What a new process starts with: the game keeps these across scenes.
+        FXManager.StopSlowMo();
+        BattleSetter.StaticPlayersSpawned = null;
+        SaveGameManager.IsLoading = false;
+        MapGenerator.CurrentPlayerIsland = null;
+    }
+
+    static MapGenerator Map
+    {
+        get { return SingletonWithFullInspector<MapGenerator>.Instance; }
+    }
+
+    static PartyManager Party
+    {
+        get { return SingletonWithFullInspector<PartyManager>.Instance; }
+    }
+
+    /// <summary>From a new run's portal (or the sea), the encounter waits on a lone island the ship lands on.</summary>
+    void Land(string encounter)
+    {
+        if (Map == null)
+            Run("scene 04Game", "click Choice1/Frame/Icon", "wait 1");
+        var island = Map.IslandList.First(x => x.Catagory == EncounterCategory.NotAssigned && x.PreSetEncounter == null
+            && Map.IslandList.All(y => y == x || (y.transform.position - x.transform.position).magnitude > 4));
+        island.SetQuest(EncounterDatabase.AllEncounters.First(x => x.EncounterName == encounter));
+        SailTo(island);
+    }
+
+    void SailTo(IslandHandler island)
+    {
+        Singleton<PlayerShipHandle>.Instance.transform.position = island.transform.position + new Vector3(-1.5f, 0, 0);
+        Run("hold D 1", "wait 2");
+    }
+
+    /// <summary>Clicks the bubble `show` lists with this text, then lets the next dialog come.</summary>
+    void Choose(string text)
+    {
+        var from = Output.ToString().Length;
+        Run("show");
+        var line = Output.ToString().Substring(from).Split('\n').Last(x => x.Contains("/Choices/Choice") && x.Contains("\"" + text + "\""));
+        Run("click " + line.Trim().Split(':')[0] + "/Frame/Icon", "wait 3");
+    }
+
+    string Shown()
+    {
+        var from = Output.ToString().Length;
+        Run("show");
+        return Output.ToString().Substring(from);
+    }
+
+    static string Story(string name, string choice)
+    {
+        return "<?xml version=\"1.0\" encoding=\"utf-16\"?><opml version=\"1.0\"><head><title>Story Builder</title><author>Tester</author></head><body>"
+            + "<outline text=\"" + name + "\" Category=\"Encounter\"><outline text=\"A lonely keeper waves from the rocks.\" Setting=\"Shore\">"
+            + choice + "</outline></outline></body></opml>";
+    }
+
+    [Fact]
+    public void EncounterFilesLoadWithTheGameAndABrokenUserStoryIsLeftOut()
+    {
+        // The first start makes the user stories folder in Documents; the next start reads what was put there.
+        Run("scene 04Game");
+        var stories = Directory.GetDirectories(Path.Combine(Folder, "Documents")).Single();
+        File.WriteAllText(Path.Combine(stories, "Keeper.xml"), Story("Lighthouse Keeper", "<outline text=\"Set sail\" ChoiceType=\"Sail\"/>"));
+        File.WriteAllText(Path.Combine(stories, "Broken.opml"), Story("Broken Bridge", "<outline text=\"Cross it\" ChoiceType=\"Dialogue\"/>"));
+        WaitForSave();
+        Restart();
+        Run("scene 04Game", "click Choice1/Frame/Icon", "wait 1");
+
+        Assert.Equal(new[] { "Broken", "Keeper" }, SingletonWithFullInspector<EncounterDatabase>.Instance.FileSystem.Keys.OrderBy(x => x));
+        var names = EncounterDatabase.AllEncounters.Select(x => x.EncounterName).ToList();
+        Assert.Contains("Lighthouse Keeper", names);
+        Assert.DoesNotContain("Broken Bridge", names);
+        Assert.Contains("Through the Portal", names);
+        Assert.Contains("Old Workshop", EncounterDatabase.UnlockData[EncounterCategory.Encounter].Select(x => x.EncounterName));
+        Land("Lighthouse Keeper");
+        Assert.Contains("Author/Label: \"by Tester\"", Shown());
+        WaitForSave();
+    }
+
+    [Fact]
+    public void ADialogFillsInItsTextGivesEachHeroHisChoicesAndGoesOnUntilTheShipSails()
+    {
+        Land("Fishing Village");
+        var shown = Shown();
+        Assert.Contains("Story: \"Fighter and Cleric walk into a fishing village. Children run to meet you. The nets hold 2 baskets of fish.\"", shown);
+        Assert.Contains("\"[Strength] Haul in the big net\" (Fighter)", shown);
+        Assert.Contains("\"[Prayer] Bless the boats\" (Cleric)", shown);
+        // Nobody in the party can light the beacon.
+        Assert.DoesNotContain("beacon", shown);
+
+        Choose("Ask about the sea");
+        shown = Shown();
+        Assert.Contains("Story: \"An old fisher points north: storms gather there. \"Fair winds,\" the fisher says.\"", shown);
+        Assert.Contains("\"[Strength] Haul in the big net\" (Fighter)", shown);
+        Assert.DoesNotContain("Ask about the sea", shown);
+
+        Choose("Set sail");
+        Assert.Equal(UIManager.GameState.Map, UIManager.CurrentState);
+        Run("wait 5");
+        WaitForSave();
+    }
+
+    [Fact]
+    public void AFightStartsTheBattleAgainstThePackTheDialogNames()
+    {
+        Land("Bandit Camp");
+        Assert.Contains("Speaker/Text: \"Your purse or your life!\"", Shown());
+        Choose("Draw your weapons");
+        Assert.Equal(UIManager.GameState.Battle, UIManager.CurrentState);
+        var enemies = Singleton<TurnManager>.Instance.AllCharacters.Where(x => x.SaveData.CharSide == CharacterSide.Enemy);
+        Assert.Equal(new[] { AnimatedClassType.Outlaw, AnimatedClassType.Outlaw }, enemies.Select(x => x.Stats.charClassNew));
+        WaitForSave();
+    }
+
+    [Fact]
+    public void TheWayHomeFromTheLastStandEndsTheRunAsAWin()
+    {
+        Land("The Last Stand");
+        Choose("Go home through the portal");
+        Assert.True(SaveGameManager.HasEncounterVariable("EndGameWatchedOnce"));
+        // Normal difficulty: two unlocks, and the heroes carried to the end screen.
+        Assert.Equal(2, SaveGameManager.Data.UnlocksThisGame.Count);
+        Assert.Equal(new[] { Party.Player1, Party.Player2 }, BattleSetter.StaticPlayersSpawned);
+        WaitForSave();
+    }
+
+    [Fact]
+    public void RewardsAreGivenAndEachShowsInItsBox()
+    {
+        Land("Sunken Temple");
+        Choose("Pray at the altar");
+        var shown = Shown();
+        Assert.Contains("RewardBox(Clone): \"+10 Frag\" [Gain]", shown);
+        Assert.Contains("RewardBox(Clone): \"Elf Reputation +3\" [Gain]", shown);
+        Assert.Contains("RewardBox(Clone): \"Fighter gained Tidebound\\n\\nThe sea remembers a prayer.\" [Unlock]", shown);
+        Assert.Contains("RewardBox(Clone): \"Lost Cargo quest added!\" [Quest]", shown);
+        // The prayer sets a variable, which an external reward answers with Dust.
+        Assert.Contains("RewardBox(Clone): \"+1 Dust\" [Gain]", shown);
+        Assert.Equal(new[] { 20, 4 }, new[] { Party.Frag, Party.Dust });
+        Assert.Equal(3, Party.AllienceChart[Race.Elf]);
+        Assert.Equal(1, SaveGameManager.GetVariableCount("TemplePrayer"));
+        Assert.Contains(Party.Player2.CharacterUpgrades, x => x.Name == "Tidebound");
+        Assert.Single(Map.IslandList, x => x.PreSetEncounter != null && x.PreSetEncounter.EncounterName == "Lost Cargo");
+
+        // An unlock is kept for every later run.
+        Choose("Set sail");
+        Land("Old Workshop");
+        Choose("Take the plans");
+        Assert.Contains("RewardBox(Clone): \"New weapon: Axe\" [Unlock]", Shown());
+        Assert.True(SaveGameManager.HasEncounterVariable("Unlock_Axe"));
+        Assert.False(SaveGameManager.EncounterVariables.ContainsKey("Unlock_Axe"));
+        WaitForSave();
+    }
+
+    [Fact]
+    public void AHiredCompanionWaitsOnAnIslandJoinsAndCanBeLeftBehind()
+    {
+        // The temple's reputation opens a companion slot.
+        Land("Sunken Temple");
+        Choose("Pray at the altar");
+        Choose("Set sail");
+        Land("Adventure Ship");
+        Choose("Ask who is looking for work");
+        var shown = Shown();
+        Assert.Contains("Grid/0: [Chosen] [button]", shown);
+        Assert.Contains("Grid/2/Icon: [Pyromancer]", shown);
+        Run("click Grid/2", "click Choose", "wait 3");
+        var island = Map.IslandList.Single(x => x.PreSetEncounter != null && x.PreSetEncounter.EncounterName == "FindingPyromancer");
+        Assert.Contains("\"Finding Pyromancer quest added!\" [Quest]", Shown());
+
+        Choose("Set sail");
+        SailTo(island);
+        Choose("Welcome aboard");
+        Assert.Contains("\"Pyromancer has joined your party!\" [Gain]", Shown());
+        Assert.Equal(AnimatedClassType.Pyromancer, Party.Companions.Single().Stats.charClassNew);
+        Assert.True(SaveGameManager.HasEncounterVariable("Companion_Pyromancer"));
+
+        Choose("Set sail");
+        Land("Sunken Temple");
+        Choose("Leave a companion to guard the temple");
+        Assert.Contains("\"Pyromancer has left your party!\" [Loss]", Shown());
+        Assert.Empty(Party.Companions);
+        Assert.Equal(2, PartyManager.AllParty.Count);
+        WaitForSave();
+    }
+
+    [Fact]
+    public void TheSmithSellsAHiltAndRollsAnEnchantmentForFragments()
+    {
+        Land("Market Day");
+        Party.Frag = 50;
+        Choose("Visit the smith");
+        Run("click Hilt1", "click Roll", "click Accept");
+        var shown = Shown();
+        Assert.Contains("Hilt1/Current/Label: \"On the weapon\"", shown);
+        Assert.Contains("Head1/Buy/Price: \"20\"", shown);
+        Assert.Equal(26, Party.Frag);
+        var upgrades = Party.Player1.CurrentWeapon.CurrentActiveUpgrades;
+        Assert.Equal("Wrapped Grip", upgrades[0].Name);
+        Assert.Contains(upgrades[1].Type, new[] { "Enchantment", "Gem", "Rune" });
+        Assert.Equal(35 + (upgrades[1].Name == "Ruby" ? 4 : 0), Party.Player1.MaxHealth);
+
+        Run("click UpgradeMaster/Close", "wait 2");
+        Assert.Contains("Story: \"The smith goes back to his forge.\"", Shown());
+        WaitForSave();
+        Assert.Equal(new[] { "Fighter_Hilt_1", "Fighter_" + upgrades[1].Type + "_" + upgrades[1].Index }, Read("Save1.savj")["CharUpgrades"].ToObject<string[]>());
+    }
+
+    [Fact]
+    public void TheEnchanterSellsAnEnchantmentForTheFirstHerosWeapon()
+    {
+        Land("Market Day");
+        Party.Frag = 25;
+        Choose("Visit the enchanter");
+        var shown = Shown();
+        Assert.Contains("Trade/Header: \"Enchanter\"", shown);
+        Assert.Contains("Trade/Option2/Text: \"[b]Frost[/b]\\n+2 defence.\"", shown);
+        Run("click Option2", "wait 3");
+        shown = Shown();
+        Assert.Contains("Story: \"She wraps up the charms she did not sell.\"", shown);
+        Assert.Contains("RewardBox(Clone): \"-20 Frag\" [Loss]", shown);
+        Assert.Equal(5, Party.Frag);
+        Assert.Equal("Frost", Party.Player1.CurrentWeapon.CurrentActiveUpgrades.Single().Name);
+        WaitForSave();
+    }
+
+    [Fact]
+    public void ContinueBringsBackThePartyTheEncounterAndTheDialogItWasIn()
+    {
+        Run("scene 04Game", "click Choice1/Frame/Icon", "wait 1");
+        Party.Player1.CurrentHealth = 20;
+        Land("Fishing Village");
+        Choose("Ask about the sea");
+        WaitForSave();
+        FXManager.StopSlowMo();
+        Restart();
+        Run("scene 01MainMenu", "click Continue", "wait 4");
+
+        Assert.Equal(UIManager.GameState.Dialog, UIManager.CurrentState);
+        Assert.Equal("Fishing Village", Singleton<EncounterManager>.Instance.CurrentEncounter.EncounterName);
+        var shown = Shown();
+        Assert.Contains("Story: \"An old fisher points north: storms gather there.", shown);
+        Assert.Contains("\"[Prayer] Bless the boats\" (Cleric)", shown);
+        Assert.Equal(new[] { "Fighter", "Cleric" }, PartyManager.AllParty.Select(x => x.name));
+        Assert.Equal(20, Party.Player1.CurrentHealth);
+        WaitForSave();
+    }
+
+    [Fact]
+    public void RequirementGroupsNeedOneOfTheirsAndARewardGroupGivesOne()
+    {
+        Land("Fishing Village");
+        Assert.True(EncounterManager.CheckRequirements(new[] { "(c_Wizard", "c_Cleric)", "r_Frag_S" }));
+        Assert.False(EncounterManager.CheckRequirements(new[] { "(c_Wizard", "c_Rogue)" }));
+        Assert.False(EncounterManager.CheckRequirements(new[] { "no_c_Fighter" }));
+        Assert.False(EncounterManager.CheckRequirements(new[] { "r_Frag_L" }));
+        Singleton<EncounterManager>.Instance.GetAndGiveReward(new[] { "(Dust_S", "Food_S)" });
+        Assert.Equal(8, Party.Dust + Party.Food);
+        WaitForSave();
+    }
+
+    [Fact]
+    public void TheHeroPickedToRingTheBellIsTheOneProtected()
+    {
+        Land("Sunken Temple");
+        Choose("Ring the bell");
+        Assert.Contains("Choices/Choice2: [Cleric] (Cleric)", Shown());
+        Run("click Choice2/Frame/Icon", "wait 3");
+        Assert.Same(Party.Player2, Singleton<EncounterManager>.Instance.CharPickedByDialog);
+        Assert.Equal(new[] { Party.Player2 }, Party.HasProtection.Keys);
+        WaitForSave();
+    }
+}
