@@ -105,7 +105,8 @@ public class EncounterTests : SceneTest
 
         Choose("Ask about the sea");
         shown = Shown();
-        Assert.Contains("Story: \"An old fisher points north: storms gather there. \"Fair winds,\" the fisher says.\"", shown);
+        Assert.Contains("Story: \"An old fisher points north: storms gather over the temple the sea swallowed. \"Fair winds,\" the fisher says.\"", shown);
+        Assert.Contains("\"Sunken Temple quest added!\" [Quest]", shown);
         Assert.Contains("\"[Strength] Haul in the big net\" (Fighter)", shown);
         Assert.DoesNotContain("Ask about the sea", shown);
 
@@ -145,13 +146,13 @@ public class EncounterTests : SceneTest
         Land("Sunken Temple");
         Choose("Pray at the altar");
         var shown = Shown();
-        Assert.Contains("RewardBox(Clone): \"+10 Frag\" [Gain]", shown);
+        Assert.Contains("RewardBox(Clone): \"+20 Frag\" [Gain]", shown);
         Assert.Contains("RewardBox(Clone): \"Elf Reputation +3\" [Gain]", shown);
         Assert.Contains("RewardBox(Clone): \"Fighter gained Tidebound\\n\\nThe sea remembers a prayer.\" [Unlock]", shown);
         Assert.Contains("RewardBox(Clone): \"Lost Cargo quest added!\" [Quest]", shown);
         // The prayer sets a variable, which an external reward answers with Dust.
         Assert.Contains("RewardBox(Clone): \"+1 Dust\" [Gain]", shown);
-        Assert.Equal(new[] { 20, 4 }, new[] { Party.Frag, Party.Dust });
+        Assert.Equal(new[] { 30, 4 }, new[] { Party.Frag, Party.Dust });
         Assert.Equal(3, Party.AllienceChart[Race.Elf]);
         Assert.Equal(1, SaveGameManager.GetVariableCount("TemplePrayer"));
         Assert.Contains(Party.Player2.CharacterUpgrades, x => x.Name == "Tidebound");
@@ -208,8 +209,8 @@ public class EncounterTests : SceneTest
         Run("click Hilt1", "click Roll", "click Accept");
         var shown = Shown();
         Assert.Contains("Hilt1/Current/Label: \"On the weapon\"", shown);
-        Assert.Contains("Head1/Buy/Price: \"20\"", shown);
-        Assert.Equal(26, Party.Frag);
+        Assert.Contains("Head1/Buy/Price: \"10\"", shown);
+        Assert.Equal(36, Party.Frag);
         var upgrades = Party.Player1.CurrentWeapon.CurrentActiveUpgrades;
         Assert.Equal("Wrapped Grip", upgrades[0].Name);
         Assert.Contains(upgrades[1].Type, new[] { "Enchantment", "Gem", "Rune" });
@@ -233,8 +234,8 @@ public class EncounterTests : SceneTest
         Run("click Option2", "wait 3");
         shown = Shown();
         Assert.Contains("Story: \"She wraps up the charms she did not sell.\"", shown);
-        Assert.Contains("RewardBox(Clone): \"-20 Frag\" [Loss]", shown);
-        Assert.Equal(5, Party.Frag);
+        Assert.Contains("RewardBox(Clone): \"-10 Frag\" [Loss]", shown);
+        Assert.Equal(15, Party.Frag);
         Assert.Equal("Frost", Party.Player1.CurrentWeapon.CurrentActiveUpgrades.Single().Name);
         WaitForSave();
     }
@@ -254,7 +255,7 @@ public class EncounterTests : SceneTest
         Assert.Equal(UIManager.GameState.Dialog, UIManager.CurrentState);
         Assert.Equal("Fishing Village", Singleton<EncounterManager>.Instance.CurrentEncounter.EncounterName);
         var shown = Shown();
-        Assert.Contains("Story: \"An old fisher points north: storms gather there.", shown);
+        Assert.Contains("Story: \"An old fisher points north: storms gather over the temple", shown);
         Assert.Contains("\"[Prayer] Bless the boats\" (Cleric)", shown);
         Assert.Equal(new[] { "Fighter", "Cleric" }, PartyManager.AllParty.Select(x => x.name));
         Assert.Equal(20, Party.Player1.CurrentHealth);
