@@ -297,13 +297,13 @@ public class Commands
     {
         if (!go.activeInHierarchy)
             return;
+        var seen = new List<string>();
         var dialog = go.transform.parent == null ? null : go.transform.parent.GetComponentInParent<DialogManager>();
         if (dialog != null && dialog.DialogCharAttachs.Contains(go.transform))
         {
             ShowChoice(dialog, go);
             return;
         }
-        var seen = new List<string>();
         var reward = go.GetComponent<DialogRewardBox>();
         if (reward != null)
             seen.Add(Quote(reward.GetComponent<ShowTooltip>().Tooltip));

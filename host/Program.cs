@@ -10,6 +10,8 @@ public static class Program
 {
     public static void Main(string[] args)
     {
+        // The user's Documents folder, as an OS has it: the game keeps its user stories there.
+        Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Documents"));
         EngineHost.Reset(Path.Combine(AppContext.BaseDirectory, "AppData"));
         Scenes.Register();
         var commands = new Commands(Console.Out);

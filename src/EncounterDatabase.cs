@@ -148,7 +148,7 @@ public class EncounterDatabase : SingletonWithFullInspector<EncounterDatabase>
 				foreach(string F in files)
 				{
                     print("parsing from documents folder " + F);
-					// The text after the last directory separator and before the last dot is kept, so
+					// The text after the last path separator and before the last dot is kept, so
 					// "C:\Docs\Pirates.xml" gives "Pirates".
 					int startindex = F.LastIndexOf(System.IO.Path.DirectorySeparatorChar) + 1;
 					CurrentFileName = F.Substring(startindex, F.LastIndexOf('.') - startindex);
@@ -166,7 +166,7 @@ public class EncounterDatabase : SingletonWithFullInspector<EncounterDatabase>
 
             foreach (string F in workshopFiles)
             {
-                int startindex = F.LastIndexOf(System.IO.Path.DirectorySeparatorChar) + 1;
+                int startindex = F.LastIndexOf('\\') + 1;
                 CurrentFileName = F.Substring(startindex, F.LastIndexOf('.') - startindex);
                 //We should always pick each story only once
                 if (FileSystem.ContainsKey(CurrentFileName) == true)

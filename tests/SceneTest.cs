@@ -28,8 +28,9 @@ public abstract class SceneTest : IDisposable
     /// <summary>As a new process would: the save manager's static stores are read again on its Awake.</summary>
     void Start()
     {
-        // The user's home (and its Documents, made by Reset) is the test's folder.
+        // The user's home (and its Documents, where the user stories lie) is the test's folder.
         Environment.SetEnvironmentVariable("HOME", Folder);
+        Directory.CreateDirectory(Path.Combine(Folder, "Documents"));
         EngineHost.Reset(Folder);
         SaveGameManager.pPrefs = SaveGameManager.GlobalPrefs = null;
         SaveGameManager.Data = null;

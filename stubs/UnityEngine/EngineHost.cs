@@ -25,8 +25,6 @@ namespace UnityEngine
             Application.folder = Path.GetFullPath(applicationFolder);
             Directory.CreateDirectory(Application.persistentDataPath);
             Directory.CreateDirectory(Application.temporaryCachePath);
-            // The user's Documents folder, as the OS has it (the game keeps its user stories there).
-            Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.DoNotVerify));
             Application.loadedLevelName = "";
         }
 
