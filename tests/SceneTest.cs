@@ -45,6 +45,7 @@ public abstract class SceneTest : IDisposable
     protected void Restart()
     {
         Run("quit");
+        EngineHost.DestroyAll();
         Start();
     }
 

@@ -139,7 +139,7 @@ public class StoryBuilderTests : SceneTest
     public void DialogSceneWritesItsCastSpeakerAndBackgroundBackToTheDialog()
     {
         Run("scene Story Builder", "type NewFile Tales", "click Start/AddChild", "type MainText The gate is shut.",
-            "click EditDialog", "wait 2", "select Character 1", "click Hex 24", "click Hex 16",
+            "click EditDialog", "wait 2", "select Character 22", "click Hex 24", "click Hex 16",
             "toggle Speaker", "click Hex 24", "type Speech/Text Halt!", "toggle Flip", "click Hex 16",
             "select Setting 7", "wait 2", "click Done", "wait 1");
         var dialog = Encounter.Dialogs[0];
