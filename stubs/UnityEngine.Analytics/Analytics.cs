@@ -13,7 +13,8 @@ namespace UnityEngine.Analytics
     {
         public static AnalyticsResult CustomEvent(string customEventName, IDictionary<string, object> eventData)
         {
-            Debug.Log("Analytics " + customEventName + ": " + string.Join(", ", eventData.Select(x => x.Key + "=" + x.Value)));
+            // An event may come without data.
+            Debug.Log("Analytics " + customEventName + ": " + (eventData == null ? "" : string.Join(", ", eventData.Select(x => x.Key + "=" + x.Value))));
             return AnalyticsResult.Ok;
         }
     }

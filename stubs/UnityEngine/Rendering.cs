@@ -1,7 +1,8 @@
 // Stand-in for the Unity engine: rendering, sound, particles and animation. Nothing is drawn or
 // heard; the state the code sets is kept. An Animator fires the animation events its clips hold
-// (clipEvents, as data) at once when a clip plays.
+// (clipEvents, as data) when a clip plays: at once, or a given time into it.
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -101,8 +102,10 @@ namespace UnityEngine
     public class Animator : Behaviour
     {
         /// <summary>Stand-in data: clip (trigger name, "" for the entry clip) → the animation
-        /// events it fires, sent as messages to this object.</summary>
+        /// events it fires, sent as messages to this object: at once, or "Event@1.5" that many
+        /// seconds into the clip (while the object stays active).</summary>
         public Dictionary<string, string[]> clipEvents = new Dictionary<string, string[]>();
+        readonly List<KeyValuePair<float, string>> pending = new List<KeyValuePair<float, string>>();
         public float speed = 1;
         public AnimatorCullingMode cullingMode;
         internal readonly HashSet<string> triggers = new HashSet<string>();
@@ -129,12 +132,32 @@ namespace UnityEngine
             Play("");
         }
 
+        void OnDisable()
+        {
+            pending.Clear();
+        }
+
         void Play(string clip)
         {
             string[] events;
             if (clipEvents.TryGetValue(clip, out events))
                 foreach (var e in events)
-                    go.SendMessage(e, SendMessageOptions.DontRequireReceiver);
+                {
+                    int at = e.IndexOf('@');
+                    if (at < 0)
+                        go.SendMessage(e, SendMessageOptions.DontRequireReceiver);
+                    else
+                        pending.Add(new KeyValuePair<float, string>(Time.time + float.Parse(e.Substring(at + 1), System.Globalization.CultureInfo.InvariantCulture), e.Substring(0, at)));
+                }
+        }
+
+        void Update()
+        {
+            foreach (var e in pending.Where(x => Time.time >= x.Key).ToList())
+            {
+                pending.Remove(e);
+                go.SendMessage(e.Value, SendMessageOptions.DontRequireReceiver);
+            }
         }
     }
 
