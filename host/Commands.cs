@@ -279,6 +279,9 @@ public partial class Commands
         var map = SingletonWithFullInspector<MapGenerator>.Instance;
         if (map != null && map.transform.GetChild(0).gameObject.activeInHierarchy)
             ShowMap(map);
+        var battle = Singleton<BattleUIManager>.Instance;
+        if (battle != null && battle.gameObject.activeInHierarchy)
+            ShowBattle();
         var stage = UnityEngine.Object.FindObjectOfType<EditDialogMaster>();
         if (stage != null && stage.gameObject.activeInHierarchy)
             ShowStage();

@@ -257,8 +257,7 @@ public static partial class Scenes
         history.AllHistory.transform.parent.gameObject.SetActive(false);
         ui.MapUI = MapHud(ui.gameObject);
         ui.DialogUI = DialogPanel(ui.gameObject);
-        ui.BattleUI = Panel<BattleUIManager>("Battle", ui.gameObject);
-        ui.BattleUI.TopBar = Make("TopBar", ui.BattleUI.gameObject).AddComponent<TopBarGUIHandle>();
+        ui.BattleUI = Battle(ui.gameObject);
         ui.Trade = Shop(ui.gameObject);
         ui.CompanionSelect = CompanionSelect(ui.gameObject);
         ui.UpgradeMaster = Smith(ui.gameObject);

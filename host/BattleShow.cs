@@ -1,0 +1,29 @@
+using System.Linq;
+using UnityEngine;
+
+/// <summary>What `show` prints of a battle: the round, whose turn and phase, the turn order, each unit's
+/// tile, health and conditions, and the tiles marked for the power in hand.</summary>
+public partial class Commands
+{
+    void ShowBattle()
+    {
+        var all = Singleton<TurnManager>.Instance.AllCharacters;
+        var current = TurnManager.CurrentPlayer;
+        var marked = HexManager.Instance.HexList.Where(x => x.CurrentHexState != HexState.Disabled && x.CurrentHexState != HexState.DisabledFromMap).ToList();
+        // The power in hand, while its targets are marked.
+        var power = CharMainHandle.CurrentActivePower != null && marked.Any(x => x.CurrentHexState == HexState.Targatable) ? ", power " + CharMainHandle.CurrentActivePower.Name : "";
+        output.WriteLine("  battle: round {0}, {1}'s turn, {2} phase{3}", SaveGameManager.Data.CurrentTurn, current == null ? "nobody" : current.name,
+            TurnManager.CurrentPhase, power);
+        output.WriteLine("  turn order: " + string.Join(", ", all.Select(x => x.name)));
+        foreach (var chr in all)
+        {
+            var conditions = chr.ActiveConditons.GroupBy(x => x.ConditionApplied.Type)
+                .Select(g => g.Key + (g.Count() > 1 ? " x" + g.Count() : "") + " (" + g.Max(x => x.RoundsRemaining) + ")");
+            output.WriteLine("  {0}{1} ({2}) on {3}: health {4}/{5}{6}", chr == current ? "> " : "", chr.name, chr.SaveData.CharSide,
+                chr.CurrentHex == null ? "-" : chr.CurrentHex.name, chr.CurrentHealth, chr.MaxHealth,
+                chr.ActiveConditons.Count == 0 ? "" : "; " + string.Join(", ", conditions));
+        }
+        foreach (var state in marked.GroupBy(x => x.CurrentHexState))
+            output.WriteLine("  {0}: {1}", state.Key, string.Join(", ", state.Select(x => x.name)));
+    }
+}
