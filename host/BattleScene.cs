@@ -33,7 +33,7 @@ public static partial class Scenes
         battle.SkipTurnButtons = new[] { Button("Skip", battle.PowersBar, "Skip phase").GetComponent<UIButton>() };
         battle.OptionsButton = Button("Options", go, "Options").GetComponent<UIButton>();
         battle.UIHideButton = Button("Help", go, "Help").GetComponent<UIButton>();
-        Button("Conditions", go, "Conditions").AddComponent<OpenConditionList>();
+        Button("ConditionList", go, "Conditions").AddComponent<OpenConditionList>();
         // A critical hit flashes the screen; its animation hides it again.
         var splash = Make("CritSplash", go);
         splash.AddComponent<Animator>().clipEvents[""] = new[] { "DisableAnimator@0.5" };

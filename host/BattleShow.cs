@@ -14,12 +14,25 @@ public partial class Commands
         var power = CharMainHandle.CurrentActivePower != null && marked.Any(x => x.CurrentHexState == HexState.Targatable) ? ", power " + CharMainHandle.CurrentActivePower.Name : "";
         output.WriteLine("  battle: round {0}, {1}'s turn, {2} phase{3}", SaveGameManager.Data.CurrentTurn, current == null ? "nobody" : current.name,
             TurnManager.CurrentPhase, power);
-        output.WriteLine("  turn order: " + string.Join(", ", all.Select(x => x.name)));
+        // The turn bar's profiles in turn order; [open] ones show their whole card (the current
+        // player's, a hovered one).
+        output.WriteLine("  turn order: " + string.Join(", ", all.Select(x => x.ProfileHandle != null && x.ProfileHandle.ProfileFrame.transform.localPosition.y < -30 ? "[" + x.name + "]" : x.name)));
+        // The power buttons raised for the phase (ready or with their rounds left).
+        var ui = Singleton<BattleUIManager>.Instance;
+        var raised = ui.MoveButtons.Concat(ui.MiscButtons).Concat(ui.AttackButtons).Where(x => x.transform.localPosition.y > 30).Select(x =>
+        {
+            var icon = x.transform.Find("Icon").GetComponent<UI2DSprite>().sprite2D;
+            var cooldown = x.transform.Find("CoolDown");
+            var rounds = cooldown.gameObject.activeSelf ? cooldown.GetComponent<UILabel>().text : "";
+            return (x == ui.MoveButtons[0] || icon == null ? x.name : icon.name) + (rounds != "" ? " (" + rounds + " rounds)" : "");
+        });
+        if (raised.Any())
+            output.WriteLine("  buttons: " + string.Join(", ", raised));
         foreach (var chr in all)
         {
             var conditions = chr.ActiveConditons.GroupBy(x => x.ConditionApplied.Type)
                 .Select(g => g.Key + (g.Count() > 1 ? " x" + g.Count() : "") + " (" + g.Max(x => x.RoundsRemaining) + ")");
-            output.WriteLine("  {0}{1} ({2}) on {3}: health {4}/{5}{6}", chr == current ? "> " : "", chr.name, chr.SaveData.CharSide,
+            output.WriteLine("  {0}{1} ({2}) on {3}: health {4}/{5}{6}", chr == current ? "> " : "", chr.name, chr.SaveData.CharSide + (chr.AIAlly ? ", AI ally" : ""),
                 chr.CurrentHex == null ? "-" : chr.CurrentHex.name, chr.CurrentHealth, chr.MaxHealth,
                 chr.ActiveConditons.Count == 0 ? "" : "; " + string.Join(", ", conditions));
         }
