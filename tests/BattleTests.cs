@@ -1,0 +1,360 @@
+using System;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+/// <summary>
+/// The battle, from the bandits' camp (two outlaws, a villager who stands aside and the village hunter
+/// fighting with the party): the set-up and the turn bar, a hero's turn, the powers' effects, hits,
+/// misses and crits, the others' turns with conditions and traits, the win, the loss, and what
+/// hovering shows. Initiative is fixed so that the fighter, the cleric and the hunter act before the
+/// outlaws.
+/// </summary>
+public class BattleTests : SceneTest
+{
+    public BattleTests()
+    {
+        // What a new process starts with: the game keeps these across scenes.
+        FXManager.StopSlowMo();
+        BattleSetter.StaticPlayersSpawned = null;
+        SaveGameManager.IsLoading = false;
+        MapGenerator.CurrentPlayerIsland = null;
+    }
+
+    static PartyManager Party
+    {
+        get { return SingletonWithFullInspector<PartyManager>.Instance; }
+    }
+
+    static TurnManager Turns
+    {
+        get { return Singleton<TurnManager>.Instance; }
+    }
+
+    static CharMainHandle Fighter
+    {
+        get { return Party.Player1; }
+    }
+
+    static CharMainHandle Cleric
+    {
+        get { return Party.Player2; }
+    }
+
+    static CharMainHandle[] Outlaws
+    {
+        get { return Turns.AllCharacters.Where(x => x.SaveData.CharSide == CharacterSide.Enemy).ToArray(); }
+    }
+
+    static CharacterStatHolder Class(AnimatedClassType type)
+    {
+        return SingletonWithFullInspector<EnemyClassHolder>.Instance.EnemyClassList.First(x => x.charClassNew == type);
+    }
+
+    /// <summary>A new run's map, the bandits' camp as the quest of a lone island, the landing, and the
+    /// choice; the fight's first turn (the fighter's) is ready.</summary>
+    void Fight(string choice = "Draw your weapons")
+    {
+        Run("scene 04Game", "click Choice1/Frame/Icon", "wait 1");
+        // Past the first half hour of play a pack comes whole.
+        SaveGameManager.GlobalPrefs.SetValue("TotalPlayTime", 3600);
+        Fighter.Stats.Initiative = 40;
+        Cleric.Stats.Initiative = 30;
+        Class(AnimatedClassType.Hunter).Initiative = 20;
+        Class(AnimatedClassType.Outlaw).Initiative = 10;
+        var map = SingletonWithFullInspector<MapGenerator>.Instance;
+        var island = map.IslandList.First(x => x.Catagory == EncounterCategory.NotAssigned && x.PreSetEncounter == null
+            && map.IslandList.All(y => y == x || (y.transform.position - x.transform.position).magnitude > 4));
+        island.SetQuest(EncounterDatabase.AllEncounters.First(x => x.EncounterName == "Bandit Camp"));
+        Singleton<PlayerShipHandle>.Instance.transform.position = island.transform.position + new Vector3(-1.5f, 0, 0);
+        Run("hold D 1", "wait 2");
+        var line = Shown().Split('\n').Last(x => x.Contains("\"" + choice + "\""));
+        Run("click " + line.Trim().Split(':')[0] + "/Frame/Icon", "wait 1");
+    }
+
+    string Shown()
+    {
+        var from = Output.ToString().Length;
+        Run("show");
+        return Output.ToString().Substring(from);
+    }
+
+    /// <summary>Plays until the condition holds (at most a minute of game time).</summary>
+    void Until(Func<bool> condition)
+    {
+        for (int i = 0; i < 600 && !condition(); i++)
+            Run("wait 0.1");
+        Assert.True(condition());
+    }
+
+    void TurnOf(CharMainHandle chr, TurnManager.TurnPhases phase)
+    {
+        Until(() => TurnManager.CurrentPlayer == chr && TurnManager.CurrentPhase == phase && HexManager.Instance.HexList.Any(x => x.CurrentHexState != HexState.Disabled));
+    }
+
+    /// <summary>A click on a tile, then the power plays out (its cast comes at most 3 s later).</summary>
+    void On(HexTileHandler hex)
+    {
+        Run("click " + hex.name, "wait 4");
+    }
+
+    static HexTileHandler[] Marked(HexState state)
+    {
+        return HexManager.Instance.HexList.Where(x => x.CurrentHexState == state).ToArray();
+    }
+
+    /// <summary>Puts the character on the tile (the test's set-up, as a map's start would).</summary>
+    static void Place(CharMainHandle chr, HexTileHandler hex)
+    {
+        if (hex.charInside != null && hex.charInside != chr)
+            hex.charInside.TeleportToHex(HexManager.Instance.HexList.First(x => x.charInside == null && !HexTileHandler.IsNullOrDisabled(x)));
+        chr.TeleportToHex(hex);
+    }
+
+    [Fact]
+    public void TheFightSpawnsTheCampsPackAndTheAllyAndInitiativeOrdersTheTurnBar()
+    {
+        Fight();
+
+        Assert.Equal(UIManager.GameState.Battle, UIManager.CurrentState);
+        var shown = Shown();
+        // The bar lists the profiles in initiative order; the fighter's, whose turn it is, is open.
+        Assert.Contains("turn order: [Fighter], Cleric, Hunter, Outlaw, Outlaw", shown);
+        Assert.Equal(new[] { "FIGHTER", "CLERIC", "HUNTER", "OUTLAW", "OUTLAW" },
+            Singleton<TopBarGUIHandle>.Instance.GetComponentsInChildren<TopProfileHandle>().Select(x => x.NameLabel.text));
+        Assert.Contains("Hunter (Player, AI ally)", shown);
+        // The villager of the pack stands aside on a closed tile.
+        var villager = SingletonWithFullInspector<BattleSetter>.Instance.Neturals.Single();
+        Assert.Equal("NPCVillager", villager.Stats.ClassAsString);
+        Assert.Equal(CharacterSide.Neutral, villager.SaveData.CharSide);
+        Assert.DoesNotContain(villager, Turns.AllCharacters);
+        Assert.Equal(HexState.DisabledFromMap, villager.CurrentHex.CurrentHexState);
+        // Melee fighters start with a charge; the fighter's turn begins with his walk marked.
+        Assert.All(Turns.AllCharacters, x => Assert.Contains(x.ActiveConditons, c => c.ConditionApplied.Type == ConditionType.MeleeCharge));
+        Assert.Contains("battle: round 1, Fighter's turn, Movement phase", shown);
+        Assert.Contains("buttons: Walk, Leap, SwitchPlaces", shown);
+        Assert.Equal(Fighter.CurrentHex.GetMovementHexes(ConditionManager.GetSpeed(Fighter)).OrderBy(x => x.Index), Marked(HexState.Movable));
+        WaitForSave();
+    }
+
+    [Fact]
+    public void AHeroWalksRalliesHimselfAndKnocksAnOutlawBack()
+    {
+        Fight();
+        var outlaw = Outlaws[0];
+        outlaw.Stats.Defense = -50;
+        Fighter.Stats.CritChance = 0;
+
+        var walkTo = Marked(HexState.Movable).First(x => x.Neighbours[1] != null && x.Neighbours[1].Neighbours[1] != null && x.Neighbours[1].Neighbours[1].charInside == null);
+        On(walkTo);
+        Assert.Equal(walkTo, Fighter.CurrentHex);
+        Assert.Equal(TurnManager.TurnPhases.Utility, TurnManager.CurrentPhase);
+        Assert.Contains("buttons: Mend, Rally, FireBolt", Shown());
+
+        Run("click Utility2");
+        Assert.Contains(Fighter.CurrentHex, Marked(HexState.Targatable));
+        On(Fighter.CurrentHex);
+        Assert.Contains(Fighter.ActiveConditons, x => x.ConditionApplied.Type == ConditionType.Vigor);
+        Assert.Contains("buttons: Strike, HeavyBlow, Sweep", Shown());
+
+        Place(outlaw, walkTo.Neighbours[1]);
+        Run("click Attack2");
+        Assert.Equal(new[] { outlaw.CurrentHex }, Marked(HexState.Targatable));
+        On(outlaw.CurrentHex);
+        Assert.Equal(18 - 8, outlaw.CurrentHealth);
+        Assert.Equal(walkTo.Neighbours[1].Neighbours[1], outlaw.CurrentHex);
+        // The charge is spent with the first attack; the power waits two rounds.
+        Assert.DoesNotContain(Fighter.ActiveConditons, x => x.ConditionApplied.Type == ConditionType.MeleeCharge);
+        Assert.Equal(TurnManager.CurrentPlayer, Cleric);
+        Assert.Equal(3, Fighter.RemainingCoolDownOfPower(TurnManager.TurnPhases.Attack, 1));
+        WaitForSave();
+    }
+
+    /// <summary>The tile steps away from the hex in one direction, or null where the map ends.</summary>
+    static HexTileHandler Step(HexTileHandler hex, int direction, int steps)
+    {
+        for (int i = 0; i < steps && hex != null; i++)
+            hex = hex.Neighbours[direction];
+        return hex;
+    }
+
+    [Fact]
+    public void PowersSwapPullCureAndTeleportAsTheySay()
+    {
+        Fight();
+        var outlaw = Outlaws[0];
+        // The fighter trades places with the cleric.
+        Place(Cleric, Step(Fighter.CurrentHex, 2, 2));
+        var (fighterWas, clericWas) = (Fighter.CurrentHex, Cleric.CurrentHex);
+        Run("click Move2");
+        Assert.Contains(clericWas, Marked(HexState.Targatable));
+        On(clericWas);
+        Assert.Equal(new[] { clericWas, fighterWas }, new[] { Fighter.CurrentHex, Cleric.CurrentHex });
+        Assert.Equal(Fighter, Fighter.CurrentHex.charInside);
+        Run("click Skip", "wait 1", "click Skip");
+
+        // The cleric draws an outlaw two tiles toward her, then mends the bleeding fighter.
+        TurnOf(Cleric, TurnManager.TurnPhases.Movement);
+        int direction = Enumerable.Range(0, 6).First(d => Enumerable.Range(1, 3).All(i => Step(Cleric.CurrentHex, d, i) != null && (i == 3 || Step(Cleric.CurrentHex, d, i).charInside == null)));
+        Place(outlaw, Step(Cleric.CurrentHex, direction, 3));
+        Run("click Move2");
+        On(outlaw.CurrentHex);
+        Assert.Equal(Step(Cleric.CurrentHex, direction, 1), outlaw.CurrentHex);
+        ConditionManager.ApplyCondition(Fighter, ConditionType.Bleeding, outlaw);
+        Fighter.CurrentHealth = 20;
+        Run("click Utility1");
+        On(Fighter.CurrentHex);
+        Assert.Equal(25, Fighter.CurrentHealth);
+        Assert.DoesNotContain(Fighter.ActiveConditons, x => x.ConditionApplied.Type == ConditionType.Bleeding);
+        Run("click Skip");
+
+        // Next round she blinks to a free tile.
+        TurnOf(Fighter, TurnManager.TurnPhases.Movement);
+        Run("click Skip", "wait 1", "click Skip", "wait 1", "click Skip");
+        TurnOf(Cleric, TurnManager.TurnPhases.Movement);
+        Run("click Move1");
+        var to = Marked(HexState.Targatable).Last();
+        Assert.All(Marked(HexState.Targatable), x => Assert.Null(x.charInside));
+        On(to);
+        Assert.Equal(to, Cleric.CurrentHex);
+        Assert.Equal(TurnManager.TurnPhases.Utility, TurnManager.CurrentPhase);
+        WaitForSave();
+    }
+
+    [Fact]
+    public void AttacksMissAndCritByTheirChances()
+    {
+        Fight();
+        var outlaw = Outlaws[0];
+        // Against defense 100 the chance to hit is far below zero.
+        outlaw.Stats.Defense = 100;
+        Run("click Skip", "wait 1", "click Skip");
+        TurnOf(Fighter, TurnManager.TurnPhases.Attack);
+        Place(outlaw, Fighter.CurrentHex.Neighbours[1]);
+        Run("click Attack1");
+        On(outlaw.CurrentHex);
+        Assert.Equal(18, outlaw.CurrentHealth);
+        Assert.Contains("Missed Outlaw", Singleton<HistoryHandle>.Instance.AllHistory.text);
+
+        // With crit 2000 every hit lands in the highest band: two and a half times the damage.
+        outlaw.Stats.Defense = -100;
+        Cleric.Stats.CritChance = 2000;
+        TurnOf(Cleric, TurnManager.TurnPhases.Movement);
+        Run("click Skip", "wait 1", "click Skip");
+        TurnOf(Cleric, TurnManager.TurnPhases.Attack);
+        Place(outlaw, Cleric.CurrentHex.Neighbours[1]);
+        Run("click Attack1", "click " + outlaw.CurrentHex.name, "wait 3.2");
+        Assert.Equal(18 - 12, outlaw.CurrentHealth);
+        Assert.True(Singleton<BattleUIManager>.Instance.CritSplashSprites[0].activeSelf);
+        WaitForSave();
+    }
+
+    [Fact]
+    public void TheAllyAndTheOutlawsTakeTheirTurnsWhileConditionsTickAndTraitsTrigger()
+    {
+        Fight();
+        var (outlaw, hunter) = (Outlaws[0], Turns.AllCharacters.Single(x => x.AIAlly));
+        Place(outlaw, Step(Cleric.CurrentHex, 1, 1));
+        Place(Outlaws[1], Step(hunter.CurrentHex, 4, 1));
+        ConditionManager.ApplyCondition(outlaw, ConditionType.Burning, Fighter);
+        // A charging fighter cannot be held; once the charge is gone, he can.
+        ConditionManager.ApplyCondition(Cleric, ConditionType.Immobilized, outlaw);
+        Assert.Null(ConditionManager.GetActiveCondition(Cleric, ConditionType.Immobilized));
+        ConditionManager.RemoveCondition(Cleric, ConditionType.MeleeCharge);
+        ConditionManager.ApplyCondition(Cleric, ConditionType.Immobilized, outlaw);
+        Run("click Skip", "wait 1", "click Skip", "wait 1", "click Skip");
+
+        // The held cleric's walk passes on its own.
+        TurnOf(Cleric, TurnManager.TurnPhases.Utility);
+        Assert.DoesNotContain(Cleric.ActiveConditons, x => x.ConditionApplied.Type == ConditionType.Immobilized);
+        Run("click Skip", "wait 1", "click Skip");
+
+        // The hunter and the outlaws fight on their own until the fighter's next turn; each outlaw's
+        // thick skin hardens at its turn's start, and the fire burns the first once.
+        TurnOf(Fighter, TurnManager.TurnPhases.Movement);
+        Assert.Equal(2, SaveGameManager.Data.CurrentTurn);
+        var log = Singleton<HistoryHandle>.Instance.AllHistory.text;
+        Assert.Matches("Hunter casts (Strike|Heavy Blow|Sweep)", log);
+        Assert.Matches("OUTLAW'S TURN\\s+\\[2EE615\\]Burning executing on Outlaw\\[-\\]\\s+-\\[FF1930\\]Outlaw takes 3 damage", log);
+        Assert.Contains("Outlaw casts Cut", log);
+        Assert.Equal(1, ConditionManager.GetActiveCondition(outlaw, ConditionType.Burning).RoundsRemaining);
+        Assert.All(Outlaws, x => Assert.NotNull(ConditionManager.GetActiveCondition(x, ConditionType.Aegis)));
+        WaitForSave();
+    }
+
+    [Fact]
+    public void WhenTheLastOutlawFallsTheCampsAfterBattleDialogGoesOn()
+    {
+        Fight();
+        foreach (var outlaw in Outlaws)
+        {
+            outlaw.CurrentHealth = 1;
+            outlaw.Stats.Defense = -100;
+        }
+        Run("click Skip", "wait 1", "click Skip");
+        TurnOf(Fighter, TurnManager.TurnPhases.Attack);
+        Place(Outlaws[0], Fighter.CurrentHex.Neighbours[1]);
+        Run("click Attack1");
+        On(Outlaws[0].CurrentHex);
+        Assert.Single(Outlaws);
+        TurnOf(Cleric, TurnManager.TurnPhases.Movement);
+        Run("click Skip", "wait 1", "click Skip");
+        TurnOf(Cleric, TurnManager.TurnPhases.Attack);
+        Place(Outlaws[0], Cleric.CurrentHex.Neighbours[1]);
+        Run("click Attack1");
+        On(Outlaws[0].CurrentHex);
+        Run("wait 1");
+
+        Assert.Equal(UIManager.GameState.Dialog, UIManager.CurrentState);
+        Assert.Contains("Story: \"The outlaws flee into the woods and leave their loot behind.\"", Shown());
+        Run("wait 1");
+        Assert.False(Singleton<BattleUIManager>.Instance.gameObject.activeSelf);
+        WaitForSave();
+    }
+
+    [Fact]
+    public void AFallenHeroLeavesThePartyAndWithBothFallenTheGameEnds()
+    {
+        Fight();
+        Cleric.TakeDamage(Cleric.CurrentHealth);
+        Run("wait 1");
+        Assert.Equal(new[] { Fighter }, PartyManager.AllParty);
+        Assert.True(Party.Player2IsDead);
+        Assert.False(Cleric.gameObject.activeSelf);
+        Assert.DoesNotContain(Cleric, Turns.AllCharacters);
+        Assert.Contains("turn order: [Fighter], Hunter, Outlaw, Outlaw", Shown());
+        Assert.Equal(UIManager.GameState.Battle, UIManager.CurrentState);
+
+        Fighter.TakeDamage(Fighter.CurrentHealth);
+        Run("wait 2");
+        Assert.True(Singleton<UIManager>.Instance.EndGameScreen.gameObject.activeSelf);
+    }
+
+    [Fact]
+    public void HoveringShowsAUnitsCardSheetHealthAndConditions()
+    {
+        Fight();
+        var outlaw = Outlaws[0];
+        Run("hover " + outlaw.CurrentHex.name);
+        Assert.Contains("turn order: [Fighter], Cleric, Hunter, [Outlaw], Outlaw", Shown());
+        outlaw.ProfileHandle.SheetControl.SendMessage("OnHover", true);
+        Assert.Equal("[b]Outlaw[/b] Outlaw\nHealth 18/18\nAttack 4  Defense 2  Crit 5\nSpeed 3  Initiative 10\nThick Skin", outlaw.ProfileHandle.SheetControl.SheetLabel.text);
+
+        // The fighter's bar: his health and, under it, the conditions he has (hovered: what it does).
+        ConditionManager.ApplyCondition(Fighter, ConditionType.Vigor);
+        Fighter.TakeDamage(6);
+        var bars = (System.Collections.Generic.Dictionary<CharMainHandle, HealthBarHandle>)typeof(BattleUIManager)
+            .GetField("HealthBarDictionary", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(Singleton<BattleUIManager>.Instance);
+        Assert.Equal(0.8f, bars[Fighter].Slider.value, 3);
+        var icons = bars[Fighter].Grid.GetComponentsInChildren<UI2DSprite>().Where(x => x.transform.parent == bars[Fighter].Grid);
+        Assert.Equal(new[] { "MeleeCharge", "Vigor" }, icons.Select(x => x.sprite2D.name));
+        icons.Last().SendMessage("OnHover", true);
+        Assert.Equal("Vigor\n\nCannot be poisoned, burnt, bled or tormented.", Singleton<MyToolTip>.Instance.Label.text);
+        Assert.True(Singleton<MyToolTip>.Instance.Box.activeSelf);
+
+        // The conditions button opens the help screen, which lists them all.
+        Run("click ConditionList");
+        Assert.True(Singleton<HelpScreenHandle>.Instance.HelpScreen.activeSelf);
+        WaitForSave();
+    }
+}
