@@ -460,10 +460,10 @@ public class ConditionManager : Singleton<ConditionManager>
                 {
 
                     var newCondition = GetConditionByType(changer.OutputCondition);
-                    // The output is added straight to the list, not through ApplyCondition, so the
-                    // immunity checks, trait checks and CastedConditions registration do not run
+                    // The output is given to the character directly, not through ApplyCondition, so
+                    // the immunity checks, trait checks and CastedConditions registration do not run
                     // for it.
-                    chr.ActiveConditons.Add(new ConditionCoolDownPair(newCondition, chr));
+                    chr.ApplyCondition(new ConditionCoolDownPair(newCondition, chr));
                     foreach (var item in removeList)
                     {
                         item.Remove();

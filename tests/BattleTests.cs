@@ -352,6 +352,12 @@ public class BattleTests : SceneTest
         Assert.Equal("Vigor\n\nCannot be poisoned, burnt, bled or tormented.", Singleton<MyToolTip>.Instance.Label.text);
         Assert.True(Singleton<MyToolTip>.Instance.Box.activeSelf);
 
+        // Bleeding and poison together turn into agony, and the bar shows it in their place.
+        ConditionManager.ApplyCondition(outlaw, ConditionType.Bleeding, Fighter);
+        ConditionManager.ApplyCondition(outlaw, ConditionType.Poison, Fighter);
+        Run("wait 1");
+        Assert.Equal(new[] { "MeleeCharge", "Agony" }, bars[outlaw].Grid.GetComponentsInChildren<UI2DSprite>().Where(x => x.transform.parent == bars[outlaw].Grid).Select(x => x.sprite2D.name));
+
         // The conditions button opens the help screen, which lists them all.
         Run("click ConditionList");
         Assert.True(Singleton<HelpScreenHandle>.Instance.HelpScreen.activeSelf);
