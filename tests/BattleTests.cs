@@ -363,4 +363,24 @@ public class BattleTests : SceneTest
         Assert.True(Singleton<HelpScreenHandle>.Instance.HelpScreen.activeSelf);
         WaitForSave();
     }
+
+    [Fact]
+    public void ABattleLeftByQuittingGoesOnAfterContinue()
+    {
+        Fight();
+        // The battle is saved as each phase ends.
+        ConditionManager.ApplyCondition(Outlaws[0], ConditionType.Burning, Fighter);
+        On(Marked(HexState.Movable).First());
+        var before = Shown().Split('\n').Where(x => x.Contains(" on Hex ")).ToArray();
+        WaitForSave();
+        FXManager.StopSlowMo();
+        Restart();
+        Run("scene 01MainMenu", "click Continue", "wait 6");
+
+        Assert.Equal(UIManager.GameState.Battle, UIManager.CurrentState);
+        var shown = Shown();
+        Assert.Contains("battle: round 1, Fighter's turn, Utility phase", shown);
+        Assert.Equal(before, shown.Split('\n').Where(x => x.Contains(" on Hex ")).ToArray());
+        WaitForSave();
+    }
 }
