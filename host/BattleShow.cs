@@ -5,6 +5,14 @@ using UnityEngine;
 /// tile, health and conditions, and the tiles marked for the power in hand.</summary>
 public partial class Commands
 {
+    /// <summary>The parts of the battle's HUD the summary tells: the turn bar, the health bars with their
+    /// conditions, the power buttons.</summary>
+    static bool SummedUp(GameObject go)
+    {
+        var ui = Singleton<BattleUIManager>.Instance;
+        return ui != null && ui.gameObject.activeInHierarchy && (go == ui.TopBar.gameObject || go == ui.HealthBarRoot.gameObject || go == ui.PowersBar);
+    }
+
     void ShowBattle()
     {
         var all = Singleton<TurnManager>.Instance.AllCharacters;
@@ -36,6 +44,9 @@ public partial class Commands
                 chr.CurrentHex == null ? "-" : chr.CurrentHex.name, chr.CurrentHealth, chr.MaxHealth,
                 chr.ActiveConditons.Count == 0 ? "" : "; " + string.Join(", ", conditions));
         }
+        // A hovered profile's sheet.
+        foreach (var sheet in ui.TopBar.GetComponentsInChildren<SheetController>().Where(x => x.Sheet.activeSelf))
+            output.WriteLine("  sheet: " + Quote(sheet.SheetLabel.text));
         foreach (var state in marked.GroupBy(x => x.CurrentHexState))
             output.WriteLine("  {0}: {1}", state.Key, string.Join(", ", state.Select(x => x.name)));
     }

@@ -344,7 +344,7 @@ public partial class Commands
 
     void Show(GameObject go)
     {
-        if (!go.activeInHierarchy)
+        if (!go.activeInHierarchy || SummedUp(go))
             return;
         var node = go.GetComponent<StoryBuilderNode>();
         if (node != null)
