@@ -103,6 +103,14 @@ public class BattleTests : SceneTest
         return HexManager.Instance.HexList.Where(x => x.CurrentHexState == state).ToArray();
     }
 
+    /// <summary>The tile steps away from the hex in one direction, or null where the map ends.</summary>
+    static HexTileHandler Step(HexTileHandler hex, int direction, int steps)
+    {
+        for (int i = 0; i < steps && hex != null; i++)
+            hex = hex.Neighbours[direction];
+        return hex;
+    }
+
     /// <summary>Puts the character on the tile (the test's set-up, as a map's start would).</summary>
     static void Place(CharMainHandle chr, HexTileHandler hex)
     {
@@ -145,7 +153,8 @@ public class BattleTests : SceneTest
         outlaw.Stats.Defense = -50;
         Fighter.Stats.CritChance = 0;
 
-        var walkTo = Marked(HexState.Movable).First(x => x.Neighbours[1] != null && x.Neighbours[1].Neighbours[1] != null && x.Neighbours[1].Neighbours[1].charInside == null);
+        // A tile with two free tiles to its right: the outlaw is put on the first.
+        var walkTo = Marked(HexState.Movable).First(x => Enumerable.Range(1, 2).All(i => Step(x, 1, i) != null && Step(x, 1, i).charInside == null));
         On(walkTo);
         Assert.Equal(walkTo, Fighter.CurrentHex);
         Assert.Equal(TurnManager.TurnPhases.Utility, TurnManager.CurrentPhase);
@@ -157,25 +166,17 @@ public class BattleTests : SceneTest
         Assert.Contains(Fighter.ActiveConditons, x => x.ConditionApplied.Type == ConditionType.Vigor);
         Assert.Contains("buttons: Strike, HeavyBlow, Sweep", Shown());
 
-        Place(outlaw, walkTo.Neighbours[1]);
+        Place(outlaw, Step(walkTo, 1, 1));
         Run("click Attack2");
         Assert.Equal(new[] { outlaw.CurrentHex }, Marked(HexState.Targatable));
         On(outlaw.CurrentHex);
         Assert.Equal(18 - 8, outlaw.CurrentHealth);
-        Assert.Equal(walkTo.Neighbours[1].Neighbours[1], outlaw.CurrentHex);
+        Assert.Equal(Step(walkTo, 1, 2), outlaw.CurrentHex);
         // The charge is spent with the first attack; the power waits two rounds.
         Assert.DoesNotContain(Fighter.ActiveConditons, x => x.ConditionApplied.Type == ConditionType.MeleeCharge);
-        Assert.Equal(TurnManager.CurrentPlayer, Cleric);
+        Assert.Equal(Cleric, TurnManager.CurrentPlayer);
         Assert.Equal(3, Fighter.RemainingCoolDownOfPower(TurnManager.TurnPhases.Attack, 1));
         WaitForSave();
-    }
-
-    /// <summary>The tile steps away from the hex in one direction, or null where the map ends.</summary>
-    static HexTileHandler Step(HexTileHandler hex, int direction, int steps)
-    {
-        for (int i = 0; i < steps && hex != null; i++)
-            hex = hex.Neighbours[direction];
-        return hex;
     }
 
     [Fact]
