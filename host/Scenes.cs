@@ -19,6 +19,8 @@ public static partial class Scenes
         EngineHost.RegisterScene("02CharacterSelector", CharacterSelector);
         EngineHost.RegisterScene("03LoadingScene", LoadingScene);
         EngineHost.RegisterScene("04Game", Game);
+        EngineHost.RegisterScene("05EndVideo1", EndVideo);
+        EngineHost.RegisterScene("05EndVideo2", EndVideo);
         EngineHost.RegisterScene("Story Builder", StoryBuilder);
     }
 
@@ -251,10 +253,10 @@ public static partial class Scenes
         LoadingClouds();
 
         var ui = Make("UI").AddComponent<UIManager>();
-        // The log's panel stays closed (the History key would open it); the log itself is kept.
+        // The log is kept all the time and shown with the History key.
         var history = Make("History", ui.gameObject).AddComponent<HistoryHandle>();
-        history.AllHistory = Make("Log", Make("Panel", history.gameObject)).AddComponent<UILabel>();
-        history.AllHistory.transform.parent.gameObject.SetActive(false);
+        history.AllHistory = Make("Log", history.gameObject).AddComponent<UILabel>();
+        history.AllHistory.gameObject.SetActive(false);
         ui.MapUI = MapHud(ui.gameObject);
         ui.DialogUI = DialogPanel(ui.gameObject);
         ui.BattleUI = Panel<BattleUIManager>("Battle", ui.gameObject);
@@ -263,11 +265,18 @@ public static partial class Scenes
         ui.CompanionSelect = CompanionSelect(ui.gameObject);
         ui.UpgradeMaster = Smith(ui.gameObject);
         ui.gameObject.AddComponent<TutorialHandle>().RootofUI = ui.transform;
-        ui.EndGameScreen = Panel<EndGameScreenHandle>("EndGame", ui.gameObject);
+        ui.EndGameScreen = EndScreen(ui.gameObject);
         ui.Pause = Panel<PauseMenu>("Pause", ui.gameObject);
+        Make("Title", ui.Pause.gameObject).AddComponent<UILabel>().text = "Paused";
+        ui.Pause.ResumeButton = Button("ResumeButton", ui.Pause.gameObject, "Resume");
         var help = Make("Help", ui.gameObject).AddComponent<HelpScreenHandle>();
         help.HelpScreen = Make("Screen", help.gameObject);
+        Make("Text", help.HelpScreen).AddComponent<UILabel>().text = "Sail with WASD or the mouse, Space spends Dust.\nLand on an island or meet a ship to talk.\nH shows the log.";
         help.HelpScreen.SetActive(false);
+        // Errors show here until the UI state changes; the console's text box has no writer.
+        var errors = Make("Errors", ui.gameObject);
+        errors.AddComponent<ExceptionUILogging>().ExceptionLabel = errors.AddComponent<UILabel>();
+        Make("Console", ui.gameObject).AddComponent<ConsolePrinter>();
         var tip = Make("ShipTooltip", ui.gameObject).AddComponent<ShipToolTipHandle>();
         tip.Box = Make("Box", tip.gameObject);
         tip.Label = Make("Text", tip.Box).AddComponent<UILabel>();
@@ -283,6 +292,38 @@ public static partial class Scenes
 
         // Only in a Story Builder test play: it removes itself otherwise.
         Button("BackToStoryMaker", ui.gameObject, "Back to the Story Builder").AddComponent<BackToStoryMaker>();
+    }
+
+    /// <summary>The end of a won run: the end video (05EndVideo1 the first time, unskippable; 05EndVideo2
+    /// later, a second key skips it), then the end screen.</summary>
+    static void EndVideo()
+    {
+        Managers();
+        var video = Make("EndVideo");
+        video.AddComponent<MoviePlayer>().lengthSeconds = 20;
+        video.AddComponent<PlayEndGameVideo>().EndGameHandle = EndScreen(Make("UI"));
+    }
+
+    /// <summary>The end of a run: the heroes' tombstones and names, the score (and the mark of a new high
+    /// score), what the run unlocked, and the way on: Restart or the main menu.</summary>
+    static EndGameScreenHandle EndScreen(GameObject parent)
+    {
+        var end = Panel<EndGameScreenHandle>("EndGame", parent);
+        var go = end.gameObject;
+        go.AddComponent<AudioSource>();
+        end.LeftGuy = Make("Tomb1", go).AddComponent<UI2DSprite>();
+        end.RightGuy = Make("Tomb2", go).AddComponent<UI2DSprite>();
+        end.DeadGuyNames = new[] { end.LeftGuy, end.RightGuy }.Select(x => Make("Name", x.gameObject).AddComponent<UILabel>()).ToArray();
+        end.Score = Make("Score", go).AddComponent<UILabel>();
+        end.HighScoreLabel = Make("HighScore", go).AddComponent<UILabel>();
+        end.HighScoreLabel.text = "New high score!";
+        end.HighScoreLabel.gameObject.SetActive(false);
+        end.RewardRoot = Make("Rewards", go).transform;
+        end.NoRewardObj = Make("NoReward", go);
+        end.NoRewardObj.AddComponent<UILabel>().text = "Nothing new was unlocked.";
+        end.Restart = Button("Restart", go, "Restart");
+        end.MainMenu = Button("MainMenu", go, "Main menu");
+        return end;
     }
 
     /// <summary>A screen of the game's UI that its state or a dialog opens; hidden until then.</summary>

@@ -33,6 +33,13 @@ public class HistoryHandle : Singleton<HistoryHandle>
 		AllHistory.text = partHist;
 	}
 
+	void Update()
+	{
+		// The History key shows or hides the log.
+		if ( InputControl.GetButtonDown( Controls.buttons.History ) )
+			AllHistory.gameObject.SetActive( !AllHistory.gameObject.activeSelf );
+	}
+
 	void OnEnable()
 	{
 		AllHistory.text = partHist;
