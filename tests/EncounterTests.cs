@@ -8,60 +8,8 @@ using Xunit;
 /// rewards, hiring a companion, the smith and the shop, and Continue back into a dialog. An encounter
 /// is reached as an island's quest the ship sails into.
 /// </summary>
-public class EncounterTests : SceneTest
+public class EncounterTests : RunTest
 {
-    public EncounterTests()
-    {
-        // What a new process starts with: the game keeps these across scenes.
-        FXManager.StopSlowMo();
-        BattleSetter.StaticPlayersSpawned = null;
-        SaveGameManager.IsLoading = false;
-        MapGenerator.CurrentPlayerIsland = null;
-    }
-
-    static MapGenerator Map
-    {
-        get { return SingletonWithFullInspector<MapGenerator>.Instance; }
-    }
-
-    static PartyManager Party
-    {
-        get { return SingletonWithFullInspector<PartyManager>.Instance; }
-    }
-
-    /// <summary>From a new run's portal (or the sea), the encounter waits on a lone island the ship lands on.</summary>
-    void Land(string encounter)
-    {
-        if (Map == null)
-            Run("scene 04Game", "click Choice1/Frame/Icon", "wait 1");
-        var island = Map.IslandList.First(x => x.Catagory == EncounterCategory.NotAssigned && x.PreSetEncounter == null
-            && Map.IslandList.All(y => y == x || (y.transform.position - x.transform.position).magnitude > 4));
-        island.SetQuest(EncounterDatabase.AllEncounters.First(x => x.EncounterName == encounter));
-        SailTo(island);
-    }
-
-    void SailTo(IslandHandler island)
-    {
-        Singleton<PlayerShipHandle>.Instance.transform.position = island.transform.position + new Vector3(-1.5f, 0, 0);
-        Run("hold D 1", "wait 2");
-    }
-
-    /// <summary>Clicks the bubble `show` lists with this text, then lets the next dialog come.</summary>
-    void Choose(string text)
-    {
-        var from = Output.ToString().Length;
-        Run("show");
-        var line = Output.ToString().Substring(from).Split('\n').Last(x => x.Contains("/Choices/Choice") && x.Contains("\"" + text + "\""));
-        Run("click " + line.Trim().Split(':')[0] + "/Frame/Icon", "wait 3");
-    }
-
-    string Shown()
-    {
-        var from = Output.ToString().Length;
-        Run("show");
-        return Output.ToString().Substring(from);
-    }
-
     static string Story(string name, string choice)
     {
         return "<?xml version=\"1.0\" encoding=\"utf-16\"?><opml version=\"1.0\"><head><title>Story Builder</title><author>Tester</author></head><body>"

@@ -26,7 +26,9 @@ public class InspectorToolTests : SceneTest, IDisposable
 
     void Logged(string text, string stack, LogType type)
     {
-        log.Add(text);
+        // The error label's own notes on each error (the time, the turn) are left out.
+        if (!text.StartsWith("Time ") && !text.StartsWith("CurrenPhase"))
+            log.Add(text);
     }
 
     void CopyResources()

@@ -1,0 +1,220 @@
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+/// <summary>
+/// Progression and the end of a run: achievements and their personas, the one-time tips, the log,
+/// pause and help, the end of a lost or won run with its end video, and the debug keys.
+/// </summary>
+public class ProgressionTests : RunTest
+{
+    public ProgressionTests()
+    {
+        // What a new process starts with.
+        PauseMenu.IsPaused = false;
+    }
+
+    /// <summary>The portal tale gives the last stand as a quest; its way home through the portal wins the run.</summary>
+    void WinTheRun()
+    {
+        Land("Portal Tale");
+        Choose("Set sail");
+        Run("wait 5");
+        SailTo(Map.IslandList.Single(x => x.PreSetEncounter != null && x.PreSetEncounter.EncounterName == "The Last Stand"));
+        Choose("Go home through the portal");
+    }
+
+    [Fact]
+    public void CountersReachAchievementsWhosePersonasGoToTheHeroesWithTheirBoxesAndTheCountsAreKept()
+    {
+        // Twenty fragments found: each hero has the persona for three days.
+        Land("Sunken Temple");
+        Choose("Pray at the altar");
+        var shown = Shown();
+        Assert.Contains("RewardBox(Clone): \"Fighter gained Scavenger\\n\\nFinds fragments where others see sand. Lasts a few days.\" [Unlock]", shown);
+        Assert.Contains("RewardBox(Clone): \"Cleric gained Scavenger", shown);
+        Assert.Contains(Party.Player1.SaveData.PersonaEndDates, x => x.First == "Scavenger");
+        // A first landing over all runs is a Steam achievement.
+        Assert.Contains("Landfall", SaveGameManager.Data.PersonaUsedPerChar[4]);
+        Assert.DoesNotContain("Wayfarer", shown);
+        Choose("Set sail");
+        Run("wait 5");
+
+        Land("Quiet Shore");
+        Assert.Contains("RewardBox(Clone): \"Fighter gained Wayfarer\\n\\nHas set foot on many shores.\" [Unlock]", Shown());
+        Assert.Contains(Party.Player2.CharacterUpgrades, x => x.Name == "Wayfarer");
+        Choose("Look around");
+        Choose("Set sail");
+        Run("wait 5");
+        WaitForSave();
+        // The run's count per hero and the count over all runs.
+        Assert.Equal(2, (int)Read("Save1.savj")["EncounterDict"]["Ac|Lcl0IslVst"]);
+        Assert.Equal(2, (int)Read("Player1.savj")["__GloAc|GlbIslVst"]);
+
+        // After a restart the counts go on, and a persona once given is not given again.
+        FXManager.StopSlowMo();
+        Restart();
+        Run("scene 04Game");
+        Land("Quiet Shore");
+        Assert.DoesNotContain("gained Wayfarer", Shown());
+        Assert.Equal(3, AchievementManager.GetLocalScore("0IslVst"));
+        WaitForSave();
+    }
+
+    [Fact]
+    public void ATipShowsOnTheFirstMapAndDialogAndNotAgainOnceRecorded()
+    {
+        Run("scene 04Game", "click Choice1/Frame/Icon", "wait 1");
+        Assert.Contains("TutorialTip(Clone)/Header: \"The open sea\"", Shown());
+        Land("Fishing Village");
+        Assert.Contains("TutorialTip(Clone)/Header: \"Special choices\"", Shown());
+        // A choice closes it.
+        Choose("Ask about the sea");
+        Assert.DoesNotContain("TutorialTip", Shown());
+        Choose("Set sail");
+        Run("wait 5");
+        WaitForSave();
+
+        FXManager.StopSlowMo();
+        Restart();
+        Run("scene 04Game");
+        Assert.DoesNotContain("The open sea", Shown());
+        Land("Fishing Village");
+        Assert.DoesNotContain("Special choices", Shown());
+        WaitForSave();
+    }
+
+    [Fact]
+    public void TheLogHoldsMapAndDialogEventsTheHistoryKeyTogglesItAndItIsSavedOnQuit()
+    {
+        Land("Quiet Shore");
+        Assert.DoesNotContain("History/Log", Shown());
+        Run("key H");
+        var log = Shown().Split('\n').Single(x => x.Contains("History/Log"));
+        Assert.Contains("Fighter and Cleric step through the portal.", log);
+        Assert.Contains("- Landed on ", log);
+        Assert.Contains("Gulls circle over an empty beach.", log);
+        Run("key H");
+        Assert.DoesNotContain("History/Log", Shown());
+        WaitForSave();
+
+        FXManager.StopSlowMo();
+        Restart();
+        Assert.Contains("Gulls circle over an empty beach.", (string)Read("History1.txt")["History"]);
+        Run("scene 04Game", "key H");
+        Assert.Contains("Gulls circle over an empty beach.", Shown());
+        WaitForSave();
+    }
+
+    [Fact]
+    public void OptionsPausesTheGameAndBlocksInputUntilPressedAgainAndHelpToggles()
+    {
+        Run("scene 04Game", "click Choice1/Frame/Icon", "wait 1", "click Heads/Options");
+        Assert.True(PauseMenu.IsPaused);
+        Assert.Contains("UI/Pause/Title: \"Paused\"", Shown());
+        var ship = Singleton<PlayerShipHandle>.Instance.transform.position;
+        Run("hold D 1");
+        Assert.Equal(ship, Singleton<PlayerShipHandle>.Instance.transform.position);
+
+        Run("click Heads/Options", "hold D 1");
+        Assert.False(PauseMenu.IsPaused);
+        Assert.DoesNotContain("Paused", Shown());
+        Assert.NotEqual(ship, Singleton<PlayerShipHandle>.Instance.transform.position);
+
+        Run("click Heads/Help");
+        Assert.Contains("UI/Help/Screen/Text:", Shown());
+        Run("click Heads/Help");
+        Assert.DoesNotContain("UI/Help/Screen", Shown());
+        WaitForSave();
+    }
+
+    [Fact]
+    public void ALostRunShowsScoreAndTombstonesKeepsTheHighScoreAndStartsOver()
+    {
+        Land("Sunken Temple");
+        Choose("Pray at the altar");
+        var score = SingletonWithFullInspector<AchievementManager>.Instance.GetScore();
+        Assert.True(score > 0);
+        // The battle's end for a lost fight.
+        Singleton<UIManager>.Instance.BattleUI.ShowBattleEndGUI(false);
+        Run("wait 1");
+        var shown = Shown();
+        Assert.Contains("UI/EndGame/Tomb1: [Fighter Tomb]", shown);
+        Assert.Contains("UI/EndGame/Tomb2/Name: \"Cleric\"", shown);
+        Assert.Contains("UI/EndGame/Score: \"[000000]得分[-]" + score + "\"", shown);
+        Assert.Contains("UI/EndGame/HighScore: \"New high score!\"", shown);
+        Assert.Contains("UI/EndGame/NoReward: \"Nothing new was unlocked.\"", shown);
+        Assert.Equal(score, SaveGameManager.GlobalPrefs.GetValue<int>(EndGameScreenHandle.HighScore, 0));
+        Assert.False(SaveGameManager.HasSavedState());
+
+        Run("click EndGame/Restart");
+        Assert.Equal("02CharacterSelector", Application.loadedLevelName);
+        WaitForSave();
+    }
+
+    [Fact]
+    public void ALowerScoreKeepsTheHighScoreAndMainMenuLeavesTheEndScreen()
+    {
+        Run("scene 04Game", "click Choice1/Frame/Icon", "wait 1");
+        SaveGameManager.GlobalPrefs.SetValue(EndGameScreenHandle.HighScore, 500);
+        Singleton<UIManager>.Instance.ShowGameEnd(false);
+        Run("wait 1");
+        Assert.DoesNotContain("HighScore", Shown());
+        Assert.Equal(500, SaveGameManager.GlobalPrefs.GetValue<int>(EndGameScreenHandle.HighScore, 0));
+        Run("click EndGame/MainMenu");
+        Assert.Equal("01MainMenu", Application.loadedLevelName);
+        WaitForSave();
+    }
+
+    [Fact]
+    public void AWonRunUnlocksByDifficultyThenItsFirstEndVideoPlaysUnskippedBeforeTheWinScreen()
+    {
+        Run("scene 04Game", "click Choice1/Frame/Icon", "wait 1");
+        SaveGameManager.GlobalPrefs.SetValue("难度", 2);
+        WinTheRun();
+        Assert.Equal("05EndVideo1", Application.loadedLevelName);
+        Run("key Space", "key Space");
+        Assert.Contains("EndVideo: [movie playing]", Shown());
+        Assert.DoesNotContain("EndGame", Shown());
+
+        Run("wait 20");
+        var shown = Shown();
+        Assert.Contains("UI/EndGame/Tomb1/Name: \"Fighter\"", shown);
+        Assert.Contains("UI/EndGame/Score: ", shown);
+        // Hard: three unlocks, the first a class.
+        var rewards = shown.Split('\n').Where(x => x.Contains("EndReward(Clone)/Name")).ToList();
+        Assert.Equal(3, rewards.Count);
+        Assert.Contains(rewards[0].Split('"')[1], System.Enum.GetNames(typeof(AnimatedClassType)));
+        Assert.True(SaveGameManager.HasEncounterVariable("Unlock_" + rewards[0].Split('"')[1]));
+        Run("click EndGame/Restart");
+        Assert.Equal("02CharacterSelector", Application.loadedLevelName);
+        WaitForSave();
+    }
+
+    [Fact]
+    public void ALaterWinsEndVideoIsSkippedByASecondKey()
+    {
+        Run("scene 04Game", "click Choice1/Frame/Icon", "wait 1");
+        SaveGameManager.SetEncounterVariable("EndGameWatchedOnce", true, 1);
+        WinTheRun();
+        Assert.Equal("05EndVideo2", Application.loadedLevelName);
+        Run("key Space");
+        Assert.DoesNotContain("EndGame", Shown());
+        Run("key Space", "wait 1");
+        Assert.Contains("UI/EndGame/Restart", Shown());
+        WaitForSave();
+    }
+
+    [Fact]
+    public void CAndPShowTheEncounterPathAndErrorsShowUntilTheStateChanges()
+    {
+        Run("scene 04Game", "key C+P");
+        Assert.Contains("Story: \"Through the Portal : ", Shown());
+        Debug.LogError("The map lost its way.");
+        Run("frames 1");
+        Assert.Contains("UI/Errors: \"The map lost its way.\\n\"", Shown());
+        Run("click Choice1/Frame/Icon", "wait 5");
+        Assert.DoesNotContain("UI/Errors", Shown());
+        WaitForSave();
+    }
+}
