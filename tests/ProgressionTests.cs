@@ -12,6 +12,7 @@ public class ProgressionTests : RunTest
     {
         // What a new process starts with.
         PauseMenu.IsPaused = false;
+        PlayerShipHandle.ForceResumeGame = false;
     }
 
     /// <summary>The portal tale gives the last stand as a quest; its way home through the portal wins the run.</summary>
@@ -38,7 +39,13 @@ public class ProgressionTests : RunTest
         Assert.Contains("Landfall", SaveGameManager.Data.PersonaUsedPerChar[4]);
         Assert.DoesNotContain("Wayfarer", shown);
         Choose("Set sail");
-        Run("wait 5");
+        // Out at sea, the days pass at full speed: the persona leaves when its three are over.
+        Singleton<PlayerShipHandle>.Instance.transform.position = new Vector3(80, 0, 80);
+        PlayerShipHandle.ForceResumeGame = true;
+        Run("wait 35");
+        PlayerShipHandle.ForceResumeGame = false;
+        Assert.DoesNotContain(Party.Player1.CharacterUpgrades, x => x.Name == "Scavenger");
+        Assert.Contains(Party.Player1.CharacterUpgrades, x => x.Name == "Tidebound");
 
         Land("Quiet Shore");
         Assert.Contains("RewardBox(Clone): \"Fighter gained Wayfarer\\n\\nHas set foot on many shores.\" [Unlock]", Shown());
