@@ -10,22 +10,8 @@ using Xunit;
 /// hovering shows. Initiative is fixed so that the fighter, the cleric and the hunter act before the
 /// outlaws.
 /// </summary>
-public class BattleTests : SceneTest
+public class BattleTests : RunTest
 {
-    public BattleTests()
-    {
-        // What a new process starts with: the game keeps these across scenes.
-        FXManager.StopSlowMo();
-        BattleSetter.StaticPlayersSpawned = null;
-        SaveGameManager.IsLoading = false;
-        MapGenerator.CurrentPlayerIsland = null;
-    }
-
-    static PartyManager Party
-    {
-        get { return SingletonWithFullInspector<PartyManager>.Instance; }
-    }
-
     static TurnManager Turns
     {
         get { return Singleton<TurnManager>.Instance; }
@@ -62,21 +48,9 @@ public class BattleTests : SceneTest
         Cleric.Stats.Initiative = 30;
         Class(AnimatedClassType.Hunter).Initiative = 20;
         Class(AnimatedClassType.Outlaw).Initiative = 10;
-        var map = SingletonWithFullInspector<MapGenerator>.Instance;
-        var island = map.IslandList.First(x => x.Catagory == EncounterCategory.NotAssigned && x.PreSetEncounter == null
-            && map.IslandList.All(y => y == x || (y.transform.position - x.transform.position).magnitude > 4));
-        island.SetQuest(EncounterDatabase.AllEncounters.First(x => x.EncounterName == "Bandit Camp"));
-        Singleton<PlayerShipHandle>.Instance.transform.position = island.transform.position + new Vector3(-1.5f, 0, 0);
-        Run("hold D 1", "wait 2");
+        Land("Bandit Camp");
         var line = Shown().Split('\n').Last(x => x.Contains("\"" + choice + "\""));
         Run("click " + line.Trim().Split(':')[0] + "/Frame/Icon", "wait 1");
-    }
-
-    string Shown()
-    {
-        var from = Output.ToString().Length;
-        Run("show");
-        return Output.ToString().Substring(from);
     }
 
     /// <summary>Plays until the condition holds (at most a minute of game time).</summary>
@@ -294,22 +268,42 @@ public class BattleTests : SceneTest
         }
         Run("click Skip", "wait 1", "click Skip");
         TurnOf(Fighter, TurnManager.TurnPhases.Attack);
+        // One sweep fells both: two humans killed by the fighter earn him their bane.
         Place(Outlaws[0], Fighter.CurrentHex.Neighbours[1]);
-        Run("click Attack1");
+        Place(Outlaws[1], Fighter.CurrentHex.Neighbours[2]);
+        Run("click Attack3");
         On(Outlaws[0].CurrentHex);
-        Assert.Single(Outlaws);
-        TurnOf(Cleric, TurnManager.TurnPhases.Movement);
-        Run("click Skip", "wait 1", "click Skip");
-        TurnOf(Cleric, TurnManager.TurnPhases.Attack);
-        Place(Outlaws[0], Cleric.CurrentHex.Neighbours[1]);
-        Run("click Attack1");
-        On(Outlaws[0].CurrentHex);
-        Run("wait 1");
+        Run("wait 3");
 
         Assert.Equal(UIManager.GameState.Dialog, UIManager.CurrentState);
-        Assert.Contains("Story: \"The outlaws flee into the woods and leave their loot behind.\"", Shown());
-        Run("wait 1");
+        var shown = Shown();
+        Assert.Contains("Story: \"The outlaws flee into the woods and leave their loot behind.\"", shown);
+        Assert.Contains("RewardBox(Clone): \"Fighter gained Outlaws' Bane\\n\\nOutlaws whisper this hero's name.\" [Unlock]", shown);
+        Assert.DoesNotContain(Cleric.CharacterUpgrades, x => x.Name == "Outlaws' Bane");
+        // The won battle reaches its Steam achievement (offline: no store to tell).
+        Assert.Contains("Victor", SaveGameManager.Data.PersonaUsedPerChar[4]);
         Assert.False(Singleton<BattleUIManager>.Instance.gameObject.activeSelf);
+        WaitForSave();
+        // The counts as the code keeps them: the run's per hero, the won battles over all runs.
+        Assert.Equal(2, (int)Read("Save1.savj")["EncounterDict"]["Ac|Lcl0RaceKillHuman"]);
+        Assert.Equal(1, (int)Read("Player1.savj")["__GloAc|GlbBattleWon"]);
+    }
+
+    [Fact]
+    public void FLYWinsAtOnceAndTheNextLandingClearsTheCampsVillagerFromTheBoard()
+    {
+        Fight();
+        Run("key F+L+Y", "wait 1");
+        Assert.True(EncounterManager.CheatUsed);
+        Assert.Contains("Story: \"The outlaws flee into the woods and leave their loot behind.\"", Shown());
+        Assert.Contains("--Battle Ends--", Singleton<HistoryHandle>.Instance.AllHistory.text);
+        Assert.False(SaveGameManager.HasEncounterVariable("Ac|LclUntKill"));
+
+        Choose("Set sail");
+        Run("wait 5");
+        Land("Quiet Shore");
+        Assert.Contains("Gulls circle over an empty beach.", Shown());
+        Assert.Empty(SingletonWithFullInspector<BattleSetter>.Instance.Neturals);
         WaitForSave();
     }
 
@@ -328,7 +322,19 @@ public class BattleTests : SceneTest
 
         Fighter.TakeDamage(Fighter.CurrentHealth);
         Run("wait 2");
-        Assert.True(Singleton<UIManager>.Instance.EndGameScreen.gameObject.activeSelf);
+        // The end screen: both tombs, the score (a new high score, kept), and the run is over.
+        var shown = Shown();
+        Assert.Contains("UI/EndGame/Tomb1: [Fighter Tomb]", shown);
+        Assert.Contains("UI/EndGame/Tomb2/Name: \"Cleric\"", shown);
+        var score = SaveGameManager.GlobalPrefs.GetValue<int>(EndGameScreenHandle.HighScore, 0);
+        Assert.True(score > 0);
+        Assert.Contains("UI/EndGame/Score: \"[000000]得分[-]" + score + "\"", shown);
+        Assert.Contains("UI/EndGame/HighScore: \"New high score!\"", shown);
+        Assert.Contains("UI/EndGame/NoReward: \"Nothing new was unlocked.\"", shown);
+        Assert.False(SaveGameManager.HasSavedState());
+        Run("click EndGame/Restart");
+        Assert.Equal("02CharacterSelector", Application.loadedLevelName);
+        WaitForSave();
     }
 
     [Fact]
@@ -366,13 +372,20 @@ public class BattleTests : SceneTest
     }
 
     [Fact]
-    public void ABattleLeftByQuittingGoesOnAfterContinue()
+    public void ABattleLeftByQuittingGoesOnAfterContinueWithoutTheTipsItShowedOnce()
     {
         Fight();
+        // The first battle's tips: one a phase of a hero's turn, and the skip where no enemy is in reach.
+        Assert.Contains("TutorialTip(Clone)/Header: \"Move\"", Shown());
         // The battle is saved as each phase ends.
         ConditionManager.ApplyCondition(Outlaws[0], ConditionType.Burning, Fighter);
         On(Marked(HexState.Movable).First());
-        var before = Shown().Split('\n').Where(x => x.Contains(" on Hex ")).ToArray();
+        Assert.Contains("TutorialTip(Clone)/Header: \"Powers\"", Shown());
+        Run("click Skip", "wait 1");
+        var before = Shown();
+        Assert.Contains("TutorialTip(Clone)/Header: \"Attack\"", before);
+        Assert.Contains("TutorialTip(Clone)/Header: \"Skip\"", before);
+        Assert.Matches("--Battle Starts--[\\s\\S]*ROUND 1\\s+FIGHTER'S TURN", Singleton<HistoryHandle>.Instance.AllHistory.text);
         WaitForSave();
         FXManager.StopSlowMo();
         Restart();
@@ -380,8 +393,38 @@ public class BattleTests : SceneTest
 
         Assert.Equal(UIManager.GameState.Battle, UIManager.CurrentState);
         var shown = Shown();
-        Assert.Contains("battle: round 1, Fighter's turn, Utility phase", shown);
-        Assert.Equal(before, shown.Split('\n').Where(x => x.Contains(" on Hex ")).ToArray());
+        Assert.Contains("battle: round 1, Fighter's turn, Attack phase", shown);
+        Assert.Equal(before.Split('\n').Where(x => x.Contains(" on Hex ")), shown.Split('\n').Where(x => x.Contains(" on Hex ")));
+        Assert.DoesNotContain("TutorialTip", shown);
+        WaitForSave();
+    }
+
+    [Fact]
+    public void TheBattlesOptionsPauseItsTilesItsHelpTogglesAndItsErrorsShow()
+    {
+        Fight();
+        var hex = Marked(HexState.Movable).First();
+        Run("click Battle/Options");
+        Assert.True(PauseMenu.IsPaused);
+        On(hex);
+        Assert.NotEqual(hex, Fighter.CurrentHex);
+        Run("click Battle/Options");
+        On(hex);
+        Assert.Equal(hex, Fighter.CurrentHex);
+
+        Run("click Battle/Help");
+        Assert.True(Singleton<HelpScreenHandle>.Instance.HelpScreen.activeSelf);
+        Run("click Battle/Help");
+        Assert.False(Singleton<HelpScreenHandle>.Instance.HelpScreen.activeSelf);
+
+        // An error in a battle shows on the label; the log tells whose turn it came in.
+        var log = "";
+        LogCallback note = (text, stack, type) => log += text + "\n";
+        Application.logMessageReceived += note;
+        Debug.LogError("A tile lost its neighbours.");
+        Application.logMessageReceived -= note;
+        Assert.Contains("UI/Errors: \"A tile lost its neighbours.\\n\"", Shown());
+        Assert.Contains("CurrenPlayer Fighter", log);
         WaitForSave();
     }
 }

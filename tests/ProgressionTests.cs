@@ -11,7 +11,6 @@ public class ProgressionTests : RunTest
     public ProgressionTests()
     {
         // What a new process starts with.
-        PauseMenu.IsPaused = false;
         PlayerShipHandle.ForceResumeGame = false;
     }
 
@@ -132,30 +131,6 @@ public class ProgressionTests : RunTest
         Assert.Contains("UI/Help/Screen/Text:", Shown());
         Run("click Heads/Help");
         Assert.DoesNotContain("UI/Help/Screen", Shown());
-        WaitForSave();
-    }
-
-    [Fact]
-    public void ALostRunShowsScoreAndTombstonesKeepsTheHighScoreAndStartsOver()
-    {
-        Land("Sunken Temple");
-        Choose("Pray at the altar");
-        var score = SingletonWithFullInspector<AchievementManager>.Instance.GetScore();
-        Assert.True(score > 0);
-        // The battle's end for a lost fight.
-        Singleton<UIManager>.Instance.BattleUI.ShowBattleEndGUI(false);
-        Run("wait 1");
-        var shown = Shown();
-        Assert.Contains("UI/EndGame/Tomb1: [Fighter Tomb]", shown);
-        Assert.Contains("UI/EndGame/Tomb2/Name: \"Cleric\"", shown);
-        Assert.Contains("UI/EndGame/Score: \"[000000]得分[-]" + score + "\"", shown);
-        Assert.Contains("UI/EndGame/HighScore: \"New high score!\"", shown);
-        Assert.Contains("UI/EndGame/NoReward: \"Nothing new was unlocked.\"", shown);
-        Assert.Equal(score, SaveGameManager.GlobalPrefs.GetValue<int>(EndGameScreenHandle.HighScore, 0));
-        Assert.False(SaveGameManager.HasSavedState());
-
-        Run("click EndGame/Restart");
-        Assert.Equal("02CharacterSelector", Application.loadedLevelName);
         WaitForSave();
     }
 

@@ -14,6 +14,8 @@ public abstract class RunTest : SceneTest
         BattleSetter.StaticPlayersSpawned = null;
         SaveGameManager.IsLoading = false;
         MapGenerator.CurrentPlayerIsland = null;
+        PauseMenu.IsPaused = false;
+        EncounterManager.CheatUsed = false;
     }
 
     protected static MapGenerator Map
