@@ -460,7 +460,7 @@ public class ConditionManager : Singleton<ConditionManager>
                 {
 
                     var newCondition = GetConditionByType(changer.OutputCondition);
-                    // The output is given to the character directly, not through ApplyCondition, so
+                    // The output is given to the character directly, not through ConditionManager.ApplyCondition, so
                     // the immunity checks, trait checks and CastedConditions registration do not run
                     // for it.
                     chr.ApplyCondition(new ConditionCoolDownPair(newCondition, chr));

@@ -258,7 +258,7 @@ namespace UnityEngine
         {
             if (!scenes.Any(s => s.Key == name))
             {
-                Debug.LogError("Scene '" + name + "' cannot be loaded: the host has no builder for it yet.");
+                Debug.LogError("Scene '" + name + "' cannot be loaded: the host has no builder for it.");
                 return;
             }
             op.scene = name;

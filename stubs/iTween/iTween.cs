@@ -1,4 +1,4 @@
-// Stand-in for the iTween tweening plug-in and the game's iTweenExtensions beside it. Nothing is
+// Stand-in for the iTween tweening plug-in and its companion iTweenExtensions. Nothing is
 // animated: a tween puts the object at its end state at once (MoveTo, ScaleTo, ColorTo); tweens that
 // end where they began (ScaleFrom, the shakes) leave it as it is.
 using System;
