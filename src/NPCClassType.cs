@@ -5,7 +5,6 @@
 public enum NPCClassType
 {
     NPCMerchant,
-    NPCPriest,
     NPCVillager,
     OBJBarrel,
     OBJCrate,

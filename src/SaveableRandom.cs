@@ -59,10 +59,4 @@ public class SaveableRandom : System.Random
             throw new ArgumentOutOfRangeException("minValue");
         return (int)(minValue + (long)(Sample() * ((long)maxValue - minValue)));
     }
-
-    public override void NextBytes(byte[] buffer)
-    {
-        for (int i = 0; i < buffer.Length; i++)
-            buffer[i] = (byte)(NextState() >> 56);
-    }
 }

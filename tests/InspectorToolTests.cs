@@ -128,16 +128,16 @@ public class InspectorToolTests : SceneTest, IDisposable
         Run("scene 04Game", "set GameManagers EnemyClassList [{\"charClassNew\":\"Caveman\"},{\"charClassNew\":\"CaveTroll\"},{\"charClassNew\":\"Caveman\"}]");
         log.Clear();
         Run("button GameManagers CheckDublicate",
-            "set GameManagers NPCDict {\"NPCMerchant\":{\"Prefab\":\"Characters/Hero\"},\"NPCPriest\":{\"Prefab\":null}}",
+            "set GameManagers NPCDict {\"NPCMerchant\":{\"Prefab\":\"Characters/Hero\"},\"NPCVillager\":{\"Prefab\":null}}",
             "button GameManagers GetUnssigned");
         Assert.Equal(new[] { "Too much Caveman", "Too much Caveman" }, log);
         var npcs = NpcClassHolder.Instance;
-        Assert.Contains(NPCClassType.NPCPriest, npcs.Unssigned.Keys);
+        Assert.Contains(NPCClassType.NPCVillager, npcs.Unssigned.Keys);
         Assert.DoesNotContain(NPCClassType.NPCMerchant, npcs.Unssigned.Keys);
 
         Run("set GameManagers Unssigned {\"OBJTotem\":{\"Prefab\":\"Characters/Hero\"}}", "button GameManagers SaveUnassigned");
         Assert.Equal("Hero", npcs.NPCDict[NPCClassType.OBJTotem].Prefab.name);
-        Assert.Null(npcs.NPCDict[NPCClassType.NPCPriest].Prefab);
+        Assert.Null(npcs.NPCDict[NPCClassType.NPCVillager].Prefab);
         Assert.Empty(npcs.Unssigned);
 
         Run("set TraitManager Personas [{\"ID\":\"Brave\"},{\"ID\":\"Greedy\"}]", "button TraitManager CloneLastPersona",

@@ -9,11 +9,6 @@ namespace Google2u
     /// </summary>
     public sealed class Inhabitants
     {
-        public enum rowIds
-        {
-            VORN_1, VORN_2, VORN_3, TROLL_1, TROLL_2, BANDITS_1
-        }
-
         public List<InhabitantsRow> Rows = new List<InhabitantsRow>();
 
         static readonly Inhabitants instance = new Inhabitants();
@@ -31,11 +26,6 @@ namespace Google2u
             Rows.Add(new InhabitantsRow("TROLL_1", "troll", "1", "0", "ForestTroll", "", "", "", "", "", ""));
             Rows.Add(new InhabitantsRow("TROLL_2", "troll|cave", "2", "1", "CaveTroll", "ForestTroll", "", "", "", "", ""));
             Rows.Add(new InhabitantsRow("BANDITS_1", "bandits", "1", "0", "Outlaw", "Outlaw_r", "NPCVillager_n", "", "", "", ""));
-        }
-
-        public InhabitantsRow GetRow(rowIds rowID)
-        {
-            return Rows[(int)rowID];
         }
     }
 }

@@ -7,13 +7,6 @@ namespace Google2u
     /// </summary>
     public sealed class LoadingTooltips
     {
-        public enum rowIds
-        {
-            Tip1,
-            Tip2,
-            Tip3
-        }
-
         public static readonly LoadingTooltips Instance = new LoadingTooltips();
 
         public List<LoadingTooltipsRow> Rows = new List<LoadingTooltipsRow>();
@@ -23,11 +16,6 @@ namespace Google2u
             Rows.Add(new LoadingTooltipsRow("Tip1", "Food heals your party on the sea map. Without it, the days at sea get hard."));
             Rows.Add(new LoadingTooltipsRow("Tip2", "Dust gives your ship a short burst of speed."));
             Rows.Add(new LoadingTooltipsRow("Tip3", "Islands with a quest mark hold an encounter waiting for you."));
-        }
-
-        public LoadingTooltipsRow GetRow(rowIds rowID)
-        {
-            return Rows[(int)rowID];
         }
     }
 }

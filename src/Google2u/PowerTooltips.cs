@@ -8,11 +8,6 @@ namespace Google2u
     /// </summary>
     public sealed class PowerTooltips
     {
-        public enum rowIds
-        {
-            Move, Strike, Mend, Leap, Rally, FireBolt, SecondWind, HeavyBlow, Sweep, SwitchPlaces, Blink, Beckon, Cut, ThrowSand, Regrow, WarCry
-        }
-
         public List<PowerTooltipsRow> Rows = new List<PowerTooltipsRow>();
 
         static readonly PowerTooltips instance = new PowerTooltips();
@@ -40,11 +35,6 @@ namespace Google2u
             Rows.Add(new PowerTooltipsRow("ThrowSand", "Throw Sand", "Blind an enemy nearby."));
             Rows.Add(new PowerTooltipsRow("Regrow", "Regrow", "An ally nearby regenerates."));
             Rows.Add(new PowerTooltipsRow("WarCry", "War Cry", "An ally nearby gains Might."));
-        }
-
-        public PowerTooltipsRow GetRow(rowIds rowID)
-        {
-            return Rows[(int)rowID];
         }
     }
 }
