@@ -4,7 +4,7 @@ using System;
 
 namespace FullInspector
 {
-    public enum CommentType { None, Info, Warning, Error }
+    public enum CommentType { Warning }
 
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class InspectorButtonAttribute : Attribute

@@ -19,7 +19,7 @@ public class UILabel : UIWidget
 
 public class UIBasicSprite : UIWidget
 {
-    public enum Flip { Nothing, Horizontally, Vertically, Both }
+    public enum Flip { Nothing, Horizontally }
 
     public Flip flip;
 }

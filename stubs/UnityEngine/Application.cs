@@ -6,7 +6,7 @@ using System.IO;
 
 namespace UnityEngine
 {
-    public enum LogType { Error, Assert, Warning, Log, Exception }
+    public enum LogType { Error, Warning, Log, Exception }
 
     public delegate void LogCallback(string condition, string stackTrace, LogType type);
 

@@ -20,8 +20,6 @@ namespace UnityEngine
 
     public class Texture : Object
     {
-        public virtual int width { get { return 100; } }
-        public virtual int height { get { return 100; } }
     }
 
     public class Texture2D : Texture
@@ -38,8 +36,8 @@ namespace UnityEngine
             h = height;
         }
 
-        public override int width { get { return w; } }
-        public override int height { get { return h; } }
+        public int width { get { return w; } }
+        public int height { get { return h; } }
 
         public void ReadPixels(Rect source, int destX, int destY)
         {

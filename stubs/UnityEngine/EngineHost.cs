@@ -14,14 +14,14 @@ namespace UnityEngine
 
         /// <summary>Empties the world (no messages are sent), resets time, input, Random and the caches,
         /// and puts every Application path (and PlayerPrefs) under applicationFolder.</summary>
-        public static void Reset(string applicationFolder, int seed = 0)
+        public static void Reset(string applicationFolder)
         {
             Engine.Reset();
             Time.Reset();
             Input.Reset();
             Resources.Reset();
             PlayerPrefs.Reset();
-            Random.InitState(seed);
+            Random.InitState(0);
             Application.folder = Path.GetFullPath(applicationFolder);
             Directory.CreateDirectory(Application.persistentDataPath);
             Directory.CreateDirectory(Application.temporaryCachePath);

@@ -62,7 +62,7 @@ namespace UnityEngine
         Mouse0 = 323, Mouse1, Mouse2,
     }
 
-    public enum CursorMode { Auto, ForceSoftware }
+    public enum CursorMode { Auto }
 
     public static class Cursor
     {

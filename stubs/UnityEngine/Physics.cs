@@ -94,22 +94,16 @@ namespace UnityEngine
         {
             get { return collider.gameObject; }
         }
-
-        public Transform transform
-        {
-            get { return collider.transform; }
-        }
     }
 
     public class Rigidbody : Component
     {
         public Vector3 velocity;
-        public float mass = 1;
         public float drag;
 
         public void AddForce(float x, float y, float z)
         {
-            velocity += new Vector3(x, y, z) * (Time.deltaTime / mass);
+            velocity += new Vector3(x, y, z) * Time.deltaTime;
         }
 
         void FixedUpdate()
@@ -131,7 +125,7 @@ namespace UnityEngine
         }
     }
 
-    public enum ObstacleAvoidanceType { NoObstacleAvoidance, LowQualityObstacleAvoidance, MedQualityObstacleAvoidance, GoodQualityObstacleAvoidance, HighQualityObstacleAvoidance }
+    public enum ObstacleAvoidanceType { NoObstacleAvoidance, GoodQualityObstacleAvoidance }
 
     public class NavMeshAgent : Behaviour
     {

@@ -97,7 +97,7 @@ namespace UnityEngine
         }
     }
 
-    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
+    public enum AnimatorCullingMode { AlwaysAnimate, CullCompletely }
 
     public class Animator : Behaviour
     {
@@ -108,23 +108,18 @@ namespace UnityEngine
         readonly List<KeyValuePair<float, string>> pending = new List<KeyValuePair<float, string>>();
         public float speed = 1;
         public AnimatorCullingMode cullingMode;
-        internal readonly HashSet<string> triggers = new HashSet<string>();
-        internal readonly Dictionary<string, bool> bools = new Dictionary<string, bool>();
 
         public void SetTrigger(string name)
         {
-            triggers.Add(name);
             Play(name);
         }
 
         public void ResetTrigger(string name)
         {
-            triggers.Remove(name);
         }
 
         public void SetBool(string name, bool value)
         {
-            bools[name] = value;
         }
 
         void OnEnable()
