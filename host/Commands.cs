@@ -115,7 +115,9 @@ public partial class Commands
                 Show();
                 break;
             case "quit":
+                // As Unity does at exit: OnApplicationQuit, then every object is destroyed (OnDestroy).
                 EngineHost.Quit();
+                EngineHost.DestroyAll();
                 Quit = true;
                 break;
             default:

@@ -45,7 +45,6 @@ public abstract class SceneTest : IDisposable
     protected void Restart()
     {
         Run("quit");
-        EngineHost.DestroyAll();
         Start();
     }
 

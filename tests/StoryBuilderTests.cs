@@ -169,6 +169,19 @@ public class StoryBuilderTests : SceneTest
     }
 
     [Fact]
+    public void TheIconPickedLastComesFirstAfterAQuit()
+    {
+        Run("scene Story Builder", "type NewFile Tales", "click Start/AddChild", "click Node1/AddChild", "click ChangeIcon", "click IconChoice(Clone)#4");
+        var picked = Encounter.Dialogs[0].Choices[0].IconName;
+        Assert.NotEqual("Talk", picked);
+        Restart();
+        Run("scene Story Builder", "type NewFile Tides", "click Start/AddChild", "click Node1/AddChild", "click ChangeIcon", "show");
+        // Unpicked, Talk comes first; the icons the builder counted before the quit (the new choice's own and the pick) come before it.
+        var shown = Output.ToString().Split('\n').Where(x => x.Contains("IconChoice(Clone)/Name: ")).Select(x => x.Trim().Split(": ")[1]).ToList();
+        Assert.Equal(new[] { "\"Accept\"", "\"" + picked + "\"", "\"Talk\"" }, shown.Take(3));
+    }
+
+    [Fact]
     public void StoryPackLeavesAndJoinsTheGame()
     {
         StartWithTales();
