@@ -169,7 +169,7 @@ public static partial class Scenes
     }
 
     /// <summary>The story files: a row a file (its name opens it; in game, delete, publish), a new
-    /// file, and the Workshop publish panel.</summary>
+    /// file and a status line.</summary>
     static StoryFileSelector FileSelector(GameObject parent, GameObject templates)
     {
         var selector = Ui<StoryFileSelector>("FileSelector", parent);
@@ -181,12 +181,6 @@ public static partial class Scenes
         UButton("Publish", selector.FilePref.gameObject, "Publish");
         selector.NewFileName = Ui<InputField>("NewFile", selector.gameObject);
         selector.StatusText = Ui<Text>("Status", selector.gameObject);
-        selector.PublishPanel = Make("PublishPanel", selector.gameObject);
-        selector.PublishTitle = Ui<InputField>("Title", selector.PublishPanel);
-        selector.PublishDescription = Ui<InputField>("Description", selector.PublishPanel);
-        selector.ChangeNote = Ui<InputField>("ChangeNote", selector.PublishPanel);
-        selector.SendButton = UButton("Send", selector.PublishPanel, "Publish");
-        selector.PublishPanel.SetActive(false);
         return selector;
     }
 

@@ -17,18 +17,9 @@ public class StoryFileSelector : MonoBehaviour
     public InputField NewFileName;
     public Text StatusText;
 
-    public GameObject PublishPanel;
-    public InputField PublishTitle;
-    public InputField PublishDescription;
-    public InputField ChangeNote;
-    public Button SendButton;
-
-    private EncounterPack publishing;
-
     private void Awake()
     {
         NewFileName.onEndEdit.AddListener(CreateFile);
-        SendButton.onClick.AddListener(Publish);
     }
 
     private void OnEnable()
@@ -62,7 +53,7 @@ public class StoryFileSelector : MonoBehaviour
 
             Button publish = button.transform.GetChild(2).GetComponent<Button>();
             publish.onClick = new Button.ButtonClickedEvent();
-            publish.onClick.AddListener(() => OpenPublish(file));
+            publish.onClick.AddListener(() => Publish(file));
         }
     }
 
@@ -99,30 +90,16 @@ public class StoryFileSelector : MonoBehaviour
     /// <summary>
     /// Publishing goes through Steam: without it (as with every Workshop call) nothing is sent.
     /// </summary>
-    private void OpenPublish(EncounterPack file)
+    private void Publish(EncounterPack file)
     {
         if (!SteamHandle.SteamConnected)
         {
             StatusText.text = "Steam is offline: " + file.FileName + " cannot be published to the Workshop.";
             return;
         }
-        publishing = file;
-        PublishTitle.text = file.Title ?? file.FileName;
-        PublishDescription.text = file.Description ?? string.Empty;
-        ChangeNote.text = string.Empty;
-        PublishPanel.SetActive(true);
-    }
-
-    private void Publish()
-    {
-        publishing.Title = PublishTitle.text;
-        publishing.Description = PublishDescription.text;
-        PublishPanel.SetActive(false);
-        StatusText.text = "Publishing " + publishing.FileName + "...";
-        string fileName = publishing.FileName;
-        Singleton<SteamHandle>.Instance.SendWorkshop(publishing, ChangeNote.text, null, result =>
+        Singleton<SteamHandle>.Instance.SendWorkshop(file, string.Empty, null, result =>
         {
-            StatusText.text = result == EResult.k_EResultOK ? fileName + " is published." : "Publishing " + fileName + " failed: " + result;
+            StatusText.text = result == EResult.k_EResultOK ? file.FileName + " is published." : "Publishing " + file.FileName + " failed: " + result;
         });
     }
 }

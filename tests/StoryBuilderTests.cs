@@ -222,6 +222,5 @@ public class StoryBuilderTests : SceneTest
     {
         Run("scene Story Builder", "type NewFile Tales", "key Escape", "click Tales/Publish", "show");
         Assert.Contains("Status: \"Steam is offline: Tales cannot be published to the Workshop.\"", Output.ToString());
-        Assert.Null(GameObject.Find("PublishPanel"));
     }
 }
