@@ -1,5 +1,7 @@
+using System;
 using System.IO;
 using System.Linq;
+using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -160,6 +162,8 @@ public class MapTests : SceneTest
         Assert.Equal(14, Party.Player2.CurrentHealth);
         Saved();
         Assert.Equal(new[] { 22, 14 }, Read("Save1.savj")["TeamHealth"].ToObject<int[]>());
+        // The food eaten is counted across runs for the achievement.
+        Assert.Equal(4, (int)Read("Player1.savj")["FoodEaten"]);
     }
 
     [Fact]
@@ -182,6 +186,22 @@ public class MapTests : SceneTest
         Assert.Equal(UIManager.GameState.Dialog, UIManager.CurrentState);
         Assert.Equal("Lost Cargo", Singleton<EncounterManager>.Instance.CurrentEncounter.EncounterName);
         Assert.Null(elf.PreSetEncounter);
+        Saved();
+    }
+
+    [Fact]
+    public void AQuestWithNoDialogsIsReportedAndAnEncounterIsPlayedInstead()
+    {
+        NewRunOnTheMap();
+        var island = Map.IslandList.First();
+        island.SetQuest(new Encounter_Holder { EncounterName = "Wreck", Dialogs = new Dialog_Holder[0] });
+        Ship.position = island.transform.position + new Vector3(-1.5f, 0, 0);
+        Run("hold D 1", "wait 1");
+        Assert.Equal(UIManager.GameState.Dialog, UIManager.CurrentState);
+        Assert.NotEqual("Wreck", Singleton<EncounterManager>.Instance.CurrentEncounter.EncounterName);
+        var report = JObject.Parse(File.ReadAllLines(Path.Combine(Application.persistentDataPath, "Parse", "Errors.jsonl")).Single());
+        Assert.Equal(new[] { "Wreck", Environment.UserName, "LoadFixEncounter was passed empty dialog encounter Wreck" },
+            new[] { (string)report["EncounterName"], (string)report["User"], (string)report["Error"] });
         Saved();
     }
 
