@@ -9,9 +9,6 @@ public class CharacterSelectorTests : SceneTest
     public CharacterSelectorTests()
     {
         // The game keeps these in statics; a new test starts as a new run of the program would.
-        SaveGameManager.pPrefs = null;
-        SaveGameManager.GlobalPrefs = null;
-        SaveGameManager.Data = null;
         CharacterClassSelectionController.AllOpen = false;
         BattleSetter.StaticPlayersSpawned = null;
     }
