@@ -141,12 +141,6 @@ public partial class Commands
         EngineHost.Frames(1);
     }
 
-    static string PathOf(GameObject go)
-    {
-        var t = go.transform;
-        return t.parent == null ? go.name : PathOf(t.parent.gameObject) + "/" + go.name;
-    }
-
     /// <summary>An active object by its path (`Root/Child/Button`), the end of its path, or its name;
     /// `PATH#N` is the N-th (from 0) of several, in the order `show` prints them.</summary>
     static GameObject Find(string path)
@@ -156,14 +150,14 @@ public partial class Commands
         if (hash > 0 && int.TryParse(path.Substring(hash + 1), out pick))
             path = path.Substring(0, hash);
         var found = EngineHost.Objects.Where(g => g.transform.parent == null).SelectMany(Tree)
-            .Where(g => g.activeInHierarchy && (PathOf(g) == path || PathOf(g).EndsWith("/" + path))).ToList();
+            .Where(g => g.activeInHierarchy && (g.transform.GetPath() == path || g.transform.GetPath().EndsWith("/" + path))).ToList();
         if (found.Count == 1 && pick < 0)
             return found[0];
         if (pick >= 0 && pick < found.Count)
             return found[pick];
         if (found.Count == 0 || pick >= 0)
             throw new ArgumentException("no active object " + path + (pick >= 0 ? "#" + pick : ""));
-        throw new ArgumentException(path + " is ambiguous (PATH#N picks one): " + string.Join(", ", found.Select(PathOf)));
+        throw new ArgumentException(path + " is ambiguous (PATH#N picks one): " + string.Join(", ", found.Select(g => g.transform.GetPath())));
     }
 
     static IEnumerable<GameObject> Tree(GameObject go)
@@ -235,7 +229,7 @@ public partial class Commands
                 return;
             }
         }
-        throw new ArgumentException("no [InspectorButton] " + method + " on " + PathOf(go));
+        throw new ArgumentException("no [InspectorButton] " + method + " on " + go.transform.GetPath());
     }
 
     /// <summary>VALUE is JSON (a number, true, a quoted string, an object) or else plain text.</summary>
@@ -260,7 +254,7 @@ public partial class Commands
     {
         var c = go.GetComponents<Component>().FirstOrDefault(x => x.GetType().GetField(member, InspectorMembers) != null || x.GetType().GetProperty(member, InspectorMembers) != null);
         if (c == null)
-            throw new ArgumentException("no inspector field " + member + " on " + PathOf(go));
+            throw new ArgumentException("no inspector field " + member + " on " + go.transform.GetPath());
         return c;
     }
 
@@ -320,7 +314,7 @@ public partial class Commands
             ? " " + Quote(choice.ToolTip) : "";
         var at = bubble.transform.position;
         var who = PartyManager.AllParty.FirstOrDefault(x => Math.Abs(x.transform.position.x - at.x) + Math.Abs(x.transform.position.y - at.y) < 0.01f);
-        output.WriteLine("  {0}: [{1}]{2}{3}", PathOf(bubble), icon.sprite2D == null ? "" : icon.sprite2D.name, text, who == null ? "" : " (" + who.name + ")");
+        output.WriteLine("  {0}: [{1}]{2}{3}", bubble.transform.GetPath(), icon.sprite2D == null ? "" : icon.sprite2D.name, text, who == null ? "" : " (" + who.name + ")");
     }
 
     static string At(Vector3 p)
@@ -392,7 +386,7 @@ public partial class Commands
         if (movie != null)
             seen.Add(movie.play ? "[movie playing]" : "[movie stopped]");
         if (seen.Count > 0)
-            output.WriteLine("  " + PathOf(go) + ": " + string.Join(" ", seen));
+            output.WriteLine("  " + go.transform.GetPath() + ": " + string.Join(" ", seen));
         for (int i = 0; i < go.transform.childCount; i++)
             Show(go.transform.GetChild(i).gameObject);
     }
