@@ -128,7 +128,8 @@ public static partial class Scenes
 
         var areYouSure = Make("AreYouSure");
         var sure = areYouSure.AddComponent<AreYouSureHandle>();
-        Make("Question", areYouSure).AddComponent<UILabel>().text = "Are you sure?";
+        sure.QuestionLabel = Make("Question", areYouSure).AddComponent<UILabel>();
+        sure.QuestionLabel.text = "Are you sure?";
         sure.YesButton = Button("Yes", areYouSure, "Yes");
         sure.NoButton = Button("No", areYouSure, "No");
         areYouSure.SetActive(false);
