@@ -9,12 +9,12 @@ public partial class Commands
     /// other nodes (→), and * for the selected one.</summary>
     void ShowTree(StoryBuilderNode start)
     {
-        var selected = typeof(StoryBuilderHandle).GetField("currentNode", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(start.MainHandle);
+        var selected = (StoryBuilderNode)typeof(StoryBuilderHandle).GetField("currentNode", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(start.MainHandle);
         output.WriteLine("  tree (click a node to select it; its buttons: NodeN/AddChild, Connect, Reparent, Duplicate, Delete, RemoveLinks):");
         ShowNode(start, selected);
     }
 
-    void ShowNode(StoryBuilderNode node, object selected)
+    void ShowNode(StoryBuilderNode node, StoryBuilderNode selected)
     {
         output.WriteLine("    {0}{1}: {2} {3}{4}{5}", new string(' ', 2 * node.Depth), node.name, node.ItemType, Quote(node.MainText.text),
             string.Concat(node.OutofOrderSibling.Select(x => " -> " + x.name)), node == selected ? " *" : "");
@@ -26,7 +26,7 @@ public partial class Commands
     void ShowStage()
     {
         var edit = Object.FindObjectOfType<EditDialogMaster>();
-        var speaker = typeof(EditDialogMaster).GetField("SpeakerGuy", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(edit);
+        var speaker = (CharMainHandle)typeof(EditDialogMaster).GetField("SpeakerGuy", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(edit);
         foreach (var hex in HexManager.Instance.HexList.Where(x => x.charInside != null && x.charInside.CurrentHex == x))
         {
             var chr = hex.charInside;
