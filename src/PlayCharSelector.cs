@@ -20,8 +20,8 @@ public class PlayCharSelector : MonoBehaviour
 
     private void Awake()
     {
-        // The nine player classes come first in AnimatedClassType.
-        var classes = Enumerable.Range(0, 9).Select(x => new Dropdown.OptionData(((AnimatedClassType)x).ToStringFast())).ToList();
+        // The player classes come first in AnimatedClassType, before DontUse.
+        var classes = Enumerable.Range(0, (int)AnimatedClassType.DontUse).Select(x => new Dropdown.OptionData(((AnimatedClassType)x).ToStringFast())).ToList();
         Hero1.options = classes;
         Hero2.options = classes.ToList();
         Hero2.value = (int)AnimatedClassType.Cleric;
