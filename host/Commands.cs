@@ -40,10 +40,12 @@ public partial class Commands
         }
         if (EngineHost.QuitRequested && !Quit)
             Execute("quit", new string[0]);
-        if (Application.loadedLevelName != scene)
+        // A new scene plays one frame, so its Start methods have run before the next command.
+        while (Application.loadedLevelName != scene)
         {
             scene = Application.loadedLevelName;
             output.WriteLine("scene " + scene);
+            EngineHost.Frames(1);
         }
     }
 

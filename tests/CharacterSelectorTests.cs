@@ -100,7 +100,7 @@ public class CharacterSelectorTests : SceneTest
 
         Run("wait 1");
         Assert.Equal("04Game", Application.loadedLevelName);
-        var heroes = BattleSetter.StaticPlayersSpawned;
+        var heroes = PartyManager.AllParty;
         Assert.All(heroes, h => Assert.Same(CharacterManager.Instance.PlayerGroup.transform, h.transform.parent));
         Assert.Equal(new[] { "Aldo", "Hero" }, heroes.Select(h => h.SaveData.PlayerName));
         Assert.Equal(new[] { AnimatedClassType.Fighter, AnimatedClassType.Cleric }, heroes.Select(h => h.Stats.charClassNew));
