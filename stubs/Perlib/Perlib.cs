@@ -4,10 +4,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Newtonsoft.Json.Serialization;
 
 namespace SardonicMe.Perlib
 {
@@ -30,7 +28,6 @@ namespace SardonicMe.Perlib
 
         private static readonly JsonSerializerSettings settings = new JsonSerializerSettings
         {
-            ContractResolver = new StructFieldsResolver(),
             ObjectCreationHandling = ObjectCreationHandling.Replace,
             DateParseHandling = DateParseHandling.None
         };
@@ -127,20 +124,6 @@ namespace SardonicMe.Perlib
         {
             lock (sync)
                 library.Clear();
-        }
-
-        /// <summary>
-        /// Structs (Vector3 and the engine's other value types) are stored by their public fields
-        /// only: their computed properties (normalized, ...) would recurse.
-        /// </summary>
-        private class StructFieldsResolver : DefaultContractResolver
-        {
-            protected override List<MemberInfo> GetSerializableMembers(Type objectType)
-            {
-                if (!objectType.IsValueType)
-                    return base.GetSerializableMembers(objectType);
-                return new List<MemberInfo>(objectType.GetFields(BindingFlags.Public | BindingFlags.Instance));
-            }
         }
     }
 }
