@@ -15,7 +15,6 @@ public static class Localization
                 mDictionary = Load();
             return mDictionary;
         }
-        set { mDictionary = value; }
     }
 
     static Dictionary<string, string[]> Load()

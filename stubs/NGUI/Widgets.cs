@@ -2,11 +2,7 @@
 // the values the code sets are kept (the host's `show` prints label texts).
 using UnityEngine;
 
-public class UIRect : MonoBehaviour
-{
-}
-
-public class UIWidget : UIRect
+public class UIWidget : MonoBehaviour
 {
     public Color color = Color.white;
     public int width = 100, height = 100;
@@ -38,11 +34,7 @@ public class UITexture : UIBasicSprite
     public Texture mainTexture;
 }
 
-public class UIWidgetContainer : MonoBehaviour
-{
-}
-
-public class UIButtonColor : UIWidgetContainer
+public class UIButtonColor : MonoBehaviour
 {
     public Color defaultColor = Color.white;
     public bool isEnabled = true;
@@ -53,7 +45,7 @@ public class UIButton : UIButtonColor
     public Sprite normalSprite2D, hoverSprite2D, pressedSprite2D;
 }
 
-public class UIProgressBar : UIWidgetContainer
+public class UIProgressBar : MonoBehaviour
 {
     public float value = 1;
 }
