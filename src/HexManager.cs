@@ -90,12 +90,7 @@ public class HexManager : Singleton<HexManager>
         return positions.Select(x => HexList[x]).Where(x => !HexTileHandler.IsNullOrDisabled(x)).ElementAtOrDefault(index);
     }
 
-    public void CleanMovementHex()
-    {
-        CleanMovementHex(false);
-    }
-
-    public void CleanMovementHex(bool clearColors)
+    public void CleanMovementHex(bool clearColors = false)
     {
         foreach (var hex in HexList)
         {
