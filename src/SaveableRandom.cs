@@ -38,19 +38,10 @@ public class SaveableRandom : System.Random
         return (NextState() >> 11) * (1.0 / (1UL << 53));
     }
 
-    public override double NextDouble()
-    {
-        return Sample();
-    }
-
+    // System.Random's other draws go through Sample; these two would not.
     public override int Next()
     {
-        return Next(int.MaxValue);
-    }
-
-    public override int Next(int maxValue)
-    {
-        return Next(0, maxValue);
+        return Next(0, int.MaxValue);
     }
 
     public override int Next(int minValue, int maxValue)
