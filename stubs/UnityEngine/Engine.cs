@@ -30,7 +30,7 @@ namespace UnityEngine
         internal static List<Component> building;
         internal static bool quitRequested;
 
-        static readonly Dictionary<string, MethodInfo> methods = new Dictionary<string, MethodInfo>();
+        static readonly Dictionary<(Type, string, bool), MethodInfo> methods = new Dictionary<(Type, string, bool), MethodInfo>();
 
         internal static void Reset()
         {
@@ -54,7 +54,7 @@ namespace UnityEngine
 
         static MethodInfo Find(Type type, string name, bool hasArg)
         {
-            string key = type.FullName + ":" + name + hasArg;
+            var key = (type, name, hasArg);
             MethodInfo m;
             if (methods.TryGetValue(key, out m))
                 return m;
