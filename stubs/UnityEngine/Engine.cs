@@ -88,20 +88,20 @@ namespace UnityEngine
             return true;
         }
 
-        static bool Live(Component c)
+        internal static bool Live(Component c)
         {
             var b = c as Behaviour;
             return !c.destroyed && c.awoken && c.go.activeInHierarchy && (b == null || b.enabled);
         }
 
+        /// <summary>Awake, then OnEnable if still live, on a component not yet awake whose object is active.</summary>
         static void Awake(Component c)
         {
-            if (c.awoken)
+            if (c.awoken || c.destroyed || !c.go.activeInHierarchy)
                 return;
             c.awoken = true;
             Send(c, "Awake");
-            var b = c as Behaviour;
-            if (!c.destroyed && c.go.activeInHierarchy && (b == null || b.enabled))
+            if (Live(c))
                 Send(c, "OnEnable");
         }
 
@@ -160,7 +160,7 @@ namespace UnityEngine
                 return c;
             if (building != null)
                 building.Add(c);
-            else if (go.activeInHierarchy)
+            else
                 Awake(c);
             return c;
         }
@@ -197,9 +197,7 @@ namespace UnityEngine
             if (building != null)
                 building.AddRange(added);
             else if (!copy.isAsset)
-                foreach (var c in added)
-                    if (!c.destroyed && c.go.activeInHierarchy)
-                        Awake(c);
+                added.ForEach(Awake);
             return map[original];
         }
 
@@ -249,9 +247,7 @@ namespace UnityEngine
             {
                 building = null;
             }
-            foreach (var c in list)
-                if (!c.destroyed && c.go.activeInHierarchy)
-                    Awake(c);
+            list.ForEach(Awake);
         }
 
         internal static void RequestLoad(string name, AsyncOperation op)

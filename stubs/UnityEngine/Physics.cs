@@ -36,7 +36,7 @@ namespace UnityEngine
 
         internal static void Step()
         {
-            var live = Engine.components.OfType<SphereCollider>().Where(c => c.awoken && !c.destroyed && c.isActiveAndEnabled)
+            var live = Engine.components.OfType<SphereCollider>().Where(Engine.Live)
                 .Select(c => new { c, body = c.attachedRigidbody, at = c.transform.position + c.center }).ToList();
             var now = new HashSet<KeyValuePair<SphereCollider, SphereCollider>>();
             for (int i = 0; i < live.Count; i++)

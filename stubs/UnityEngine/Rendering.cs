@@ -10,7 +10,7 @@ namespace UnityEngine
     /// and tells its object so (OnBecameVisible / OnBecameInvisible).</summary>
     public class Renderer : Behaviour
     {
-        public bool isVisible { get { return go.activeInHierarchy && enabled; } }
+        public bool isVisible { get { return isActiveAndEnabled; } }
 
         void OnEnable()
         {
