@@ -126,7 +126,7 @@ namespace UnityEngine
                 else if (c.awoken && (b == null || b.enabled))
                     Send(c, nowActive ? "OnEnable" : "OnDisable");
                 if (!nowActive)
-                    coroutines.Where(x => x.owner == c).ToList().ForEach(Stop);
+                    StopCoroutines(c);
             }
             foreach (var child in go.transform.children.ToArray())
                 if (child.go.activeSelfField)
@@ -390,6 +390,13 @@ namespace UnityEngine
             coroutines.Remove(co);
         }
 
+        internal static void StopCoroutines(Component owner)
+        {
+            foreach (var co in coroutines.ToArray())
+                if (co.owner == owner)
+                    Stop(co);
+        }
+
         internal static void DestroyNow(Object o)
         {
             if (o.destroyed)
@@ -428,7 +435,7 @@ namespace UnityEngine
                 Send(c, "OnDestroy");
             c.destroyed = true;
             components.Remove(c);
-            coroutines.Where(x => x.owner == c).ToList().ForEach(Stop);
+            StopCoroutines(c);
             invokes.RemoveAll(i => i.target == c);
         }
     }

@@ -33,9 +33,7 @@ namespace UnityEngine
 
         public void StopAllCoroutines()
         {
-            foreach (var co in Engine.coroutines.ToArray())
-                if (co.owner == this)
-                    Engine.Stop(co);
+            Engine.StopCoroutines(this);
         }
 
         public void Invoke(string methodName, float time)
