@@ -233,6 +233,11 @@ namespace UnityEngine
 
         // ---- scenes ----
 
+        internal static GameObject Root(GameObject g)
+        {
+            return g.transform.parent == null ? g : Root(g.transform.parent.gameObject);
+        }
+
         /// <summary>Builds a scene: the builder adds objects; then the blank references are filled
         /// and Awake/OnEnable run on the whole scene.</summary>
         internal static void Build(Action builder)

@@ -105,11 +105,6 @@ namespace UnityEngine
             get { return Engine.quitRequested; }
         }
 
-        static GameObject Root(GameObject g)
-        {
-            return g.transform.parent == null ? g : Root(g.transform.parent.gameObject);
-        }
-
         /// <summary>Destroys every object now, the persistent ones too, as Unity does when the player
         /// leaves (OnDisable, OnDestroy): the objects take back what they gave to static events.</summary>
         public static void DestroyAll()
@@ -122,7 +117,7 @@ namespace UnityEngine
         /// kept with DontDestroyOnLoad (Unity holds them in a scene of their own, after the loaded one).</summary>
         public static void Quit()
         {
-            foreach (var g in Engine.objects.OrderBy(g => Root(g).persistent).ToArray())
+            foreach (var g in Engine.objects.OrderBy(g => Engine.Root(g).persistent).ToArray())
                 if (g.activeInHierarchy)
                     g.SendMessage("OnApplicationQuit", SendMessageOptions.DontRequireReceiver);
         }

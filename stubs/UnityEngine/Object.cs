@@ -76,10 +76,7 @@ namespace UnityEngine
         /// <summary>The root of the target's hierarchy survives scene loads.</summary>
         public static void DontDestroyOnLoad(Object target)
         {
-            var go = target as GameObject ?? ((Component)target).gameObject;
-            while (go.transform.parent != null)
-                go = go.transform.parent.gameObject;
-            go.persistent = true;
+            Engine.Root(target as GameObject ?? ((Component)target).gameObject).persistent = true;
         }
 
         internal Object MemberwiseCopy()
