@@ -30,7 +30,7 @@ namespace UnityEngine
         internal static List<Component> building;
         internal static bool quitRequested;
 
-        static readonly Dictionary<string, MethodInfo> methods = new Dictionary<string, MethodInfo>();
+        static readonly Dictionary<(Type, string, bool), MethodInfo> methods = new Dictionary<(Type, string, bool), MethodInfo>();
 
         internal static void Reset()
         {
@@ -54,7 +54,7 @@ namespace UnityEngine
 
         static MethodInfo Find(Type type, string name, bool hasArg)
         {
-            string key = type.FullName + ":" + name + hasArg;
+            var key = (type, name, hasArg);
             MethodInfo m;
             if (methods.TryGetValue(key, out m))
                 return m;
@@ -88,20 +88,20 @@ namespace UnityEngine
             return true;
         }
 
-        static bool Live(Component c)
+        internal static bool Live(Component c)
         {
             var b = c as Behaviour;
             return !c.destroyed && c.awoken && c.go.activeInHierarchy && (b == null || b.enabled);
         }
 
+        /// <summary>Awake, then OnEnable if still live, on a component not yet awake whose object is active.</summary>
         static void Awake(Component c)
         {
-            if (c.awoken)
+            if (c.awoken || c.destroyed || !c.go.activeInHierarchy)
                 return;
             c.awoken = true;
             Send(c, "Awake");
-            var b = c as Behaviour;
-            if (!c.destroyed && c.go.activeInHierarchy && (b == null || b.enabled))
+            if (Live(c))
                 Send(c, "OnEnable");
         }
 
@@ -126,7 +126,7 @@ namespace UnityEngine
                 else if (c.awoken && (b == null || b.enabled))
                     Send(c, nowActive ? "OnEnable" : "OnDisable");
                 if (!nowActive)
-                    coroutines.Where(x => x.owner == c).ToList().ForEach(Stop);
+                    StopCoroutines(c);
             }
             foreach (var child in go.transform.children.ToArray())
                 if (child.go.activeSelfField)
@@ -160,7 +160,7 @@ namespace UnityEngine
                 return c;
             if (building != null)
                 building.Add(c);
-            else if (go.activeInHierarchy)
+            else
                 Awake(c);
             return c;
         }
@@ -197,9 +197,7 @@ namespace UnityEngine
             if (building != null)
                 building.AddRange(added);
             else if (!copy.isAsset)
-                foreach (var c in added)
-                    if (!c.destroyed && c.go.activeInHierarchy)
-                        Awake(c);
+                added.ForEach(Awake);
             return map[original];
         }
 
@@ -235,6 +233,11 @@ namespace UnityEngine
 
         // ---- scenes ----
 
+        internal static GameObject Root(GameObject g)
+        {
+            return g.transform.parent == null ? g : Root(g.transform.parent.gameObject);
+        }
+
         /// <summary>Builds a scene: the builder adds objects; then the blank references are filled
         /// and Awake/OnEnable run on the whole scene.</summary>
         internal static void Build(Action builder)
@@ -249,9 +252,7 @@ namespace UnityEngine
             {
                 building = null;
             }
-            foreach (var c in list)
-                if (!c.destroyed && c.go.activeInHierarchy)
-                    Awake(c);
+            list.ForEach(Awake);
         }
 
         internal static void RequestLoad(string name, AsyncOperation op)
@@ -394,6 +395,13 @@ namespace UnityEngine
             coroutines.Remove(co);
         }
 
+        internal static void StopCoroutines(Component owner)
+        {
+            foreach (var co in coroutines.ToArray())
+                if (co.owner == owner)
+                    Stop(co);
+        }
+
         internal static void DestroyNow(Object o)
         {
             if (o.destroyed)
@@ -432,7 +440,7 @@ namespace UnityEngine
                 Send(c, "OnDestroy");
             c.destroyed = true;
             components.Remove(c);
-            coroutines.Where(x => x.owner == c).ToList().ForEach(Stop);
+            StopCoroutines(c);
             invokes.RemoveAll(i => i.target == c);
         }
     }
