@@ -6,14 +6,13 @@ using UnityEngine;
 public partial class Commands
 {
     /// <summary>The parts of the battle's HUD the summary tells: the turn bar, the health bars with their
-    /// conditions, the power buttons.</summary>
-    static bool SummedUp(GameObject go)
+    /// conditions, the power buttons (none out of a battle).</summary>
+    static GameObject[] SummedUp(BattleUIManager ui)
     {
-        var ui = Singleton<BattleUIManager>.Instance;
-        return ui != null && ui.gameObject.activeInHierarchy && (go == ui.TopBar.gameObject || go == ui.HealthBarRoot.gameObject || go == ui.PowersBar);
+        return ui == null ? new GameObject[0] : new[] { ui.TopBar.gameObject, ui.HealthBarRoot.gameObject, ui.PowersBar };
     }
 
-    void ShowBattle()
+    void ShowBattle(BattleUIManager ui)
     {
         var all = Singleton<TurnManager>.Instance.AllCharacters;
         var current = TurnManager.CurrentPlayer;
@@ -26,7 +25,6 @@ public partial class Commands
         // player's, a hovered one).
         output.WriteLine("  turn order: " + string.Join(", ", all.Select(x => x.ProfileHandle != null && x.ProfileHandle.ProfileFrame.transform.localPosition.y < -30 ? "[" + x.name + "]" : x.name)));
         // The power buttons raised for the phase (ready or with their rounds left).
-        var ui = Singleton<BattleUIManager>.Instance;
         var raised = ui.MoveButtons.Concat(ui.MiscButtons).Concat(ui.AttackButtons).Where(x => x.transform.localPosition.y > 30).Select(x =>
         {
             var icon = x.transform.Find("Icon").GetComponent<UI2DSprite>().sprite2D;

@@ -272,17 +272,21 @@ public partial class Commands
     /// buttons, inputs and the movie of the active objects.</summary>
     void Show()
     {
+        var battle = Singleton<BattleUIManager>.Instance;
+        if (battle != null && !battle.gameObject.activeInHierarchy)
+            battle = null;
+        var summedUp = SummedUp(battle);
+        var dialog = UnityEngine.Object.FindObjectOfType<DialogManager>();
         foreach (var go in EngineHost.Objects.Where(g => g.transform.parent == null))
-            Show(go);
+            Show(go, summedUp, dialog);
         var map = SingletonWithFullInspector<MapGenerator>.Instance;
         if (map != null && map.transform.GetChild(0).gameObject.activeInHierarchy)
             ShowMap(map);
-        var battle = Singleton<BattleUIManager>.Instance;
-        if (battle != null && battle.gameObject.activeInHierarchy)
-            ShowBattle();
+        if (battle != null)
+            ShowBattle(battle);
         var stage = UnityEngine.Object.FindObjectOfType<EditDialogMaster>();
-        if (stage != null && stage.gameObject.activeInHierarchy)
-            ShowStage();
+        if (stage != null)
+            ShowStage(stage);
     }
 
     /// <summary>The sea map as the player sees it: the day, the ship, the party's resources, the islands
@@ -340,9 +344,11 @@ public partial class Commands
         return "\"" + text.Replace("\n", "\\n") + "\"";
     }
 
-    void Show(GameObject go)
+    /// <summary>An object and its children; the battle summary's parts and the dialog's choice bubbles
+    /// are told on their own.</summary>
+    void Show(GameObject go, GameObject[] summedUp, DialogManager dialog)
     {
-        if (!go.activeInHierarchy || SummedUp(go))
+        if (!go.activeInHierarchy || summedUp.Contains(go))
             return;
         var node = go.GetComponent<StoryBuilderNode>();
         if (node != null)
@@ -353,7 +359,6 @@ public partial class Commands
             return;
         }
         var seen = new List<string>();
-        var dialog = go.transform.parent == null ? null : go.transform.parent.GetComponentInParent<DialogManager>();
         if (dialog != null && dialog.DialogCharAttachs.Contains(go.transform))
         {
             ShowChoice(dialog, go);
@@ -390,6 +395,6 @@ public partial class Commands
         if (seen.Count > 0)
             output.WriteLine("  " + go.transform.GetPath() + ": " + string.Join(" ", seen));
         for (int i = 0; i < go.transform.childCount; i++)
-            Show(go.transform.GetChild(i).gameObject);
+            Show(go.transform.GetChild(i).gameObject, summedUp, dialog);
     }
 }

@@ -23,9 +23,8 @@ public partial class Commands
     }
 
     /// <summary>The characters on the hex grid (their side, which way they face), and who speaks.</summary>
-    void ShowStage()
+    void ShowStage(EditDialogMaster edit)
     {
-        var edit = Object.FindObjectOfType<EditDialogMaster>();
         var speaker = (CharMainHandle)typeof(EditDialogMaster).GetField("SpeakerGuy", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(edit);
         foreach (var hex in HexManager.Instance.HexList.Where(x => x.charInside != null && x.charInside.CurrentHex == x))
         {
