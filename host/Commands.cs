@@ -151,8 +151,9 @@ public partial class Commands
         int hash = path.LastIndexOf('#');
         if (hash > 0 && int.TryParse(path.Substring(hash + 1), out pick))
             path = path.Substring(0, hash);
-        var found = EngineHost.Objects.Where(g => g.transform.parent == null).SelectMany(Tree)
-            .Where(g => g.activeInHierarchy && (g.transform.GetPath() == path || g.transform.GetPath().EndsWith("/" + path))).ToList();
+        // The active objects, depth first (an object with a RectTransform has two transforms).
+        var found = EngineHost.Objects.Where(g => g.transform.parent == null).SelectMany(g => g.GetComponentsInChildren<Transform>())
+            .Select(t => t.gameObject).Distinct().Where(g => ("/" + g.transform.GetPath()).EndsWith("/" + path)).ToList();
         if (found.Count == 1 && pick < 0)
             return found[0];
         if (pick >= 0 && pick < found.Count)
@@ -160,14 +161,6 @@ public partial class Commands
         if (found.Count == 0 || pick >= 0)
             throw new ArgumentException("no active object " + path + (pick >= 0 ? "#" + pick : ""));
         throw new ArgumentException(path + " is ambiguous (PATH#N picks one): " + string.Join(", ", found.Select(g => g.transform.GetPath())));
-    }
-
-    static IEnumerable<GameObject> Tree(GameObject go)
-    {
-        yield return go;
-        for (int i = 0; i < go.transform.childCount; i++)
-            foreach (var child in Tree(go.transform.GetChild(i).gameObject))
-                yield return child;
     }
 
     /// <summary>NGUI's OnClick message (UIEventListener too), a uGUI Button, OnMouseUpAsButton.</summary>
