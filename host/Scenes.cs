@@ -126,13 +126,8 @@ public static partial class Scenes
         Make("Text", content).AddComponent<Text>().text = "Credits\n\nThank you for playing!";
         credits.SetActive(false);
 
-        var areYouSure = Make("AreYouSure");
-        var sure = areYouSure.AddComponent<AreYouSureHandle>();
-        sure.QuestionLabel = Make("Question", areYouSure).AddComponent<UILabel>();
+        var sure = AreYouSure(null);
         sure.QuestionLabel.text = "Are you sure?";
-        sure.YesButton = Button("Yes", areYouSure, "Yes");
-        sure.NoButton = Button("No", areYouSure, "No");
-        areYouSure.SetActive(false);
 
         var buttons = Make("Buttons", menu);
         Button("NewGame", buttons, "New game", go => Application.LoadLevel("02CharacterSelector"));
@@ -148,6 +143,18 @@ public static partial class Scenes
             if (yes)
                 Application.Quit();
         }));
+    }
+
+    /// <summary>The yes/no box (the main menu's quit, the Story Builder's questions), hidden until asked.</summary>
+    static AreYouSureHandle AreYouSure(GameObject parent)
+    {
+        var box = Make("AreYouSure", parent);
+        var sure = box.AddComponent<AreYouSureHandle>();
+        sure.QuestionLabel = Make("Question", box).AddComponent<UILabel>();
+        sure.YesButton = Button("Yes", box, "Yes");
+        sure.NoButton = Button("No", box, "No");
+        box.SetActive(false);
+        return sure;
     }
 
     static void CharacterSelector()

@@ -156,18 +156,6 @@ public static partial class Scenes
         return editor;
     }
 
-    /// <summary>The yes/no box the Story Builder asks its questions in.</summary>
-    static AreYouSureHandle AreYouSure(GameObject parent)
-    {
-        var box = Make("AreYouSure", parent);
-        var sure = box.AddComponent<AreYouSureHandle>();
-        sure.QuestionLabel = Make("Question", box).AddComponent<UILabel>();
-        sure.YesButton = Button("Yes", box, "Yes");
-        sure.NoButton = Button("No", box, "No");
-        box.SetActive(false);
-        return sure;
-    }
-
     /// <summary>The story files: a row a file (its name opens it; in game, delete, publish), a new
     /// file and a status line.</summary>
     static StoryFileSelector FileSelector(GameObject parent, GameObject templates)
