@@ -79,6 +79,21 @@ public static partial class Scenes
         Persistent<CharacterManager>();
     }
 
+    /// <summary>The managers of a scene on the hex grid (the game, the Story Builder): the persistent ones,
+    /// then the scene's own, on one object.</summary>
+    static GameObject HexManagers(string name, params System.Type[] types)
+    {
+        HeroManagers();
+        Persistent<EncounterDatabase>();
+        // GameSettings before the scene's own: the party's starting resources come from it. Kept: the
+        // Story Builder names the encounter its test play forces.
+        Persistent<GameSettings>();
+        var managers = Make(name);
+        foreach (var type in types)
+            managers.AddComponent(type);
+        return managers;
+    }
+
     /// <summary>The scene's one tooltip box (MyToolTip), hidden until something shows it.</summary>
     static void Tooltip()
     {
@@ -241,16 +256,9 @@ public static partial class Scenes
     /// </summary>
     static void Game()
     {
-        HeroManagers();
-        Persistent<EncounterDatabase>();
-        // GameSettings first: the party's starting resources come from it. Kept: the Story Builder
-        // names the encounter its test play forces.
-        Persistent<GameSettings>();
-        var managers = Make("GameManagers");
-        foreach (var type in new[] { typeof(PartyManager), typeof(EncounterManager), typeof(TurnManager), typeof(BattleSetter),
+        var managers = HexManagers("GameManagers", typeof(PartyManager), typeof(EncounterManager), typeof(TurnManager), typeof(BattleSetter),
             typeof(ConditionManager), typeof(IconListHolder), typeof(EnemyClassHolder), typeof(NpcClassHolder), typeof(AchievementManager),
-            typeof(SteamAchievementsHandle), typeof(FXManager), typeof(MarkAnimationTrigger), typeof(BackgroundManager) })
-            managers.AddComponent(type);
+            typeof(SteamAchievementsHandle), typeof(FXManager), typeof(MarkAnimationTrigger), typeof(BackgroundManager));
         var sound = managers.AddComponent<SoundManager>();
         sound.FXSource = managers.AddComponent<AudioSource>();
         sound.MapSource = Make("MapSound", managers).AddComponent<AudioSource>();

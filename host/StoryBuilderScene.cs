@@ -12,12 +12,7 @@ public static partial class Scenes
 {
     static void StoryBuilder()
     {
-        HeroManagers();
-        Persistent<EncounterDatabase>();
-        Persistent<GameSettings>();
-        var managers = Make("StoryManagers");
-        foreach (var type in new[] { typeof(PartyManager), typeof(IconListHolder), typeof(EnemyClassHolder), typeof(NpcClassHolder), typeof(BackgroundManager) })
-            managers.AddComponent(type);
+        HexManagers("StoryManagers", typeof(PartyManager), typeof(IconListHolder), typeof(EnemyClassHolder), typeof(NpcClassHolder), typeof(BackgroundManager));
         Make("Hexes").AddComponent<HexManager>();
         Make("Cameras").AddComponent<CameraHandles>();
         Tooltip();
