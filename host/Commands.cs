@@ -151,8 +151,9 @@ public partial class Commands
         int hash = path.LastIndexOf('#');
         if (hash > 0 && int.TryParse(path.Substring(hash + 1), out pick))
             path = path.Substring(0, hash);
-        var found = EngineHost.Objects.Where(g => g.transform.parent == null).SelectMany(Tree)
-            .Where(g => g.activeInHierarchy && (g.transform.GetPath() == path || g.transform.GetPath().EndsWith("/" + path))).ToList();
+        // The active objects, depth first (an object with a RectTransform has two transforms).
+        var found = EngineHost.Objects.Where(g => g.transform.parent == null).SelectMany(g => g.GetComponentsInChildren<Transform>())
+            .Select(t => t.gameObject).Distinct().Where(g => ("/" + g.transform.GetPath()).EndsWith("/" + path)).ToList();
         if (found.Count == 1 && pick < 0)
             return found[0];
         if (pick >= 0 && pick < found.Count)
@@ -160,14 +161,6 @@ public partial class Commands
         if (found.Count == 0 || pick >= 0)
             throw new ArgumentException("no active object " + path + (pick >= 0 ? "#" + pick : ""));
         throw new ArgumentException(path + " is ambiguous (PATH#N picks one): " + string.Join(", ", found.Select(g => g.transform.GetPath())));
-    }
-
-    static IEnumerable<GameObject> Tree(GameObject go)
-    {
-        yield return go;
-        for (int i = 0; i < go.transform.childCount; i++)
-            foreach (var child in Tree(go.transform.GetChild(i).gameObject))
-                yield return child;
     }
 
     /// <summary>NGUI's OnClick message (UIEventListener too), a uGUI Button, OnMouseUpAsButton.</summary>
@@ -272,17 +265,21 @@ public partial class Commands
     /// buttons, inputs and the movie of the active objects.</summary>
     void Show()
     {
+        var battle = Singleton<BattleUIManager>.Instance;
+        if (battle != null && !battle.gameObject.activeInHierarchy)
+            battle = null;
+        var summedUp = SummedUp(battle);
+        var dialog = UnityEngine.Object.FindObjectOfType<DialogManager>();
         foreach (var go in EngineHost.Objects.Where(g => g.transform.parent == null))
-            Show(go);
+            Show(go, summedUp, dialog);
         var map = SingletonWithFullInspector<MapGenerator>.Instance;
         if (map != null && map.transform.GetChild(0).gameObject.activeInHierarchy)
             ShowMap(map);
-        var battle = Singleton<BattleUIManager>.Instance;
-        if (battle != null && battle.gameObject.activeInHierarchy)
-            ShowBattle();
+        if (battle != null)
+            ShowBattle(battle);
         var stage = UnityEngine.Object.FindObjectOfType<EditDialogMaster>();
-        if (stage != null && stage.gameObject.activeInHierarchy)
-            ShowStage();
+        if (stage != null)
+            ShowStage(stage);
     }
 
     /// <summary>The sea map as the player sees it: the day, the ship, the party's resources, the islands
@@ -340,9 +337,11 @@ public partial class Commands
         return "\"" + text.Replace("\n", "\\n") + "\"";
     }
 
-    void Show(GameObject go)
+    /// <summary>An object and its children; the battle summary's parts and the dialog's choice bubbles
+    /// are told on their own.</summary>
+    void Show(GameObject go, GameObject[] summedUp, DialogManager dialog)
     {
-        if (!go.activeInHierarchy || SummedUp(go))
+        if (!go.activeInHierarchy || summedUp.Contains(go))
             return;
         var node = go.GetComponent<StoryBuilderNode>();
         if (node != null)
@@ -353,7 +352,6 @@ public partial class Commands
             return;
         }
         var seen = new List<string>();
-        var dialog = go.transform.parent == null ? null : go.transform.parent.GetComponentInParent<DialogManager>();
         if (dialog != null && dialog.DialogCharAttachs.Contains(go.transform))
         {
             ShowChoice(dialog, go);
@@ -390,6 +388,6 @@ public partial class Commands
         if (seen.Count > 0)
             output.WriteLine("  " + go.transform.GetPath() + ": " + string.Join(" ", seen));
         for (int i = 0; i < go.transform.childCount; i++)
-            Show(go.transform.GetChild(i).gameObject);
+            Show(go.transform.GetChild(i).gameObject, summedUp, dialog);
     }
 }

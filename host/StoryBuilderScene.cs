@@ -12,12 +12,7 @@ public static partial class Scenes
 {
     static void StoryBuilder()
     {
-        HeroManagers();
-        Persistent<EncounterDatabase>();
-        Persistent<GameSettings>();
-        var managers = Make("StoryManagers");
-        foreach (var type in new[] { typeof(PartyManager), typeof(IconListHolder), typeof(EnemyClassHolder), typeof(NpcClassHolder), typeof(BackgroundManager) })
-            managers.AddComponent(type);
+        HexManagers("StoryManagers", typeof(PartyManager), typeof(IconListHolder), typeof(EnemyClassHolder), typeof(NpcClassHolder), typeof(BackgroundManager));
         Make("Hexes").AddComponent<HexManager>();
         Make("Cameras").AddComponent<CameraHandles>();
         Tooltip();
@@ -154,18 +149,6 @@ public static partial class Scenes
         editor.ListField = Ui<InputField>("List", editor.gameObject);
         editor.gameObject.SetActive(false);
         return editor;
-    }
-
-    /// <summary>The yes/no box the Story Builder asks its questions in.</summary>
-    static AreYouSureHandle AreYouSure(GameObject parent)
-    {
-        var box = Make("AreYouSure", parent);
-        var sure = box.AddComponent<AreYouSureHandle>();
-        sure.QuestionLabel = Make("Question", box).AddComponent<UILabel>();
-        sure.YesButton = Button("Yes", box, "Yes");
-        sure.NoButton = Button("No", box, "No");
-        box.SetActive(false);
-        return sure;
     }
 
     /// <summary>The story files: a row a file (its name opens it; in game, delete, publish), a new
