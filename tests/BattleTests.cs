@@ -387,7 +387,6 @@ public class BattleTests : RunTest
         Assert.Contains("TutorialTip(Clone)/Header: \"Skip\"", before);
         Assert.Matches("--Battle Starts--[\\s\\S]*ROUND 1\\s+FIGHTER'S TURN", Singleton<HistoryHandle>.Instance.AllHistory.text);
         WaitForSave();
-        FXManager.StopSlowMo();
         Restart();
         Run("scene 01MainMenu", "click Continue", "wait 6");
 

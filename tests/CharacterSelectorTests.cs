@@ -8,9 +8,8 @@ public class CharacterSelectorTests : SceneTest
 {
     public CharacterSelectorTests()
     {
-        // The game keeps these in statics; a new test starts as a new run of the program would.
+        // The game keeps it in a static; a new test starts as a new run of the program would.
         CharacterClassSelectionController.AllOpen = false;
-        BattleSetter.StaticPlayersSpawned = null;
     }
 
     static string PlayerFile

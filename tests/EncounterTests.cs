@@ -196,7 +196,6 @@ public class EncounterTests : RunTest
         Land("Fishing Village");
         Choose("Ask about the sea");
         WaitForSave();
-        FXManager.StopSlowMo();
         Restart();
         Run("scene 01MainMenu", "click Continue", "wait 4");
 

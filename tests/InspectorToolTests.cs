@@ -18,9 +18,6 @@ public class InspectorToolTests : SceneTest, IDisposable
 
     public InspectorToolTests()
     {
-        // What a new process starts with: the game keeps these across scenes.
-        BattleSetter.StaticPlayersSpawned = null;
-        FXManager.StopSlowMo();
         Application.logMessageReceived += Logged;
     }
 

@@ -14,11 +14,6 @@ public class MapTests : SceneTest
     public MapTests()
     {
         // What a new process starts with: the game keeps these across scenes.
-        FXManager.StopSlowMo();
-        BattleSetter.StaticPlayersSpawned = null;
-        PlayerShipHandle.ForceResumeGame = false;
-        SaveGameManager.IsLoading = false;
-        MapGenerator.CurrentPlayerIsland = null;
         MapGenerator.FoodQuestGiven = MapGenerator.ResurectQuestGiven = MapGenerator.ShipsMoving = false;
     }
 
@@ -50,13 +45,6 @@ public class MapTests : SceneTest
         WaitForSave();
     }
 
-    /// <summary>The slow motion the map was left in ends with the process.</summary>
-    void QuitAndStartAgain()
-    {
-        FXManager.StopSlowMo();
-        Restart();
-    }
-
     /// <summary>Where each island is and what grows and lives on it, where each ship is.</summary>
     static string Layout()
     {
@@ -82,7 +70,7 @@ public class MapTests : SceneTest
         Assert.Equal(Map.MapSeed, (int)Read("Save1.savj")["MapSeed"]);
 
         // Another new run with the same seed (the engine's Random starts the same way) makes the same map.
-        QuitAndStartAgain();
+        Restart();
         File.Delete(Path.Combine(Folder, "Saves", "Save1.savj"));
         NewRunOnTheMap();
         Assert.Equal(layout, Layout());
@@ -278,7 +266,7 @@ public class MapTests : SceneTest
         var ship = Ship.position;
         var time = Map.MapTime;
 
-        QuitAndStartAgain();
+        Restart();
         Run("scene 01MainMenu", "click Continue", "wait 3");
         Assert.Equal("04Game", Application.loadedLevelName);
         Assert.Equal(UIManager.GameState.Map, UIManager.CurrentState);

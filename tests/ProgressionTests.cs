@@ -8,12 +8,6 @@ using Xunit;
 /// </summary>
 public class ProgressionTests : RunTest
 {
-    public ProgressionTests()
-    {
-        // What a new process starts with.
-        PlayerShipHandle.ForceResumeGame = false;
-    }
-
     /// <summary>The portal tale gives the last stand as a quest; its way home through the portal wins the run.</summary>
     void WinTheRun()
     {
@@ -58,7 +52,6 @@ public class ProgressionTests : RunTest
         Assert.Equal(2, (int)Read("Player1.savj")["__GloAc|GlbIslVst"]);
 
         // After a restart the counts go on, and a persona once given is not given again.
-        FXManager.StopSlowMo();
         Restart();
         Run("scene 04Game");
         Land("Quiet Shore");
@@ -81,7 +74,6 @@ public class ProgressionTests : RunTest
         Run("wait 5");
         WaitForSave();
 
-        FXManager.StopSlowMo();
         Restart();
         Run("scene 04Game");
         Assert.DoesNotContain("The open sea", Shown());
@@ -104,7 +96,6 @@ public class ProgressionTests : RunTest
         Assert.DoesNotContain("History/Log", Shown());
         WaitForSave();
 
-        FXManager.StopSlowMo();
         Restart();
         Assert.Contains("Gulls circle over an empty beach.", (string)Read("History1.txt")["History"]);
         Run("scene 04Game", "key H");

@@ -7,17 +7,6 @@ using UnityEngine;
 /// </summary>
 public abstract class RunTest : SceneTest
 {
-    protected RunTest()
-    {
-        // What a new process starts with: the game keeps these across scenes.
-        FXManager.StopSlowMo();
-        BattleSetter.StaticPlayersSpawned = null;
-        SaveGameManager.IsLoading = false;
-        MapGenerator.CurrentPlayerIsland = null;
-        PauseMenu.IsPaused = false;
-        EncounterManager.CheatUsed = false;
-    }
-
     protected static MapGenerator Map
     {
         get { return SingletonWithFullInspector<MapGenerator>.Instance; }

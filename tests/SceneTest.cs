@@ -37,6 +37,14 @@ public abstract class SceneTest : IDisposable
         SaveGameManager.EncounterVariables = null;
         // A save still pending when the last run quit (quitting on the map saves it) is done with.
         typeof(SaveGameManager).GetField("saving", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+        // The game keeps these across scenes; a new process starts without them.
+        FXManager.StopSlowMo();
+        BattleSetter.StaticPlayersSpawned = null;
+        SaveGameManager.IsLoading = false;
+        MapGenerator.CurrentPlayerIsland = null;
+        PlayerShipHandle.ForceResumeGame = false;
+        PauseMenu.IsPaused = false;
+        EncounterManager.CheatUsed = false;
         Scenes.Register();
         commands = new Commands(Output);
     }

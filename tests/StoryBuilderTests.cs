@@ -200,9 +200,6 @@ public class StoryBuilderTests : SceneTest
     [Fact]
     public void TestPlayRunsTheEncounterInTheGameWithoutSavesAndComesBack()
     {
-        BattleSetter.StaticPlayersSpawned = null;
-        SaveGameManager.IsLoading = false;
-        FXManager.StopSlowMo();
         StartWithTales();
         var saves = Directory.GetFiles(Path.Combine(Folder, "Saves")).ToDictionary(x => x, File.ReadAllText);
         Run("click Tales", "click PlayIt", "select Hero1 5", "click Play", "wait 3", "show");
