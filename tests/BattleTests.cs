@@ -41,7 +41,7 @@ public class BattleTests : RunTest
     /// choice; the fight's first turn (the fighter's) is ready.</summary>
     void Fight(string choice = "Draw your weapons")
     {
-        Run("scene 04Game", "click Choice1/Frame/Icon", "wait 1");
+        NewRun();
         // Past the first half hour of play a pack comes whole.
         SaveGameManager.GlobalPrefs.SetValue("TotalPlayTime", 3600);
         Fighter.Stats.Initiative = 40;

@@ -27,7 +27,7 @@ public class EncounterTests : RunTest
         File.WriteAllText(Path.Combine(stories, "Broken.opml"), Story("Broken Bridge", "<outline text=\"Cross it\" ChoiceType=\"Dialogue\"/>"));
         WaitForSave();
         Restart();
-        Run("scene 04Game", "click Choice1/Frame/Icon", "wait 1");
+        NewRun();
 
         Assert.Equal(new[] { "Broken", "Keeper" }, SingletonWithFullInspector<EncounterDatabase>.Instance.FileSystem.Keys.OrderBy(x => x));
         var names = EncounterDatabase.AllEncounters.Select(x => x.EncounterName).ToList();
@@ -60,8 +60,7 @@ public class EncounterTests : RunTest
 
         Choose("Set sail");
         Assert.Equal(UIManager.GameState.Map, UIManager.CurrentState);
-        Run("wait 5");
-        WaitForSave();
+        Saved();
     }
 
     [Fact]
@@ -191,7 +190,7 @@ public class EncounterTests : RunTest
     [Fact]
     public void ContinueBringsBackThePartyTheEncounterAndTheDialogItWasIn()
     {
-        Run("scene 04Game", "click Choice1/Frame/Icon", "wait 1");
+        NewRun();
         Party.Player1.CurrentHealth = 20;
         Land("Fishing Village");
         Choose("Ask about the sea");

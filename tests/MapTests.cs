@@ -9,40 +9,12 @@ using Xunit;
 /// The game scene and the sea map: a new run's map from its seed, sailing, landing and boarding,
 /// healing with food, the world's ships and quests over map time, and the run kept across a quit.
 /// </summary>
-public class MapTests : SceneTest
+public class MapTests : RunTest
 {
     public MapTests()
     {
         // What a new process starts with: the game keeps these across scenes.
         MapGenerator.FoodQuestGiven = MapGenerator.ResurectQuestGiven = MapGenerator.ShipsMoving = false;
-    }
-
-    static MapGenerator Map
-    {
-        get { return SingletonWithFullInspector<MapGenerator>.Instance; }
-    }
-
-    static PartyManager Party
-    {
-        get { return SingletonWithFullInspector<PartyManager>.Instance; }
-    }
-
-    static Transform Ship
-    {
-        get { return Singleton<PlayerShipHandle>.Instance.transform; }
-    }
-
-    /// <summary>The portal's dialog of a new run, then its Sail choice: the sea map.</summary>
-    void NewRunOnTheMap()
-    {
-        Run("scene 04Game", "click Choice1/Frame/Icon", "wait 1");
-    }
-
-    /// <summary>The map runs slowed down while the ship is still, and so does the save's half-second wait.</summary>
-    void Saved()
-    {
-        Run("wait 5");
-        WaitForSave();
     }
 
     /// <summary>Where each island is and what grows and lives on it, where each ship is.</summary>
@@ -72,7 +44,7 @@ public class MapTests : SceneTest
         // Another new run with the same seed (the engine's Random starts the same way) makes the same map.
         Restart();
         File.Delete(Path.Combine(Folder, "Saves", "Save1.savj"));
-        NewRunOnTheMap();
+        NewRun();
         Assert.Equal(layout, Layout());
         Saved();
     }
@@ -80,7 +52,7 @@ public class MapTests : SceneTest
     [Fact]
     public void TheShipSailsWithTheKeysAndTheMouseBoostsWithDustAndPicksUpCrates()
     {
-        NewRunOnTheMap();
+        NewRun();
         Run("hold D 1");
         Assert.InRange(Ship.position.x, 1f, 5f);
 
@@ -111,10 +83,10 @@ public class MapTests : SceneTest
     [Fact]
     public void LandingOnAnIslandOrMeetingAShipStartsItsEncounter()
     {
-        NewRunOnTheMap();
+        NewRun();
         var inn = Map.IslandList.First(x => x.Catagory == EncounterCategory.Inn);
-        Ship.position = inn.transform.position + new Vector3(-1.5f, 0, 0);
-        Run("hold D 1", "wait 1", "show");
+        SailTo(inn);
+        Run("show");
         Assert.Equal(UIManager.GameState.Dialog, UIManager.CurrentState);
         Assert.Same(inn, MapGenerator.CurrentPlayerIsland);
         Assert.Contains("Story: \"Warm bread and a dry bed wait at the inn.\"", Output.ToString());
@@ -157,12 +129,12 @@ public class MapTests : SceneTest
     [Fact]
     public void AnIslandOrShipWithAQuestPlaysItsEncounterAndLosesItsMark()
     {
-        NewRunOnTheMap();
+        NewRun();
         var cargo = EncounterDatabase.EncounterData[EncounterCategory.Quest].Single();
         var island = Map.GetFollowUpIslandForEncounter(cargo);
         island.SetQuest(cargo);
-        Ship.position = island.transform.position + new Vector3(-1.5f, 0, 0);
-        Run("hold D 1", "wait 1", "show");
+        SailTo(island);
+        Run("show");
         Assert.Contains("Story: \"A crate of supplies was washed ashore here", Output.ToString());
         Assert.Null(island.PreSetEncounter);
 
@@ -180,11 +152,10 @@ public class MapTests : SceneTest
     [Fact]
     public void AQuestWithNoDialogsIsReportedAndAnEncounterIsPlayedInstead()
     {
-        NewRunOnTheMap();
+        NewRun();
         var island = Map.IslandList.First();
         island.SetQuest(new Encounter_Holder { EncounterName = "Wreck", Dialogs = new Dialog_Holder[0] });
-        Ship.position = island.transform.position + new Vector3(-1.5f, 0, 0);
-        Run("hold D 1", "wait 1");
+        SailTo(island);
         Assert.Equal(UIManager.GameState.Dialog, UIManager.CurrentState);
         Assert.NotEqual("Wreck", Singleton<EncounterManager>.Instance.CurrentEncounter.EncounterName);
         var report = JObject.Parse(File.ReadAllLines(Path.Combine(Application.persistentDataPath, "Parse", "Errors.jsonl")).Single());
@@ -249,10 +220,10 @@ public class MapTests : SceneTest
     [Fact]
     public void LeavingAndComingBackRestoresTheMapTheShipAndTheTime()
     {
-        NewRunOnTheMap();
+        NewRun();
         var altar = Map.IslandList.First(x => x.Catagory == EncounterCategory.Altar);
-        Ship.position = altar.transform.position + new Vector3(-1.5f, 0, 0);
-        Run("hold D 1", "wait 1", "click Choice1/Frame/Icon", "wait 2", "hold S 1", "key Space", "wait 1");
+        SailTo(altar);
+        Run("click Choice1/Frame/Icon", "wait 2", "hold S 1", "key Space", "wait 1");
         // A quest waiting on an island, a crate floating on the sea.
         var quest = Map.IslandList.First(x => x.Catagory == EncounterCategory.NotAssigned);
         quest.SetQuest(EncounterDatabase.EncounterData[EncounterCategory.Quest].Single());

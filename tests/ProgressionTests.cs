@@ -33,7 +33,7 @@ public class ProgressionTests : RunTest
         Assert.DoesNotContain("Wayfarer", shown);
         Choose("Set sail");
         // Out at sea, the days pass at full speed: the persona leaves when its three are over.
-        Singleton<PlayerShipHandle>.Instance.transform.position = new Vector3(80, 0, 80);
+        Ship.position = new Vector3(80, 0, 80);
         PlayerShipHandle.ForceResumeGame = true;
         Run("wait 35");
         PlayerShipHandle.ForceResumeGame = false;
@@ -45,8 +45,7 @@ public class ProgressionTests : RunTest
         Assert.Contains(Party.Player2.CharacterUpgrades, x => x.Name == "Wayfarer");
         Choose("Look around");
         Choose("Set sail");
-        Run("wait 5");
-        WaitForSave();
+        Saved();
         // The run's count per hero and the count over all runs.
         Assert.Equal(2, (int)Read("Save1.savj")["EncounterDict"]["Ac|Lcl0IslVst"]);
         Assert.Equal(2, (int)Read("Player1.savj")["__GloAc|GlbIslVst"]);
@@ -63,7 +62,7 @@ public class ProgressionTests : RunTest
     [Fact]
     public void ATipShowsOnTheFirstMapAndDialogAndNotAgainOnceRecorded()
     {
-        Run("scene 04Game", "click Choice1/Frame/Icon", "wait 1");
+        NewRun();
         Assert.Contains("TutorialTip(Clone)/Header: \"The open sea\"", Shown());
         Land("Fishing Village");
         Assert.Contains("TutorialTip(Clone)/Header: \"Special choices\"", Shown());
@@ -71,8 +70,7 @@ public class ProgressionTests : RunTest
         Choose("Ask about the sea");
         Assert.DoesNotContain("TutorialTip", Shown());
         Choose("Set sail");
-        Run("wait 5");
-        WaitForSave();
+        Saved();
 
         Restart();
         Run("scene 04Game");
@@ -106,17 +104,18 @@ public class ProgressionTests : RunTest
     [Fact]
     public void OptionsPausesTheGameAndBlocksInputUntilPressedAgainAndHelpToggles()
     {
-        Run("scene 04Game", "click Choice1/Frame/Icon", "wait 1", "click Heads/Options");
+        NewRun();
+        Run("click Heads/Options");
         Assert.True(PauseMenu.IsPaused);
         Assert.Contains("UI/Pause/Title: \"Paused\"", Shown());
-        var ship = Singleton<PlayerShipHandle>.Instance.transform.position;
+        var ship = Ship.position;
         Run("hold D 1");
-        Assert.Equal(ship, Singleton<PlayerShipHandle>.Instance.transform.position);
+        Assert.Equal(ship, Ship.position);
 
         Run("click Heads/Options", "hold D 1");
         Assert.False(PauseMenu.IsPaused);
         Assert.DoesNotContain("Paused", Shown());
-        Assert.NotEqual(ship, Singleton<PlayerShipHandle>.Instance.transform.position);
+        Assert.NotEqual(ship, Ship.position);
 
         Run("click Heads/Help");
         Assert.Contains("UI/Help/Screen/Text:", Shown());
@@ -128,7 +127,7 @@ public class ProgressionTests : RunTest
     [Fact]
     public void ALowerScoreKeepsTheHighScoreAndMainMenuLeavesTheEndScreen()
     {
-        Run("scene 04Game", "click Choice1/Frame/Icon", "wait 1");
+        NewRun();
         SaveGameManager.GlobalPrefs.SetValue(EndGameScreenHandle.HighScore, 500);
         Singleton<UIManager>.Instance.ShowGameEnd(false);
         Run("wait 1");
@@ -142,7 +141,7 @@ public class ProgressionTests : RunTest
     [Fact]
     public void AWonRunUnlocksByDifficultyThenItsFirstEndVideoPlaysUnskippedBeforeTheWinScreen()
     {
-        Run("scene 04Game", "click Choice1/Frame/Icon", "wait 1");
+        NewRun();
         SaveGameManager.GlobalPrefs.SetValue("难度", 2);
         WinTheRun();
         Assert.Equal("05EndVideo1", Application.loadedLevelName);
@@ -167,7 +166,7 @@ public class ProgressionTests : RunTest
     [Fact]
     public void ALaterWinsEndVideoIsSkippedByASecondKey()
     {
-        Run("scene 04Game", "click Choice1/Frame/Icon", "wait 1");
+        NewRun();
         SaveGameManager.SetEncounterVariable("EndGameWatchedOnce", true, 1);
         WinTheRun();
         Assert.Equal("05EndVideo2", Application.loadedLevelName);
