@@ -39,7 +39,7 @@ public class BattleTests : RunTest
 
     /// <summary>A new run's map, the bandits' camp as the quest of a lone island, the landing, and the
     /// choice; the fight's first turn (the fighter's) is ready.</summary>
-    void Fight(string choice = "Draw your weapons")
+    void Fight()
     {
         NewRun();
         // Past the first half hour of play a pack comes whole.
@@ -49,8 +49,7 @@ public class BattleTests : RunTest
         Class(AnimatedClassType.Hunter).Initiative = 20;
         Class(AnimatedClassType.Outlaw).Initiative = 10;
         Land("Bandit Camp");
-        var line = Shown().Split('\n').Last(x => x.Contains("\"" + choice + "\""));
-        Run("click " + line.Trim().Split(':')[0] + "/Frame/Icon", "wait 1");
+        Choose("Draw your weapons");
     }
 
     /// <summary>Plays until the condition holds (at most a minute of game time).</summary>
