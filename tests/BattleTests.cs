@@ -97,7 +97,9 @@ public class BattleTests : RunTest
     {
         Fight();
 
+        Assert.Contains("Speaker/Text: \"Your purse or your life!\"", Output.ToString());
         Assert.Equal(UIManager.GameState.Battle, UIManager.CurrentState);
+        Assert.Equal(new[] { AnimatedClassType.Outlaw, AnimatedClassType.Outlaw }, Outlaws.Select(x => x.Stats.charClassNew));
         var shown = Shown();
         // The bar lists the profiles in initiative order; the fighter's, whose turn it is, is open.
         Assert.Contains("turn order: [Fighter], Cleric, Hunter, Outlaw, Outlaw", shown);

@@ -64,30 +64,6 @@ public class EncounterTests : RunTest
     }
 
     [Fact]
-    public void AFightStartsTheBattleAgainstThePackTheDialogNames()
-    {
-        Land("Bandit Camp");
-        Assert.Contains("Speaker/Text: \"Your purse or your life!\"", Shown());
-        Choose("Draw your weapons");
-        Assert.Equal(UIManager.GameState.Battle, UIManager.CurrentState);
-        var enemies = Singleton<TurnManager>.Instance.AllCharacters.Where(x => x.SaveData.CharSide == CharacterSide.Enemy);
-        Assert.Equal(new[] { AnimatedClassType.Outlaw, AnimatedClassType.Outlaw }, enemies.Select(x => x.Stats.charClassNew));
-        WaitForSave();
-    }
-
-    [Fact]
-    public void TheWayHomeFromTheLastStandEndsTheRunAsAWin()
-    {
-        Land("The Last Stand");
-        Choose("Go home through the portal");
-        Assert.True(SaveGameManager.HasEncounterVariable("EndGameWatchedOnce"));
-        // Normal difficulty: two unlocks, and the heroes carried to the end screen.
-        Assert.Equal(2, SaveGameManager.Data.UnlocksThisGame.Count);
-        Assert.Equal(new[] { Party.Player1, Party.Player2 }, BattleSetter.StaticPlayersSpawned);
-        WaitForSave();
-    }
-
-    [Fact]
     public void RewardsAreGivenAndEachShowsInItsBox()
     {
         Land("Sunken Temple");

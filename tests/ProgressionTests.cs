@@ -144,6 +144,7 @@ public class ProgressionTests : RunTest
         NewRun();
         SaveGameManager.GlobalPrefs.SetValue("难度", 2);
         WinTheRun();
+        Assert.True(SaveGameManager.HasEncounterVariable("EndGameWatchedOnce"));
         Assert.Equal("05EndVideo1", Application.loadedLevelName);
         Run("key Space", "key Space");
         Assert.Contains("EndVideo: [movie playing]", Shown());
@@ -169,6 +170,9 @@ public class ProgressionTests : RunTest
         NewRun();
         SaveGameManager.SetEncounterVariable("EndGameWatchedOnce", true, 1);
         WinTheRun();
+        // Normal difficulty: two unlocks, and the heroes carried to the end screen.
+        Assert.Equal(2, SaveGameManager.Data.UnlocksThisGame.Count);
+        Assert.Equal(new[] { Party.Player1, Party.Player2 }, BattleSetter.StaticPlayersSpawned);
         Assert.Equal("05EndVideo2", Application.loadedLevelName);
         Run("key Space");
         Assert.DoesNotContain("EndGame", Shown());
