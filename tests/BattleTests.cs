@@ -39,9 +39,9 @@ public class BattleTests : RunTest
 
     /// <summary>A new run's map, the bandits' camp as the quest of a lone island, the landing, and the
     /// choice; the fight's first turn (the fighter's) is ready.</summary>
-    void Fight(string choice = "Draw your weapons")
+    void Fight()
     {
-        Run("scene 04Game", "click Choice1/Frame/Icon", "wait 1");
+        NewRun();
         // Past the first half hour of play a pack comes whole.
         SaveGameManager.GlobalPrefs.SetValue("TotalPlayTime", 3600);
         Fighter.Stats.Initiative = 40;
@@ -49,8 +49,7 @@ public class BattleTests : RunTest
         Class(AnimatedClassType.Hunter).Initiative = 20;
         Class(AnimatedClassType.Outlaw).Initiative = 10;
         Land("Bandit Camp");
-        var line = Shown().Split('\n').Last(x => x.Contains("\"" + choice + "\""));
-        Run("click " + line.Trim().Split(':')[0] + "/Frame/Icon", "wait 1");
+        Choose("Draw your weapons");
     }
 
     /// <summary>Plays until the condition holds (at most a minute of game time).</summary>
@@ -98,7 +97,9 @@ public class BattleTests : RunTest
     {
         Fight();
 
+        Assert.Contains("Speaker/Text: \"Your purse or your life!\"", Output.ToString());
         Assert.Equal(UIManager.GameState.Battle, UIManager.CurrentState);
+        Assert.Equal(new[] { AnimatedClassType.Outlaw, AnimatedClassType.Outlaw }, Outlaws.Select(x => x.Stats.charClassNew));
         var shown = Shown();
         // The bar lists the profiles in initiative order; the fighter's, whose turn it is, is open.
         Assert.Contains("turn order: [Fighter], Cleric, Hunter, Outlaw, Outlaw", shown);
@@ -387,7 +388,6 @@ public class BattleTests : RunTest
         Assert.Contains("TutorialTip(Clone)/Header: \"Skip\"", before);
         Assert.Matches("--Battle Starts--[\\s\\S]*ROUND 1\\s+FIGHTER'S TURN", Singleton<HistoryHandle>.Instance.AllHistory.text);
         WaitForSave();
-        FXManager.StopSlowMo();
         Restart();
         Run("scene 01MainMenu", "click Continue", "wait 6");
 

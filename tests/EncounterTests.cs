@@ -27,7 +27,7 @@ public class EncounterTests : RunTest
         File.WriteAllText(Path.Combine(stories, "Broken.opml"), Story("Broken Bridge", "<outline text=\"Cross it\" ChoiceType=\"Dialogue\"/>"));
         WaitForSave();
         Restart();
-        Run("scene 04Game", "click Choice1/Frame/Icon", "wait 1");
+        NewRun();
 
         Assert.Equal(new[] { "Broken", "Keeper" }, SingletonWithFullInspector<EncounterDatabase>.Instance.FileSystem.Keys.OrderBy(x => x));
         var names = EncounterDatabase.AllEncounters.Select(x => x.EncounterName).ToList();
@@ -60,32 +60,7 @@ public class EncounterTests : RunTest
 
         Choose("Set sail");
         Assert.Equal(UIManager.GameState.Map, UIManager.CurrentState);
-        Run("wait 5");
-        WaitForSave();
-    }
-
-    [Fact]
-    public void AFightStartsTheBattleAgainstThePackTheDialogNames()
-    {
-        Land("Bandit Camp");
-        Assert.Contains("Speaker/Text: \"Your purse or your life!\"", Shown());
-        Choose("Draw your weapons");
-        Assert.Equal(UIManager.GameState.Battle, UIManager.CurrentState);
-        var enemies = Singleton<TurnManager>.Instance.AllCharacters.Where(x => x.SaveData.CharSide == CharacterSide.Enemy);
-        Assert.Equal(new[] { AnimatedClassType.Outlaw, AnimatedClassType.Outlaw }, enemies.Select(x => x.Stats.charClassNew));
-        WaitForSave();
-    }
-
-    [Fact]
-    public void TheWayHomeFromTheLastStandEndsTheRunAsAWin()
-    {
-        Land("The Last Stand");
-        Choose("Go home through the portal");
-        Assert.True(SaveGameManager.HasEncounterVariable("EndGameWatchedOnce"));
-        // Normal difficulty: two unlocks, and the heroes carried to the end screen.
-        Assert.Equal(2, SaveGameManager.Data.UnlocksThisGame.Count);
-        Assert.Equal(new[] { Party.Player1, Party.Player2 }, BattleSetter.StaticPlayersSpawned);
-        WaitForSave();
+        Saved();
     }
 
     [Fact]
@@ -191,12 +166,11 @@ public class EncounterTests : RunTest
     [Fact]
     public void ContinueBringsBackThePartyTheEncounterAndTheDialogItWasIn()
     {
-        Run("scene 04Game", "click Choice1/Frame/Icon", "wait 1");
+        NewRun();
         Party.Player1.CurrentHealth = 20;
         Land("Fishing Village");
         Choose("Ask about the sea");
         WaitForSave();
-        FXManager.StopSlowMo();
         Restart();
         Run("scene 01MainMenu", "click Continue", "wait 4");
 

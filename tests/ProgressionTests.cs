@@ -8,12 +8,6 @@ using Xunit;
 /// </summary>
 public class ProgressionTests : RunTest
 {
-    public ProgressionTests()
-    {
-        // What a new process starts with.
-        PlayerShipHandle.ForceResumeGame = false;
-    }
-
     /// <summary>The portal tale gives the last stand as a quest; its way home through the portal wins the run.</summary>
     void WinTheRun()
     {
@@ -39,7 +33,7 @@ public class ProgressionTests : RunTest
         Assert.DoesNotContain("Wayfarer", shown);
         Choose("Set sail");
         // Out at sea, the days pass at full speed: the persona leaves when its three are over.
-        Singleton<PlayerShipHandle>.Instance.transform.position = new Vector3(80, 0, 80);
+        Ship.position = new Vector3(80, 0, 80);
         PlayerShipHandle.ForceResumeGame = true;
         Run("wait 35");
         PlayerShipHandle.ForceResumeGame = false;
@@ -51,14 +45,12 @@ public class ProgressionTests : RunTest
         Assert.Contains(Party.Player2.CharacterUpgrades, x => x.Name == "Wayfarer");
         Choose("Look around");
         Choose("Set sail");
-        Run("wait 5");
-        WaitForSave();
+        Saved();
         // The run's count per hero and the count over all runs.
         Assert.Equal(2, (int)Read("Save1.savj")["EncounterDict"]["Ac|Lcl0IslVst"]);
         Assert.Equal(2, (int)Read("Player1.savj")["__GloAc|GlbIslVst"]);
 
         // After a restart the counts go on, and a persona once given is not given again.
-        FXManager.StopSlowMo();
         Restart();
         Run("scene 04Game");
         Land("Quiet Shore");
@@ -70,7 +62,7 @@ public class ProgressionTests : RunTest
     [Fact]
     public void ATipShowsOnTheFirstMapAndDialogAndNotAgainOnceRecorded()
     {
-        Run("scene 04Game", "click Choice1/Frame/Icon", "wait 1");
+        NewRun();
         Assert.Contains("TutorialTip(Clone)/Header: \"The open sea\"", Shown());
         Land("Fishing Village");
         Assert.Contains("TutorialTip(Clone)/Header: \"Special choices\"", Shown());
@@ -78,10 +70,8 @@ public class ProgressionTests : RunTest
         Choose("Ask about the sea");
         Assert.DoesNotContain("TutorialTip", Shown());
         Choose("Set sail");
-        Run("wait 5");
-        WaitForSave();
+        Saved();
 
-        FXManager.StopSlowMo();
         Restart();
         Run("scene 04Game");
         Assert.DoesNotContain("The open sea", Shown());
@@ -104,7 +94,6 @@ public class ProgressionTests : RunTest
         Assert.DoesNotContain("History/Log", Shown());
         WaitForSave();
 
-        FXManager.StopSlowMo();
         Restart();
         Assert.Contains("Gulls circle over an empty beach.", (string)Read("History1.txt")["History"]);
         Run("scene 04Game", "key H");
@@ -115,17 +104,18 @@ public class ProgressionTests : RunTest
     [Fact]
     public void OptionsPausesTheGameAndBlocksInputUntilPressedAgainAndHelpToggles()
     {
-        Run("scene 04Game", "click Choice1/Frame/Icon", "wait 1", "click Heads/Options");
+        NewRun();
+        Run("click Heads/Options");
         Assert.True(PauseMenu.IsPaused);
         Assert.Contains("UI/Pause/Title: \"Paused\"", Shown());
-        var ship = Singleton<PlayerShipHandle>.Instance.transform.position;
+        var ship = Ship.position;
         Run("hold D 1");
-        Assert.Equal(ship, Singleton<PlayerShipHandle>.Instance.transform.position);
+        Assert.Equal(ship, Ship.position);
 
         Run("click Heads/Options", "hold D 1");
         Assert.False(PauseMenu.IsPaused);
         Assert.DoesNotContain("Paused", Shown());
-        Assert.NotEqual(ship, Singleton<PlayerShipHandle>.Instance.transform.position);
+        Assert.NotEqual(ship, Ship.position);
 
         Run("click Heads/Help");
         Assert.Contains("UI/Help/Screen/Text:", Shown());
@@ -137,7 +127,7 @@ public class ProgressionTests : RunTest
     [Fact]
     public void ALowerScoreKeepsTheHighScoreAndMainMenuLeavesTheEndScreen()
     {
-        Run("scene 04Game", "click Choice1/Frame/Icon", "wait 1");
+        NewRun();
         SaveGameManager.GlobalPrefs.SetValue(EndGameScreenHandle.HighScore, 500);
         Singleton<UIManager>.Instance.ShowGameEnd(false);
         Run("wait 1");
@@ -151,9 +141,10 @@ public class ProgressionTests : RunTest
     [Fact]
     public void AWonRunUnlocksByDifficultyThenItsFirstEndVideoPlaysUnskippedBeforeTheWinScreen()
     {
-        Run("scene 04Game", "click Choice1/Frame/Icon", "wait 1");
+        NewRun();
         SaveGameManager.GlobalPrefs.SetValue("难度", 2);
         WinTheRun();
+        Assert.True(SaveGameManager.HasEncounterVariable("EndGameWatchedOnce"));
         Assert.Equal("05EndVideo1", Application.loadedLevelName);
         Run("key Space", "key Space");
         Assert.Contains("EndVideo: [movie playing]", Shown());
@@ -176,9 +167,12 @@ public class ProgressionTests : RunTest
     [Fact]
     public void ALaterWinsEndVideoIsSkippedByASecondKey()
     {
-        Run("scene 04Game", "click Choice1/Frame/Icon", "wait 1");
+        NewRun();
         SaveGameManager.SetEncounterVariable("EndGameWatchedOnce", true, 1);
         WinTheRun();
+        // Normal difficulty: two unlocks, and the heroes carried to the end screen.
+        Assert.Equal(2, SaveGameManager.Data.UnlocksThisGame.Count);
+        Assert.Equal(new[] { Party.Player1, Party.Player2 }, BattleSetter.StaticPlayersSpawned);
         Assert.Equal("05EndVideo2", Application.loadedLevelName);
         Run("key Space");
         Assert.DoesNotContain("EndGame", Shown());
