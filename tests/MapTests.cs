@@ -41,7 +41,7 @@ public class MapTests : RunTest
         Saved();
         Assert.Equal(Map.MapSeed, (int)Read("Save1.savj")["MapSeed"]);
 
-        // Another new run with the same seed (the engine's Random starts the same way) makes the same map.
+        // Another new run with the same seed (each test's start seeds Random the same way) makes the same map.
         Restart();
         File.Delete(Path.Combine(Folder, "Saves", "Save1.savj"));
         NewRun();

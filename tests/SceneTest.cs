@@ -32,6 +32,8 @@ public abstract class SceneTest : IDisposable
         Environment.SetEnvironmentVariable("HOME", Folder);
         Directory.CreateDirectory(Path.Combine(Folder, "Documents"));
         EngineHost.Reset(Folder);
+        // The tests' own seed, so their maps and luck repeat.
+        UnityEngine.Random.InitState(0);
         SaveGameManager.pPrefs = SaveGameManager.GlobalPrefs = null;
         SaveGameManager.Data = null;
         SaveGameManager.EncounterVariables = null;

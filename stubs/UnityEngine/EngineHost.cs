@@ -12,7 +12,7 @@ namespace UnityEngine
         /// <summary>Where Resources.Load reads and SaveState writes (Resources beside the program).</summary>
         public static string ResourcesFolder = Path.Combine(AppContext.BaseDirectory, "Resources");
 
-        /// <summary>Empties the world (no messages are sent), resets time, input, Random and the caches,
+        /// <summary>Empties the world (no messages are sent), resets time, input and the caches, starts Random from the clock,
         /// and puts every Application path (and PlayerPrefs) under applicationFolder.</summary>
         public static void Reset(string applicationFolder)
         {
@@ -21,7 +21,7 @@ namespace UnityEngine
             Input.Reset();
             Resources.Reset();
             PlayerPrefs.Reset();
-            Random.InitState(0);
+            Random.InitState(Environment.TickCount);
             Application.folder = Path.GetFullPath(applicationFolder);
             Directory.CreateDirectory(Application.persistentDataPath);
             Directory.CreateDirectory(Application.temporaryCachePath);

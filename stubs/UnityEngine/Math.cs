@@ -206,7 +206,7 @@ namespace UnityEngine
         public static float Lerp(float a, float b, float t) { return a + (b - a) * Clamp01(t); }
     }
 
-    /// <summary>Seeded by EngineHost.Reset, so runs repeat.</summary>
+    /// <summary>Seeded from the clock by EngineHost.Reset, as Unity's starts differently each time.</summary>
     public static class Random
     {
         static System.Random rng = new System.Random(0);

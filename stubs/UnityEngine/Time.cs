@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine: Time as a frame clock. Every frame advances 1/60 s, scaled by
-// timeScale, so runs and tests repeat exactly.
+// timeScale, so the timing of runs and tests repeats exactly.
 namespace UnityEngine
 {
     public static class Time
