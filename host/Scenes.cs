@@ -123,41 +123,33 @@ public static partial class Scenes
         video.AddComponent<PlayIntroVideo>();
     }
 
-    /// <summary>The menu has no controller in the code: its buttons call what the scene wired.</summary>
     static void MainMenu()
     {
         Managers();
         var menu = Make("MainMenu");
         menu.AddComponent<MenuMousePointer>();
+        var handle = menu.AddComponent<MainMenuHandle>();
         var version = Make("Version", menu);
         version.AddComponent<UILabel>();
         version.AddComponent<VersionNumberDisplay>();
 
         var credits = Make("CreditsPanel");
-        var creditsHandle = credits.AddComponent<CreditsHandle>();
+        handle.Credits = credits.AddComponent<CreditsHandle>();
         var content = Make("Content", credits);
-        creditsHandle.ContentRoot = content.AddComponent<RectTransform>();
+        handle.Credits.ContentRoot = content.AddComponent<RectTransform>();
         content.AddComponent<Rigidbody2D>().gravityScale = -1;
         Make("Text", content).AddComponent<Text>().text = "Credits\n\nThank you for playing!";
         credits.SetActive(false);
 
-        var sure = AreYouSure(null);
-        sure.QuestionLabel.text = "Are you sure?";
+        handle.AreYouSure = AreYouSure(null);
+        handle.AreYouSure.QuestionLabel.text = "Are you sure?";
 
-        var buttons = Make("Buttons", menu);
-        Button("NewGame", buttons, "New game", go => Application.LoadLevel("02CharacterSelector"));
-        Button("Continue", buttons, "Continue", go => Application.LoadLevel("03LoadingScene"));
-        Button("StoryBuilder", buttons, "Story Builder", go => Application.LoadLevel("Story Builder"));
-        Button("Credits", buttons, "Credits", go =>
-        {
-            buttons.SetActive(false);
-            creditsHandle.ShowCredits(() => buttons.SetActive(true));
-        });
-        Button("Quit", buttons, "Quit", go => sure.CheckYesNo(yes =>
-        {
-            if (yes)
-                Application.Quit();
-        }));
+        handle.Buttons = Make("Buttons", menu);
+        Button("NewGame", handle.Buttons, "New game", go => handle.NewGame());
+        Button("Continue", handle.Buttons, "Continue", go => handle.Continue());
+        Button("StoryBuilder", handle.Buttons, "Story Builder", go => handle.StoryBuilder());
+        Button("Credits", handle.Buttons, "Credits", go => handle.ShowCredits());
+        Button("Quit", handle.Buttons, "Quit", go => handle.Quit());
     }
 
     /// <summary>The yes/no box (the main menu's quit, the Story Builder's questions), hidden until asked.</summary>
