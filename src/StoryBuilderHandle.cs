@@ -114,7 +114,10 @@ public class StoryBuilderHandle : MonoBehaviour
             LoadEncounter(CurrentEnc, forceRefresh: true);
         }
         else if (Encounters.Count > 0)
+        {
+            EncounterDropdown.value = 0;
             LoadEncounter(Encounters[0]);
+        }
         else
         {
             NewEncounterButtonClick();
@@ -209,8 +212,10 @@ public class StoryBuilderHandle : MonoBehaviour
                             NewEncounterButtonClick();
                         else
                         {
-                            // The dropdown tells only of a changed value: the first encounter is
-                            // loaded here when it was already at 0, or when it asked about changes.
+                            // The deleted encounter's changes go with it, so the dropdown asks
+                            // nothing; it tells only of a changed value: the first encounter is
+                            // loaded here when it was already at 0.
+                            NeedsToBeSaved = false;
                             EncounterDropdown.value = 0;
                             LoadEncounter(Encounters[0]);
                         }

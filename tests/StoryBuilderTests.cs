@@ -72,16 +72,19 @@ public class StoryBuilderTests : SceneTest
         Run("select Encounters 1");
         Assert.Equal("Stormy Cove", Encounter.EncounterName);
 
-        // The first one deleted, the next one shows.
-        Run("select Encounters 0", "click DeleteEncounter", "click Yes");
-        Assert.Equal("Stormy Cove", Encounter.EncounterName);
+        // The shown one deleted, unsaved changes and all: one question, then the first one shows.
+        Run("click Start/AddChild", "click DeleteEncounter", "click Yes");
+        Assert.Equal("Calm Cove", Encounter.EncounterName);
+        Assert.Equal("Are you sure?", Singleton<StoryBuilderMasterHandle>.Instance.AreYouSureHandle.QuestionLabel.text);
         var saved = File.ReadAllText(Path.Combine(Stories, "Tales.xml"));
-        Assert.DoesNotContain("Calm Cove", saved);
+        Assert.DoesNotContain("Stormy Cove", saved);
         Assert.Contains(SteamHandle.PlayerName + "'s adventure 1", saved);
 
-        // Another file shows its own encounters.
+        // Another file shows its own encounters, and the list shows the one loaded.
         Run("key Escape", "type NewFile Notes");
         Assert.Contains(Encounter, EncounterDatabase.Instance.FileSystem["Notes"].Encounters);
+        Run("key Escape", "click Tales", "select Encounters 1", "key Escape", "click Notes", "show");
+        Assert.Contains("Encounters: [" + SteamHandle.PlayerName + "'s adventure 2 v]", Output.ToString());
     }
 
     [Fact]
