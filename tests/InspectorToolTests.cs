@@ -55,7 +55,9 @@ public class InspectorToolTests : SceneTest, IDisposable
     public void AClassAndAPowerEditedAndSavedAreThereOnTheNextStart()
     {
         CopyResources();
-        Run("scene 04Game",
+        // A search that finds nothing leaves nothing for a save to write.
+        Run("scene 04Game", "set CharacterModifier ClassToSearch zzq", "button CharacterModifier GetClassByName", "button CharacterModifier SaveEdit",
+            "set CharacterModifier PowerNameToSearch zzq", "button CharacterModifier PowerSearch", "button CharacterModifier SavePowerEdit",
             "set CharacterModifier ClassToSearch wiz", "button CharacterModifier GetClassByName",
             "set CharacterModifier Result {\"Health\": 40}", "button CharacterModifier SaveEdit",
             "set CharacterModifier PowerNameToSearch leap", "button CharacterModifier PowerSearch",
@@ -68,6 +70,7 @@ public class InspectorToolTests : SceneTest, IDisposable
         Run("scene 04Game");
         var classes = MainClassHolder.Instance.MainClassList;
         Assert.Equal(40, classes.Single(c => c.charClassNew == AnimatedClassType.Wizard).Health);
+        Assert.Equal(30, classes.Single(c => c.charClassNew == AnimatedClassType.Fighter).Health);
         // The first power whose name holds the text: the first class's.
         Assert.Equal(new[] { 5, 3 }, classes.Take(2).Select(c => c.MovePowers[0].Range));
     }
