@@ -166,6 +166,9 @@ public partial class Commands
     /// <summary>NGUI's OnClick message (UIEventListener too), a uGUI Button, OnMouseUpAsButton.</summary>
     static void Click(GameObject go)
     {
+        // NGUI's camera hits only enabled colliders: an object whose collider is switched off takes no click.
+        if (go.GetComponents<Behaviour>().Any(b => (b is Collider || b is Collider2D) && !b.enabled))
+            return;
         // A disabled NGUI button takes no click.
         var uiButton = go.GetComponent<UIButton>();
         if (uiButton == null || uiButton.isEnabled)
