@@ -271,7 +271,9 @@ public static partial class Scenes
         ui.Trade = Shop(ui.gameObject);
         ui.CompanionSelect = CompanionSelect(ui.gameObject);
         ui.UpgradeMaster = Smith(ui.gameObject);
-        ui.gameObject.AddComponent<TutorialHandle>().RootofUI = ui.transform;
+        var tutorial = ui.gameObject.AddComponent<TutorialHandle>();
+        tutorial.RootofUI = ui.transform;
+        tutorial.AlliencePanel = Make("AlliencePanel", ui.MapUI.gameObject).transform;
         ui.EndGameScreen = EndScreen(ui.gameObject);
         ui.Pause = Panel<PauseMenu>("Pause", ui.gameObject);
         Make("Title", ui.Pause.gameObject).AddComponent<UILabel>().text = "Paused";

@@ -200,6 +200,7 @@ public class MapTests : RunTest
         Assert.Equal("Adventure Ship", adventurers.PreSetEncounter.EncounterName);
         Assert.NotNull(adventurers.SummonedMarker);
         Assert.Contains("quest \"Harbour Inn\": " + inn.name, Output.ToString());
+        Assert.Contains("UI/MapUI/AlliencePanel/TutorialTip(Clone)/Header: \"Reputation\"", Output.ToString());
         Assert.Equal(2, Singleton<UIManager>.Instance.MapUI.QuestArrowRoot.childCount);
 
         // The world runs as while sailing, far from the player's ship.
