@@ -1,6 +1,5 @@
-// The maker's own toolkit namespaces. MapGenerator imports them; its singleton, pool, extension and
-// Google2u helpers live in the global namespace (Singleton, ObjectPoolExtensions, MyExtensions), so
-// each namespace only holds a marker that makes it exist.
+// The toolkit's namespaces that MapGenerator imports; its singleton, pool, extension and Google2u
+// helpers live in the global namespace (Singleton, ObjectPoolExtensions, MyExtensions).
 namespace ManyTools.Singleton
 {
     internal class NamespaceMarker

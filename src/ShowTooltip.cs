@@ -1,7 +1,7 @@
 using UnityEngine;
 
 /// <summary>
-/// Shows Tooltip through MyToolTip while the pointer is over this object (NGUI's OnHover; the host's hover sends it to uGUI too).
+/// Shows Tooltip through MyToolTip while the pointer is over this object.
 /// </summary>
 public class ShowTooltip : MonoBehaviour
 {

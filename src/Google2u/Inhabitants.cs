@@ -4,8 +4,7 @@ namespace Google2u
 {
     /// <summary>
     /// The enemy packs an encounter's Inhabitant names: per pack id and difficulty, up to seven
-    /// characters and the number of monster traits they get. Generated-style table; the rows live
-    /// here.
+    /// characters and the number of monster traits they get.
     /// </summary>
     public sealed class Inhabitants
     {

@@ -4,8 +4,7 @@ namespace Google2u
 {
     /// <summary>
     /// Groups of objects (NPCClassType names, one a line) for the story builder's character lists.
-    /// Row rd1 lists the objects whose tile stays usable when they stand as scenery. Generated-style
-    /// table; the rows live here.
+    /// Row rd1 lists the objects whose tile stays usable when they stand as scenery.
     /// </summary>
     public sealed class ObjectTypes
     {

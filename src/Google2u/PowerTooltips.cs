@@ -4,7 +4,7 @@ namespace Google2u
 {
     /// <summary>
     /// Written tooltips for powers, by power name; a power not listed gets one built from its
-    /// effects. Generated-style table; the rows live here.
+    /// effects.
     /// </summary>
     public sealed class PowerTooltips
     {

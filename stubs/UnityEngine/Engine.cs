@@ -50,7 +50,7 @@ namespace UnityEngine
             Collisions.Reset();
         }
 
-        // ---- messages ----
+        #region Messages
 
         static MethodInfo Find(Type type, string name, bool hasArg)
         {
@@ -133,7 +133,9 @@ namespace UnityEngine
                     ActiveChanged(child.go, nowActive);
         }
 
-        // ---- components and clones ----
+        #endregion
+
+        #region Components and clones
 
         internal static Component AddComponent(GameObject go, Type type)
         {
@@ -231,7 +233,9 @@ namespace UnityEngine
             return g;
         }
 
-        // ---- scenes ----
+        #endregion
+
+        #region Scenes
 
         internal static GameObject Root(GameObject g)
         {
@@ -279,7 +283,9 @@ namespace UnityEngine
                     Send(c, "OnLevelWasLoaded", index, true);
         }
 
-        // ---- the frame ----
+        #endregion
+
+        #region The frame
 
         internal static void Frame()
         {
@@ -443,5 +449,7 @@ namespace UnityEngine
             StopCoroutines(c);
             invokes.RemoveAll(i => i.target == c);
         }
+
+        #endregion
     }
 }
