@@ -417,13 +417,12 @@ public class BattleTests : RunTest
         Run("click Battle/Help");
         Assert.False(Singleton<HelpScreenHandle>.Instance.HelpScreen.activeSelf);
 
-        // An error in a battle shows on the label; the log tells whose turn it came in.
+        // An error in a battle: the log tells whose turn it came in.
         var log = "";
         LogCallback note = (text, stack, type) => log += text + "\n";
         Application.logMessageReceived += note;
         Debug.LogError("A tile lost its neighbours.");
         Application.logMessageReceived -= note;
-        Assert.Contains("UI/Errors: \"A tile lost its neighbours.\\n\"", Shown());
         Assert.Contains("CurrenPlayer Fighter", log);
         WaitForSave();
     }

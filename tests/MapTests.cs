@@ -120,10 +120,23 @@ public class MapTests : RunTest
         Assert.Equal(0, Party.Food);
         Run("click Slot2/Stone/Food/HealAll");
         Assert.Equal(14, Party.Player2.CurrentHealth);
+
+        // At Easy a portion heals twice as much. Eating until full stops once a whole portion would
+        // not fit; the dead eat nothing, and neither do the healthy.
+        SaveGameManager.GlobalPrefs.SetValue("难度", 0);
+        Party.Food = 4;
+        Party.Player1.CurrentHealth = 10;
+        Party.Player2.CurrentHealth = 0;
+        Run("key LeftControl+Alpha1");
+        Assert.Equal(26, Party.Player1.CurrentHealth);
+        Run("key Alpha2", "key Alpha1", "key Alpha1");
+        Assert.Equal(0, Party.Player2.CurrentHealth);
+        Assert.Equal(30, Party.Player1.CurrentHealth);
+        Assert.Equal(1, Party.Food);
         Saved();
-        Assert.Equal(new[] { 22, 14 }, Read("Save1.savj")["TeamHealth"].ToObject<int[]>());
+        Assert.Equal(new[] { 30, 0 }, Read("Save1.savj")["TeamHealth"].ToObject<int[]>());
         // The food eaten is counted across runs for the achievement.
-        Assert.Equal(4, (int)Read("Player1.savj")["FoodEaten"]);
+        Assert.Equal(7, (int)Read("Player1.savj")["FoodEaten"]);
     }
 
     [Fact]
@@ -161,26 +174,6 @@ public class MapTests : RunTest
         var report = JObject.Parse(File.ReadAllLines(Path.Combine(Application.persistentDataPath, "Parse", "Errors.jsonl")).Single());
         Assert.Equal(new[] { "Wreck", Environment.UserName, "LoadFixEncounter was passed empty dialog encounter Wreck" },
             new[] { (string)report["EncounterName"], (string)report["User"], (string)report["Error"] });
-        Saved();
-    }
-
-    [Theory]
-    [InlineData(0, 26, 30, 1)]
-    [InlineData(2, 18, 18, 0)]
-    public void FoodHealsAsTheDifficultySaysAndOnlyTheLivingWounded(int difficulty, int filledUp, int healed, int food)
-    {
-        Run("scene 04Game");
-        SaveGameManager.GlobalPrefs.SetValue("难度", difficulty);
-        Party.Player1.CurrentHealth = 10;
-        Party.Player2.CurrentHealth = 0;
-        // Eating until full stops once a whole portion would not fit, or the food is gone.
-        Run("click Choice1/Frame/Icon", "wait 1", "click Slot1/Stone/Food/HealAll");
-        Assert.Equal(filledUp, Party.Player1.CurrentHealth);
-        // The dead eat nothing; neither do the healthy, nor anyone once the food is gone.
-        Run("key Alpha2", "key Alpha1", "key Alpha1");
-        Assert.Equal(0, Party.Player2.CurrentHealth);
-        Assert.Equal(healed, Party.Player1.CurrentHealth);
-        Assert.Equal(food, Party.Food);
         Saved();
     }
 

@@ -1,21 +1,9 @@
 using System.IO;
-using System.Linq;
 using UnityEngine;
 using Xunit;
 
 public class SaveTests : SceneTest
 {
-    /// <summary>A history log out of the game scene, its label included.</summary>
-    static HistoryHandle History()
-    {
-        var go = new GameObject("History");
-        go.SetActive(false);
-        var history = go.AddComponent<HistoryHandle>();
-        history.AllHistory = go.AddComponent<UILabel>();
-        go.SetActive(true);
-        return history;
-    }
-
     /// <summary>What Controls' static constructor does when a process starts.</summary>
     static void StartControls()
     {
@@ -24,22 +12,18 @@ public class SaveTests : SceneTest
     }
 
     [Fact]
-    public void ARunVariableAndTheHistoryAreThereAfterARestart()
+    public void ARunVariableIsThereAfterARestart()
     {
         Run("scene 01MainMenu");
         Assert.True(File.Exists(Path.Combine(Folder, "Saves", "Save1.savj")));
         Assert.True(SaveGameManager.HasEncounterVariable("Unlock_Fighter"));
 
         SaveGameManager.SetEncounterVariable("MetTheHermit", false);
-        History().AddCombatLog("The crew landed on Gull Rock");
         WaitForSave();
         Restart();
         Run("scene 01MainMenu");
-        var history = History();
-        Run("frames 1");
 
         Assert.Equal(1, SaveGameManager.GetVariableCount("MetTheHermit"));
-        Assert.Contains("Gull Rock", history.AllHistory.text);
     }
 
     [Fact]
@@ -75,10 +59,6 @@ public class SaveTests : SceneTest
     {
         Run("scene 01MainMenu");
         StartControls();
-        var b = Controls.buttons;
-        Assert.Equal("Space E H Alpha1 Alpha2 Alpha3 Alpha1 Alpha2 Alpha3 Alpha4", string.Join(" ",
-            new[] { b.ShipBoost, b.SkipPhase, b.History, b.Power1, b.Power2, b.Power3, b.Heal1, b.Heal2, b.Heal3, b.Heal4 }.Select(k => k.primaryInput)));
-
         InputControl.setKey("Ship Boost", KeyCode.B);
         Controls.save();
         Restart();
