@@ -55,7 +55,10 @@ public class AIHandle : MonoBehaviour {
 
         CharMainHandle closestTarget = GetClosestTarget();
         if (closestTarget == null)
+        {
+            TurnManager.Instance.EndPhase(charInside);
             return;
+        }
         HexTileHandler MovementHex = null;
         if (HasSomeAttackPower())
         {
