@@ -168,8 +168,12 @@ public class BackgroundManager : SingletonWithFullInspector<BackgroundManager>
         if (res == null)
         {
             Debug.LogError(CurrentMapHandle.Name + " map could not be found in resources");
-            // The flag is reset so a later call can try again. LoadingDone is not raised in this
-            // case.
+            // The clouds are lifted, and the flag is reset so a later call can try again.
+            // LoadingDone is not raised in this case.
+            if (Application.loadedLevelName != "Story Builder")
+            {
+                UIManager.LoadingScene(false, true);
+            }
             MapCreationInProgress = false;
             yield break;
         }

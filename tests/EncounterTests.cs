@@ -4,8 +4,8 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// Encounters and dialog: the encounter files a run starts with, reading a dialog and choosing, the
-/// rewards, hiring a companion, the smith and the shop, and Continue back into a dialog. An encounter
+/// Encounters and dialog: the encounter files a run starts with, reading a dialog (also where its map
+/// is missing) and choosing, the rewards, hiring a companion, the smith and the shop, and Continue back into a dialog. An encounter
 /// is reached as an island's quest the ship sails into.
 /// </summary>
 public class EncounterTests : RunTest
@@ -37,6 +37,17 @@ public class EncounterTests : RunTest
         Assert.Contains("Old Workshop", EncounterDatabase.UnlockData[EncounterCategory.Encounter].Select(x => x.EncounterName));
         Land("Lighthouse Keeper");
         Assert.Contains("Author/Label: \"by Tester\"", Shown());
+        WaitForSave();
+    }
+
+    [Fact]
+    public void ADialogWhoseMapIsMissingShowsWithoutTheLoadingClouds()
+    {
+        NewRun();
+        SingletonWithFullInspector<BackgroundManager>.Instance.BackgroundList.Single(x => x.IslandSetting == IslandSettings.Shore).Name = "Lighthouse";
+        Land("Quiet Shore");
+        Assert.Contains("Story: \"Gulls circle over an empty beach.\"", Shown());
+        Assert.False(Singleton<LoadingCloudHandle>.Instance.Clouds.activeSelf);
         WaitForSave();
     }
 
