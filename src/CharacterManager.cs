@@ -253,7 +253,7 @@ public class CharacterManager : SingletonWithFullInspector<CharacterManager>
                     }
                 }
 
-                if (faceIndex < 0)
+                if (faceIndex < 0 || stats.PrefabList.Length <= faceIndex)
                 {
                     // A fresh pick always appends to FaceUsedList, so later spawns with this name
                     // avoid that face.
