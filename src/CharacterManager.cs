@@ -120,8 +120,8 @@ public class CharacterManager : SingletonWithFullInspector<CharacterManager>
             if (Enum<AnimatedClassType>.TryParse(ClassName, out Charclass))
             {
                 var chr = GetCharControllerByClass(Charclass, playerChar, weaponIndex, faceIndex);
-                // The stats object is shared with the class holder, so this sets ClassAsString for
-                // every character of that class.
+                // Unless the class is a main one, the stats object is shared with the class holder,
+                // so this sets ClassAsString for every character of that class.
                 chr.Stats.ClassAsString = ClassName;
 
                 return chr;
@@ -188,7 +188,8 @@ public class CharacterManager : SingletonWithFullInspector<CharacterManager>
                 weaponIndex = 0;
         }
 
-        // Clones always spawn on the enemy side and share the original's stats object.
+        // Clones always spawn on the enemy side and share the original's stats object (a main
+        // character's clone gets its own copy).
         var chr = GetCharControllerByClassHelper(stats, stats.ClassAsString, CharacterSide.Enemy, weaponIndex, faceIndex: -1);
 
         var obj = ShadowCloneFX.Spawn();
@@ -319,8 +320,9 @@ public class CharacterManager : SingletonWithFullInspector<CharacterManager>
         if (stats.IsMainCharacter)
         {
             var CurrentWeapon = WeaponManager.Instance.GetWeaponForClass(stats.charClassNew, weaponIndex);
-            // Main characters take their attack powers from the chosen weapon, and this also
-            // overwrites the shared stats object.
+            // Main characters take their attack powers from the chosen weapon, on their own copy of
+            // the stats, so the class and the others of it keep theirs.
+            stats = stats.GetClone();
             stats.AttackPowers = CurrentWeapon.AttackPowers;
             c.CurrentWeapon = CurrentWeapon;
 

@@ -66,6 +66,8 @@ public class InspectorToolTests : SceneTest, IDisposable
         var saved = Saved("MainClassHolder")["MainClassList"];
         Assert.Equal(40, (int)saved.Single(c => (string)c["charClassNew"] == "Wizard")["Health"]);
         Assert.Equal(5, (int)saved[0]["MovePowers"][0]["Range"]);
+        // The heroes' weapons give the heroes their attack powers, not the classes saved with them.
+        Assert.Empty(saved.Single(c => (string)c["charClassNew"] == "Fighter")["AttackPowers"]);
         Restart();
         Run("scene 04Game");
         var classes = MainClassHolder.Instance.MainClassList;
