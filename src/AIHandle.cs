@@ -461,7 +461,11 @@ public class AIHandle : MonoBehaviour {
         }else if (TurnManager.CurrentPhase == TurnManager.TurnPhases.Utility)
         {
             if (MiscList == null)
+            {
+                // Not chosen with the move: the tile the unit now stands on is the one candidate.
+                attackableTiles = new HexAIData[] { new HexAIData() { tile = charInside.CurrentHex } };
                 CalculateMisc();
+            }
             if (MiscPower != null)
             {
                 if (charInside.Stats.charClassNew == AnimatedClassType.Everking)
