@@ -292,7 +292,7 @@ public class BackgroundManager : SingletonWithFullInspector<BackgroundManager>
             break;
         }
         var par = prefab.Spawn();
-        CurrentParticles = par.GetComponents<ParticleSystem>().Concat(par.GetComponentsInChildren<ParticleSystem>()).ToArray();
+        CurrentParticles = par.GetComponentsInChildren<ParticleSystem>();
         foreach (var currentParticle in CurrentParticles)
         {
             // Parenting to the map means Destroy(SummonedMap) in RemoveMap also removes these.
