@@ -194,6 +194,8 @@ public class BattleUIManager : Singleton<BattleUIManager>
 
 	public void OpenUI( )
 	{
+		// A close still sliding out must not hide the opened HUD.
+		CancelInvoke( "EndClose" );
 		gameObject.SetActive( true );
 		iTween.MoveTo( TopBar.gameObject, iTween.Hash( "islocal", true, "y", TopBarOpen, "time", 1.5f ));
 		iTween.MoveTo( PowersBar, iTween.Hash( "islocal", true, "y", PowersBarOpen, "time", 1.0f ));
