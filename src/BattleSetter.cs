@@ -483,9 +483,9 @@ public class BattleSetter :  SingletonWithFullInspector<BattleSetter> {
                 do{
                     targetHex = HexManager.Instance.HexList[HexManager.Instance.EnemyTalkingPositions[indexOfTalkingPositions++]];
                 } while (HexManager.Instance.EnemyTalkingPositions.Length > indexOfTalkingPositions && (HexTileHandler.IsNullOrDisabled(targetHex) || indexOfTalkingPositions == HexManager.Instance.EnemyTalkingPositions.Length));
-                // Once the index reaches the end of the list, the remaining speakers keep their
+                // With no usable position left, this speaker and the remaining ones keep their
                 // hexes.
-                if (indexOfTalkingPositions >= HexManager.Instance.EnemyTalkingPositions.Length)
+                if (HexTileHandler.IsNullOrDisabled(targetHex))
                 {
                     break;
                 }
@@ -497,6 +497,11 @@ public class BattleSetter :  SingletonWithFullInspector<BattleSetter> {
 
                 guysSpeaking.TeleportToHex(targetHex);
 
+                // Once the last position is taken, the remaining speakers keep their hexes.
+                if (indexOfTalkingPositions >= HexManager.Instance.EnemyTalkingPositions.Length)
+                {
+                    break;
+                }
             
             }
         }
