@@ -343,7 +343,10 @@ public class BattleSetter :  SingletonWithFullInspector<BattleSetter> {
                                 else
                                 {
                                     Debug.LogError("No space for " + hex.charInside.name + " deleting him");
-                                    Destroy(hex.charInside);
+                                    TurnManager.Instance.AllCharacters.Remove(hex.charInside);
+                                    Enemies.Remove(hex.charInside);
+                                    Neturals.Remove(hex.charInside);
+                                    Destroy(hex.charInside.gameObject);
                                 }
 
 
