@@ -398,6 +398,11 @@ public class BattleSetter :  SingletonWithFullInspector<BattleSetter> {
             {
                 CharMainHandle guy = allCrew[i];
                 HexTileHandler hex = HexManager.Instance.GetHexByStartIndex(EnemiesCharacters.Count + i, false);
+                // With no start hex left, the player is not cloned.
+                if (hex == null)
+                {
+                    continue;
+                }
                 CharMainHandle clone = CharacterManager.Instance.GetCloneOfPlayer(guy);
                 clone.TeleportToHex(hex);
                 TurnManager.Instance.AllCharacters.Add(clone);
