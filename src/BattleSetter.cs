@@ -266,6 +266,8 @@ public class BattleSetter :  SingletonWithFullInspector<BattleSetter> {
         Neturals.Clear();
         List<int> guysToTalk = EncounterManager.Instance.GetTheCharactersToTalk();
         HexManager.Instance.EnemyPositions.ShuffleFirstX(17);
+        // Commands and speakers name an enemy by its name's place; a skipped name spawns no one.
+        var spawnedByName = new Dictionary<int, CharMainHandle>();
 
         for (int i = 0; i < EnemiesCharacters.Count; i++)
         {
@@ -379,6 +381,7 @@ public class BattleSetter :  SingletonWithFullInspector<BattleSetter> {
             guy.TeleportToHex(hex);
             TurnManager.Instance.AllCharacters.Add(guy);
             Enemies.Add(guy);
+            spawnedByName[i] = guy;
             // NPCs count as enemies here as well; they leave the turn order further down.
             if (guy.Stats.IsNPC)
             {
@@ -420,11 +423,11 @@ public class BattleSetter :  SingletonWithFullInspector<BattleSetter> {
 
         if (SpecialPosList !=null) { 
             foreach (var guy in SpecialPosList) { 
-            if (guy.First>=Enemies.Count){
+            CharMainHandle monster;
+            if (!spawnedByName.TryGetValue(guy.First, out monster) || !Enemies.Contains(monster)){
                 Debug.LogError("SpecialPosList index was out of bound for " + string.Join(" ", guy.Second));
                     continue;
             }
-            var monster = Enemies[guy.First];
             var cmd = guy.Second;
             bool ifNetural = false;
             foreach (var specialStuff in cmd)
@@ -481,12 +484,12 @@ public class BattleSetter :  SingletonWithFullInspector<BattleSetter> {
 
             foreach (int guy in guysToTalk)
             {
-                if (guy >= Enemies.Count)
+                CharMainHandle guysSpeaking;
+                if (!spawnedByName.TryGetValue(guy, out guysSpeaking) || !Enemies.Contains(guysSpeaking))
                 {
                     Debug.LogWarning("We needed to have a speaker here but they are no where to be found.");
                     continue;
                 }
-                var guysSpeaking = Enemies[guy];
                 HexTileHandler targetHex=guysSpeaking.CurrentHex;
                 do{
                     targetHex = HexManager.Instance.HexList[HexManager.Instance.EnemyTalkingPositions[indexOfTalkingPositions++]];
