@@ -237,7 +237,9 @@ public class CharMainHandle : MonoBehaviour
 
 		if(SaveData._currentHealth == 0) {
 			Singleton<TurnManager>.Instance.AllCharacters.Remove(this);
-			CurrentHex.charInside = null;
+			if(CurrentHex.charInside == this) {
+				CurrentHex.charInside = null;
+			}
 			if(!PartyManager.IsItHero (this)) {
 				Destroy (gameObject);
 			}
@@ -254,7 +256,9 @@ public class CharMainHandle : MonoBehaviour
                 ConditionAdded(cond);
             }
         }
-		CurrentHex.charInside = this;
+		if(SaveData._currentHealth != 0) {
+			CurrentHex.charInside = this;
+		}
 	}
 
     public int GetIndex()
@@ -1605,6 +1609,8 @@ public class CharMainHandle : MonoBehaviour
 					
 					CurrentHex.charInside = this;
 					masterTarget.CurrentHex.charInside = masterTarget;
+					SaveData.CurrentHex = CurrentHex.Index;
+					masterTarget.SaveData.CurrentHex = masterTarget.CurrentHex.Index;
 					ApplyOutOfOrderEffectsToChar(masterTarget, castEffect.AfterMoveEffects);
                 }
                 else if (type == typeof(TeleportEffect))
@@ -2271,13 +2277,13 @@ public class CharMainHandle : MonoBehaviour
             }
             if (PerHexAction != null)
             {
+                var hexNow = hexList.ElementAt(currentHexIndex);
+                CurrentHex.charInside = null;
+                hexNow.charInside = this;
+                CurrentHex = hexNow;
                 // When DoActionForLastHex is false, the destination hex gets no per-hex action.
                 if (DoActionForLastHex || currentHexIndex != NumberOfHexes - 1)
                 {
-                    var hexNow = hexList.ElementAt(currentHexIndex);
-                    CurrentHex.charInside = null;
-                    hexNow.charInside = this;
-                    CurrentHex = hexNow;
                     PerHexAction(hexList.ElementAt(currentHexIndex));
                 }
             }
