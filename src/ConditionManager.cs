@@ -763,9 +763,8 @@ public class ConditionManager : Singleton<ConditionManager>
             var charCond = pl.ActiveConditons.Find(x => x.ConditionApplied.Type == ConditionType.Invulnerability);
             if (charCond != null)
             {
-                // Yields the current hex of each Invulnerability caster found on a targetable
-                // fighter.
-                yield return charCond.Caster.CurrentHex;
+                // Yields the current hex of each targetable fighter that has Invulnerability.
+                yield return pl.CurrentHex;
             }
         }
         foreach (var pl in PartyManager.AllParty)
@@ -777,7 +776,7 @@ public class ConditionManager : Singleton<ConditionManager>
             var charCond = pl.ActiveConditons.Find(x => x.ConditionApplied.Type == ConditionType.Invulnerability);
             if (charCond != null)
             {
-                yield return charCond.Caster.CurrentHex;
+                yield return pl.CurrentHex;
             }
         }
     } 
