@@ -351,7 +351,7 @@ public class Power
         {
             var BasePower = p as HealEffect;
 
-            generatedToolTip += string.Format("造成 {0} 点伤害", BasePower.Amonth);
+            generatedToolTip += string.Format("治疗 {0} 点HP", BasePower.Amonth);
         }
         else if (p is ApplyEffect)
         {
