@@ -426,4 +426,58 @@ public class BattleTests : RunTest
         Assert.Contains("CurrenPlayer Fighter", log);
         WaitForSave();
     }
+
+    // Powers the data holds none of yet, and a battle saved after a swap and a death.
+
+    [Fact]
+    public void AnAfterBurnerMoveAHealsTooltipAndAnInvulnerableOutlawGoAsTheySay()
+    {
+        Fight();
+        // A heal with no tooltip row tells what it does.
+        var mend = Fighter.Stats.MiscPowers[0];
+        mend.Name = "First Aid";
+        mend.ResetGeneratedTooltip();
+        Run("hover Utility1");
+        Assert.StartsWith("[b]First Aid[/b]\n对盟友治疗 5 点HP;", Singleton<MyToolTip>.Instance.Label.text);
+
+        // An AfterBurner leap that leaves out the last tile still ends on it.
+        Fighter.Stats.MovePowers[0].Effects = new EffectBase[] { new AfterBurnerEffect { UseTheEffectForLastHex = false } };
+        Run("click Move1");
+        var to = Marked(HexState.Targatable).First(x => Fighter.CurrentHex.PathToGivenHexInHexes(x).Count() == 3);
+        On(to);
+        Until(() => TurnManager.CurrentPhase == TurnManager.TurnPhases.Utility);
+        Assert.Equal(to, Fighter.CurrentHex);
+        Assert.Equal(Fighter, to.charInside);
+
+        // An outlaw made invulnerable by the other cannot be struck; the other can.
+        var near = Fighter.CurrentHex.Neighbours.Where(x => !HexTileHandler.IsNullOrDisabled(x)).ToArray();
+        Place(Outlaws[0], near[0]);
+        Place(Outlaws[1], near[1]);
+        ConditionManager.ApplyCondition(Outlaws[0], ConditionType.Invulnerability, Outlaws[1]);
+        Run("click Skip", "wait 1", "click Attack1");
+        Assert.Equal(new[] { near[1] }, Marked(HexState.Targatable));
+        WaitForSave();
+    }
+
+    [Fact]
+    public void ABattleSavedAfterASwapAndADeathGoesOnWithTheHeroWhereHeStood()
+    {
+        Fight();
+        // The fighter trades places with the cleric, who then falls on the fighter's tile.
+        var start = Cleric.CurrentHex;
+        Place(Fighter, start.Neighbours.First(x => !HexTileHandler.IsNullOrDisabled(x) && x.charInside == null));
+        var fell = Fighter.CurrentHex.Index;
+        Run("click Move2");
+        On(start);
+        Cleric.TakeDamage(Cleric.CurrentHealth);
+        Run("wait 1", "click Skip");
+        WaitForSave();
+        Restart();
+        Run("scene 01MainMenu", "click Continue", "wait 6");
+
+        Assert.Equal(start.Index, Fighter.CurrentHex.Index);
+        Assert.Equal(Fighter, Fighter.CurrentHex.charInside);
+        Assert.Null(HexManager.Instance.HexList[fell].charInside);
+        WaitForSave();
+    }
 }
