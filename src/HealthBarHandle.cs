@@ -22,7 +22,7 @@ public class HealthBarHandle : MonoBehaviour {
 
 	TweenAlpha tweener;
 
-	bool CurrentlyShowing = false;
+	bool CurrentlyShowing = true;
 
 	//if true , then not show anything
 	bool hidden;
@@ -101,14 +101,14 @@ public class HealthBarHandle : MonoBehaviour {
 		{
 			hidden = isHidden;
 
-			if(!isHidden)
+			if(!isHidden && CurrentlyShowing)
 				tweener.PlayForward();
 			else
 				GetComponent<TweenAlpha>().PlayReverse();
 			
 			foreach(var x in GetComponentsInChildren<BoxCollider2D>())
 			{
-				x.enabled = !isHidden;
+				x.enabled = !isHidden && CurrentlyShowing;
 			}
 		}
 		catch(Exception e)
