@@ -2396,6 +2396,11 @@ public class CharMainHandle : MonoBehaviour
     public Texture GetFacebookPicture()
     {
         Camera captureCamera = Singleton<CameraHandles>.Instance.ProfileCaptureCamera;
+        Transform neck = transform.GetChild(0).Find("Gravity/Pelvis/Torso/Neck");
+        if (neck == null)
+        {
+            return null;
+        }
         // The portrait is always taken from the default facing, with enemies flipped. The previous
         // facing is restored afterwards.
         bool wasReversed = SaveData.ReverseDirection;
@@ -2403,11 +2408,6 @@ public class CharMainHandle : MonoBehaviour
         if (SaveData.CharSide == CharacterSide.Enemy)
         {
             FlipDirection();
-        }
-        Transform neck = transform.GetChild(0).Find("Gravity/Pelvis/Torso/Neck");
-        if (neck == null)
-        {
-            return null;
         }
         EyeLidCloser eyeLids = neck.GetComponentInChildren<EyeLidCloser>();
         if (eyeLids != null)
