@@ -542,7 +542,7 @@ public class ConditionManager : Singleton<ConditionManager>
         }
 
         int r = 0;
-        if (!armorPiercing && !TraitManager.IgnoreConditionCheck(TurnManager.CurrentPlayer, ConditionType.Protection))
+        if (!armorPiercing && !TraitManager.IgnoreConditionCheck(TurnManager.CurrentPlayer, ConditionType.Protection) && GetTotalModifier(chr, ConditionType.Protection) != 0)
         {
             r -= GetTotalModifier(chr, ConditionType.Protection);
             conditiontext = "防护";
@@ -553,7 +553,7 @@ public class ConditionManager : Singleton<ConditionManager>
         // applies.
         damageTaken = damageTaken * (100 + r) / 100;
         damageTaken += GetTotalModifier(chr, ConditionType.Vulnerable);
-        if (!armorPiercing && !TraitManager.IgnoreConditionCheck(TurnManager.CurrentPlayer, ConditionType.Reduction))
+        if (!armorPiercing && !TraitManager.IgnoreConditionCheck(TurnManager.CurrentPlayer, ConditionType.Reduction) && GetTotalModifier(chr, ConditionType.Reduction) != 0)
         {
             damageTaken -= GetTotalModifier(chr, ConditionType.Reduction);
             conditiontext = "伤害减免";
