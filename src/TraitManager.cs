@@ -1111,7 +1111,7 @@ public class TraitManager : SingletonWithFullInspector<TraitManager>
                     int duration = CheckAndGetDuration(x as ConditionDurationBase, ConditionToIncrease);
                     if (duration != 0)
                     {
-                        PlayEffectOnChar(caster, u);
+                        PlayEffectOnChar(target, u);
                         extraDuration += duration; 
                     }
                 }
@@ -1373,10 +1373,10 @@ public class TraitManager : SingletonWithFullInspector<TraitManager>
             yield break;
 
         // Effects are spaced by TimeBetweenFX. At time 10 with an expired NextFxTime, the first
-        // effect plays at once and sets NextFxTime to 11. Any effect started before 11 waits until
-        // about 11.
+        // effect plays at once and sets NextFxTime to 11; a second started then waits until 11 and
+        // sets it to 12, a third waits until 12.
         float delay = NextFxTime - Time.time;
-        NextFxTime = Time.time + TimeBetweenFX;
+        NextFxTime = Mathf.Max(NextFxTime, Time.time) + TimeBetweenFX;
 
         yield return new WaitForSeconds(delay);
 
