@@ -826,6 +826,8 @@ public class HexTileHandler : MonoBehaviour
 
                 if (current.charInside == null)
                     current = current.Neighbours[direction];
+                else
+                    break;
             }
         }        
     }
