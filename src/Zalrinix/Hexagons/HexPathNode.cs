@@ -11,7 +11,7 @@ namespace Zalrinix.Hexagons
 		public abstract HexCoord Location { get; }
 		/// <summary>The calculated cost to enter this node's tile</summary>
 		public abstract int PathCost { get; }
-		/// <summary>The direction to this node from its ancestor</summary>
+		/// <summary>The direction from this node back to its ancestor</summary>
 		public abstract int FromDirection { get; }
 		/// <summary>The HexCoord of this node's ancestor</summary>
 		public HexCoord Ancestor { get { return Location.Neighbor(FromDirection); } }
