@@ -542,7 +542,7 @@ public class ConditionManager : Singleton<ConditionManager>
         }
 
         int r = 0;
-        if (!armorPiercing && !TraitManager.IgnoreConditionCheck(TurnManager.CurrentPlayer, ConditionType.Protection))
+        if (!armorPiercing && !TraitManager.IgnoreConditionCheck(TurnManager.CurrentPlayer, ConditionType.Protection) && GetTotalModifier(chr, ConditionType.Protection) != 0)
         {
             r -= GetTotalModifier(chr, ConditionType.Protection);
             conditiontext = "防护";
@@ -553,7 +553,7 @@ public class ConditionManager : Singleton<ConditionManager>
         // applies.
         damageTaken = damageTaken * (100 + r) / 100;
         damageTaken += GetTotalModifier(chr, ConditionType.Vulnerable);
-        if (!armorPiercing && !TraitManager.IgnoreConditionCheck(TurnManager.CurrentPlayer, ConditionType.Reduction))
+        if (!armorPiercing && !TraitManager.IgnoreConditionCheck(TurnManager.CurrentPlayer, ConditionType.Reduction) && GetTotalModifier(chr, ConditionType.Reduction) != 0)
         {
             damageTaken -= GetTotalModifier(chr, ConditionType.Reduction);
             conditiontext = "伤害减免";
@@ -763,9 +763,8 @@ public class ConditionManager : Singleton<ConditionManager>
             var charCond = pl.ActiveConditons.Find(x => x.ConditionApplied.Type == ConditionType.Invulnerability);
             if (charCond != null)
             {
-                // Yields the current hex of each Invulnerability caster found on a targetable
-                // fighter.
-                yield return charCond.Caster.CurrentHex;
+                // Yields the current hex of each targetable fighter that has Invulnerability.
+                yield return pl.CurrentHex;
             }
         }
         foreach (var pl in PartyManager.AllParty)
@@ -777,7 +776,7 @@ public class ConditionManager : Singleton<ConditionManager>
             var charCond = pl.ActiveConditons.Find(x => x.ConditionApplied.Type == ConditionType.Invulnerability);
             if (charCond != null)
             {
-                yield return charCond.Caster.CurrentHex;
+                yield return pl.CurrentHex;
             }
         }
     } 
