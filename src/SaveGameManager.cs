@@ -6,7 +6,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.IO;
-using System.Threading;
 
 using SardonicMe.Perlib;
 
@@ -380,8 +379,7 @@ public class SaveGameManager : Singleton<SaveGameManager>
         yield return new WaitForSeconds(.5f);
         saving = false;
         SaveTime();         //we want to save time very often - do it when we save the game in case someone had a crash
-        Thread saveThread = new Thread(ForceSave);
-        saveThread.Start();
+        ForceSave();
     }
 
     void OnApplicationQuit()

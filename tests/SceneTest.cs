@@ -71,9 +71,8 @@ public abstract class SceneTest : IDisposable
     }
 
     /// <summary>
-    /// SaveGameManager.Save writes the run from a background thread half a second later: runs the
-    /// frames, then waits until Save1.savj holds what the store holds. A test that saves waits before
-    /// it ends, or the thread may write while the folder is deleted.
+    /// SaveGameManager.Save writes the run half a second later: runs the frames, then waits until
+    /// Save1.savj holds what the store holds. A test that saves waits before it ends.
     /// </summary>
     protected void WaitForSave()
     {
