@@ -679,6 +679,7 @@ public class SaveGameManager : Singleton<SaveGameManager>
         if (EncounterVariables.ContainsKey(key))
         {
             EncounterVariables.Remove(key);
+            SaveEncounterLocalDict();
         }
         else
         {
