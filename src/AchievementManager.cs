@@ -741,7 +741,7 @@ public class AchievementManager : SingletonWithFullInspector<AchievementManager>
                 persona.GiveReward(chrToCheck);//得到Achievement
                 if (achPerChar == null)
                 {
-                    SaveGameManager.Data.PersonaUsedPerChar[chrIndex] = new List<string>(1);
+                    achPerChar = SaveGameManager.Data.PersonaUsedPerChar[chrIndex] = new List<string>(1);
                 }
                 // The id is recorded even when GiveReward found no matching persona and gave
                 // nothing. The achievement is then not offered again to this slot.
@@ -1298,6 +1298,8 @@ public class AchievementManager : SingletonWithFullInspector<AchievementManager>
 
         public override bool CheckTrigger(CharMainHandle chrToCheck)
         {
+            if (chrToCheck == null)
+                return false;
             // Passes when having the persona matches CheckToHavePersona, so false means the hero
             // must lack it.
             return chrToCheck.CharacterUpgrades.Any(x => x.Name == PersonaName) == CheckToHavePersona;

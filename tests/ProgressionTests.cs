@@ -21,6 +21,14 @@ public class ProgressionTests : RunTest
     [Fact]
     public void CountersReachAchievementsWhosePersonasGoToTheHeroesWithTheirBoxesAndTheCountsAreKept()
     {
+        // A battle won in an earlier run: the first landing's global check reaches both Steam
+        // achievements at once. An added achievement asks a hero for a persona; that check has none.
+        NewRun();
+        SaveGameManager.SetEncounterVariable("Ac|GlbBattleWon", true);
+        var achievements = SingletonWithFullInspector<AchievementManager>.Instance;
+        achievements.Achivements = achievements.Achivements.Concat(new[] { new AchievementManager.Achivement {
+            Triggers = new AchievementManager.AchivementTriggerBase[] { new AchievementManager.PersonaCheck { PersonaName = "Scavenger" } },
+            Rewards = new AchievementManager.AchivementReward[] { new AchievementManager.SteamAchievement { Name = "Devout" } } } }).ToArray();
         // Twenty fragments found: each hero has the persona for three days.
         Land("Sunken Temple");
         Choose("Pray at the altar");
@@ -28,8 +36,8 @@ public class ProgressionTests : RunTest
         Assert.Contains("RewardBox(Clone): \"Fighter gained Scavenger\\n\\nFinds fragments where others see sand. Lasts a few days.\" [Unlock]", shown);
         Assert.Contains("RewardBox(Clone): \"Cleric gained Scavenger", shown);
         Assert.Contains(Party.Player1.SaveData.PersonaEndDates, x => x.First == "Scavenger");
-        // A first landing over all runs is a Steam achievement.
-        Assert.Contains("Landfall", SaveGameManager.Data.PersonaUsedPerChar[4]);
+        // A first landing over all runs is a Steam achievement, and so is a first won battle.
+        Assert.Equal(new[] { "Landfall", "Victor" }, SaveGameManager.Data.PersonaUsedPerChar[4]);
         Assert.DoesNotContain("Wayfarer", shown);
         Choose("Set sail");
         // Out at sea, the days pass at full speed: the persona leaves when its three are over.
