@@ -69,6 +69,7 @@ public class TutorialHandle : Singleton<TutorialHandle>
                         TutorialTooltipHandle foodUsage = Pref.Spawn();
                         foodUsage.transform.SetParent(RootofUI, false);
                         foodUsage.UseFoodTutorial();
+                        MapCharacterHeadHandle.FoodUsed -= MapCharacterHeadHandle_FoodUsed;
                         MapCharacterHeadHandle.FoodUsed += MapCharacterHeadHandle_FoodUsed;
                         break;
                     }
