@@ -275,9 +275,7 @@ public class MapGenerator : SingletonWithFullInspector<MapGenerator> {
 
 	private void SaveMapDataWithTime() {
 		if(MapRoot.activeSelf) { // we are in the map
-			// This saves __lastTime, which is the value of the last MapTime read while the map was
-			// open.
-			SaveGameManager.SetMapTime(__lastTime);
+			SaveGameManager.SetMapTime(MapTime);
 			SaveGameManager.SaveMap();
 			// What the party ate, found or burnt at sea is saved with the map.
 			SaveGameManager.SaveResources();
