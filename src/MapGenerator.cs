@@ -814,6 +814,7 @@ public class MapGenerator : SingletonWithFullInspector<MapGenerator> {
 		Encounter_Holder darkPitFinal = EncounterDatabase.EncounterData[EncounterCategory.TheLastStand].Where(x => EncounterManager.CheckRequirements(x.Requirements, false)).FirstOrDefault();
 		if(darkPitFinal == null) {
 			Debug.LogError("Final Stand not found!");
+			return;
 		}
 		Citidel.SetQuest(darkPitFinal);
 		SaveGameManager.SaveQuests();
