@@ -26,8 +26,9 @@ public class HistoryHandle : Singleton<HistoryHandle>
 		if ( partHist.Length > 3000 )
 		{
 			// Only the shown copy is cut, from the last newline at or before length minus 2500;
-			// e.g. 4000 chars searches back from index 1500.
-			partHist = partHist.Substring( partHist.LastIndexOf( "\n", partHist.Length - 2500 ) );
+			// e.g. 4000 chars searches back from index 1500. Without one there, it is cut at that index.
+			int cut = partHist.LastIndexOf( "\n", partHist.Length - 2500 );
+			partHist = partHist.Substring( cut < 0 ? partHist.Length - 2500 : cut );
 		}
 
 		AllHistory.text = partHist;
@@ -60,7 +61,8 @@ public class HistoryHandle : Singleton<HistoryHandle>
 		string hist = FullHistory;
 		if ( hist.Length > 3000 )
 		{
-			hist = hist.Substring( hist.LastIndexOf( "\n", hist.Length - 2500 ) );
+			int cut = hist.LastIndexOf( "\n", hist.Length - 2500 );
+			hist = hist.Substring( cut < 0 ? hist.Length - 2500 : cut );
 		}
 
 		partHist = hist;
