@@ -461,6 +461,12 @@ public class EncounterDatabase : SingletonWithFullInspector<EncounterDatabase>
 			return;
 		}
 		XmlElement root = doc["opml"];
+		// A well-formed file that lacks the opml root, its head or its body is skipped the same way.
+		if (root == null || root["head"] == null || root["body"] == null)
+		{
+			Debug.LogError("There was a problem loading file " + CurrentFileName + " type is " + SFiletype + " it has no opml, head or body element");
+			return;
+		}
 		XmlElement head = root["head"];
 		XmlElement author = head["author"];
 		string authorStr = null;
