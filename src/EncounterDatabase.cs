@@ -1040,7 +1040,7 @@ public class EncounterDatabase : SingletonWithFullInspector<EncounterDatabase>
 						CPEnc.RaceRewardList.Add(race);
 					}
 
-					var deltaStr = repTokens[2];
+					var deltaStr = repTokens.Length > 2 ? repTokens[2] : string.Empty;
 					if (deltaStr.Equals("s", StringComparison.OrdinalIgnoreCase) == false
 						&& deltaStr.Equals("m", StringComparison.OrdinalIgnoreCase) == false
 						&& deltaStr.Equals("l", StringComparison.OrdinalIgnoreCase) == false)
