@@ -1223,7 +1223,9 @@ public class EncounterDatabase : SingletonWithFullInspector<EncounterDatabase>
     public void CheckEncounter(Encounter_Holder enc, ref List<string> ErrorList)
     {
         CPEnc = enc;
-        CheckRequirementsForError(enc.Requirements, ref ErrorList);
+        // An encounter ParseOmpl skipped for its category has no Requirements.
+        if (enc.Requirements != null)
+            CheckRequirementsForError(enc.Requirements, ref ErrorList);
 
         var gotos = enc.GetAllSubDialogs().Where(x => x.MainText.StartsWith("{GotoTag_", true));
         foreach (var item in gotos)
@@ -1628,6 +1630,11 @@ public class EncounterDatabase : SingletonWithFullInspector<EncounterDatabase>
 				// Idol"; 12 is the length of "QuestToShip:".
 				string data = Reward.Substring(12);
 				int indx = data.IndexOf(':');
+				if (indx == -1)
+				{
+					ErrorList.Add("Reward has problem " + Reward);
+					continue;
+				}
 				var shipStr = data.Substring(0, indx);
 				shipStr = shipStr.Replace("Guild_Ship_", string.Empty).Replace("_Ship", string.Empty);
 				if (Enum<ShipPrefType>.CheckIfExists(shipStr, false) == false)
@@ -1645,6 +1652,11 @@ public class EncounterDatabase : SingletonWithFullInspector<EncounterDatabase>
 				// "QuestbyShip_Elf_Lost Idol" gives ship "Elf" and quest "Lost Idol".
 				string data = Reward.Substring(12);
 				int indx = data.IndexOf('_');
+				if (indx == -1)
+				{
+					ErrorList.Add("Reward has problem " + Reward);
+					continue;
+				}
 				var className = data.Substring(0, indx);
 				className = className.Replace("Guild_Ship_", string.Empty).Replace("_Ship", string.Empty);
 				if (Enum<ShipPrefType>.CheckIfExists(className, false) == false)
@@ -1903,7 +1915,7 @@ public class EncounterDatabase : SingletonWithFullInspector<EncounterDatabase>
 				var tempS = controlReq.Substring(6);
 				var indx = tempS.IndexOf('_');
 				int count = 0;
-				if (Int32.TryParse(tempS.Substring(0, indx), out count) == false)
+				if (indx == -1 || Int32.TryParse(tempS.Substring(0, indx), out count) == false)
 				{
 					ErrorList.Add(controlReq + " doesnt have an integer to count!!");
 				}
@@ -1914,7 +1926,7 @@ public class EncounterDatabase : SingletonWithFullInspector<EncounterDatabase>
                 var indx = tempS.IndexOf('_');
                 int count = 0;
 
-                if (Int32.TryParse(tempS.Substring(0, indx), out count) == false)
+                if (indx == -1 || Int32.TryParse(tempS.Substring(0, indx), out count) == false)
                 {
                     ErrorList.Add(controlReq + " doesnt have an integer to count!!");
                 }
@@ -1953,7 +1965,7 @@ public class EncounterDatabase : SingletonWithFullInspector<EncounterDatabase>
 					ErrorList.Add(controlReq + " doesnt have a valid Race");
 				}
 
-				string tValue = tokens[2];
+				string tValue = tokens.Length > 2 ? tokens[2] : string.Empty;
 				if (tValue != ">=" && tValue != "<=" && tValue != ">" && tValue != "<" && tValue != "=")
 				{
 					ErrorList.Add(controlReq + " has wrong control type");

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using UnityEngine;
@@ -37,6 +38,40 @@ public class EncounterTests : RunTest
         Assert.Contains("Old Workshop", EncounterDatabase.UnlockData[EncounterCategory.Encounter].Select(x => x.EncounterName));
         Land("Lighthouse Keeper");
         Assert.Contains("Author/Label: \"by Tester\"", Shown());
+        WaitForSave();
+    }
+
+    [Fact]
+    public void UserStoriesThatAreNoStoryFilesOrHoldFaultyEntriesAreLeftOutAndTheGamesOwnStillLoad()
+    {
+        Run("scene 04Game");
+        var stories = Directory.GetDirectories(Path.Combine(Folder, "Documents")).Single();
+        const string sail = "<outline text=\"Set sail\" ChoiceType=\"Sail\"/>";
+        var files = new Dictionary<string, string>
+        {
+            // Well-formed, but without the opml root or without its head.
+            { "Notes", "<notes><note>Buy rope</note></notes>" },
+            { "Headless", Story("Headless Cove", sail).Replace("<head><title>Story Builder</title><author>Tester</author></head>", "") },
+            // A reputation reward without its size: the reading logs it.
+            { "Friendly", Story("Friendly Cove", sail).Replace("Setting=", "Reward=\"Reputation_Elf\" Setting=") },
+            // Entries the check reports, so that their file stays out of the game.
+            { "Counting", Story("Counting Cove", sail).Replace("Category=", "Requirement=\"count_3\" Category=") },
+            { "Gulls", Story("Gull Cove", sail).Replace("Category=", "Requirement=\"atleast_2\" Category=") },
+            { "Elves", Story("Elf Cove", sail).Replace("Category=", "Requirement=\"rep_Elf\" Category=") },
+            { "Shipless", Story("Shipless Cove", sail).Replace("Setting=", "Reward=\"QuestbyShip_Elf&#xA;QuestToShip:Elf\" Setting=") },
+            // An encounter with no category beside a sound one.
+            { "Uncharted", Story("Charted Cove", sail).Replace("</body>", "<outline text=\"Uncharted Cove\"><outline text=\"Fog.\" Setting=\"Shore\">" + sail + "</outline></outline></body>") },
+        };
+        foreach (var file in files)
+            File.WriteAllText(Path.Combine(stories, file.Key + ".xml"), file.Value);
+        WaitForSave();
+        Restart();
+        Run("scene 04Game");
+
+        var names = EncounterDatabase.AllEncounters.Select(x => x.EncounterName).ToList();
+        Assert.Contains("Through the Portal", names);
+        Assert.Contains("Old Workshop", EncounterDatabase.UnlockData[EncounterCategory.Encounter].Select(x => x.EncounterName));
+        Assert.DoesNotContain(names, x => x.EndsWith("Cove") && x != "Friendly Cove");
         WaitForSave();
     }
 
