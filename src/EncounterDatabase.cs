@@ -290,7 +290,7 @@ public class EncounterDatabase : SingletonWithFullInspector<EncounterDatabase>
 
 		EncounterConnectionsForRep = null;
 
-		// Packs the player switched off are pulled from EncounterData. Enabled authored packs that
+		// Packs the player switched off are pulled from the game lists. Enabled authored packs that
 		// lack the DontAddToGame marker are validated, and the whole pack is pulled on any error.
 		// The built-in tutorial pack has a null Author and is not validated here.
 		foreach (var Pack in FileSystem.Values)
@@ -310,7 +310,7 @@ public class EncounterDatabase : SingletonWithFullInspector<EncounterDatabase>
 				if (ErrorList.Count != 0)
 				{
 					Debug.LogError(Pack.FileName + " has error not adding it to the game");
-					// Only EncounterData changes. The pack stays in FileSystem, so it can still be
+					// Only the game lists change. The pack stays in FileSystem, so it can still be
 					// edited and exported.
 					RemoveEncounterPackFromGame(Pack);
 				}
@@ -320,22 +320,36 @@ public class EncounterDatabase : SingletonWithFullInspector<EncounterDatabase>
 
     public void RemoveEncounterPackFromGame(EncounterPack Pack)
     {
+        // ParseOmpl puts the encounters of a file named "...Unlock..." in UnlockData.
+        var data = Pack.FileName.Contains("Unlock") ? UnlockData : EncounterData;
         foreach (var item in Pack.Encounters)
         {
-            // List.Remove returns false for an encounter that is not present. The category key
-            // itself must exist.
-            EncounterData[item.Encounter_Type].Remove(item);
+            // List.Remove returns false for an encounter that is not present. A category that
+            // never received an encounter has no key.
+            if (data.ContainsKey(item.Encounter_Type))
+                data[item.Encounter_Type].Remove(item);
         }
     }
 
     public void AddEncounterPackToGame(EncounterPack Pack)
     {
+        // As in ParseOmpl, a DontAddToGame file and the encounters skipped for their category or
+        // for having no dialog stay out of the game.
+        if (Pack.DontAddSelected)
+            return;
+        var data = Pack.FileName.Contains("Unlock") ? UnlockData : EncounterData;
         foreach (var item in Pack.Encounters)
         {
-            // The Contains guard keeps re-enabling a pack from adding its encounters twice.
-            if (EncounterData[item.Encounter_Type].Contains(item) == false)
+            if (item.Dialogs == null || item.Dialogs.Length == 0)
+                continue;
+            if (data.ContainsKey(item.Encounter_Type) == false)
             {
-                EncounterData[item.Encounter_Type].Add(item);
+                data[item.Encounter_Type] = new List<Encounter_Holder>();
+            }
+            // The Contains guard keeps re-enabling a pack from adding its encounters twice.
+            if (data[item.Encounter_Type].Contains(item) == false)
+            {
+                data[item.Encounter_Type].Add(item);
             }
         }
     }

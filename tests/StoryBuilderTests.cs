@@ -200,6 +200,35 @@ public class StoryBuilderTests : SceneTest
         Assert.True(InGame("Stormy Cove"));
     }
 
+    /// <summary>Files whose encounters ParseOmpl keeps out of the game lists, or puts in UnlockData.</summary>
+    void StartWithOddFiles()
+    {
+        Run("scene Story Builder");
+        File.WriteAllText(Path.Combine(Stories, "UnlockTales.xml"), Tales);
+        File.WriteAllText(Path.Combine(Stories, "Drafts.xml"), Tales.Replace("</head>", "<DontAddToGame/></head>").Replace("Cove", "Draft"));
+        // An encounter with no category, one with no dialog, then a sound one.
+        File.WriteAllText(Path.Combine(Stories, "Odd.opml"), Tales.Replace("Calm Cove\" Category=\"Encounter\"", "Lost Cove\"")
+            .Replace("<body>", "<body><outline text=\"Empty Cove\" Category=\"Boat\"/>"));
+        Restart();
+        Run("scene Story Builder");
+    }
+
+    [Fact]
+    public void PacksLeaveAndJoinTheGameOnlyWhereTheirFilesPutThem()
+    {
+        StartWithOddFiles();
+        var unlocks = EncounterDatabase.UnlockData[EncounterCategory.Encounter];
+        Assert.Contains(unlocks, x => x.EncounterName == "Calm Cove");
+        Run("toggle UnlockTales/InGame", "toggle Drafts/InGame", "toggle Odd/InGame");
+        Assert.DoesNotContain(unlocks, x => x.EncounterName == "Calm Cove");
+
+        Run("toggle UnlockTales/InGame", "toggle Drafts/InGame", "toggle Odd/InGame");
+        Assert.Contains(unlocks, x => x.EncounterName == "Calm Cove");
+        Assert.False(InGame("Calm Cove") || InGame("Calm Draft") || InGame("Lost Cove"));
+        Assert.DoesNotContain(EncounterDatabase.AllEncounters, x => x.EncounterName == "Empty Cove");
+        Assert.DoesNotContain("error:", Output.ToString());
+    }
+
     [Fact]
     public void TestPlayRunsTheEncounterInTheGameWithoutSavesAndComesBack()
     {
