@@ -80,11 +80,14 @@ public class Encounter_Holder : RequirementHolder
             foreach (var choice in dialog.Choices)
             {
                 yield return choice;
-                foreach (var item in choice.Dialogs)
+                if (choice.Dialogs != null)
                 {
-                    foreach (var subchild in GetChildChoices(item))
+                    foreach (var item in choice.Dialogs)
                     {
-                        yield return subchild;
+                        foreach (var subchild in GetChildChoices(item))
+                        {
+                            yield return subchild;
+                        }
                     }
                 }
             }
@@ -93,14 +96,17 @@ public class Encounter_Holder : RequirementHolder
 
     /// <summary>
     /// Each dialog is checked before its choices' dialogs. Stops at the first failure and returns
-    /// true only if every dialog passes.
+    /// true only if every dialog passes. A null Dialogs or Choices holds nothing to check.
     /// </summary>
     public bool TrueForAllDialogs(Func<Dialog_Holder, bool> check)
     {
-        foreach (var dialog in Dialogs)
+        if (Dialogs != null)
         {
-            if (!checkDialog(dialog, check))
-                return false;
+            foreach (var dialog in Dialogs)
+            {
+                if (!checkDialog(dialog, check))
+                    return false;
+            }
         }
         return true;
     }
@@ -110,20 +116,26 @@ public class Encounter_Holder : RequirementHolder
         if (!check(dialog))
             return false;
 
-        foreach (var choice in dialog.Choices)
+        if (dialog.Choices != null)
         {
-            if (!checkChoice(choice, check))
-                return false;    
+            foreach (var choice in dialog.Choices)
+            {
+                if (!checkChoice(choice, check))
+                    return false;    
+            }
         }
         return true;
     }
 
     bool checkChoice(Choice_Holder choice, Func<Dialog_Holder, bool> check)
     {
-        foreach (var dialog in choice.Dialogs)
-        { 
-            if (!checkDialog(dialog, check))
-                return false;
+        if (choice.Dialogs != null)
+        {
+            foreach (var dialog in choice.Dialogs)
+            { 
+                if (!checkDialog(dialog, check))
+                    return false;
+            }
         }
         return true;
     }
@@ -144,8 +156,11 @@ public class Encounter_Holder : RequirementHolder
                 root.Add(new XAttribute("Requirement", string.Join(" ", Requirements)));
         }
 
-        foreach (var dialog in Dialogs)
-            root.Add(dialog.GetXML(1));
+        if (Dialogs != null)
+        {
+            foreach (var dialog in Dialogs)
+                root.Add(dialog.GetXML(1));
+        }
 
         return root;
     }
