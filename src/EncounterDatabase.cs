@@ -2160,8 +2160,10 @@ public class EncounterDatabase : SingletonWithFullInspector<EncounterDatabase>
 		}
 		else
 		{
+			// The file was read from either form; ExportToUserStories writes the .xml one.
 			string path = GetUserStoriesPath();
 			System.IO.File.Delete(path + "/" + fileName + ".xml");
+			System.IO.File.Delete(path + "/" + fileName + ".opml");
 		}
 
 		string trashPath = Application.temporaryCachePath + "/Overfall Trash";

@@ -230,6 +230,15 @@ public class StoryBuilderTests : SceneTest
     }
 
     [Fact]
+    public void ADeletedOpmlStoryWithAnEncounterWithoutCategoryLeavesTheFolder()
+    {
+        StartWithOddFiles();
+        Run("click Odd/Delete", "click Yes");
+        Assert.Empty(Directory.GetFiles(Stories, "Odd.*"));
+        Assert.Single(Directory.GetFiles(Path.Combine(Folder, "Temp"), "Odd.xml", SearchOption.AllDirectories));
+    }
+
+    [Fact]
     public void TestPlayRunsTheEncounterInTheGameWithoutSavesAndComesBack()
     {
         StartWithTales();
