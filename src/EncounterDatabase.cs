@@ -115,7 +115,7 @@ public class EncounterDatabase : SingletonWithFullInspector<EncounterDatabase>
 		// DeleteFile make the same choice.
 		if(SteamHandle.SteamConnected)
 		{
-			// Files are read as ASCII, matching how ExportToUserStories writes them.
+			// Files are read as UTF-8, matching how ExportToUserStories writes them.
 			for (int i = SteamRemoteStorage.GetFileCount() - 1; i >= 0; --i)
 			{
 				string fName = SteamRemoteStorage.GetFileNameAndSize(i, out fLen);
@@ -123,7 +123,7 @@ public class EncounterDatabase : SingletonWithFullInspector<EncounterDatabase>
 				{
 					byte[] UserFileContent = new byte [fLen];
 					SteamRemoteStorage.FileRead(fName, UserFileContent, fLen);
-					string fullText = System.Text.Encoding.ASCII.GetString(UserFileContent);
+					string fullText = System.Text.Encoding.UTF8.GetString(UserFileContent);
 					// CurrentFileName drops the 4-character ".xml", so "Pirates.xml" becomes
 					// "Pirates". ParseOmpl reads it for the filler and unlock rules and as the
 					// FileSystem key.
@@ -2127,8 +2127,7 @@ public class EncounterDatabase : SingletonWithFullInspector<EncounterDatabase>
 		
 		if (SteamHandle.SteamConnected)
 		{
-			// ASCII encoding writes each non-ASCII character as '?'.
-			byte[] bytes = System.Text.Encoding.ASCII.GetBytes(content);
+			byte[] bytes = System.Text.Encoding.UTF8.GetBytes(content);
 			SteamRemoteStorage.FileWrite(fileName + ".xml", bytes, bytes.Length);
 		}
 		else
