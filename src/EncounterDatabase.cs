@@ -1353,7 +1353,7 @@ public class EncounterDatabase : SingletonWithFullInspector<EncounterDatabase>
 
             if (choice.Rewards.Length != 0 && choice.type == ChoiceTypes.Sail)
             {
-                ErrorList.Add("Reward was given on set sail choice : " + choice.Rewards);
+                ErrorList.Add("Reward was given on set sail choice : " + string.Join(", ", choice.Rewards));
             }
 
             // A bracketed choice such as "[Strength] Lift it" must carry a t_ or c_ requirement;
