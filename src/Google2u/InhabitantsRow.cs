@@ -94,7 +94,7 @@ namespace Google2u
             switch(index)
             {
                 case 0:
-                    retValue = _Pack_ID.ToString();
+                    retValue = string.Join("|", _Pack_ID.ToArray());
                     break;
                 case 1:
                     retValue = _Difficulty.ToString();
@@ -139,7 +139,7 @@ namespace Google2u
             switch(colID)
             {
                 case "Pack_ID":
-                    retValue = _Pack_ID.ToString();
+                    retValue = string.Join("|", _Pack_ID.ToArray());
                     break;
                 case "难度":
                     retValue = _Difficulty.ToString();
@@ -179,7 +179,7 @@ namespace Google2u
         public override string ToString()
         {
             var retValue = string.Empty;
-            retValue += "{Pack_ID : " + _Pack_ID.ToString () + "} ";
+            retValue += "{Pack_ID : " + string.Join("|", _Pack_ID.ToArray()) + "} ";
             retValue += "{Difficulty : " + _Difficulty.ToString () + "} ";
             retValue += "{No_of_Traits : " + _No_of_Traits.ToString () + "} ";
             retValue += "{Character1 : " + _Character1.ToString () + "} ";
