@@ -115,7 +115,7 @@ public class EncounterDatabase : SingletonWithFullInspector<EncounterDatabase>
 		// DeleteFile make the same choice.
 		if(SteamHandle.SteamConnected)
 		{
-			// Files are read as ASCII, matching how ExportToUserStories writes them.
+			// Files are read as UTF-8, matching how ExportToUserStories writes them.
 			for (int i = SteamRemoteStorage.GetFileCount() - 1; i >= 0; --i)
 			{
 				string fName = SteamRemoteStorage.GetFileNameAndSize(i, out fLen);
@@ -123,7 +123,7 @@ public class EncounterDatabase : SingletonWithFullInspector<EncounterDatabase>
 				{
 					byte[] UserFileContent = new byte [fLen];
 					SteamRemoteStorage.FileRead(fName, UserFileContent, fLen);
-					string fullText = System.Text.Encoding.ASCII.GetString(UserFileContent);
+					string fullText = System.Text.Encoding.UTF8.GetString(UserFileContent);
 					// CurrentFileName drops the 4-character ".xml", so "Pirates.xml" becomes
 					// "Pirates". ParseOmpl reads it for the filler and unlock rules and as the
 					// FileSystem key.
@@ -290,7 +290,7 @@ public class EncounterDatabase : SingletonWithFullInspector<EncounterDatabase>
 
 		EncounterConnectionsForRep = null;
 
-		// Packs the player switched off are pulled from EncounterData. Enabled authored packs that
+		// Packs the player switched off are pulled from the game lists. Enabled authored packs that
 		// lack the DontAddToGame marker are validated, and the whole pack is pulled on any error.
 		// The built-in tutorial pack has a null Author and is not validated here.
 		foreach (var Pack in FileSystem.Values)
@@ -310,7 +310,7 @@ public class EncounterDatabase : SingletonWithFullInspector<EncounterDatabase>
 				if (ErrorList.Count != 0)
 				{
 					Debug.LogError(Pack.FileName + " has error not adding it to the game");
-					// Only EncounterData changes. The pack stays in FileSystem, so it can still be
+					// Only the game lists change. The pack stays in FileSystem, so it can still be
 					// edited and exported.
 					RemoveEncounterPackFromGame(Pack);
 				}
@@ -320,22 +320,36 @@ public class EncounterDatabase : SingletonWithFullInspector<EncounterDatabase>
 
     public void RemoveEncounterPackFromGame(EncounterPack Pack)
     {
+        // ParseOmpl puts the encounters of a file named "...Unlock..." in UnlockData.
+        var data = Pack.FileName.Contains("Unlock") ? UnlockData : EncounterData;
         foreach (var item in Pack.Encounters)
         {
-            // List.Remove returns false for an encounter that is not present. The category key
-            // itself must exist.
-            EncounterData[item.Encounter_Type].Remove(item);
+            // List.Remove returns false for an encounter that is not present. A category that
+            // never received an encounter has no key.
+            if (data.ContainsKey(item.Encounter_Type))
+                data[item.Encounter_Type].Remove(item);
         }
     }
 
     public void AddEncounterPackToGame(EncounterPack Pack)
     {
+        // As in ParseOmpl, a DontAddToGame file and the encounters skipped for their category or
+        // for having no dialog stay out of the game.
+        if (Pack.DontAddSelected)
+            return;
+        var data = Pack.FileName.Contains("Unlock") ? UnlockData : EncounterData;
         foreach (var item in Pack.Encounters)
         {
-            // The Contains guard keeps re-enabling a pack from adding its encounters twice.
-            if (EncounterData[item.Encounter_Type].Contains(item) == false)
+            if (item.Dialogs == null || item.Dialogs.Length == 0)
+                continue;
+            if (data.ContainsKey(item.Encounter_Type) == false)
             {
-                EncounterData[item.Encounter_Type].Add(item);
+                data[item.Encounter_Type] = new List<Encounter_Holder>();
+            }
+            // The Contains guard keeps re-enabling a pack from adding its encounters twice.
+            if (data[item.Encounter_Type].Contains(item) == false)
+            {
+                data[item.Encounter_Type].Add(item);
             }
         }
     }
@@ -461,6 +475,12 @@ public class EncounterDatabase : SingletonWithFullInspector<EncounterDatabase>
 			return;
 		}
 		XmlElement root = doc["opml"];
+		// A well-formed file that lacks the opml root, its head or its body is skipped the same way.
+		if (root == null || root["head"] == null || root["body"] == null)
+		{
+			Debug.LogError("There was a problem loading file " + CurrentFileName + " type is " + SFiletype + " it has no opml, head or body element");
+			return;
+		}
 		XmlElement head = root["head"];
 		XmlElement author = head["author"];
 		string authorStr = null;
@@ -1034,7 +1054,7 @@ public class EncounterDatabase : SingletonWithFullInspector<EncounterDatabase>
 						CPEnc.RaceRewardList.Add(race);
 					}
 
-					var deltaStr = repTokens[2];
+					var deltaStr = repTokens.Length > 2 ? repTokens[2] : string.Empty;
 					if (deltaStr.Equals("s", StringComparison.OrdinalIgnoreCase) == false
 						&& deltaStr.Equals("m", StringComparison.OrdinalIgnoreCase) == false
 						&& deltaStr.Equals("l", StringComparison.OrdinalIgnoreCase) == false)
@@ -1217,7 +1237,9 @@ public class EncounterDatabase : SingletonWithFullInspector<EncounterDatabase>
     public void CheckEncounter(Encounter_Holder enc, ref List<string> ErrorList)
     {
         CPEnc = enc;
-        CheckRequirementsForError(enc.Requirements, ref ErrorList);
+        // An encounter ParseOmpl skipped for its category has no Requirements.
+        if (enc.Requirements != null)
+            CheckRequirementsForError(enc.Requirements, ref ErrorList);
 
         var gotos = enc.GetAllSubDialogs().Where(x => x.MainText.StartsWith("{GotoTag_", true));
         foreach (var item in gotos)
@@ -1331,7 +1353,7 @@ public class EncounterDatabase : SingletonWithFullInspector<EncounterDatabase>
 
             if (choice.Rewards.Length != 0 && choice.type == ChoiceTypes.Sail)
             {
-                ErrorList.Add("Reward was given on set sail choice : " + choice.Rewards);
+                ErrorList.Add("Reward was given on set sail choice : " + string.Join(", ", choice.Rewards));
             }
 
             // A bracketed choice such as "[Strength] Lift it" must carry a t_ or c_ requirement;
@@ -1622,6 +1644,11 @@ public class EncounterDatabase : SingletonWithFullInspector<EncounterDatabase>
 				// Idol"; 12 is the length of "QuestToShip:".
 				string data = Reward.Substring(12);
 				int indx = data.IndexOf(':');
+				if (indx == -1)
+				{
+					ErrorList.Add("Reward has problem " + Reward);
+					continue;
+				}
 				var shipStr = data.Substring(0, indx);
 				shipStr = shipStr.Replace("Guild_Ship_", string.Empty).Replace("_Ship", string.Empty);
 				if (Enum<ShipPrefType>.CheckIfExists(shipStr, false) == false)
@@ -1639,6 +1666,11 @@ public class EncounterDatabase : SingletonWithFullInspector<EncounterDatabase>
 				// "QuestbyShip_Elf_Lost Idol" gives ship "Elf" and quest "Lost Idol".
 				string data = Reward.Substring(12);
 				int indx = data.IndexOf('_');
+				if (indx == -1)
+				{
+					ErrorList.Add("Reward has problem " + Reward);
+					continue;
+				}
 				var className = data.Substring(0, indx);
 				className = className.Replace("Guild_Ship_", string.Empty).Replace("_Ship", string.Empty);
 				if (Enum<ShipPrefType>.CheckIfExists(className, false) == false)
@@ -1897,7 +1929,7 @@ public class EncounterDatabase : SingletonWithFullInspector<EncounterDatabase>
 				var tempS = controlReq.Substring(6);
 				var indx = tempS.IndexOf('_');
 				int count = 0;
-				if (Int32.TryParse(tempS.Substring(0, indx), out count) == false)
+				if (indx == -1 || Int32.TryParse(tempS.Substring(0, indx), out count) == false)
 				{
 					ErrorList.Add(controlReq + " doesnt have an integer to count!!");
 				}
@@ -1908,7 +1940,7 @@ public class EncounterDatabase : SingletonWithFullInspector<EncounterDatabase>
                 var indx = tempS.IndexOf('_');
                 int count = 0;
 
-                if (Int32.TryParse(tempS.Substring(0, indx), out count) == false)
+                if (indx == -1 || Int32.TryParse(tempS.Substring(0, indx), out count) == false)
                 {
                     ErrorList.Add(controlReq + " doesnt have an integer to count!!");
                 }
@@ -1947,7 +1979,7 @@ public class EncounterDatabase : SingletonWithFullInspector<EncounterDatabase>
 					ErrorList.Add(controlReq + " doesnt have a valid Race");
 				}
 
-				string tValue = tokens[2];
+				string tValue = tokens.Length > 2 ? tokens[2] : string.Empty;
 				if (tValue != ">=" && tValue != "<=" && tValue != ">" && tValue != "<" && tValue != "=")
 				{
 					ErrorList.Add(controlReq + " has wrong control type");
@@ -2095,8 +2127,7 @@ public class EncounterDatabase : SingletonWithFullInspector<EncounterDatabase>
 		
 		if (SteamHandle.SteamConnected)
 		{
-			// ASCII encoding writes each non-ASCII character as '?'.
-			byte[] bytes = System.Text.Encoding.ASCII.GetBytes(content);
+			byte[] bytes = System.Text.Encoding.UTF8.GetBytes(content);
 			SteamRemoteStorage.FileWrite(fileName + ".xml", bytes, bytes.Length);
 		}
 		else
@@ -2128,8 +2159,10 @@ public class EncounterDatabase : SingletonWithFullInspector<EncounterDatabase>
 		}
 		else
 		{
+			// The file was read from either form; ExportToUserStories writes the .xml one.
 			string path = GetUserStoriesPath();
 			System.IO.File.Delete(path + "/" + fileName + ".xml");
+			System.IO.File.Delete(path + "/" + fileName + ".opml");
 		}
 
 		string trashPath = Application.temporaryCachePath + "/Overfall Trash";
