@@ -2616,7 +2616,7 @@ public class EncounterManager : Singleton<EncounterManager>
             if (dial.Choices != null && dial.Choices.Length == 1)
             {
                 choice = dial.Choices[0];
-                if (dial.Rewards.Length != 0)
+                if (choice.Rewards.Length != 0)
                 {
                     Rewards = Rewards.Concat(choice.Rewards);
                 }
@@ -2770,10 +2770,10 @@ public class EncounterManager : Singleton<EncounterManager>
             // "{...}" gives index 0, "{...}_3" gives 2, and "{...}_0" also gives 0. Each index
             // appears only once.
             int ind = currentDialog.MainText.IndexOf("{...}");
-            if (ind > 0)
+            if (ind >= 0)
             {
                 int val = 0;
-                if (currentDialog.MainText[ind + 5] == '_')
+                if (currentDialog.MainText.Length > ind + 6 && currentDialog.MainText[ind + 5] == '_')
                 {
                     if (int.TryParse(currentDialog.MainText[ind + 6].ToString(), out val) && val != 0)
                     {

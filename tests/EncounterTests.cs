@@ -198,6 +198,20 @@ public class EncounterTests : RunTest
     }
 
     [Fact]
+    public void AWayThatEndsInATollTheHeroesCannotPayIsHiddenAndASpeakerWithNoWordsStands()
+    {
+        // The outlaw's words were left empty, so the dialog's text ends in the speech marker.
+        Land("Toll Bridge");
+        var shown = Shown();
+        Assert.Contains("Story: \"An outlaw blocks the rope bridge and folds his arms.\"", shown);
+        Assert.Single(SingletonWithFullInspector<BattleSetter>.Instance.Enemies);
+        // The toll is 20 fragments; the heroes hold 10.
+        Assert.DoesNotContain("Cross the bridge", shown);
+        Assert.Contains("\"Set sail\"", shown);
+        WaitForSave();
+    }
+
+    [Fact]
     public void TheHeroPickedToRingTheBellIsTheOneProtected()
     {
         Land("Sunken Temple");
