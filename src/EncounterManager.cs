@@ -2078,16 +2078,18 @@ public class EncounterManager : Singleton<EncounterManager>
         {
             var Preq = item;
 
-            // Quest selection passes true here. The "no_" prefix is dropped first, so negated m_,
-            // race_, homeland and Island_ entries are skipped along with the plain ones.
+            // Quest selection passes true here. The "no_" prefix is looked past, so negated m_,
+            // race_, homeland and Island_ entries are skipped along with the plain ones; other
+            // negated entries keep it and are checked below.
             if (ignoreQuestSpesific)
             {
-                if (Preq.StartsWith("no_"))
+                var questPreq = Preq;
+                if (questPreq.StartsWith("no_"))
                 {
-                    Preq = Preq.Substring(3);
+                    questPreq = questPreq.Substring(3);
                 }
 
-                if (Preq.StartsWith("m_", true) || Preq.StartsWith("race_", true) || Preq.Equals("homeland", StringComparison.CurrentCultureIgnoreCase) || Preq.StartsWith("Island_", true))
+                if (questPreq.StartsWith("m_", true) || questPreq.StartsWith("race_", true) || questPreq.Equals("homeland", StringComparison.CurrentCultureIgnoreCase) || questPreq.StartsWith("Island_", true))
                 {
                     continue;
                 }

@@ -198,6 +198,15 @@ public class EncounterTests : RunTest
     }
 
     [Fact]
+    public void QuestSelectionSkipsTheIslandsRequirementsButKeepsANegatedClass()
+    {
+        Land("Fishing Village");
+        Assert.True(EncounterManager.CheckRequirements(new[] { "no_m_SwampIsland", "homeland" }, true));
+        Assert.False(EncounterManager.CheckRequirements(new[] { "no_c_Fighter" }, true));
+        WaitForSave();
+    }
+
+    [Fact]
     public void AWayThatEndsInATollTheHeroesCannotPayIsHiddenAndASpeakerWithNoWordsStands()
     {
         // The outlaw's words were left empty, so the dialog's text ends in the speech marker.
