@@ -1800,7 +1800,7 @@ public class EncounterManager : Singleton<EncounterManager>
             int no = list.RandomItem();
             SaveGameManager.Data.NumberOfMiscUpgrades++;
             Singleton<SteamAchievementsHandle>.Instance.SendAchivementUnlock("utilityupgraded");
-            SingletonWithFullInspector<PartyManager>.Instance.UpgradeDictionary.Add(key, no);
+            SingletonWithFullInspector<PartyManager>.Instance.UpgradeDictionary[key] = no;
 
             foundpower.currentMiscUpgrade = no;
             foundpower.ResetGeneratedTooltip();
