@@ -1494,6 +1494,7 @@ public class EncounterManager : Singleton<EncounterManager>
                 if (!Enum<Race>.TryParse(tags[2], out race))
                 {
                     Debug.LogError("Reward has wrong race " + curReward);
+                    continue;
                 }
 
                 string count = tags[3];
@@ -1516,7 +1517,7 @@ public class EncounterManager : Singleton<EncounterManager>
                 }
 
                 SingletonWithFullInspector<PartyManager>.Instance.AddReputation(race, -rep);
-                RewardList.Add(new DialogRewardBox.RewardHolder(DialogRewardBox.DialogRewardType.Negative, Localization.Format("{0} Reputation -1", tags[2]), DialogChoiceDic.GetOrDefault(tags[2].ToLower()), -2, 5));
+                RewardList.Add(new DialogRewardBox.RewardHolder(DialogRewardBox.DialogRewardType.Negative, Localization.Format("{0} Reputation -" + rep, tags[2]), DialogChoiceDic.GetOrDefault(tags[2].ToLower()), -2, 5));
             }
             else if (curReward.StartsWith("SetRace_", true))
             {
