@@ -2014,7 +2014,7 @@ public class EncounterManager : Singleton<EncounterManager>
         }
 
 
-        var listForChances = list;
+        var listForChances = list.ToList();
 
         if (!ignoreRequirementCheck)
         {
