@@ -595,7 +595,7 @@ public class EncounterManager : Singleton<EncounterManager>
 
                         GuyList.AddRange(array);
 
-                        LastUsedPackId = packID;
+                        LastUsedPackId = name.Substring(5);
                         LastUsedPackGuys = array;
                         SingletonWithFullInspector<BattleSetter>.Instance.NumberOfMonsterTraits = foundPack._No_of_Traits;
                     }
