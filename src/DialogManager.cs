@@ -659,7 +659,7 @@ public class DialogManager : MonoBehaviour
                 // resolves to this one choice.
                 choices = new[] { dialog.Choices[0], dialog.Choices[0], dialog.Choices[0], dialog.Choices[0] };
 
-                StartCoroutine(ChoosePartyMember());
+                ShowDialogRoutine = StartCoroutine(ChoosePartyMember());
                 return;
             }
             else if (holderTT.StartsWith("{Trade_", StringComparison.InvariantCultureIgnoreCase))
