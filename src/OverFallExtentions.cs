@@ -93,7 +93,7 @@ public static class OverFallExtentions
             case Race.Dwarf:
                 return "Dwarven";
             case Race.Elf:
-                return "Elves";
+                return "Elven";
             case Race.Orc:
                 return "Orcish";
             case Race.Hollow:
