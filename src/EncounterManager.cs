@@ -595,7 +595,7 @@ public class EncounterManager : Singleton<EncounterManager>
 
                         GuyList.AddRange(array);
 
-                        LastUsedPackId = packID;
+                        LastUsedPackId = name.Substring(5);
                         LastUsedPackGuys = array;
                         SingletonWithFullInspector<BattleSetter>.Instance.NumberOfMonsterTraits = foundPack._No_of_Traits;
                     }
@@ -1494,6 +1494,7 @@ public class EncounterManager : Singleton<EncounterManager>
                 if (!Enum<Race>.TryParse(tags[2], out race))
                 {
                     Debug.LogError("Reward has wrong race " + curReward);
+                    continue;
                 }
 
                 string count = tags[3];
@@ -1516,7 +1517,7 @@ public class EncounterManager : Singleton<EncounterManager>
                 }
 
                 SingletonWithFullInspector<PartyManager>.Instance.AddReputation(race, -rep);
-                RewardList.Add(new DialogRewardBox.RewardHolder(DialogRewardBox.DialogRewardType.Negative, Localization.Format("{0} Reputation -1", tags[2]), DialogChoiceDic.GetOrDefault(tags[2].ToLower()), -2, 5));
+                RewardList.Add(new DialogRewardBox.RewardHolder(DialogRewardBox.DialogRewardType.Negative, Localization.Format("{0} Reputation -" + rep, tags[2]), DialogChoiceDic.GetOrDefault(tags[2].ToLower()), -2, 5));
             }
             else if (curReward.StartsWith("SetRace_", true))
             {
@@ -1800,7 +1801,7 @@ public class EncounterManager : Singleton<EncounterManager>
             int no = list.RandomItem();
             SaveGameManager.Data.NumberOfMiscUpgrades++;
             Singleton<SteamAchievementsHandle>.Instance.SendAchivementUnlock("utilityupgraded");
-            SingletonWithFullInspector<PartyManager>.Instance.UpgradeDictionary.Add(key, no);
+            SingletonWithFullInspector<PartyManager>.Instance.UpgradeDictionary[key] = no;
 
             foundpower.currentMiscUpgrade = no;
             foundpower.ResetGeneratedTooltip();
@@ -2013,7 +2014,7 @@ public class EncounterManager : Singleton<EncounterManager>
         }
 
 
-        var listForChances = list;
+        var listForChances = list.ToList();
 
         if (!ignoreRequirementCheck)
         {
@@ -2078,16 +2079,18 @@ public class EncounterManager : Singleton<EncounterManager>
         {
             var Preq = item;
 
-            // Quest selection passes true here. The "no_" prefix is dropped first, so negated m_,
-            // race_, homeland and Island_ entries are skipped along with the plain ones.
+            // Quest selection passes true here. The "no_" prefix is looked past, so negated m_,
+            // race_, homeland and Island_ entries are skipped along with the plain ones; other
+            // negated entries keep it and are checked below.
             if (ignoreQuestSpesific)
             {
-                if (Preq.StartsWith("no_"))
+                var questPreq = Preq;
+                if (questPreq.StartsWith("no_"))
                 {
-                    Preq = Preq.Substring(3);
+                    questPreq = questPreq.Substring(3);
                 }
 
-                if (Preq.StartsWith("m_", true) || Preq.StartsWith("race_", true) || Preq.Equals("homeland", StringComparison.CurrentCultureIgnoreCase) || Preq.StartsWith("Island_", true))
+                if (questPreq.StartsWith("m_", true) || questPreq.StartsWith("race_", true) || questPreq.Equals("homeland", StringComparison.CurrentCultureIgnoreCase) || questPreq.StartsWith("Island_", true))
                 {
                     continue;
                 }
@@ -2616,7 +2619,7 @@ public class EncounterManager : Singleton<EncounterManager>
             if (dial.Choices != null && dial.Choices.Length == 1)
             {
                 choice = dial.Choices[0];
-                if (dial.Rewards.Length != 0)
+                if (choice.Rewards.Length != 0)
                 {
                     Rewards = Rewards.Concat(choice.Rewards);
                 }
@@ -2770,10 +2773,10 @@ public class EncounterManager : Singleton<EncounterManager>
             // "{...}" gives index 0, "{...}_3" gives 2, and "{...}_0" also gives 0. Each index
             // appears only once.
             int ind = currentDialog.MainText.IndexOf("{...}");
-            if (ind > 0)
+            if (ind >= 0)
             {
                 int val = 0;
-                if (currentDialog.MainText[ind + 5] == '_')
+                if (currentDialog.MainText.Length > ind + 6 && currentDialog.MainText[ind + 5] == '_')
                 {
                     if (int.TryParse(currentDialog.MainText[ind + 6].ToString(), out val) && val != 0)
                     {
