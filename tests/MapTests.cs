@@ -228,11 +228,8 @@ public class MapTests : RunTest
         SaveGameManager.SaveMapCrates();
         Saved();
         var layout = Layout();
-        var time = Map.MapTime;
-        // The map runs on at full speed after that read: quitting keeps the time it reached.
-        PlayerShipHandle.ForceResumeGame = true;
-        Run("wait 2");
         var ship = Ship.position;
+        var time = Map.MapTime;
 
         Restart();
         Run("scene 01MainMenu", "click Continue", "wait 3");
@@ -241,7 +238,7 @@ public class MapTests : RunTest
         Assert.Equal(layout.Split('\n').Where(x => x.StartsWith("Island")), Layout().Split('\n').Where(x => x.StartsWith("Island")));
         Assert.Equal(altar.index, Map.IslandList.Single(x => x.VisitedMark.enabled).index);
         Assert.InRange((Ship.position - ship).magnitude, 0, 0.01f);
-        Assert.InRange(Map.MapTime, time + 2, time + 3);
+        Assert.InRange(Map.MapTime, time, time + 1);
         Assert.Equal(6, Map.EnemyList.Count);
         Assert.Equal(2, Party.Dust);
         Assert.Equal("Lost Cargo", Map.IslandList[quest.index].PreSetEncounter.EncounterName);

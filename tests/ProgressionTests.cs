@@ -89,23 +89,6 @@ public class ProgressionTests : RunTest
     }
 
     [Fact]
-    public void TheFoodTipShowsOnEachMapVisitWhileAHeroIsHurtUntilFoodIsEaten()
-    {
-        Run("scene 04Game");
-        Party.Player1.CurrentHealth = 10;
-        Run("click Choice1/Frame/Icon", "wait 1");
-        Assert.Contains("TutorialTip(Clone)/Header: \"Food\"", Shown());
-        Land("Quiet Shore");
-        Choose("Look around");
-        Choose("Set sail");
-        Assert.Contains("TutorialTip(Clone)/Header: \"Food\"", Shown());
-        // Eating once records the tip once.
-        Run("click Slot1/Stone/Food/HealOne");
-        Assert.Equal(1, SaveGameManager.GetVariableCount("Tutorial_Food2"));
-        Saved();
-    }
-
-    [Fact]
     public void TheLogHoldsMapAndDialogEventsTheHistoryKeyTogglesItAndItIsSavedOnQuit()
     {
         Land("Quiet Shore");

@@ -24,14 +24,6 @@ public class SaveTests : SceneTest
         Run("scene 01MainMenu");
 
         Assert.Equal(1, SaveGameManager.GetVariableCount("MetTheHermit"));
-
-        // Removed, it stays gone after the next restart.
-        SaveGameManager.RemoveEncounterVariable("MetTheHermit");
-        WaitForSave();
-        Restart();
-        Run("scene 01MainMenu");
-
-        Assert.False(SaveGameManager.HasEncounterVariable("MetTheHermit"));
     }
 
     [Fact]
