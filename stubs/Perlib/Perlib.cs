@@ -23,9 +23,6 @@ namespace SardonicMe.Perlib
 
         private readonly string path;
 
-        // SaveGameManager saves from a background thread.
-        private readonly object sync = new object();
-
         private static readonly JsonSerializerSettings settings = new JsonSerializerSettings
         {
             ObjectCreationHandling = ObjectCreationHandling.Replace,
@@ -46,49 +43,38 @@ namespace SardonicMe.Perlib
 
         public void Open()
         {
-            lock (sync)
+            library.Clear();
+            if (Exists)
             {
-                library.Clear();
-                if (Exists)
-                {
-                    foreach (var item in JsonConvert.DeserializeObject<Dictionary<string, JToken>>(File.ReadAllText(path), settings))
-                        library.Add(item.Key, item.Value);
-                }
+                foreach (var item in JsonConvert.DeserializeObject<Dictionary<string, JToken>>(File.ReadAllText(path), settings))
+                    library.Add(item.Key, item.Value);
             }
         }
 
         public void Save()
         {
-            lock (sync)
-            {
-                if (path == null)
-                    return;
-                Directory.CreateDirectory(Path.GetDirectoryName(path));
-                File.WriteAllText(path, JsonConvert.SerializeObject(library, Formatting.Indented));
-            }
+            if (path == null)
+                return;
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, JsonConvert.SerializeObject(library, Formatting.Indented));
         }
 
         public bool HasKey(string key)
         {
-            lock (sync)
-                return library.ContainsKey(key);
+            return library.ContainsKey(key);
         }
 
         public T GetValue<T>(string key, T defaultValue = default(T))
         {
-            lock (sync)
-            {
-                JToken value;
-                if (!library.TryGetValue(key, out value))
-                    return defaultValue;
-                return value.ToObject<T>(serializer);
-            }
+            JToken value;
+            if (!library.TryGetValue(key, out value))
+                return defaultValue;
+            return value.ToObject<T>(serializer);
         }
 
         public void SetValue<T>(string key, T value)
         {
-            lock (sync)
-                library[key] = value == null ? JValue.CreateNull() : JToken.FromObject(value, serializer);
+            library[key] = value == null ? JValue.CreateNull() : JToken.FromObject(value, serializer);
         }
 
         /// <summary>
@@ -97,16 +83,13 @@ namespace SardonicMe.Perlib
         /// </summary>
         public int[] GetIntArray(string key)
         {
-            lock (sync)
-            {
-                JToken value;
-                if (!library.TryGetValue(key, out value))
-                    return null;
-                if (value.Type != JTokenType.String)
-                    return value.ToObject<int[]>(serializer);
-                string joined = (string)value;
-                return joined.Length == 0 ? new int[0] : Array.ConvertAll(joined.Split('_'), int.Parse);
-            }
+            JToken value;
+            if (!library.TryGetValue(key, out value))
+                return null;
+            if (value.Type != JTokenType.String)
+                return value.ToObject<int[]>(serializer);
+            string joined = (string)value;
+            return joined.Length == 0 ? new int[0] : Array.ConvertAll(joined.Split('_'), int.Parse);
         }
 
         public void SetIntArray(string key, int[] value)
@@ -116,14 +99,12 @@ namespace SardonicMe.Perlib
 
         public void DeleteKey(string key)
         {
-            lock (sync)
-                library.Remove(key);
+            library.Remove(key);
         }
 
         public void DeleteAll()
         {
-            lock (sync)
-                library.Clear();
+            library.Clear();
         }
     }
 }
