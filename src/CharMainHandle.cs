@@ -237,7 +237,7 @@ public class CharMainHandle : MonoBehaviour
 
 		if(SaveData._currentHealth == 0) {
 			Singleton<TurnManager>.Instance.AllCharacters.Remove(this);
-			if(CurrentHex.charInside == this) {
+			if(CurrentHex != null && CurrentHex.charInside == this) {
 				CurrentHex.charInside = null;
 			}
 			if(!PartyManager.IsItHero (this)) {
