@@ -1453,7 +1453,7 @@ public class EncounterManager : Singleton<EncounterManager>
             }            
             else if (curReward.StartsWith("Reputation_", true))
             {
-                // "Reputation_Troll_M" adds the medium amount to that race. An unknown size logs
+                // "Reputation_Troll_M" adds the medium amount to that race. An unknown or missing size logs
                 // and falls back to the small amount.
                 var tags = curReward.Split('_');
                 Race race = Race.Human;
@@ -1463,7 +1463,7 @@ public class EncounterManager : Singleton<EncounterManager>
                     continue;
                 }
 
-                string count = tags[2];
+                string count = tags.Length > 2 ? tags[2] : string.Empty;
                 float rep = SingletonWithFullInspector<GameSettings>.Instance.ReputationRewardSmall;
                 if (count.Equals("S", StringComparison.CurrentCultureIgnoreCase))
                 {
@@ -1497,7 +1497,7 @@ public class EncounterManager : Singleton<EncounterManager>
                     continue;
                 }
 
-                string count = tags[3];
+                string count = tags.Length > 3 ? tags[3] : string.Empty;
                 float rep = SingletonWithFullInspector<GameSettings>.Instance.ReputationRewardSmall;
                 if (count.Equals("S", StringComparison.CurrentCultureIgnoreCase))
                 {

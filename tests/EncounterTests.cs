@@ -64,7 +64,7 @@ public class EncounterTests : RunTest
             { "Notes", "<notes><note>Buy rope</note></notes>" },
             { "Headless", Story("Headless Cove", sail).Replace("<head><title>Story Builder</title><author>Tester</author></head>", "") },
             // A reputation reward without its size: the reading logs it.
-            { "Friendly", Story("Friendly Cove", sail).Replace("Setting=", "Reward=\"Reputation_Elf\" Setting=") },
+            { "Friendly", Story("Friendly Cove", "<outline text=\"Wave back\" ChoiceType=\"Dialogue\"><outline text=\"The keeper smiles.\" Reward=\"Reputation_Elf\">" + sail + "</outline></outline>") },
             // Entries the check reports, so that their file stays out of the game.
             { "Counting", Story("Counting Cove", sail).Replace("Category=", "Requirement=\"count_3\" Category=") },
             { "Gulls", Story("Gull Cove", sail).Replace("Category=", "Requirement=\"atleast_2\" Category=") },
@@ -77,13 +77,17 @@ public class EncounterTests : RunTest
             File.WriteAllText(Path.Combine(stories, file.Key + ".xml"), file.Value);
         WaitForSave();
         Restart();
-        Run("scene 04Game");
+        NewRun();
 
         var names = EncounterDatabase.AllEncounters.Select(x => x.EncounterName).ToList();
         Assert.Contains("Through the Portal", names);
         Assert.Contains("Old Workshop", EncounterDatabase.UnlockData[EncounterCategory.Encounter].Select(x => x.EncounterName));
         Assert.DoesNotContain(names, x => x.EndsWith("Cove") && x != "Friendly Cove");
-        WaitForSave();
+        // Given in the game, the reward without its size is the small one.
+        Land("Friendly Cove");
+        Choose("Wave back");
+        Assert.Contains("RewardBox(Clone): \"Elf Reputation +1\" [Gain]", Shown());
+        Saved();
     }
 
     [Fact]
