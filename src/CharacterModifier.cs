@@ -80,13 +80,14 @@ public class CharacterModifier : BaseBehavior
 		{
 			return;
 		}
-		int index = MainClassLink.MainClassList.FindIndex(X => X.charClassNew == ClassToEdit);
+		// The slot is the loaded holder's class, not the dropdown's, which may have changed since.
+		int index = MainClassLink.MainClassList.FindIndex(X => X.charClassNew == Result.charClassNew);
 		if (index != -1)
 		{
 			MainClassLink.MainClassList[index] = Result;
 		} else
 		{
-			index = EnemyLink.EnemyClassList.FindIndex(X => X.charClassNew == ClassToEdit);
+			index = EnemyLink.EnemyClassList.FindIndex(X => X.charClassNew == Result.charClassNew);
 			if (index != -1)
 			{
 				EnemyLink.EnemyClassList[index] = Result;
@@ -191,20 +192,20 @@ public class CharacterModifier : BaseBehavior
 	private void SavePowerEdit()
 	{
 		// "42" is written after every successful save, so pressing save again does nothing until a
-		// new search runs.
-		if (_lastSearchText == "42")
+		// new search runs; nor does it before the first search.
+		if (_lastSearchText == null || _lastSearchText == "42")
 		{
 			return;
 		}
 		ManagerLink.CheckPowerForProbles(PowerResults);
 		// This walks the same order as PowerSearch, so it writes back into the slot that search
-		// returned.
+		// returned: the one holding the found power itself, or else the first name holding the text.
 		foreach (CharacterStatHolder MainClass in MainClassLink.MainClassList)
 		{
 			for (int i = 0; i < MainClass.AttackPowers.Length; i++)
 			{
 				Power p = MainClass.AttackPowers[i];
-				if (p.Name.ToLower().Contains(_lastSearchText))
+				if (p == PowerResults || p.Name.ToLower().Contains(_lastSearchText))
 				{
 					MainClass.AttackPowers[i] = PowerResults;
 					_lastSearchText = "42";
@@ -220,7 +221,7 @@ public class CharacterModifier : BaseBehavior
 			for (int i = 0; i < MainClass.MiscPowers.Length; i++)
 			{
 				Power p = MainClass.MiscPowers[i];
-				if (p.Name.ToLower().Contains(_lastSearchText))
+				if (p == PowerResults || p.Name.ToLower().Contains(_lastSearchText))
 				{
 					MainClass.MiscPowers[i] = PowerResults;
 					_lastSearchText = "42";
@@ -234,7 +235,7 @@ public class CharacterModifier : BaseBehavior
 			for (int i = 0; i < MainClass.MovePowers.Length; i++)
 			{
 				Power p = MainClass.MovePowers[i];
-				if (p.Name.ToLower().Contains(_lastSearchText))
+				if (p == PowerResults || p.Name.ToLower().Contains(_lastSearchText))
 				{
 					MainClass.MovePowers[i] = PowerResults;
 					_lastSearchText = "42";
@@ -251,7 +252,7 @@ public class CharacterModifier : BaseBehavior
 			for (int i = 0; i < EnemyClass.AttackPowers.Length; i++)
 			{
 				Power p = EnemyClass.AttackPowers[i];
-				if (p.Name.ToLower().Contains(_lastSearchText))
+				if (p == PowerResults || p.Name.ToLower().Contains(_lastSearchText))
 				{
 					EnemyClass.AttackPowers[i] = PowerResults;
 					_lastSearchText = "42";
@@ -265,7 +266,7 @@ public class CharacterModifier : BaseBehavior
 			for (int i = 0; i < EnemyClass.MiscPowers.Length; i++)
 			{
 				Power p = EnemyClass.MiscPowers[i];
-				if (p.Name.ToLower().Contains(_lastSearchText))
+				if (p == PowerResults || p.Name.ToLower().Contains(_lastSearchText))
 				{
 					EnemyClass.MiscPowers[i] = PowerResults;
 					_lastSearchText = "42";
@@ -279,7 +280,7 @@ public class CharacterModifier : BaseBehavior
 			for (int i = 0; i < EnemyClass.MovePowers.Length; i++)
 			{
 				Power p = EnemyClass.MovePowers[i];
-				if (p.Name.ToLower().Contains(_lastSearchText))
+				if (p == PowerResults || p.Name.ToLower().Contains(_lastSearchText))
 				{
 					EnemyClass.MovePowers[i] = PowerResults;
 					_lastSearchText = "42";

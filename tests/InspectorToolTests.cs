@@ -55,13 +55,15 @@ public class InspectorToolTests : SceneTest, IDisposable
     public void AClassAndAPowerEditedAndSavedAreThereOnTheNextStart()
     {
         CopyResources();
-        // A search that finds nothing leaves nothing for a save to write.
-        Run("scene 04Game", "set CharacterModifier ClassToSearch zzq", "button CharacterModifier GetClassByName", "button CharacterModifier SaveEdit",
+        // No search, or one that finds nothing, leaves nothing for a save to write.
+        Run("scene 04Game", "button CharacterModifier SavePowerEdit",
+            "set CharacterModifier ClassToSearch zzq", "button CharacterModifier GetClassByName", "button CharacterModifier SaveEdit",
             "set CharacterModifier PowerNameToSearch zzq", "button CharacterModifier PowerSearch", "button CharacterModifier SavePowerEdit",
-            "set CharacterModifier ClassToSearch wiz", "button CharacterModifier GetClassByName",
+            "set CharacterModifier ClassToSearch wiz", "button CharacterModifier GetClassByName", "set CharacterModifier ClassToEdit \"Fighter\"",
             "set CharacterModifier Result {\"Health\": 40}", "button CharacterModifier SaveEdit",
             "set CharacterModifier PowerNameToSearch leap", "button CharacterModifier PowerSearch",
-            "set CharacterModifier PowerResults {\"Range\": 5}", "button CharacterModifier SavePowerEdit");
+            "set CharacterModifier PowerResults {\"Range\": 5, \"Name\": \"Bound\"}", "button CharacterModifier SavePowerEdit");
+        Assert.DoesNotContain("error:", Output.ToString());
 
         var saved = Saved("MainClassHolder")["MainClassList"];
         Assert.Equal(40, (int)saved.Single(c => (string)c["charClassNew"] == "Wizard")["Health"]);
@@ -69,10 +71,11 @@ public class InspectorToolTests : SceneTest, IDisposable
         Restart();
         Run("scene 04Game");
         var classes = MainClassHolder.Instance.MainClassList;
+        // The class loaded is saved, though the class picked changed after.
         Assert.Equal(40, classes.Single(c => c.charClassNew == AnimatedClassType.Wizard).Health);
         Assert.Equal(30, classes.Single(c => c.charClassNew == AnimatedClassType.Fighter).Health);
-        // The first power whose name holds the text: the first class's.
-        Assert.Equal(new[] { 5, 3 }, classes.Take(2).Select(c => c.MovePowers[0].Range));
+        // The first power whose name holds the text (the first class's), renamed, stays in its slot.
+        Assert.Equal(new[] { "Bound 5", "Leap 3" }, classes.Take(2).Select(c => c.MovePowers[0].Name + " " + c.MovePowers[0].Range));
     }
 
     [Fact]
