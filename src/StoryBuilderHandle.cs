@@ -276,7 +276,9 @@ public class StoryBuilderHandle : MonoBehaviour
             if (ChangingSelectedNode) return;
 
             CreateSavePoint();
-            int value = Int32.Parse(arg0);
+            // An empty field gives 0, as the file's reader reads it.
+            int value;
+            Int32.TryParse(arg0, out value);
             // Negative chances become 1; zero is kept.
             if (value < 0)
             {
@@ -894,12 +896,16 @@ public class StoryBuilderHandle : MonoBehaviour
             RedoList.Clear();
             UndoButton.interactable = false;
             RedoButton.interactable = false;
+            // The last save's snapshot is the encounter left's. An undo or redo across a rename
+            // comes here too, its change unsaved, and keeps it.
+            if (!NeedsToBeSaved)
+                LastSavedState = null;
         }
         else
         {
+            // The same encounter again (undo, redo, a move, the file reopened): its unsaved flag
+            // and snapshot stay.
             print("StoryBuilderHandle LoadEncounter: " + Encounter.EncounterName);
-            NeedsToBeSaved = false;
-            LastSavedState = null;
         }
 
         // The tree is rebuilt from scratch. All nodes are read first and tag placeholders resolved

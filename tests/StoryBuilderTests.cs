@@ -136,6 +136,28 @@ public class StoryBuilderTests : SceneTest
         Assert.Contains("Errors/Error(Clone)/Text: \"Wrong flora type: m_Nowhere\"", Output.ToString());
         Assert.Contains("Errors/Error(Clone)/Text: \" {...} was called with no inhabitan...\"", Output.ToString());
         Assert.Null(GameObject.Find("PlaySelector"));
+
+        // A cleared chance is 0, as a file's dialog without one reads.
+        Run("type Chance");
+        Assert.Equal(0, choice.Dialogs[1].Chance);
+    }
+
+    [Fact]
+    public void AnUndoneEditStillAsksAndADiscardBringsBackTheEncountersOwnState()
+    {
+        StartWithTales();
+        // The first saved, the second edited and its edit discarded: each keeps its own.
+        Run("click Tales", "key LeftControl+S", "select Encounters 1");
+        Run("click " + Node(Encounter.Dialogs[0]), "type MainText Waves roar.", "select Encounters 0", "click Yes");
+        var pack = EncounterDatabase.Instance.FileSystem["Tales"].Encounters;
+        Assert.Equal(new[] { "Calm Cove", "Stormy Cove" }, pack.Select(x => x.EncounterName));
+        Assert.Equal("Waves crash.", pack[1].Dialogs[0].MainText);
+
+        // Of two edits one undone: the other is still unsaved.
+        Run("click " + Node(Encounter.Dialogs[0]), "type MainText The cove is loud.", "click " + Node(Encounter.Dialogs[0].Choices[0]),
+            "type MainText Row away", "click Undo", "key Escape");
+        Assert.Equal("You have unsaved changes.\nDo you want to discard them and exit?",
+            Singleton<StoryBuilderMasterHandle>.Instance.AreYouSureHandle.QuestionLabel.text);
     }
 
     [Fact]
