@@ -155,6 +155,8 @@ public class EditDialogMaster : MonoBehaviour
             if (it == -1) it = 0;
             SettingDropdown.value = it;
             var floraString = StoryBuilderHandle.CurrentEnc.Requirements.FirstOrDefault(x => x.StartsWith("m_"));
+            // Unlocked again for an encounter without one, after an encounter that locked it.
+            FloraDropDown.enabled = true;
             if (floraString != null)
             {
                 var floreKey = floraString.Substring(2);
@@ -312,9 +314,10 @@ public class EditDialogMaster : MonoBehaviour
         Singleton<StoryBuilderMasterHandle>.Instance.NodeBuilderScene.CreateSavePoint();
         // Characters that MovePlayers parked off the map have no CurrentHex. They are dropped
         // here, before the speaker index and Inhabitants are built, so they are neither saved nor
-        // counted.
+        // counted, and destroyed, as LoadNodeUI destroys only those CreatedChars still holds.
         foreach (var itemToBeRemoved in CreatedChars.Where(x => x.Value.CurrentHex == null).Select(x => x.Key).ToArray())
         {
+            Destroy(CreatedChars[itemToBeRemoved].gameObject);
             CreatedChars.Remove(itemToBeRemoved);
         }
         string dialogText = Dialog1IsUsed ? Dialog1.value : Dialog2.value;
@@ -402,6 +405,8 @@ public class EditDialogMaster : MonoBehaviour
     private void SetUpPlayers()
     {
         PartyManager.AllParty.Clear();
+        // LoadNodeUI destroyed the companions of the last opening.
+        SingletonWithFullInspector<PartyManager>.Instance.Companions.Clear();
         CharMainHandle item = SingletonWithFullInspector<CharacterManager>.Instance.GetCharControllerByClass(AnimatedClassType.Fighter, CharacterSide.Player, 0, -1);
         SingletonWithFullInspector<PartyManager>.Instance.Player1 = item;
         PartyManager.AllParty.Add(item);

@@ -174,6 +174,29 @@ public class StoryBuilderTests : SceneTest
     }
 
     [Fact]
+    public void DialogSceneOpenedAgainHasItsFloraFreeTheSameCompanionsAndNoCharacterLeft()
+    {
+        StartWithTales();
+        // A flora requirement locks the flora of the encounter's dialog scenes.
+        Run("click Tales", "click EditRequirements", "type Requirements/Add m_ForestIsland");
+        Run("click " + Node(Encounter.Dialogs[0]), "click EditDialog", "wait 2");
+        var stage = Object.FindObjectOfType<EditDialogMaster>();
+        Assert.False(stage.FloraDropDown.enabled);
+
+        Run("click Done", "wait 1", "select Encounters 1", "click Yes");
+        Run("click " + Node(Encounter.Dialogs[0]), "click EditDialog", "wait 2");
+        Assert.True(stage.FloraDropDown.enabled);
+        Assert.Equal(2, PartyManager.Instance.Companions.Count);
+
+        // A character on a tile the Cave closes is left out of the dialog, and gone with the scene.
+        Run("set StoryManagers BackgroundList [{\"Name\":\"Island\",\"IslandSetting\":\"Shore\",\"Flora\":\"Other\"}," +
+            "{\"Name\":\"Island\",\"IslandSetting\":\"Cave\",\"Flora\":\"Other\",\"ClosedHexIndexes\":[24]}]",
+            "click Hex 24", "select Setting 7", "wait 2", "click Done", "wait 1");
+        Assert.Equal("", Encounter.Dialogs[0].Inhabitant);
+        Assert.Empty(Object.FindObjectsOfType<CharMainHandle>());
+    }
+
+    [Fact]
     public void SavedStoryLoadsAgainTheSameAndADeletedOneGoesToTheTrash()
     {
         Run("scene Story Builder", "type NewFile Tales", "click Start/AddChild", "type MainText The cove is quiet.", "select Selection 3",
