@@ -134,10 +134,15 @@ public class SteamHandle : Singleton<SteamHandle> {
 
     /// <summary>
     /// Writes the new ID into the pack so its next publish updates this item instead of creating
-    /// another.
+    /// another. A failed creation (no item ID) goes to the caller's callback and uploads nothing.
     /// </summary>
     void OnCreateItemResult(CreateItemResult_t pCallback, bool bIOFailure) {
         if (pCallback.m_bUserNeedsToAcceptWorkshopLegalAgreement) print("Need legal"); 
+        if (bIOFailure || pCallback.m_nPublishedFileId.m_PublishedFileId == 0) {
+            if (WCallBack != null) WCallBack(default(EResult));
+            WCallBack = null;
+            return;
+        }
         CurrentPublishFileID = pCallback.m_nPublishedFileId.m_PublishedFileId;
         PublishingFile.steamID = CurrentPublishFileID;
         SendStoryToSteam(pCallback.m_nPublishedFileId, false);
