@@ -234,8 +234,14 @@ public class EditDialogMaster : MonoBehaviour
                         startingHex = Singleton<HexManager>.Instance.HexList[Singleton<HexManager>.Instance.EnemyPositions[i]];
                     }
                 }
+                // The dictionary is keyed by hex, so of two inhabitants on the same hex the second
+                // is left out.
+                if (CreatedChars.ContainsKey(startingHex))
+                {
+                    Destroy(newChar.gameObject);
+                    continue;
+                }
                 newChar.TeleportToHex(startingHex);
-                // The dictionary is keyed by hex, so two inhabitants on the same hex throw here.
                 CreatedChars.Add(startingHex, newChar);
                 createdCharsBySorting.Add(newChar);
             }

@@ -177,11 +177,15 @@ public class StoryBuilderTests : SceneTest
     public void DialogSceneOpenedAgainHasItsFloraFreeTheSameCompanionsAndNoCharacterLeft()
     {
         StartWithTales();
-        // A flora requirement locks the flora of the encounter's dialog scenes.
+        // A flora requirement locks the flora of the encounter's dialog scenes. Of two inhabitants
+        // typed on one tile the second is left out, the party and the first placed.
         Run("click Tales", "click EditRequirements", "type Requirements/Add m_ForestIsland");
-        Run("click " + Node(Encounter.Dialogs[0]), "click EditDialog", "wait 2");
+        Run("click " + Node(Encounter.Dialogs[0]), "type Inhabitant Outlaw_p16\\nOutlaw_p16", "click EditDialog", "wait 2");
         var stage = Object.FindObjectOfType<EditDialogMaster>();
         Assert.False(stage.FloraDropDown.enabled);
+        var cast = Object.FindObjectsOfType<CharMainHandle>();
+        Assert.Equal(5, cast.Length);
+        Assert.All(cast, x => Assert.NotNull(x.CurrentHex));
 
         Run("click Done", "wait 1", "select Encounters 1", "click Yes");
         Run("click " + Node(Encounter.Dialogs[0]), "click EditDialog", "wait 2");
@@ -191,7 +195,7 @@ public class StoryBuilderTests : SceneTest
         // A character on a tile the Cave closes is left out of the dialog, and gone with the scene.
         Run("set StoryManagers BackgroundList [{\"Name\":\"Island\",\"IslandSetting\":\"Shore\",\"Flora\":\"Other\"}," +
             "{\"Name\":\"Island\",\"IslandSetting\":\"Cave\",\"Flora\":\"Other\",\"ClosedHexIndexes\":[24]}]",
-            "click Hex 24", "select Setting 7", "wait 2", "click Done", "wait 1");
+            "toggle AddRemove", "click Hex 24", "select Setting 7", "wait 2", "click Done", "wait 1");
         Assert.Equal("", Encounter.Dialogs[0].Inhabitant);
         Assert.Empty(Object.FindObjectsOfType<CharMainHandle>());
     }
