@@ -155,7 +155,7 @@ public class EditDialogMaster : MonoBehaviour
             if (it == -1) it = 0;
             SettingDropdown.value = it;
             var floraString = StoryBuilderHandle.CurrentEnc.Requirements.FirstOrDefault(x => x.StartsWith("m_"));
-            // Unlocked again for an encounter without one, after an encounter that locked it.
+            // Unlocked for an encounter without a flora requirement, after one that locked it.
             FloraDropDown.enabled = true;
             if (floraString != null)
             {
