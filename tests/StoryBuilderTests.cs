@@ -136,6 +136,28 @@ public class StoryBuilderTests : SceneTest
         Assert.Contains("Errors/Error(Clone)/Text: \"Wrong flora type: m_Nowhere\"", Output.ToString());
         Assert.Contains("Errors/Error(Clone)/Text: \" {...} was called with no inhabitan...\"", Output.ToString());
         Assert.Null(GameObject.Find("PlaySelector"));
+
+        // A cleared chance is 0, as a file's dialog without one reads.
+        Run("type Chance");
+        Assert.Equal(0, choice.Dialogs[1].Chance);
+    }
+
+    [Fact]
+    public void AnUndoneEditStillAsksAndADiscardBringsBackTheEncountersOwnState()
+    {
+        StartWithTales();
+        // The first saved, the second edited and its edit discarded: each keeps its own.
+        Run("click Tales", "key LeftControl+S", "select Encounters 1");
+        Run("click " + Node(Encounter.Dialogs[0]), "type MainText Waves roar.", "select Encounters 0", "click Yes");
+        var pack = EncounterDatabase.Instance.FileSystem["Tales"].Encounters;
+        Assert.Equal(new[] { "Calm Cove", "Stormy Cove" }, pack.Select(x => x.EncounterName));
+        Assert.Equal("Waves crash.", pack[1].Dialogs[0].MainText);
+
+        // Of two edits one undone: the other is still unsaved.
+        Run("click " + Node(Encounter.Dialogs[0]), "type MainText The cove is loud.", "click " + Node(Encounter.Dialogs[0].Choices[0]),
+            "type MainText Row away", "click Undo", "key Escape");
+        Assert.Equal("You have unsaved changes.\nDo you want to discard them and exit?",
+            Singleton<StoryBuilderMasterHandle>.Instance.AreYouSureHandle.QuestionLabel.text);
     }
 
     [Fact]
@@ -149,6 +171,33 @@ public class StoryBuilderTests : SceneTest
         Assert.Equal("Outlaw_p24\nOutlaw_p16_r", dialog.Inhabitant);
         Assert.Equal("The gate is shut.\n{...}_1\nHalt!", dialog.MainText);
         Assert.Equal(IslandSettings.Cave, dialog.Setting);
+    }
+
+    [Fact]
+    public void DialogSceneOpenedAgainHasItsFloraFreeTheSameCompanionsAndNoCharacterLeft()
+    {
+        StartWithTales();
+        // A flora requirement locks the flora of the encounter's dialog scenes. Of two inhabitants
+        // typed on one tile the second is left out, the party and the first placed.
+        Run("click Tales", "click EditRequirements", "type Requirements/Add m_ForestIsland");
+        Run("click " + Node(Encounter.Dialogs[0]), "type Inhabitant Outlaw_p16\\nOutlaw_p16", "click EditDialog", "wait 2");
+        var stage = Object.FindObjectOfType<EditDialogMaster>();
+        Assert.False(stage.FloraDropDown.enabled);
+        var cast = Object.FindObjectsOfType<CharMainHandle>();
+        Assert.Equal(5, cast.Length);
+        Assert.All(cast, x => Assert.NotNull(x.CurrentHex));
+
+        Run("click Done", "wait 1", "select Encounters 1", "click Yes");
+        Run("click " + Node(Encounter.Dialogs[0]), "click EditDialog", "wait 2");
+        Assert.True(stage.FloraDropDown.enabled);
+        Assert.Equal(2, PartyManager.Instance.Companions.Count);
+
+        // A character on a tile the Cave closes is left out of the dialog, and gone with the scene.
+        Run("set StoryManagers BackgroundList [{\"Name\":\"Island\",\"IslandSetting\":\"Shore\",\"Flora\":\"Other\"}," +
+            "{\"Name\":\"Island\",\"IslandSetting\":\"Cave\",\"Flora\":\"Other\",\"ClosedHexIndexes\":[24]}]",
+            "toggle AddRemove", "click Hex 24", "select Setting 7", "wait 2", "click Done", "wait 1");
+        Assert.Equal("", Encounter.Dialogs[0].Inhabitant);
+        Assert.Empty(Object.FindObjectsOfType<CharMainHandle>());
     }
 
     [Fact]
