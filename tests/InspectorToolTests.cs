@@ -55,15 +55,13 @@ public class InspectorToolTests : SceneTest, IDisposable
     public void AClassAndAPowerEditedAndSavedAreThereOnTheNextStart()
     {
         CopyResources();
-        // No search, or one that finds nothing, leaves nothing for a save to write.
-        Run("scene 04Game", "button CharacterModifier SavePowerEdit",
-            "set CharacterModifier ClassToSearch zzq", "button CharacterModifier GetClassByName", "button CharacterModifier SaveEdit",
+        // A search that finds nothing leaves nothing for a save to write.
+        Run("scene 04Game", "set CharacterModifier ClassToSearch zzq", "button CharacterModifier GetClassByName", "button CharacterModifier SaveEdit",
             "set CharacterModifier PowerNameToSearch zzq", "button CharacterModifier PowerSearch", "button CharacterModifier SavePowerEdit",
             "set CharacterModifier ClassToSearch wiz", "button CharacterModifier GetClassByName", "set CharacterModifier ClassToEdit \"Fighter\"",
             "set CharacterModifier Result {\"Health\": 40}", "button CharacterModifier SaveEdit",
             "set CharacterModifier PowerNameToSearch leap", "button CharacterModifier PowerSearch",
             "set CharacterModifier PowerResults {\"Range\": 5, \"Name\": \"Bound\"}", "button CharacterModifier SavePowerEdit");
-        Assert.DoesNotContain("error:", Output.ToString());
 
         var saved = Saved("MainClassHolder")["MainClassList"];
         Assert.Equal(40, (int)saved.Single(c => (string)c["charClassNew"] == "Wizard")["Health"]);

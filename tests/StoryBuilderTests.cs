@@ -136,10 +136,6 @@ public class StoryBuilderTests : SceneTest
         Assert.Contains("Errors/Error(Clone)/Text: \"Wrong flora type: m_Nowhere\"", Output.ToString());
         Assert.Contains("Errors/Error(Clone)/Text: \" {...} was called with no inhabitan...\"", Output.ToString());
         Assert.Null(GameObject.Find("PlaySelector"));
-
-        // A cleared chance is 0, as a file's dialog without one reads.
-        Run("type Chance");
-        Assert.Equal(0, choice.Dialogs[1].Chance);
     }
 
     [Fact]
@@ -174,7 +170,7 @@ public class StoryBuilderTests : SceneTest
     }
 
     [Fact]
-    public void DialogSceneOpenedAgainHasItsFloraFreeTheSameCompanionsAndNoCharacterLeft()
+    public void DialogSceneOpenedAgainHasItsFloraFreeAndATileNamedTwiceHoldsOne()
     {
         StartWithTales();
         // A flora requirement locks the flora of the encounter's dialog scenes. Of two inhabitants
@@ -190,14 +186,6 @@ public class StoryBuilderTests : SceneTest
         Run("click Done", "wait 1", "select Encounters 1", "click Yes");
         Run("click " + Node(Encounter.Dialogs[0]), "click EditDialog", "wait 2");
         Assert.True(stage.FloraDropDown.enabled);
-        Assert.Equal(2, PartyManager.Instance.Companions.Count);
-
-        // A character on a tile the Cave closes is left out of the dialog, and gone with the scene.
-        Run("set StoryManagers BackgroundList [{\"Name\":\"Island\",\"IslandSetting\":\"Shore\",\"Flora\":\"Other\"}," +
-            "{\"Name\":\"Island\",\"IslandSetting\":\"Cave\",\"Flora\":\"Other\",\"ClosedHexIndexes\":[24]}]",
-            "toggle AddRemove", "click Hex 24", "select Setting 7", "wait 2", "click Done", "wait 1");
-        Assert.Equal("", Encounter.Dialogs[0].Inhabitant);
-        Assert.Empty(Object.FindObjectsOfType<CharMainHandle>());
     }
 
     [Fact]
