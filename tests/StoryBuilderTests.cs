@@ -136,6 +136,10 @@ public class StoryBuilderTests : SceneTest
         Assert.Contains("Errors/Error(Clone)/Text: \"Wrong flora type: m_Nowhere\"", Output.ToString());
         Assert.Contains("Errors/Error(Clone)/Text: \" {...} was called with no inhabitan...\"", Output.ToString());
         Assert.Null(GameObject.Find("PlaySelector"));
+
+        // Every setting in the list is one the dialog can take.
+        Run("click Node1", "select Selection 10");
+        Assert.Equal(IslandSettings.Razed, dialog.Setting);
     }
 
     [Fact]
