@@ -134,12 +134,12 @@ public class SteamHandle : Singleton<SteamHandle> {
 
     /// <summary>
     /// Writes the new ID into the pack so its next publish updates this item instead of creating
-    /// another. A failed creation (no item ID) goes to the caller's callback and uploads nothing.
+    /// another. A failed creation goes with its result to the caller's callback and uploads nothing.
     /// </summary>
     void OnCreateItemResult(CreateItemResult_t pCallback, bool bIOFailure) {
         if (pCallback.m_bUserNeedsToAcceptWorkshopLegalAgreement) print("Need legal"); 
-        if (bIOFailure || pCallback.m_nPublishedFileId.m_PublishedFileId == 0) {
-            if (WCallBack != null) WCallBack(default(EResult));
+        if (bIOFailure || pCallback.m_eResult != EResult.k_EResultOK) {
+            if (WCallBack != null) WCallBack(bIOFailure ? EResult.k_EResultIOFailure : pCallback.m_eResult);
             WCallBack = null;
             return;
         }

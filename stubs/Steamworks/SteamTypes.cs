@@ -35,6 +35,7 @@ namespace Steamworks
 
     public struct CreateItemResult_t
     {
+        public EResult m_eResult;
         public PublishedFileId_t m_nPublishedFileId;
         public bool m_bUserNeedsToAcceptWorkshopLegalAgreement;
     }
@@ -47,7 +48,8 @@ namespace Steamworks
 
     public enum EResult
     {
-        k_EResultOK = 1
+        k_EResultOK = 1,
+        k_EResultIOFailure = 15
     }
 
     public enum ELeaderboardUploadScoreMethod
