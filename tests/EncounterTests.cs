@@ -260,9 +260,21 @@ public class EncounterTests : RunTest
     public void AWayThatEndsInATollTheHeroesCannotPayIsHiddenAndASpeakerWithNoWordsStands()
     {
         // The outlaw's words were left empty, so the dialog's text ends in the speech marker.
+        Run("scene 04Game");
+        var stories = Directory.GetDirectories(Path.Combine(Folder, "Documents")).Single();
+        const string sail = "<outline text=\"Set sail\" ChoiceType=\"Sail\"/>";
+        File.WriteAllText(Path.Combine(stories, "Toll.xml"), Story("Toll Bridge",
+            "<outline text=\"Cross the bridge\" ChoiceType=\"Dialogue\" Bubble=\"Talk\"><outline text=\"The outlaw holds out his hand.\">"
+            + "<outline text=\"Pay the toll\" ChoiceType=\"Dialogue\" Bubble=\"Trade\" Reward=\"Pay_Frag_L\"><outline text=\"He steps aside.\">" + sail
+            + "</outline></outline></outline></outline>" + sail).Replace("rocks.\" Setting=\"Shore\"", "rocks.&#xA;{...}\" Setting=\"Camp\" Inhabitant=\"Outlaw\""));
+        WaitForSave();
+        Restart();
+        // The saved run goes on; its loading is over after three seconds.
+        NewRun();
+        Run("wait 3");
         Land("Toll Bridge");
         var shown = Shown();
-        Assert.Contains("Story: \"An outlaw blocks the rope bridge and folds his arms.\"", shown);
+        Assert.Contains("Story: \"A lonely keeper waves from the rocks.\"", shown);
         Assert.Single(SingletonWithFullInspector<BattleSetter>.Instance.Enemies);
         // The toll is 20 fragments; the heroes hold 10.
         Assert.DoesNotContain("Cross the bridge", shown);
