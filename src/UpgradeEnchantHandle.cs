@@ -35,13 +35,13 @@ public class UpgradeEnchantHandle : MonoBehaviour {
             type = "Enchantment";
             Header.text = "Enchanter";
         } else if (type == "Gem") {
-            AvaliableList = SingletonWithFullInspector<WeaponManager>.Instance.RuneList;
-            type = "Gem";
-            Header.text = "Runeforger";
-        } else if (type == "Rune") {
             AvaliableList = SingletonWithFullInspector<WeaponManager>.Instance.GemList;
-            type = "Rune";
+            type = "Gem";
             Header.text = "Jewelcrafter";
+        } else if (type == "Rune") {
+            AvaliableList = SingletonWithFullInspector<WeaponManager>.Instance.RuneList;
+            type = "Rune";
+            Header.text = "Runeforger";
         } else {
             Debug.LogError("Wrong Upgrade type! " + type);
             DialogClicked(null);

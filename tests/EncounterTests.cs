@@ -146,7 +146,7 @@ public class EncounterTests : RunTest
     }
 
     [Fact]
-    public void TheEnchanterSellsAnEnchantmentForTheFirstHerosWeapon()
+    public void TheShopsSellTheirUpgradesForTheFirstHerosWeapon()
     {
         Land("Market Day");
         Party.Frag = 25;
@@ -160,7 +160,23 @@ public class EncounterTests : RunTest
         Assert.Contains("RewardBox(Clone): \"-10 Frag\" [Loss]", shown);
         Assert.Equal(15, Party.Frag);
         Assert.Equal("Frost", Party.Player1.CurrentWeapon.CurrentActiveUpgrades.Single().Name);
+
+        // The jewelcrafter sells gems and the runeforger runes, each under its own type.
+        Party.Frag = 20;
+        var shop = Singleton<UIManager>.Instance.Trade;
+        shop.SetUpShop("Gem", null);
+        shown = Shown();
+        Assert.Contains("Trade/Header: \"Jewelcrafter\"", shown);
+        Assert.Contains("Trade/Option1/Text: \"[b]Ruby[/b]\\n+4 health.\"", shown);
+        Run("click Option1");
+        shop.SetUpShop("Rune", null);
+        shown = Shown();
+        Assert.Contains("Trade/Header: \"Runeforger\"", shown);
+        Assert.Contains("Trade/Option1/Text: \"[b]Swift Rune[/b]\\n+1 speed.\"", shown);
+        Run("click Option1");
+        Assert.Equal(new[] { "Frost", "Ruby", "Swift Rune" }, Party.Player1.CurrentWeapon.CurrentActiveUpgrades.Select(x => x.Name));
         WaitForSave();
+        Assert.Equal(new[] { "Fighter_Enchantment_2", "Fighter_Gem_1", "Fighter_Rune_1" }, Read("Save1.savj")["CharUpgrades"].ToObject<string[]>());
     }
 
     [Fact]
