@@ -53,6 +53,9 @@ public class UpgradeHeadHandler : MonoBehaviour {
     }
 
     void BuyUpgrade(WeaponUpgradeOption upg, string type) {
+        // An upgrade the weapon already has stays clickable, but is not bought again.
+        if (currentWeapon.CurrentActiveUpgrades.Contains(upg))
+            return;
         // Buy
         if (PartyManager.Instance.Frag < GameSettings.Instance.UpgradeCost) {
             print("没有足够的碎片！");

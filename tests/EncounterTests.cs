@@ -129,7 +129,8 @@ public class EncounterTests : RunTest
         Land("Market Day");
         Party.Frag = 50;
         Choose("Visit the smith");
-        Run("click Hilt1", "click Roll", "click Accept");
+        // The hilt the weapon has is not bought again.
+        Run("click Hilt1", "click Hilt1", "click Roll", "click Accept");
         var shown = Shown();
         Assert.Contains("Hilt1/Current/Label: \"On the weapon\"", shown);
         Assert.Contains("Head1/Buy/Price: \"10\"", shown);
@@ -160,6 +161,10 @@ public class EncounterTests : RunTest
         Assert.Contains("RewardBox(Clone): \"-10 Frag\" [Loss]", shown);
         Assert.Equal(15, Party.Frag);
         Assert.Equal("Frost", Party.Player1.CurrentWeapon.CurrentActiveUpgrades.Single().Name);
+        // The enchantment the weapon has comes first and is not sold again.
+        Choose("Visit the enchanter");
+        Run("click Option1");
+        Assert.Equal(15, Party.Frag);
 
         // The jewelcrafter sells gems and the runeforger runes, each under its own type.
         Party.Frag = 20;
