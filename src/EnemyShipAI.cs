@@ -169,8 +169,7 @@ public partial class EnemyShipAI : QuestableObject
         }
 		// Save layout, joined with "_": PrefType, encounter category, health, resource, local x,
 		// local z, ShipAI, and the race only for RaceMerchant. ApplySave reads health and resource
-		// from indexes 2 and 3, and reads ShipAI and race only when at least nine fields are
-		// present.
+		// from indexes 2 and 3, and ShipAI and race from indexes 6 and 7.
 		string Save = (int)PrefType + "_" + (int)ShipEncounterCatagory + "_" + currentHealth + "_" + CurrentResource + "_" + transform.localPosition.x + "_" + transform.localPosition.z+"_"+(int)ShipAI + (ShipAI==ShipAIType.RaceMerchant?"_"+(int)ShipRace:string.Empty);
         return Save;
     }
@@ -179,7 +178,7 @@ public partial class EnemyShipAI : QuestableObject
     {
         currentHealth = int.Parse(Data[2]);
         CurrentResource = int.Parse(Data[3]);
-        if (Data.Length >= 9)
+        if (Data.Length >= 7)
         {
             ShipAI = (ShipAIType)int.Parse(Data[6]);
             if (ShipAI == ShipAIType.RaceMerchant)

@@ -226,6 +226,9 @@ public class MapTests : RunTest
         crate.transform.SetParent(Map.EnemyRoot, false);
         crate.transform.localPosition = new Vector3(30, 0, 30);
         SaveGameManager.SaveMapCrates();
+        // A scout keeps its part.
+        Map.EnemyList[0].ShipAI = EnemyShipAI.ShipAIType.RaceScout;
+        SaveGameManager.SaveShips();
         Saved();
         var layout = Layout();
         var ship = Ship.position;
@@ -240,6 +243,7 @@ public class MapTests : RunTest
         Assert.InRange((Ship.position - ship).magnitude, 0, 0.01f);
         Assert.InRange(Map.MapTime, time, time + 1);
         Assert.Equal(6, Map.EnemyList.Count);
+        Assert.Equal(EnemyShipAI.ShipAIType.RaceScout, Map.EnemyList[0].ShipAI);
         Assert.Equal(2, Party.Dust);
         Assert.Equal("Lost Cargo", Map.IslandList[quest.index].PreSetEncounter.EncounterName);
         Assert.Equal(new Vector3(30, 0, 30), Map.EnemyRoot.GetComponentInChildren<MapCrateHandle>().transform.localPosition);
