@@ -205,6 +205,13 @@ public class CompanionSelectHandle:MonoBehaviour
 
 	void PowerHover(GameObject go, bool state)
 	{
+		// Leaving a field hides its tooltip.
+		if (!state)
+		{
+			MyToolTip.Hide();
+			return;
+		}
+
 		// Field index follows PowerIcons: 0 speed, 1 move power, 2 to 4 misc (i - 2), 5 and up
 		// attack (i - 5).
 		for (var i = 0; i < PowerTooltipFields.Length;i++)
