@@ -53,6 +53,7 @@ public class CompanionSelectHandle:MonoBehaviour
 		gameObject.SetActive(true);
 		Summoned = new List<Transform>();
         cb = callback;
+		chosenCharacter = null;
 		AssignCompanions();
 	}
 
@@ -122,7 +123,7 @@ public class CompanionSelectHandle:MonoBehaviour
 					UIEventListener.Get(link.gameObject).onClick += ButtonClicked;
 
 					// The first unlocked slot, in column order, is preselected so chosenCharacter
-					// is set. If none is unlocked, chosenCharacter keeps its old value.
+					// is set. If none is unlocked, none is chosen.
 					if (!placedFirst)
 					{
 						placedFirst = true;
@@ -175,10 +176,14 @@ public class CompanionSelectHandle:MonoBehaviour
 
 	void ChoosePressed(GameObject go)
 	{
-		var cls = chosenCharacter.charClassNew.ToStringFast();
-		print("Selected " + cls);
+		// With no companion open to pick, the panel closes without a quest.
+		if (chosenCharacter != null)
+		{
+			var cls = chosenCharacter.charClassNew.ToStringFast();
+			print("Selected " + cls);
 
-        Singleton<EncounterManager>.Instance.GetAndGiveReward(new[] { "Quest_Finding" + cls });
+			Singleton<EncounterManager>.Instance.GetAndGiveReward(new[] { "Quest_Finding" + cls });
+		}
         
         // The grid is cleared before the callback runs, so a callback that reopens the panel
         // starts from an empty grid.
@@ -205,8 +210,8 @@ public class CompanionSelectHandle:MonoBehaviour
 
 	void PowerHover(GameObject go, bool state)
 	{
-		// Leaving a field hides its tooltip.
-		if (!state)
+		// Leaving a field hides its tooltip; with no companion chosen there are no powers to tell.
+		if (!state || chosenCharacter == null)
 		{
 			MyToolTip.Hide();
 			return;

@@ -124,6 +124,31 @@ public class EncounterTests : RunTest
     }
 
     [Fact]
+    public void ChooseWithNoCompanionOpenClosesThePanelWithoutAQuest()
+    {
+        NewRun();
+        foreach (var name in new[] { "Hunter", "Justicar", "Pyromancer", "RiftStalker" })
+            SaveGameManager.RemoveEncounterVariable("Unlock_" + name);
+        var select = Singleton<UIManager>.Instance.CompanionSelect;
+        var closed = 0;
+        select.SelectCompanion(() => closed++);
+        Run("frames 1", "click Choose");
+        Assert.Equal(1, closed);
+        Assert.False(select.gameObject.activeSelf);
+
+        // The one open companion is picked; once his quest is on the map he is found, and none is
+        // open the next time.
+        SaveGameManager.SetEncounterVariable("Unlock_Pyromancer", true);
+        select.SelectCompanion(() => closed++);
+        Run("click Choose");
+        select.SelectCompanion(() => closed++);
+        Run("click Choose");
+        Assert.Equal(3, closed);
+        Assert.Single(Map.IslandList, x => x.PreSetEncounter != null && x.PreSetEncounter.EncounterName == "FindingPyromancer");
+        Saved();
+    }
+
+    [Fact]
     public void TheSmithSellsAHiltAndRollsAnEnchantmentForFragments()
     {
         Land("Market Day");
