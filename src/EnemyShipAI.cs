@@ -1115,7 +1115,7 @@ public partial class EnemyShipAI : QuestableObject
         }
         else
         {
-            target.forceFindNewTarget = true;
+            forceFindNewTarget = true;
         }
     }
 
