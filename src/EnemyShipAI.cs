@@ -929,7 +929,7 @@ public partial class EnemyShipAI : QuestableObject
         MovingTarget = falggedSlot;
         FollowingHigherRank = true;
         forceFindNewTarget = false;
-        SetCurrentBehavior("General_Escort", MovingTarget.name);
+        SetCurrentBehavior("General_Escort", targetAI.name);
         return true;
     }
 
