@@ -142,6 +142,8 @@ public class IslandHandler : QuestableObject
     {
         // Paired with the subscription in OnEnable so a disabled island stops reacting.
         isVisibleHandle.VisibilityChanged -= HandleVisibilityChanged;
+        // Disabling stops the BuildShip coroutines, so none is building any more.
+        BuildingAShipNow = false;
 
         // The abandoned mark expires 20 map-time units after the visit. Example: visited at 100,
         // it is cleared by a disable after 120.

@@ -212,6 +212,22 @@ public class MapTests : RunTest
     }
 
     [Fact]
+    public void AShipyardBuildsAgainAfterTheMapClosedOnABuild()
+    {
+        NewRun();
+        var docks = Map.IslandList.First(x => x.HasShipYard);
+        var ships = Map.EnemyShipDict[docks.RaceInside].Count;
+        // The ship lands while the docks' first build waits on its effect.
+        docks.DropResources(Map.ResourceNeededForRaceShip);
+        SailTo(Map.IslandList.First(x => x.Catagory == EncounterCategory.Inn));
+        Choose("Set sail");
+        docks.DropResources(Map.ResourceNeededForRaceShip);
+        Run("wait 20");
+        Assert.Equal(ships + 1, Map.EnemyShipDict[docks.RaceInside].Count);
+        Saved();
+    }
+
+    [Fact]
     public void LeavingAndComingBackRestoresTheMapTheShipAndTheTime()
     {
         NewRun();
