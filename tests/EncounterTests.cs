@@ -174,12 +174,38 @@ public class EncounterTests : RunTest
     }
 
     [Fact]
+    public void ChooseWithNoCompanionOpenClosesThePanelWithoutAQuest()
+    {
+        NewRun();
+        foreach (var name in new[] { "Hunter", "Justicar", "Pyromancer", "RiftStalker" })
+            SaveGameManager.RemoveEncounterVariable("Unlock_" + name);
+        var select = Singleton<UIManager>.Instance.CompanionSelect;
+        var closed = 0;
+        select.SelectCompanion(() => closed++);
+        Run("frames 1", "click Choose");
+        Assert.Equal(1, closed);
+        Assert.False(select.gameObject.activeSelf);
+
+        // The one open companion is picked; once his quest is on the map he is found, and none is
+        // open the next time.
+        SaveGameManager.SetEncounterVariable("Unlock_Pyromancer", true);
+        select.SelectCompanion(() => closed++);
+        Run("click Choose");
+        select.SelectCompanion(() => closed++);
+        Run("click Choose");
+        Assert.Equal(3, closed);
+        Assert.Single(Map.IslandList, x => x.PreSetEncounter != null && x.PreSetEncounter.EncounterName == "FindingPyromancer");
+        Saved();
+    }
+
+    [Fact]
     public void TheSmithSellsAHiltAndRollsAnEnchantmentForFragments()
     {
         Land("Market Day");
         Party.Frag = 50;
         Choose("Visit the smith");
-        Run("click Hilt1", "click Roll", "click Accept");
+        // The hilt the weapon has is not bought again.
+        Run("click Hilt1", "click Hilt1", "click Roll", "click Accept");
         var shown = Shown();
         Assert.Contains("Hilt1/Current/Label: \"On the weapon\"", shown);
         Assert.Contains("Head1/Buy/Price: \"10\"", shown);
@@ -196,7 +222,7 @@ public class EncounterTests : RunTest
     }
 
     [Fact]
-    public void TheEnchanterSellsAnEnchantmentForTheFirstHerosWeapon()
+    public void TheShopsSellTheirUpgradesForTheFirstHerosWeapon()
     {
         Land("Market Day");
         Party.Frag = 25;
@@ -210,7 +236,27 @@ public class EncounterTests : RunTest
         Assert.Contains("RewardBox(Clone): \"-10 Frag\" [Loss]", shown);
         Assert.Equal(15, Party.Frag);
         Assert.Equal("Frost", Party.Player1.CurrentWeapon.CurrentActiveUpgrades.Single().Name);
+        // The enchantment the weapon has comes first and is not sold again.
+        Choose("Visit the enchanter");
+        Run("click Option1");
+        Assert.Equal(15, Party.Frag);
+
+        // The jewelcrafter sells gems and the runeforger runes, each under its own type.
+        Party.Frag = 20;
+        var shop = Singleton<UIManager>.Instance.Trade;
+        shop.SetUpShop("Gem", null);
+        shown = Shown();
+        Assert.Contains("Trade/Header: \"Jewelcrafter\"", shown);
+        Assert.Contains("Trade/Option1/Text: \"[b]Ruby[/b]\\n+4 health.\"", shown);
+        Run("click Option1");
+        shop.SetUpShop("Rune", null);
+        shown = Shown();
+        Assert.Contains("Trade/Header: \"Runeforger\"", shown);
+        Assert.Contains("Trade/Option1/Text: \"[b]Swift Rune[/b]\\n+1 speed.\"", shown);
+        Run("click Option1");
+        Assert.Equal(new[] { "Frost", "Ruby", "Swift Rune" }, Party.Player1.CurrentWeapon.CurrentActiveUpgrades.Select(x => x.Name));
         WaitForSave();
+        Assert.Equal(new[] { "Fighter_Enchantment_2", "Fighter_Gem_1", "Fighter_Rune_1" }, Read("Save1.savj")["CharUpgrades"].ToObject<string[]>());
     }
 
     [Fact]

@@ -212,6 +212,22 @@ public class MapTests : RunTest
     }
 
     [Fact]
+    public void AShipyardBuildsAgainAfterTheMapClosedOnABuild()
+    {
+        NewRun();
+        var docks = Map.IslandList.First(x => x.HasShipYard);
+        var ships = Map.EnemyShipDict[docks.RaceInside].Count;
+        // The ship lands while the docks' first build waits on its effect.
+        docks.DropResources(Map.ResourceNeededForRaceShip);
+        SailTo(Map.IslandList.First(x => x.Catagory == EncounterCategory.Inn));
+        Choose("Set sail");
+        docks.DropResources(Map.ResourceNeededForRaceShip);
+        Run("wait 20");
+        Assert.Equal(ships + 1, Map.EnemyShipDict[docks.RaceInside].Count);
+        Saved();
+    }
+
+    [Fact]
     public void LeavingAndComingBackRestoresTheMapTheShipAndTheTime()
     {
         NewRun();
@@ -226,6 +242,9 @@ public class MapTests : RunTest
         crate.transform.SetParent(Map.EnemyRoot, false);
         crate.transform.localPosition = new Vector3(30, 0, 30);
         SaveGameManager.SaveMapCrates();
+        // A scout keeps its part.
+        Map.EnemyList[0].ShipAI = EnemyShipAI.ShipAIType.RaceScout;
+        SaveGameManager.SaveShips();
         Saved();
         var layout = Layout();
         var ship = Ship.position;
@@ -240,6 +259,7 @@ public class MapTests : RunTest
         Assert.InRange((Ship.position - ship).magnitude, 0, 0.01f);
         Assert.InRange(Map.MapTime, time, time + 1);
         Assert.Equal(6, Map.EnemyList.Count);
+        Assert.Equal(EnemyShipAI.ShipAIType.RaceScout, Map.EnemyList[0].ShipAI);
         Assert.Equal(2, Party.Dust);
         Assert.Equal("Lost Cargo", Map.IslandList[quest.index].PreSetEncounter.EncounterName);
         Assert.Equal(new Vector3(30, 0, 30), Map.EnemyRoot.GetComponentInChildren<MapCrateHandle>().transform.localPosition);
