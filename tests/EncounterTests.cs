@@ -18,17 +18,29 @@ public class EncounterTests : RunTest
             + choice + "</outline></outline></body></opml>";
     }
 
-    [Fact]
-    public void EncounterFilesLoadWithTheGameAndABrokenUserStoryIsLeftOut()
+    const string Sail = "<outline text=\"Set sail\" ChoiceType=\"Sail\"/>";
+
+    /// <summary>
+    /// The first start makes the user stories folder in Documents; the next start reads the files put
+    /// there, and its run goes on from the portal once the saved run's three seconds of loading are over.
+    /// </summary>
+    void NewRunWithStories(Dictionary<string, string> files)
     {
-        // The first start makes the user stories folder in Documents; the next start reads what was put there.
         Run("scene 04Game");
         var stories = Directory.GetDirectories(Path.Combine(Folder, "Documents")).Single();
-        File.WriteAllText(Path.Combine(stories, "Keeper.xml"), Story("Lighthouse Keeper", "<outline text=\"Set sail\" ChoiceType=\"Sail\"/>"));
-        File.WriteAllText(Path.Combine(stories, "Broken.opml"), Story("Broken Bridge", "<outline text=\"Cross it\" ChoiceType=\"Dialogue\"/>"));
+        foreach (var file in files)
+            File.WriteAllText(Path.Combine(stories, file.Key), file.Value);
         WaitForSave();
         Restart();
         NewRun();
+        Run("wait 3");
+    }
+
+    [Fact]
+    public void EncounterFilesLoadWithTheGameAndABrokenUserStoryIsLeftOut()
+    {
+        NewRunWithStories(new Dictionary<string, string> { { "Keeper.xml", Story("Lighthouse Keeper", Sail) },
+            { "Broken.opml", Story("Broken Bridge", "<outline text=\"Cross it\" ChoiceType=\"Dialogue\"/>") } });
 
         Assert.Equal(new[] { "Broken", "Keeper" }, SingletonWithFullInspector<EncounterDatabase>.Instance.FileSystem.Keys.OrderBy(x => x));
         var names = EncounterDatabase.AllEncounters.Select(x => x.EncounterName).ToList();
@@ -55,29 +67,21 @@ public class EncounterTests : RunTest
     [Fact]
     public void UserStoriesThatAreNoStoryFilesOrHoldFaultyEntriesAreLeftOutAndTheGamesOwnStillLoad()
     {
-        Run("scene 04Game");
-        var stories = Directory.GetDirectories(Path.Combine(Folder, "Documents")).Single();
-        const string sail = "<outline text=\"Set sail\" ChoiceType=\"Sail\"/>";
-        var files = new Dictionary<string, string>
+        NewRunWithStories(new Dictionary<string, string>
         {
             // Well-formed, but without the opml root or without its head.
-            { "Notes", "<notes><note>Buy rope</note></notes>" },
-            { "Headless", Story("Headless Cove", sail).Replace("<head><title>Story Builder</title><author>Tester</author></head>", "") },
+            { "Notes.xml", "<notes><note>Buy rope</note></notes>" },
+            { "Headless.xml", Story("Headless Cove", Sail).Replace("<head><title>Story Builder</title><author>Tester</author></head>", "") },
             // A reputation reward without its size: the reading logs it.
-            { "Friendly", Story("Friendly Cove", "<outline text=\"Wave back\" ChoiceType=\"Dialogue\"><outline text=\"The keeper smiles.\" Reward=\"Reputation_Elf\">" + sail + "</outline></outline>") },
+            { "Friendly.xml", Story("Friendly Cove", "<outline text=\"Wave back\" ChoiceType=\"Dialogue\"><outline text=\"The keeper smiles.\" Reward=\"Reputation_Elf\">" + Sail + "</outline></outline>") },
             // Entries the check reports, so that their file stays out of the game.
-            { "Counting", Story("Counting Cove", sail).Replace("Category=", "Requirement=\"count_3\" Category=") },
-            { "Gulls", Story("Gull Cove", sail).Replace("Category=", "Requirement=\"atleast_2\" Category=") },
-            { "Elves", Story("Elf Cove", sail).Replace("Category=", "Requirement=\"rep_Elf\" Category=") },
-            { "Shipless", Story("Shipless Cove", sail).Replace("Setting=", "Reward=\"QuestbyShip_Elf&#xA;QuestToShip:Elf\" Setting=") },
+            { "Counting.xml", Story("Counting Cove", Sail).Replace("Category=", "Requirement=\"count_3\" Category=") },
+            { "Gulls.xml", Story("Gull Cove", Sail).Replace("Category=", "Requirement=\"atleast_2\" Category=") },
+            { "Elves.xml", Story("Elf Cove", Sail).Replace("Category=", "Requirement=\"rep_Elf\" Category=") },
+            { "Shipless.xml", Story("Shipless Cove", Sail).Replace("Setting=", "Reward=\"QuestbyShip_Elf&#xA;QuestToShip:Elf\" Setting=") },
             // An encounter with no category beside a sound one.
-            { "Uncharted", Story("Charted Cove", sail).Replace("</body>", "<outline text=\"Uncharted Cove\"><outline text=\"Fog.\" Setting=\"Shore\">" + sail + "</outline></outline></body>") },
-        };
-        foreach (var file in files)
-            File.WriteAllText(Path.Combine(stories, file.Key + ".xml"), file.Value);
-        WaitForSave();
-        Restart();
-        NewRun();
+            { "Uncharted.xml", Story("Charted Cove", Sail).Replace("</body>", "<outline text=\"Uncharted Cove\"><outline text=\"Fog.\" Setting=\"Shore\">" + Sail + "</outline></outline></body>") },
+        });
 
         var names = EncounterDatabase.AllEncounters.Select(x => x.EncounterName).ToList();
         Assert.Contains("Through the Portal", names);
@@ -306,18 +310,10 @@ public class EncounterTests : RunTest
     public void AWayThatEndsInATollTheHeroesCannotPayIsHiddenAndASpeakerWithNoWordsStands()
     {
         // The outlaw's words were left empty, so the dialog's text ends in the speech marker.
-        Run("scene 04Game");
-        var stories = Directory.GetDirectories(Path.Combine(Folder, "Documents")).Single();
-        const string sail = "<outline text=\"Set sail\" ChoiceType=\"Sail\"/>";
-        File.WriteAllText(Path.Combine(stories, "Toll.xml"), Story("Toll Bridge",
+        NewRunWithStories(new Dictionary<string, string> { { "Toll.xml", Story("Toll Bridge",
             "<outline text=\"Cross the bridge\" ChoiceType=\"Dialogue\" Bubble=\"Talk\"><outline text=\"The outlaw holds out his hand.\">"
-            + "<outline text=\"Pay the toll\" ChoiceType=\"Dialogue\" Bubble=\"Trade\" Reward=\"Pay_Frag_L\"><outline text=\"He steps aside.\">" + sail
-            + "</outline></outline></outline></outline>" + sail).Replace("rocks.\" Setting=\"Shore\"", "rocks.&#xA;{...}\" Setting=\"Camp\" Inhabitant=\"Outlaw\""));
-        WaitForSave();
-        Restart();
-        // The saved run goes on; its loading is over after three seconds.
-        NewRun();
-        Run("wait 3");
+            + "<outline text=\"Pay the toll\" ChoiceType=\"Dialogue\" Bubble=\"Trade\" Reward=\"Pay_Frag_L\"><outline text=\"He steps aside.\">" + Sail
+            + "</outline></outline></outline></outline>" + Sail).Replace("rocks.\" Setting=\"Shore\"", "rocks.&#xA;{...}\" Setting=\"Camp\" Inhabitant=\"Outlaw\"") } });
         Land("Toll Bridge");
         var shown = Shown();
         Assert.Contains("Story: \"A lonely keeper waves from the rocks.\"", shown);
