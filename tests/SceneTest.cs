@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Reflection;
-using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
@@ -71,24 +70,14 @@ public abstract class SceneTest : IDisposable
     }
 
     /// <summary>
-    /// SaveGameManager.Save writes the run half a second later: runs the frames, then waits until
-    /// Save1.savj holds what the store holds. A test that saves waits before it ends.
+    /// SaveGameManager.Save writes the run half a second later, on the main thread: runs the frames,
+    /// then checks that Save1.savj holds what the store holds.
     /// </summary>
     protected void WaitForSave()
     {
         Run("wait 1");
-        Assert.True(SpinWait.SpinUntil(() =>
-        {
-            try
-            {
-                return File.ReadAllText(Path.Combine(Folder, "Saves", "Save1.savj"))
-                    == JsonConvert.SerializeObject(SaveGameManager.pPrefs.library, Formatting.Indented);
-            }
-            catch (Exception)
-            {
-                return false;
-            }
-        }, 5000));
+        Assert.Equal(JsonConvert.SerializeObject(SaveGameManager.pPrefs.library, Formatting.Indented),
+            File.ReadAllText(Path.Combine(Folder, "Saves", "Save1.savj")));
     }
 
     public void Dispose()
