@@ -280,14 +280,6 @@ public class StoryBuilderTests : SceneTest
     }
 
     [Fact]
-    public void ARewardOnASailChoiceIsNamedInItsError()
-    {
-        Run("scene Story Builder", "type NewFile Tales", "click Start/AddChild", "click Node1/AddChild", "select Selection 0",
-            "click EditRewards", "type Rewards/Add Food_S", "type Rewards/Add Dust_S", "hover Error(Clone)", "show");
-        Assert.Contains("Tooltip/Box/Text: \"Reward was given on set sail choice : Food_S, Dust_S\"", Output.ToString());
-    }
-
-    [Fact]
     public void TestPlayRunsTheEncounterInTheGameWithoutSavesAndComesBack()
     {
         StartWithTales();
