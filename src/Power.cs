@@ -422,8 +422,8 @@ public class Power
         {
             var BasePower = p as EffectBaseWithCastChance;
 
-            // Only the integer part is shown, and a chance of exactly 100 prints nothing.
-            var caschance = (int)BasePower.CastChance;
+            // A chance of exactly 100 prints nothing.
+            var caschance = BasePower.CastChance;
             if (caschance != 100)
                 generatedToolTip += string.Format("%{0}几率", caschance);
         }
