@@ -340,8 +340,7 @@ public class Power
         else if (p is IfHealthEffect)
         {
             var BasePower = p as IfHealthEffect;
-            var curPerc = BasePower.Percentage;
-            generatedToolTip += string.Format("If target health is {0} than {1} than\n", BasePower.Type, curPerc);
+            generatedToolTip += string.Format("If target health is {0} than {1} than\n", BasePower.Type, BasePower.Percentage);
             foreach (EffectBase effect in (p as IfHealthEffect).Effects)
             {
                 getEffectToolTip(effect, p);
