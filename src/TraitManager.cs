@@ -1307,9 +1307,7 @@ public class TraitManager : SingletonWithFullInspector<TraitManager>
     /// </summary>
     static IEnumerable<Upgrade> GetEffectedAuras(CharMainHandle chr)
     {
-        List<CharMainHandle> a = TurnManager.Instance.AllCharacters;
-
-        foreach (CharMainHandle c in a)
+        foreach (CharMainHandle c in TurnManager.Instance.AllCharacters)
         {
             foreach (var u in c.CharacterUpgrades)
             {
