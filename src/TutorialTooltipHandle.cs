@@ -92,7 +92,6 @@ public class TutorialTooltipHandle : MonoBehaviour
     {
         OpenArrow(0);
         Vector3 endPosition = Vector3.zero;
-        List<CharMainHandle> AllPlayers = PartyManager.AllPartyWithDead;
         endPosition.y = 302;
 
         // Only the first two slots are checked: Player1 dead uses slot 0's x, otherwise slot 1's.
@@ -114,7 +113,6 @@ public class TutorialTooltipHandle : MonoBehaviour
         // -1 matches no index, so every arrow is hidden.
         OpenArrow(-1);
         Vector3 endPosition = Vector3.zero;
-        List<CharMainHandle> AllPlayers = PartyManager.AllPartyWithDead;
         endPosition.y = 292;
         transform.localPosition = endPosition;
         Header.text = Localization.Get("UsingDust_Title");
@@ -127,7 +125,6 @@ public class TutorialTooltipHandle : MonoBehaviour
     {
         OpenArrow(-1);
         Vector3 endPosition = Vector3.zero;
-        List<CharMainHandle> AllPlayers = PartyManager.AllPartyWithDead;
         endPosition.y = 292;
         transform.localPosition = endPosition;
         Header.text = Localization.Get("MapIntro_Title");
@@ -141,7 +138,6 @@ public class TutorialTooltipHandle : MonoBehaviour
     {
         OpenArrow(3);
         Vector3 endPosition = Vector3.zero;
-        List<CharMainHandle> AllPlayers = PartyManager.AllPartyWithDead;
         endPosition.x = 484;
         endPosition.y = -228;
         transform.localPosition = endPosition;
@@ -154,7 +150,6 @@ public class TutorialTooltipHandle : MonoBehaviour
     public void UseAttackTutorial(bool showingskip)
     {
         Vector3 endPosition = Vector3.zero;
-        List<CharMainHandle> AllPlayers = PartyManager.AllPartyWithDead;
         endPosition.x = 368;
         // The skip tip also sits at x 368, at y -444. When both show, the attack tip hides its
         // arrow and sits higher, at -265 instead of -307.
@@ -181,7 +176,6 @@ public class TutorialTooltipHandle : MonoBehaviour
     {
         OpenArrow(2);
         Vector3 endPosition = Vector3.zero;
-        List<CharMainHandle> AllPlayers = PartyManager.AllPartyWithDead;
         endPosition.x = 368;
         endPosition.y = -444;
         transform.localPosition = endPosition;
@@ -196,7 +190,6 @@ public class TutorialTooltipHandle : MonoBehaviour
     {
         OpenArrow(2);
         Vector3 endPosition = Vector3.zero;
-        List<CharMainHandle> AllPlayers = PartyManager.AllPartyWithDead;
         endPosition.y = -303;
         transform.localPosition = endPosition;
         Header.text = Localization.Get("UtilityPhase_Title");
@@ -210,7 +203,6 @@ public class TutorialTooltipHandle : MonoBehaviour
     {
         OpenArrow(2);
         Vector3 endPosition = Vector3.zero;
-        List<CharMainHandle> AllPlayers = PartyManager.AllPartyWithDead;
         endPosition.x = -322;
         endPosition.y = -350;
         transform.localPosition = endPosition;
@@ -225,7 +217,6 @@ public class TutorialTooltipHandle : MonoBehaviour
     {
         OpenArrow(3);
         Vector3 endPosition = Vector3.zero;
-        List<CharMainHandle> AllPlayers = PartyManager.AllPartyWithDead;
         endPosition.x = -243;
         endPosition.y = -363;
         transform.localPosition = endPosition;
@@ -240,7 +231,6 @@ public class TutorialTooltipHandle : MonoBehaviour
     {
         OpenArrow(1);
         Vector3 endPosition = Vector3.zero;
-        List<CharMainHandle> AllPlayers = PartyManager.AllPartyWithDead;
         endPosition.x = -575;
         endPosition.y = 97;
         transform.localPosition = endPosition;
@@ -255,7 +245,6 @@ public class TutorialTooltipHandle : MonoBehaviour
     {
         OpenArrow(3);
         Vector3 endPosition = Vector3.zero;
-        List<CharMainHandle> AllPlayers = PartyManager.AllPartyWithDead;
         endPosition.x = 575;
         endPosition.y = 97;
         transform.localPosition = endPosition;
@@ -269,7 +258,6 @@ public class TutorialTooltipHandle : MonoBehaviour
     {
         OpenArrow(3);
         Vector3 endPosition = Vector3.zero;
-        List<CharMainHandle> AllPlayers = PartyManager.AllPartyWithDead;
         endPosition.x = 575;
         endPosition.y = -196;
         transform.localPosition = endPosition;
@@ -283,7 +271,6 @@ public class TutorialTooltipHandle : MonoBehaviour
     {
         OpenArrow(0);
         Vector3 endPosition = Vector3.zero;
-        List<CharMainHandle> AllPlayers = PartyManager.AllPartyWithDead;
         endPosition.x = -262;
         endPosition.y = 217;
         transform.localPosition = endPosition;
@@ -298,7 +285,6 @@ public class TutorialTooltipHandle : MonoBehaviour
     {
         OpenArrow(-1);
         Vector3 endPosition = Vector3.zero;
-        List<CharMainHandle> AllPlayers = PartyManager.AllPartyWithDead;
         endPosition.y = 292;
         transform.localPosition = endPosition;
         Header.text = Localization.Get("WeaponUpgrade_Title");
@@ -312,7 +298,6 @@ public class TutorialTooltipHandle : MonoBehaviour
     {
         OpenArrow(-1);
         Vector3 endPosition = Vector3.zero;
-        List<CharMainHandle> AllPlayers = PartyManager.AllPartyWithDead;
         endPosition.y = 292;
         transform.localPosition = endPosition;
         Header.text = Localization.Get("UtilityUpgrade_Title");
