@@ -170,8 +170,7 @@ public partial class EnemyShipAI : QuestableObject
 		// Save layout, joined with "_": PrefType, encounter category, health, resource, local x,
 		// local z, ShipAI, and the race only for RaceMerchant. ApplySave reads health and resource
 		// from indexes 2 and 3, and ShipAI and race from indexes 6 and 7.
-		string Save = (int)PrefType + "_" + (int)ShipEncounterCatagory + "_" + currentHealth + "_" + CurrentResource + "_" + transform.localPosition.x + "_" + transform.localPosition.z+"_"+(int)ShipAI + (ShipAI==ShipAIType.RaceMerchant?"_"+(int)ShipRace:string.Empty);
-        return Save;
+		return (int)PrefType + "_" + (int)ShipEncounterCatagory + "_" + currentHealth + "_" + CurrentResource + "_" + transform.localPosition.x + "_" + transform.localPosition.z+"_"+(int)ShipAI + (ShipAI==ShipAIType.RaceMerchant?"_"+(int)ShipRace:string.Empty);
     }
 
     public void ApplySave(string[] Data)
