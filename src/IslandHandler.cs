@@ -102,8 +102,8 @@ public class IslandHandler : QuestableObject
     {
         get
         {
-            // If OriginalRace is the enum's zero value, the island never counts as a homeland.
-            return OriginalRace != 0 && RaceInside == OriginalRace;
+            // An island whose OriginalRace is Human never counts as a homeland.
+            return OriginalRace != Race.Human && RaceInside == OriginalRace;
         }
     }
 
