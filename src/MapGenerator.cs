@@ -652,7 +652,7 @@ public class MapGenerator : SingletonWithFullInspector<MapGenerator> {
 		for(int i = 0; i < CloudCount; i++) {
 			Transform cloud = Clouds[i % Clouds.Length].Spawn();
 			cloud.SetParent(parent, false);
-			cloud.position = new Vector3(GetRandomRange(-40, MapWidth), 0, GetRandomRange(-40, MapWidth));
+			cloud.position = new Vector3(GetRandomRange(-MapWidth, MapWidth), 0, GetRandomRange(-MapWidth, MapWidth));
 			cloud.localRotation = Quaternion.Euler(90, 0, 0);
 			cloud.gameObject.isStatic = true;
 		}
