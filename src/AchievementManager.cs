@@ -53,7 +53,7 @@ public class AchievementManager : SingletonWithFullInspector<AchievementManager>
                 if (t is AchivementTriggerWithCount)
                 {
                     var trig = t as AchivementTriggerWithCount;
-                    if (trig.countType == AchivementTriggerWithCount.dy.RandomRange)
+                    if (trig.countType == AchivementTriggerWithCount.CountComparison.RandomRange)
                     {
                         // The key is the achievement id, not the trigger. Every random trigger of
                         // one achievement after the first reuses the value the first one stored.
@@ -68,7 +68,7 @@ public class AchievementManager : SingletonWithFullInspector<AchievementManager>
                         }
                         trig.count = randomValue;
                         // After this switch, CheckVsCount compares with >= and never rolls again.
-                        trig.countType = AchivementTriggerWithCount.dy.EquelOrHigher;
+                        trig.countType = AchivementTriggerWithCount.CountComparison.EquelOrHigher;
                     }
                 }
             }
@@ -852,13 +852,13 @@ public class AchievementManager : SingletonWithFullInspector<AchievementManager>
 
     public abstract class AchivementTriggerWithCount : AchivementTriggerBase
     {
-        public dy countType;
+        public CountComparison countType;
         public int count = 1;//几个数量，最大总量
         [InspectorShowIf("IsRandom")]
         public int RandomMax = 7;
         public bool IsRandom
         {
-            get { return countType == dy.RandomRange; }
+            get { return countType == CountComparison.RandomRange; }
         }
         /// <summary>
         /// EquelOrHigher passes when current &gt;= count, Lower when current &lt; count, and Equel
@@ -868,18 +868,18 @@ public class AchievementManager : SingletonWithFullInspector<AchievementManager>
         {
             //当前状态为随机分配
 
-            if (countType == dy.RandomRange)
+            if (countType == CountComparison.RandomRange)
             {
-                countType = dy.EquelOrHigher;
+                countType = CountComparison.EquelOrHigher;
                 count = UnityEngine.Random.Range(count, RandomMax);
             }
-            if (countType == dy.EquelOrHigher)
+            if (countType == CountComparison.EquelOrHigher)
                 return current >= count;
-            if (countType == dy.Lower)
+            if (countType == CountComparison.Lower)
                 return current < count;
             return current == count;
         }
-        public enum dy
+        public enum CountComparison
         {
             EquelOrHigher,
             Lower,
