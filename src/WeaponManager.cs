@@ -52,12 +52,12 @@ public class WeaponManager : SingletonWithFullInspector<WeaponManager>
         /// The option of the given type ("Head", "Hilt", "Enchantment", "Gem" or "Rune") with the
         /// given index that this weapon, held by owner, can take, or null.
         /// </summary>
-        public WeaponUpgradeOption GetUpgrade(string type, int quantity, CharMainHandle owner)
+        public WeaponUpgradeOption GetUpgrade(string type, int index, CharMainHandle owner)
         {
             var manager = SingletonWithFullInspector<WeaponManager>.Instance;
             return HeadUpgrades.Concat(HiltUpgrades)
                 .Concat(manager.EnchantmentList).Concat(manager.GemList).Concat(manager.RuneList)
-                .FirstOrDefault(x => x.Type == type && x.Index == quantity);
+                .FirstOrDefault(x => x.Type == type && x.Index == index);
         }
     }
 }
