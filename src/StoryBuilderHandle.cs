@@ -168,8 +168,7 @@ public class StoryBuilderHandle : MonoBehaviour
         {
             if (NeedsToBeSaved)
             {
-                var values = Singleton<StoryBuilderMasterHandle>.Instance.AreYouSureHandle;
-                values.AreYouSure(
+                Singleton<StoryBuilderMasterHandle>.Instance.AreYouSureHandle.AreYouSure(
                     (obj) =>
                     {
                         if (obj)
@@ -198,8 +197,7 @@ public class StoryBuilderHandle : MonoBehaviour
 
         DeleteEncounter.onClick.AddListener(() =>
         {
-            var values = Singleton<StoryBuilderMasterHandle>.Instance.AreYouSureHandle;
-            values.AreYouSure(
+            Singleton<StoryBuilderMasterHandle>.Instance.AreYouSureHandle.AreYouSure(
                 (obj) =>
                 {
                     if (obj)
@@ -230,8 +228,7 @@ public class StoryBuilderHandle : MonoBehaviour
         {
             if (NeedsToBeSaved)
             {
-                var values = Singleton<StoryBuilderMasterHandle>.Instance.AreYouSureHandle;
-                values.AreYouSure(
+                Singleton<StoryBuilderMasterHandle>.Instance.AreYouSureHandle.AreYouSure(
                     (obj) =>
                     {
                         if (obj)
@@ -367,8 +364,7 @@ public class StoryBuilderHandle : MonoBehaviour
     {
         if (NeedsToBeSaved)
         {
-            var values = Singleton<StoryBuilderMasterHandle>.Instance.AreYouSureHandle;
-            values.AreYouSure(
+            Singleton<StoryBuilderMasterHandle>.Instance.AreYouSureHandle.AreYouSure(
                 (obj) =>
                 {
                     if (obj)
