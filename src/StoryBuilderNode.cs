@@ -405,18 +405,18 @@ public class StoryBuilderNode : MonoBehaviour {
             {
 
                 
-                var dia = nod.ItemInside as Choice_Holder;
+                var target = nod.ItemInside as Choice_Holder;
 
                 // A tag is given to the target only once and is reused by every later link to it.
-                if (string.IsNullOrEmpty(dia.Tag))
+                if (string.IsNullOrEmpty(target.Tag))
                 {
-                    dia.Tag = "t"+ UnityEngine.Random.Range(int.MinValue, int.MaxValue);
+                    target.Tag = "t"+ UnityEngine.Random.Range(int.MinValue, int.MaxValue);
                 }
 
                 // A dialog links to a choice through a new choice whose ToolTip carries the
                 // target's tag.
                 Choice_Holder choice = new Choice_Holder();
-                choice.ToolTip = "{GoTag_"+dia.Tag+"}";
+                choice.ToolTip = "{GoTag_"+target.Tag+"}";
                 choice.Dialogs = new Dialog_Holder[0];
 
 
@@ -426,17 +426,17 @@ public class StoryBuilderNode : MonoBehaviour {
             else
             {
 
-                var choice = nod.ItemInside as Dialog_Holder;
+                var target = nod.ItemInside as Dialog_Holder;
 
-                if (string.IsNullOrEmpty(choice.Tag))
+                if (string.IsNullOrEmpty(target.Tag))
                 {
-                    choice.Tag = "t" + UnityEngine.Random.Range(int.MinValue, int.MaxValue);
+                    target.Tag = "t" + UnityEngine.Random.Range(int.MinValue, int.MaxValue);
                 }
 
                 // A choice links to a dialog through a new dialog whose MainText carries the
                 // target's tag.
                 Dialog_Holder dia = new Dialog_Holder();
-                dia.MainText = "{GotoTag_" + choice.Tag + "}";
+                dia.MainText = "{GotoTag_" + target.Tag + "}";
                 dia.Choices = new Choice_Holder[0];
                 dia.Inhabitant = string.Empty;
                 dia.Requirements = new string[0];
