@@ -156,12 +156,12 @@ public class StoryBuilderNode : MonoBehaviour {
             }
         }
     }
-    IEnumerable<RewardHolder> GetAllTaggables(Choice_Holder dia)
+    IEnumerable<RewardHolder> GetAllTaggables(Choice_Holder cho)
     {
-        yield return dia;
-        if (dia.Dialogs != null)
+        yield return cho;
+        if (cho.Dialogs != null)
         {
-            foreach (var nod in dia.Dialogs.SelectMany((x) => GetAllTaggables(x)))
+            foreach (var nod in cho.Dialogs.SelectMany((x) => GetAllTaggables(x)))
             {
                 yield return nod;
             }
