@@ -588,7 +588,7 @@ public class StoryBuilderNode : MonoBehaviour {
     {
         // This compares references. The search is depth-first and returns the first match, or null
         // if none is found.
-        if(item == (object)ItemInside)
+        if(item == ItemInside)
         {
             return this;
         }
