@@ -197,13 +197,13 @@ public class EditDialogMaster : MonoBehaviour
                 HexTileHandler startingHex = null;
                 // Each token after the name is a one-letter code: pN places the character on hex
                 // N, r flips it, n makes it neutral and a makes it a player ally.
-                for (int text = 1; text < itemSplit.Length; text++)
+                for (int part = 1; part < itemSplit.Length; part++)
                 {
-                    char definition = itemSplit[text][0];
+                    char definition = itemSplit[part][0];
                     if (definition == 'p')
                     {
                         int hexIndex = 8;
-                        int.TryParse(itemSplit[text].Substring(1), out hexIndex);
+                        int.TryParse(itemSplit[part].Substring(1), out hexIndex);
                         startingHex = Singleton<HexManager>.Instance.HexList[hexIndex];
                     }
                     else if (definition == 'r')
