@@ -253,18 +253,18 @@ public class EditDialogMaster : MonoBehaviour
             if (mainTextVarr.Length == 2)
             {
                 int CharId = 0;
-                string text3 = mainTextVarr[1];
-                if (text3[0] == '_')
+                string speech = mainTextVarr[1];
+                if (speech[0] == '_')
                 {
-                    int charSpeakerInText = text3.IndexOfAny(new char[] { ' ', '\n', '\t' });
+                    int charSpeakerInText = speech.IndexOfAny(new char[] { ' ', '\n', '\t' });
                     string charSpeaker;
                     if (charSpeakerInText == -1)
                     {
-                        charSpeaker = text3.Substring(1);
+                        charSpeaker = speech.Substring(1);
                     }
                     else
                     {
-                        charSpeaker = text3.Substring(1, charSpeakerInText - 1);
+                        charSpeaker = speech.Substring(1, charSpeakerInText - 1);
                     }
                     if (!int.TryParse(charSpeaker, out CharId))
                     {
@@ -274,7 +274,7 @@ public class EditDialogMaster : MonoBehaviour
                             if (charMainHandle != null && charMainHandle.name == charSpeaker)
                             {
                                 CharId = j;
-                                text3 = text3.Substring(text3.IndexOf('\n') + 1).Trim();
+                                speech = speech.Substring(speech.IndexOf('\n') + 1).Trim();
                                 break;
                             }
                         }
@@ -284,7 +284,7 @@ public class EditDialogMaster : MonoBehaviour
                         // The saved speaker number is 1-based. For "_3\nHalt!" charSpeaker is "3",
                         // CharId becomes 2, and Substring(2).Trim() leaves "Halt!".
                         CharId--;
-                        text3 = text3.Substring(charSpeaker.Length + 1).Trim();
+                        speech = speech.Substring(charSpeaker.Length + 1).Trim();
                     }
                 }
                 if (createdCharsBySorting.Count > CharId)
@@ -301,11 +301,11 @@ public class EditDialogMaster : MonoBehaviour
                 // that is now visible.
                 if (Dialog1IsUsed)
                 {
-                    Dialog1.text = text3;
+                    Dialog1.text = speech;
                 }
                 else
                 {
-                    Dialog2.text = text3;
+                    Dialog2.text = speech;
                 }
             }
         }
