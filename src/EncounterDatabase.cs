@@ -1280,7 +1280,7 @@ public class EncounterDatabase : SingletonWithFullInspector<EncounterDatabase>
             {
                 // The overshoot is scaled to the choice limit, so a 300-character top text scores
                 // 300*100/200 = 150.
-                LenghtProblemList.Add(new Pair<int, string>((int)(topText.Length * maxChoiceLenght / maxTopLenght), GetFullDebugPath(CPEnc) + " : Top part too long at " + topText.Length + ", should be " + maxTopLenght + " : " + topText));
+                LenghtProblemList.Add(new Pair<int, string>(topText.Length * maxChoiceLenght / maxTopLenght, GetFullDebugPath(CPEnc) + " : Top part too long at " + topText.Length + ", should be " + maxTopLenght + " : " + topText));
             }
 
             if (splittedText.Length == 2)
@@ -1289,7 +1289,7 @@ public class EncounterDatabase : SingletonWithFullInspector<EncounterDatabase>
 
                 if (enemyText.Length > maxEnemyDialogLenght)
                 {
-                    LenghtProblemList.Add(new Pair<int, string>((int)(enemyText.Length * maxChoiceLenght / maxEnemyDialogLenght), GetFullDebugPath(CPEnc) + " : Enemy Dialog too long at " + enemyText.Length + ", should be " + maxEnemyDialogLenght + " : " + enemyText));
+                    LenghtProblemList.Add(new Pair<int, string>(enemyText.Length * maxChoiceLenght / maxEnemyDialogLenght, GetFullDebugPath(CPEnc) + " : Enemy Dialog too long at " + enemyText.Length + ", should be " + maxEnemyDialogLenght + " : " + enemyText));
                 }
             }
         }
@@ -1335,7 +1335,7 @@ public class EncounterDatabase : SingletonWithFullInspector<EncounterDatabase>
             string text = choice.ToolTip.Trim();
             if (text.Length > maxChoiceLenght)
             {
-                LenghtProblemList.Add(new Pair<int, string>((int)(text.Length * maxChoiceLenght / maxChoiceLenght), GetFullDebugPath(CPEnc) + " : Choice text too long at " + text.Length + ", should be " + maxChoiceLenght + " : " + text));
+                LenghtProblemList.Add(new Pair<int, string>(text.Length * maxChoiceLenght / maxChoiceLenght, GetFullDebugPath(CPEnc) + " : Choice text too long at " + text.Length + ", should be " + maxChoiceLenght + " : " + text));
             }
         }
         // GoTag placeholders skip every check apart from the walk into their (empty) dialogs.
