@@ -550,7 +550,7 @@ public class EncounterDatabase : SingletonWithFullInspector<EncounterDatabase>
 			
 			if (EncounterChance != null && Int32.TryParse(EncounterChance.Value, out CPEnc.EncounterChance) == false)
 			{
-				CPEnc.EncounterChance = maxChoiceLenght;
+				CPEnc.EncounterChance = 100;
 			}
 
 			if (category == null)
