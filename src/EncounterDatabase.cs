@@ -1539,8 +1539,8 @@ public class EncounterDatabase : SingletonWithFullInspector<EncounterDatabase>
 						&& Len.Equals("l", StringComparison.OrdinalIgnoreCase) == false)
 					{
 
-						int cancelInteral = 0;
-						if (Int32.TryParse(Len, out cancelInteral) == false)
+						int amount = 0;
+						if (Int32.TryParse(Len, out amount) == false)
 						{
 							ErrorList.Add("Reward is wrong mush be s - m or l : " + Reward);
 						}
