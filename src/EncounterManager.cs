@@ -1972,7 +1972,7 @@ public class EncounterManager : Singleton<EncounterManager>
             // Weighted pick over running sums. Chances 0, 30, 70 give a total of 100; a draw up to
             // 30 picks the second dialog and one above 30 picks the third. Zero-chance dialogs
             // never win.
-            int value = RandomGenerator.GetRandomRange(1, (int)totalChances + 1);
+            int value = RandomGenerator.GetRandomRange(1, totalChances + 1);
 
             totalChances = 0;
             for (int i = 0; i < neededDialogList.Length; i++)
@@ -2036,7 +2036,7 @@ public class EncounterManager : Singleton<EncounterManager>
         }
 
         int totalChances = listForChances.Sum(x => x.EncounterChance);
-        int value = RandomGenerator.GetRandomRange(1, (int)totalChances + 1);
+        int value = RandomGenerator.GetRandomRange(1, totalChances + 1);
 
         totalChances = 0;
         for (int i = 0; i < listForChances.Count; i++)
