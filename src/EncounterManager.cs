@@ -1985,9 +1985,7 @@ public class EncounterManager : Singleton<EncounterManager>
                 totalChances += neededDialogList[i].Chance;
                 if (value <= totalChances)
                 {
-                    var dial = neededDialogList[i];
-
-                    return dial;
+                    return neededDialogList[i];
                 }
             }
 
