@@ -1382,11 +1382,11 @@ public class EncounterManager : Singleton<EncounterManager>
                 }
                 // The format is QuestToShip:<ship>:<quest>. The ship part loses any "Guild_Ship_"
                 // and "_Ship" before it is parsed as ShipPrefType.
-                var boo = val.IndexOf(':');
+                var index = val.IndexOf(':');
 
-                string DesiredShip = val.Substring(0, boo);
+                string DesiredShip = val.Substring(0, index);
                 DesiredShip = DesiredShip.Replace("Guild_Ship_", string.Empty).Replace("_Ship", string.Empty);
-                string questName = val.Substring(boo + 1).Trim();
+                string questName = val.Substring(index + 1).Trim();
 
                 ShipPrefType ShipCatagory;
                 if (Enum<ShipPrefType>.TryParse(DesiredShip, out ShipCatagory))
