@@ -1330,12 +1330,12 @@ public class EncounterManager : Singleton<EncounterManager>
                 // "RemoveCompanion" removes a random companion. "RemoveCompanion_2" removes the
                 // second companion, named by its class. Any other suffix is passed as a class
                 // name, and a number past the companion count is passed on as text.
-                var priority = curReward.Split('_');
+                var tags = curReward.Split('_');
                 string compName = "Random";
 
-                if (priority.Length >= 2)
+                if (tags.Length >= 2)
                 {
-                    compName = priority[1];
+                    compName = tags[1];
                     int ind;
                     if (int.TryParse(compName, out ind))
                     {
