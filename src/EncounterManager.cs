@@ -1808,14 +1808,14 @@ public class EncounterManager : Singleton<EncounterManager>
 
             // The save slot is the position in the two heroes' misc powers concatenated, and only
             // slots 0–5 are stored.
-            var no2 = ((SingletonWithFullInspector<PartyManager>.Instance.Player1.Stats.MiscPowers.Concat(SingletonWithFullInspector<PartyManager>.Instance.Player2.Stats.MiscPowers))).ToArray().IndexOf<Power>(foundpower);
-            if (no2 == -1 || no2 >= 6)
+            var slot = ((SingletonWithFullInspector<PartyManager>.Instance.Player1.Stats.MiscPowers.Concat(SingletonWithFullInspector<PartyManager>.Instance.Player2.Stats.MiscPowers))).ToArray().IndexOf<Power>(foundpower);
+            if (slot == -1 || slot >= 6)
             {
                 Debug.LogError("Given upgrade index could not be found");
             }
             else
             {
-                SaveGameManager.Data.Miscupgrades[no2] = no;
+                SaveGameManager.Data.Miscupgrades[slot] = no;
             }
 
             string Description = "[b]" + foundpower.Name + "[/b]\n" + Localization.Get(string.Format("Upgrade_{0}_{1}", foundpower.Name, no));
