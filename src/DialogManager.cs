@@ -1109,7 +1109,7 @@ public class DialogManager : MonoBehaviour
             {
                 if (choices[i].type == ChoiceTypes.Vanish)
                 {
-                    Choice_Holder A = choices[i];
+                    Choice_Holder vanishChoice = choices[i];
                     // Only the first Vanish choice is handled. The array is resized to the number
                     // of attach slots and the Vanish choice goes in the last slot. The entry that
                     // was last after the resize takes its old place. Example: 3 choices, 8 slots,
@@ -1124,7 +1124,7 @@ public class DialogManager : MonoBehaviour
                         choices[i] = choices[lastIndex];
                     }
 
-                    choices[lastIndex] = A;
+                    choices[lastIndex] = vanishChoice;
 
                     break;
                 }
