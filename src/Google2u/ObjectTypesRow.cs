@@ -13,9 +13,9 @@ public class ObjectTypesRow : IGoogle2uRow {
 	/// makes Trim throw.
 	/// </summary>
 	public ObjectTypesRow(string __GoogleFu_ID, string __Type, string __Objects) {
-		this._GoogleFu_ID = (string)__GoogleFu_ID;
-		this._Type = (string)__Type.Trim();
-		this._Objects = (string)__Objects.Trim();
+		this._GoogleFu_ID = __GoogleFu_ID;
+		this._Type = __Type.Trim();
+		this._Objects = __Objects.Trim();
 	}
 
 	/// <summary>

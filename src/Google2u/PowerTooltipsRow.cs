@@ -13,9 +13,9 @@ public class PowerTooltipsRow : IGoogle2uRow {
 	/// makes Trim throw.
 	/// </summary>
 	public PowerTooltipsRow(string __GoogleFu_ID, string __PowerName, string __English) {
-		this._GoogleFu_ID = (string)__GoogleFu_ID;
-		this._PowerName = (string)__PowerName.Trim();
-		this._English = (string)__English.Trim();
+		this._GoogleFu_ID = __GoogleFu_ID;
+		this._PowerName = __PowerName.Trim();
+		this._English = __English.Trim();
 	}
 
 	/// <summary>
