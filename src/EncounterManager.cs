@@ -1330,12 +1330,12 @@ public class EncounterManager : Singleton<EncounterManager>
                 // "RemoveCompanion" removes a random companion. "RemoveCompanion_2" removes the
                 // second companion, named by its class. Any other suffix is passed as a class
                 // name, and a number past the companion count is passed on as text.
-                var priority = curReward.Split('_');
+                var tags = curReward.Split('_');
                 string compName = "Random";
 
-                if (priority.Length >= 2)
+                if (tags.Length >= 2)
                 {
-                    compName = priority[1];
+                    compName = tags[1];
                     int ind;
                     if (int.TryParse(compName, out ind))
                     {
@@ -1382,11 +1382,11 @@ public class EncounterManager : Singleton<EncounterManager>
                 }
                 // The format is QuestToShip:<ship>:<quest>. The ship part loses any "Guild_Ship_"
                 // and "_Ship" before it is parsed as ShipPrefType.
-                var boo = val.IndexOf(':');
+                var index = val.IndexOf(':');
 
-                string DesiredShip = val.Substring(0, boo);
+                string DesiredShip = val.Substring(0, index);
                 DesiredShip = DesiredShip.Replace("Guild_Ship_", string.Empty).Replace("_Ship", string.Empty);
-                string questName = val.Substring(boo + 1).Trim();
+                string questName = val.Substring(index + 1).Trim();
 
                 ShipPrefType ShipCatagory;
                 if (Enum<ShipPrefType>.TryParse(DesiredShip, out ShipCatagory))
@@ -1808,14 +1808,14 @@ public class EncounterManager : Singleton<EncounterManager>
 
             // The save slot is the position in the two heroes' misc powers concatenated, and only
             // slots 0–5 are stored.
-            var no2 = ((SingletonWithFullInspector<PartyManager>.Instance.Player1.Stats.MiscPowers.Concat(SingletonWithFullInspector<PartyManager>.Instance.Player2.Stats.MiscPowers))).ToArray().IndexOf<Power>(foundpower);
-            if (no2 == -1 || no2 >= 6)
+            var slot = ((SingletonWithFullInspector<PartyManager>.Instance.Player1.Stats.MiscPowers.Concat(SingletonWithFullInspector<PartyManager>.Instance.Player2.Stats.MiscPowers))).ToArray().IndexOf<Power>(foundpower);
+            if (slot == -1 || slot >= 6)
             {
                 Debug.LogError("Given upgrade index could not be found");
             }
             else
             {
-                SaveGameManager.Data.Miscupgrades[no2] = no;
+                SaveGameManager.Data.Miscupgrades[slot] = no;
             }
 
             string Description = "[b]" + foundpower.Name + "[/b]\n" + Localization.Get(string.Format("Upgrade_{0}_{1}", foundpower.Name, no));
@@ -1972,7 +1972,7 @@ public class EncounterManager : Singleton<EncounterManager>
             // Weighted pick over running sums. Chances 0, 30, 70 give a total of 100; a draw up to
             // 30 picks the second dialog and one above 30 picks the third. Zero-chance dialogs
             // never win.
-            int value = RandomGenerator.GetRandomRange(1, (int)totalChances + 1);
+            int value = RandomGenerator.GetRandomRange(1, totalChances + 1);
 
             totalChances = 0;
             for (int i = 0; i < neededDialogList.Length; i++)
@@ -1985,9 +1985,7 @@ public class EncounterManager : Singleton<EncounterManager>
                 totalChances += neededDialogList[i].Chance;
                 if (value <= totalChances)
                 {
-                    var dial = neededDialogList[i];
-
-                    return dial;
+                    return neededDialogList[i];
                 }
             }
 
@@ -2036,7 +2034,7 @@ public class EncounterManager : Singleton<EncounterManager>
         }
 
         int totalChances = listForChances.Sum(x => x.EncounterChance);
-        int value = RandomGenerator.GetRandomRange(1, (int)totalChances + 1);
+        int value = RandomGenerator.GetRandomRange(1, totalChances + 1);
 
         totalChances = 0;
         for (int i = 0; i < listForChances.Count; i++)
