@@ -23,7 +23,6 @@ public class MenuMousePointer : MonoBehaviour {
     /// </summary>
     void SetMouseCursor(bool down)
     {
-        var tex = MouseNormal[down ? 1 : 0];
-        Cursor.SetCursor(tex, Vector2.zero, CursorMode.Auto);
+        Cursor.SetCursor(MouseNormal[down ? 1 : 0], Vector2.zero, CursorMode.Auto);
     }
 }
