@@ -186,12 +186,11 @@ public static partial class Scenes
         // One mode at a time, as a toggle group holds them.
         foreach (var toggle in toggles)
         {
-            var on = toggle;
-            on.onValueChanged.AddListener(isOn =>
+            toggle.onValueChanged.AddListener(isOn =>
             {
                 if (isOn)
                     foreach (var other in toggles)
-                        other.isOn = other == on;
+                        other.isOn = other == toggle;
             });
         }
         edit.Toogle1 = toggles[0];
