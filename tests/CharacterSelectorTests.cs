@@ -22,7 +22,7 @@ public class CharacterSelectorTests : SceneTest
         return GameObject.Find("Player" + player).GetComponent<CharacterSelectionPanelController>();
     }
 
-    static JObject PlayerPrefs()
+    static JObject PlayerSave()
     {
         return JObject.Parse(File.ReadAllText(PlayerFile));
     }
@@ -61,7 +61,7 @@ public class CharacterSelectorTests : SceneTest
         Run("click Player2/Dice");
         Assert.NotEqual(name, Panel(2).NameEnterLabel.value);
 
-        var prefs = PlayerPrefs();
+        var prefs = PlayerSave();
         Assert.Equal(5, (int)prefs["1chrClass"]);
         Assert.Equal(new[] { "StarChart", "RabbitFoot", "MapFragment" }, prefs["1chrTrinket"].ToObject<string[]>());
         Assert.Equal(0, (int)prefs["2chrClass"]);
@@ -80,7 +80,7 @@ public class CharacterSelectorTests : SceneTest
         Run("scene 02CharacterSelector", "click Hard", "show");
         Assert.Contains("Difficulty/Hard: [button]", Output.ToString());
         Assert.Contains("Difficulty/Normal: [button dim]", Output.ToString());
-        Assert.False(PlayerPrefs().ContainsKey("难度"));
+        Assert.False(PlayerSave().ContainsKey("难度"));
 
         Run("click Start");
         Assert.Equal(2, SaveGameManager.GetDifficulty());
