@@ -62,7 +62,7 @@ public partial class EnemyShipAI : QuestableObject
     public Transform GetResourceFX;
     public Transform DropResourceFX;
 
-    private Animator animationClip;
+    private Animator animator;
 	public enum ShipAICurrentAction
 	{
 		idle,
@@ -137,7 +137,7 @@ public partial class EnemyShipAI : QuestableObject
         currentHealth = MaxHealth;
         // Unboosted speed, recorded before any multiplier is applied.
         StartingSpeed = agent.speed;
-        animationClip = GetComponentInChildren<Animator>();
+        animator = GetComponentInChildren<Animator>();
         // The int Random.Range excludes its maximum, giving 30 to 49 checks, which replaces the
         // field default of 15.
         StayStillLimit = UnityEngine.Random.Range(30, 50);
@@ -459,11 +459,11 @@ public partial class EnemyShipAI : QuestableObject
                         }
                     }
                     agent.destination = target;
-                    if (animationClip != null)
+                    if (animator != null)
                     {
                         // 2.25 is 1.5 squared, so the animation plays at normal speed at 1.5 units
                         // per second.
-                        animationClip.speed = agent.velocity.sqrMagnitude/2.25f;
+                        animator.speed = agent.velocity.sqrMagnitude/2.25f;
                     }
                     if (inSight)
                     {
@@ -497,17 +497,17 @@ public partial class EnemyShipAI : QuestableObject
                     yield return StartCoroutine(DecideOnNextQuest());
                 }
 
-                else if (animationClip != null)
+                else if (animator != null)
                 {
                     if (agent.speed == 0)
                     {
-                        animationClip.speed = 0f;
+                        animator.speed = 0f;
                     }
                     else
                     {
                         // The ratio of squared speed to squared top speed; the zero check above
                         // prevents dividing by zero.
-                        animationClip.speed = agent.velocity.sqrMagnitude/(agent.speed*agent.speed);
+                        animator.speed = agent.velocity.sqrMagnitude/(agent.speed*agent.speed);
                     }
                     float waitTime = inSight ? 0.1f : 1;
                     yield return new WaitForSeconds(waitTime);
@@ -1041,9 +1041,9 @@ public partial class EnemyShipAI : QuestableObject
                 {
                     agent.Stop();
                 }
-                if (animationClip != null)
+                if (animator != null)
                 {
-                    animationClip.speed = 0f;
+                    animator.speed = 0f;
                 }
             }
         }
