@@ -149,9 +149,9 @@ public class TutorialHandle : Singleton<TutorialHandle>
             if (mainHandle.SaveData.CharSide == CharacterSide.Enemy && Zalrinix.Hexagons.HexCoord.Distance(mainHandle.CurrentHex.HexCoordInside, TurnManager.CurrentPlayer.CurrentHex.HexCoordInside) <= maxRange)
                 return false;
         }
-        TutorialTooltipHandle shipPhaseTutorial = Pref.Spawn();
-        shipPhaseTutorial.transform.SetParent(RootofUI, false);
-        shipPhaseTutorial.ShowShipPhaseTutorial();
+        TutorialTooltipHandle skipPhaseTutorial = Pref.Spawn();
+        skipPhaseTutorial.transform.SetParent(RootofUI, false);
+        skipPhaseTutorial.ShowSkipPhaseTutorial();
         SaveGameManager.SetEncounterVariable("Tutorial_SkipPhase", true);
         return true;
     }

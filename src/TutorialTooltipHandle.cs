@@ -172,7 +172,7 @@ public class TutorialTooltipHandle : MonoBehaviour
         gameObject.SetActive(true);
     }
 
-    public void ShowShipPhaseTutorial()
+    public void ShowSkipPhaseTutorial()
     {
         OpenArrow(2);
         Vector3 endPosition = Vector3.zero;
