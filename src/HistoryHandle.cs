@@ -9,7 +9,7 @@ public class HistoryHandle : Singleton<HistoryHandle>
 	private string FullHistory = string.Empty;
 
 	/// <summary>
-	/// Uncutted version to parse later
+	/// The shown copy: the history cut to about its last 2500 characters (FullHistory is the uncut one)
 	/// </summary>
 	private string partHist = string.Empty;
 
