@@ -224,7 +224,7 @@ public class HealthBarHandle : MonoBehaviour {
 
 			if(cond != null)
 			{
-				if(SaveGameManager.GetDifficulty()==0 && cond.Type == ConditionType.Regeneration && CharInside.SaveData.CharSide == 0)
+				if(SaveGameManager.GetDifficulty()==0 && cond.Type == ConditionType.Regeneration && CharInside.SaveData.CharSide == CharacterSide.Player)
 				{
 					MyToolTip.Show("回复\n\n每回合治疗 3 点HP，持续2回合。回合叠加。");
 				}
