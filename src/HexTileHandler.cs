@@ -573,7 +573,7 @@ public class HexTileHandler : MonoBehaviour
             List<HexTileHandler> hexes = new List<HexTileHandler>(6);
             hexes.Add(this);
 
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < NumberOfHexNeighbours; i++)
             {
                     var flowerHex = GetFirstForFlower(this, i, 3);
 
@@ -814,7 +814,7 @@ public class HexTileHandler : MonoBehaviour
     /// </summary>
     IEnumerable<HexTileHandler> GetFlower(HexSearchType type, int speed)
     {
-        for (int direction = 0; direction < 6; direction++)
+        for (int direction = 0; direction < NumberOfHexNeighbours; direction++)
         {
             var current = Neighbours[direction];
             for (int i = 0; i < speed; i++)
