@@ -1681,19 +1681,19 @@ public class CharMainHandle : MonoBehaviour
         // rate 20 the widths are 1, 3 and 6, so a roll above 99 gives 5, above 96 gives 4, above
         // 90 gives 3, and anything lower gives 2. That is 10% critical hits in total. At crit rate
         // 40 every band doubles, to 20%.
-        float RangeFromCritRate = (((float)critRat / _balancePoint) * _killingPoint);
+        float RangeFromCritRate = ((critRat / _balancePoint) * _killingPoint);
         if (rand > 100 - RangeFromCritRate)
         {
             return 5;
         }
 
-        RangeFromCritRate += (((float)critRat / _balancePoint) * _deadlyPoint);
+        RangeFromCritRate += ((critRat / _balancePoint) * _deadlyPoint);
         if (rand > 100 - RangeFromCritRate)
         {
             return 4;
         }
 
-        RangeFromCritRate += (((float)critRat / _balancePoint) * _criticalPoint);
+        RangeFromCritRate += ((critRat / _balancePoint) * _criticalPoint);
         if (rand > 100 - RangeFromCritRate)
         {
             return 3;
