@@ -14,9 +14,9 @@ public class EyeLidCloser : MonoBehaviour
     private void Start()
     {
         // If any eye lacks a renderer, blinking is never scheduled.
-        if (this.Eyes == null || Enumerable.Any<EyeLidCloser.EyeLidHandle>(this.Eyes, (EyeLidCloser.EyeLidHandle x) => x == null || (UnityEngine.Object)x.EyeRenderer == (UnityEngine.Object)null))
+        if (this.Eyes == null || Enumerable.Any<EyeLidCloser.EyeLidHandle>(this.Eyes, (EyeLidCloser.EyeLidHandle x) => x == null || x.EyeRenderer == null))
         {
-            Debug.LogWarning((object)("EyeLidCloser has empty objects for eyes " + this.transform.GetPath()));
+            Debug.LogWarning("EyeLidCloser has empty objects for eyes " + this.transform.GetPath());
             ParseHandle.SendError("EyeLidCloser : " + this.transform.GetPath());
         }
         else
