@@ -29,7 +29,7 @@ public class FXRecorder : MonoBehaviour {
             else
                 return;
         }
-        PowerFXHandle FX = (PowerFXHandle)GameObject.Instantiate(FxList[current]);
+        PowerFXHandle FX = GameObject.Instantiate(FxList[current]);
         // Strips Unity's "(Clone)" suffix, e.g. "Fireball(Clone)" becomes "Fireball".
         Label.text = "开始：" + FX.name.Substring(0, FX.name.Length - 7) + " " + Time.time;
         // The sound is matched by the prefab's name, not the clone's.
