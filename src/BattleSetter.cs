@@ -373,7 +373,7 @@ public class BattleSetter :  SingletonWithFullInspector<BattleSetter> {
                     continue;
                 }
             }
-            CharMainHandle guy = CharacterManager.Instance.GetCharControllerByString(EnemiesCharacters[i], CharacterSide.Enemy,0-0, force);
+            CharMainHandle guy = CharacterManager.Instance.GetCharControllerByString(EnemiesCharacters[i], CharacterSide.Enemy,0, force);
             if (guy == null)
             {
                 continue;
