@@ -38,7 +38,7 @@ public class BackgroundManager : SingletonWithFullInspector<BackgroundManager>
     public ParticleSystem[] CurrentParticles;
 
     /// <summary>
-    /// This is cleared after the first enemy reload, and the shown code never sets it back to true.
+    /// Cleared when ShowMap reloads the enemies; EncounterManager sets it again with each dialog's map.
     /// </summary>
     public bool ReloadCharacters = true;
 

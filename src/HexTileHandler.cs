@@ -60,7 +60,7 @@ public class HexTileHandler : MonoBehaviour
     public void ResetToDisabled()
     {
         // Writing the field directly skips the guard in SetHexColorState, so even a
-        // DisabledFromMap tile, or one already Disabled, is repainted. This is the only way shown
+        // DisabledFromMap tile, or one already Disabled, is repainted. This is the only way
         // out of DisabledFromMap.
         CurrentHexState = HexState.StartingTile;
         //char state
