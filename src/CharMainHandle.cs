@@ -763,16 +763,16 @@ public class CharMainHandle : MonoBehaviour
             int HitRoll = UnityEngine.Random.Range(1, 101);
 
             int AttackPower = ConditionManager.GetAttack(this);
-            int AttackDifference = ConditionManager.GetDefence(targetChar);
+            int Defence = ConditionManager.GetDefence(targetChar);
 
             // Hit chance starts at 90% and moves 2 points per point of attack over defence. Attack
             // 5 against defence 10 gives 80. The roll is 1..100 inclusive, because the int
             // Random.Range excludes its upper bound. A chance of 100 or more always hits, unless
             // NextAttackOnThisMisses is set.
-            int ChanceToHit = 90 + 2 * (AttackPower - AttackDifference);
+            int ChanceToHit = 90 + 2 * (AttackPower - Defence);
 
             if(SingletonWithFullInspector<GameSettings>.Instance.PrintBattleDebug){
-                print("Attack Stat modified: " + AttackPower + " Defence: " + AttackDifference + " Chance: " + ChanceToHit + " > HitRoll: " + HitRoll);
+                print("Attack Stat modified: " + AttackPower + " Defence: " + Defence + " Chance: " + ChanceToHit + " > HitRoll: " + HitRoll);
             }
 
             if ((HitRoll <= ChanceToHit) && !targetChar.SaveData.NextAttackOnThisMisses)
