@@ -490,12 +490,12 @@ public class TurnManager : Singleton<TurnManager>
                 Debug.LogError("RemoveDeadCharacterFromTurnOrder there is noone else in turn");
         }
         
-        var idlp = AllCharacters.IndexOf(chr);
+        var deadIndex = AllCharacters.IndexOf(chr);
 
         // Shifting the index down keeps the turn on track. For example, in order A,B,C with B
         // current (index 1), if A or B dies the index becomes 0, and after removal the next pick,
         // index 1, is C.
-        if (idlp <= SaveGameManager.Data.lastPickedPlayer)
+        if (deadIndex <= SaveGameManager.Data.lastPickedPlayer)
             SaveGameManager.Data.lastPickedPlayer--;
         SingletonWithFullInspector<AchievementManager>.Instance.AddGuyKilled(chr);
         
