@@ -524,9 +524,9 @@ public class BattleSetter :  SingletonWithFullInspector<BattleSetter> {
             for (int i = 0; i < NumberOfMonsterTraits; i++)
             {
                 CharMainHandle guy = Enemies.RandomItem();
-                var fx = TraitManager.Instance.MonsterTraits.Except(guy.CharacterUpgrades).Where(x=>x.ClassesThatCanUseThis.Length==0 && ( x.RacesThatCanUseThis==null || x.RacesThatCanUseThis.Length ==0 ) || 
+                var trait = TraitManager.Instance.MonsterTraits.Except(guy.CharacterUpgrades).Where(x=>x.ClassesThatCanUseThis.Length==0 && ( x.RacesThatCanUseThis==null || x.RacesThatCanUseThis.Length ==0 ) || 
                     (x.ClassesThatCanUseThis.Contains(guy.Stats.charClassNew) || (x.RacesThatCanUseThis!=null && x.RacesThatCanUseThis.Contains(guy.Stats.race)))).RandomItem();
-                guy.CharacterUpgrades.Add(fx);
+                guy.CharacterUpgrades.Add(trait);
             }
         }
         // One-shot count: it is reset even when there were no enemies.
