@@ -289,10 +289,10 @@ public class CharacterManager : SingletonWithFullInspector<CharacterManager>
 
         var animator = stats.PrefabList[faceIndex].Spawn();
 
-        var dissolveScript = animator.GetComponentInChildren<Animator>();
-        if (dissolveScript != null)
+        var childAnimator = animator.GetComponentInChildren<Animator>();
+        if (childAnimator != null)
         {
-            dissolveScript.cullingMode = AnimatorCullingMode.CullCompletely;
+            childAnimator.cullingMode = AnimatorCullingMode.CullCompletely;
         }
 
         // The copied values are written into the stats object itself, which GetStatsByClass takes
