@@ -235,14 +235,14 @@ public class BackgroundManager : SingletonWithFullInspector<BackgroundManager>
 
     private IslandSettings FindSettingFromString(string setting)
     {
-        var viking = IslandSettings.OutdoorConcept1;
+        var islandSetting = IslandSettings.OutdoorConcept1;
         // Parsing ignores case. A failure is only logged, and whatever TryParse wrote is returned.
-        var result =  Enum<IslandSettings>.TryParse(setting, out viking, true);
+        var result =  Enum<IslandSettings>.TryParse(setting, out islandSetting, true);
         if (!result)
         {
             Debug.Log("Could not find IslandSettings " + setting);
         }
-        return viking;
+        return islandSetting;
     }
 
     public static FloraTypes GetFloraFromString(string flora)
