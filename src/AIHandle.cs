@@ -395,18 +395,18 @@ public class AIHandle : MonoBehaviour {
     {
         // Holds the smallest distance so far. The first tile wins ties, and the unit's own hex is
         // listed last, so it wins only when strictly closer.
-        float max = float.MaxValue;
-        HexTileHandler maxTile = null;
+        float minDistance = float.MaxValue;
+        HexTileHandler closestTile = null;
         foreach (HexTileHandler h in tiles)
         {
             int distanceHexToTarget = HexCoord.Distance(target.HexCoordInside, h.HexCoordInside);
-            if (distanceHexToTarget < max)
+            if (distanceHexToTarget < minDistance)
             {
-                maxTile = h;
-                max = distanceHexToTarget;
+                closestTile = h;
+                minDistance = distanceHexToTarget;
             }
         }
-        return maxTile;
+        return closestTile;
     }
     private CharMainHandle GetClosestTarget()
     {
