@@ -481,17 +481,17 @@ public class AIHandle : MonoBehaviour {
             {
                 if (MiscList.Length == 0)
                     return -1;
-                Power newList = null;
+                Power chosenPower = null;
                 // Preference order is an Absorb power, then a heal, then a defensive power, then
                 // any power; each fallback runs when the previous pick is null.
-                newList = MiscList.Where(x => x.Effects.Any(y => y is ApplyEffect && (y as ApplyEffect).ConditionType == ConditionType.Absorb)).RandomItem();
-                if (newList == null)
-                    newList = MiscList.Where(x => x.SpellType == SpellType.Heal).RandomItem();
-                if (newList == null)
-                    newList = MiscList.Where(x => x.SpellType == SpellType.Defensive).RandomItem();
-                if(newList == null)
-                    newList = MiscList.RandomItem();
-                charInside.Stats.MiscPowers = new Power[] { newList };
+                chosenPower = MiscList.Where(x => x.Effects.Any(y => y is ApplyEffect && (y as ApplyEffect).ConditionType == ConditionType.Absorb)).RandomItem();
+                if (chosenPower == null)
+                    chosenPower = MiscList.Where(x => x.SpellType == SpellType.Heal).RandomItem();
+                if (chosenPower == null)
+                    chosenPower = MiscList.Where(x => x.SpellType == SpellType.Defensive).RandomItem();
+                if(chosenPower == null)
+                    chosenPower = MiscList.RandomItem();
+                charInside.Stats.MiscPowers = new Power[] { chosenPower };
                 return 0;
             }
 
