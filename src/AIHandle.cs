@@ -661,7 +661,7 @@ public class AIHandle : MonoBehaviour {
         {
             if (MiscTarget != null)
             {
-                var neckTiles = List.Select(x =>
+                var miscTargetTiles = List.Select(x =>
                     new
                     {
                         tile = x,
@@ -674,7 +674,7 @@ public class AIHandle : MonoBehaviour {
                 // Among tiles that hit allies of the target, picks the one covering the most of
                 // them whose area still includes the target's hex; otherwise it falls through to
                 // the general choice.
-                var TheHex = neckTiles.OrderByDescending(x => x.targets.Length).Where(x => x.targets.Contains(MiscTarget.CurrentHex)).FirstOrDefault();
+                var TheHex = miscTargetTiles.OrderByDescending(x => x.targets.Length).Where(x => x.targets.Contains(MiscTarget.CurrentHex)).FirstOrDefault();
 
                 if (TheHex != null)
                 {
@@ -711,7 +711,7 @@ public class AIHandle : MonoBehaviour {
             }
         }
 
-        var neckTile = List.Select(x =>
+        var targetTiles = List.Select(x =>
             new
             {
                 tile = x,
@@ -721,7 +721,7 @@ public class AIHandle : MonoBehaviour {
                     return y.charInside != null && y.charInside.SaveData.CharSide == targetSide && !HasHiddenOrProt(y.charInside);
                 }).ToArray()
             }).Where(x => x.targets != null && x.targets.Length > 0);
-        var orderedTileHexesByHealth = neckTile.OrderBy(x =>
+        var orderedTileHexesByHealth = targetTiles.OrderBy(x =>
         {
             return x.targets.Multipy(y => (float)(y.charInside.CurrentHealth + GetHealthModFromBuffs(y.charInside))/(y.charInside.MaxHealth+2))/x.targets.Length;
         }).ThenByDescending(x => x.tile.charInside != null ? 1 : 0);
