@@ -173,15 +173,15 @@ public class BattleSetter :  SingletonWithFullInspector<BattleSetter> {
             
             for (int i = 0; i < PlayerCharacters.Count; i++)
             {
-                int factoriesLevelUp = 0;
-                // Only the first two characters get their configured level-ups; companions spawn
-                // with 0.
+                int weaponIndex = 0;
+                // Only the first two characters get their configured weapons; companions spawn
+                // with weapon 0.
                 if (i < 2) { 
-                    factoriesLevelUp = PlayerCharacters[i].Second;
+                    weaponIndex = PlayerCharacters[i].Second;
 
                 
                 }
-                CharMainHandle chm = CharacterManager.Instance.GetCharControllerByClass(PlayerCharacters[i].First, CharacterSide.Player,factoriesLevelUp);
+                CharMainHandle chm = CharacterManager.Instance.GetCharControllerByClass(PlayerCharacters[i].First, CharacterSide.Player,weaponIndex);
                 
                 TurnManager.Instance.AllCharacters.Add(chm);
                 if (i == 0) PartyManager.Instance.Player1 = chm;
