@@ -667,8 +667,7 @@ public class CharMainHandle : MonoBehaviour
             if(TargetHex != CurrentHex){
                 CheckDirection(TargetHex.GetPosInCharWorld());
             }
-            var targetIEnum = CurrentAttackTargetHex.GetPowerRadiousHexes(CurrentActivePower.Radious, CurrentHex);
-            CurrentActiveTargets = targetIEnum.ToArray();
+            CurrentActiveTargets = CurrentAttackTargetHex.GetPowerRadiousHexes(CurrentActivePower.Radious, CurrentHex).ToArray();
 
 
             // Set variables
