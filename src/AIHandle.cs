@@ -86,9 +86,9 @@ public class AIHandle : MonoBehaviour {
                 TilesToFocus = BestMoveForMostEnemyHit(attackableTiles);
             }
 
-            bool IChangedPlaces = charInside.ActiveConditons.Any(x => x.ConditionApplied.Type == ConditionType.Enrage);
+            bool IAmEnraged = charInside.ActiveConditons.Any(x => x.ConditionApplied.Type == ConditionType.Enrage);
             HexAIData AttackTile;
-            if (IChangedPlaces)
+            if (IAmEnraged)
             {
                 // An enraged unit moves to a random tile among the best candidates.
                 AttackTile = TilesToFocus.RandomItem();
