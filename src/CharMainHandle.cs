@@ -905,13 +905,13 @@ public class CharMainHandle : MonoBehaviour
 			// base chance before proc modifiers are applied.
 			int roll = UnityEngine.Random.Range(1, 101);
 
-            int castcate = ConditionManager.GetProcRate(this, CastChance);
+            int procRate = ConditionManager.GetProcRate(this, CastChance);
 
-            if (SingletonWithFullInspector<GameSettings>.Instance.PrintBattleDebug && castcate != 100)
+            if (SingletonWithFullInspector<GameSettings>.Instance.PrintBattleDebug && procRate != 100)
             {
                 print("Proc rate check : Chance: " + CastChance + " > Roll: " + roll);
             }
-            if (roll > castcate)
+            if (roll > procRate)
             {
                 return;
             }
