@@ -299,21 +299,21 @@ public class CharacterManager : SingletonWithFullInspector<CharacterManager>
         // from the holder dictionaries. Other spawns that share that object see the change.
         if (stats.UseOtherClassForStats)
         {
-            var gotherStat = GetStatsByClass(stats.OtherClassToCopyNew);
+            var otherStat = GetStatsByClass(stats.OtherClassToCopyNew);
 
             {
-                stats.isMale = gotherStat.isMale;
-                stats.Speed = gotherStat.Speed;
-                stats.Health = gotherStat.Health;
-                stats.Attack = gotherStat.Attack;
-                stats.Defense = gotherStat.Defense;
-                stats.CritChance = gotherStat.CritChance;
-                stats.Initiative = gotherStat.Initiative;
-                stats.MovePowers = gotherStat.MovePowers;
-                stats.MiscPowers = gotherStat.MiscPowers;
-                stats.AttackPowers = gotherStat.AttackPowers;
-                stats.StartingPersonas = gotherStat.StartingPersonas;
-                stats.race = gotherStat.race;
+                stats.isMale = otherStat.isMale;
+                stats.Speed = otherStat.Speed;
+                stats.Health = otherStat.Health;
+                stats.Attack = otherStat.Attack;
+                stats.Defense = otherStat.Defense;
+                stats.CritChance = otherStat.CritChance;
+                stats.Initiative = otherStat.Initiative;
+                stats.MovePowers = otherStat.MovePowers;
+                stats.MiscPowers = otherStat.MiscPowers;
+                stats.AttackPowers = otherStat.AttackPowers;
+                stats.StartingPersonas = otherStat.StartingPersonas;
+                stats.race = otherStat.race;
             }
         }
 
