@@ -86,9 +86,9 @@ public class AIHandle : MonoBehaviour {
                 TilesToFocus = BestMoveForMostEnemyHit(attackableTiles);
             }
 
-            bool IChangedPlaces = charInside.ActiveConditons.Any(x => x.ConditionApplied.Type == ConditionType.Enrage);
+            bool IAmEnraged = charInside.ActiveConditons.Any(x => x.ConditionApplied.Type == ConditionType.Enrage);
             HexAIData AttackTile;
-            if (IChangedPlaces)
+            if (IAmEnraged)
             {
                 // An enraged unit moves to a random tile among the best candidates.
                 AttackTile = TilesToFocus.RandomItem();
@@ -395,18 +395,18 @@ public class AIHandle : MonoBehaviour {
     {
         // Holds the smallest distance so far. The first tile wins ties, and the unit's own hex is
         // listed last, so it wins only when strictly closer.
-        float max = float.MaxValue;
-        HexTileHandler maxTile = null;
+        float minDistance = float.MaxValue;
+        HexTileHandler closestTile = null;
         foreach (HexTileHandler h in tiles)
         {
             int distanceHexToTarget = HexCoord.Distance(target.HexCoordInside, h.HexCoordInside);
-            if (distanceHexToTarget < max)
+            if (distanceHexToTarget < minDistance)
             {
-                maxTile = h;
-                max = distanceHexToTarget;
+                closestTile = h;
+                minDistance = distanceHexToTarget;
             }
         }
-        return maxTile;
+        return closestTile;
     }
     private CharMainHandle GetClosestTarget()
     {
@@ -481,17 +481,17 @@ public class AIHandle : MonoBehaviour {
             {
                 if (MiscList.Length == 0)
                     return -1;
-                Power newList = null;
+                Power chosenPower = null;
                 // Preference order is an Absorb power, then a heal, then a defensive power, then
                 // any power; each fallback runs when the previous pick is null.
-                newList = MiscList.Where(x => x.Effects.Any(y => y is ApplyEffect && (y as ApplyEffect).ConditionType == ConditionType.Absorb)).RandomItem();
-                if (newList == null)
-                    newList = MiscList.Where(x => x.SpellType == SpellType.Heal).RandomItem();
-                if (newList == null)
-                    newList = MiscList.Where(x => x.SpellType == SpellType.Defensive).RandomItem();
-                if(newList == null)
-                    newList = MiscList.RandomItem();
-                charInside.Stats.MiscPowers = new Power[] { newList };
+                chosenPower = MiscList.Where(x => x.Effects.Any(y => y is ApplyEffect && (y as ApplyEffect).ConditionType == ConditionType.Absorb)).RandomItem();
+                if (chosenPower == null)
+                    chosenPower = MiscList.Where(x => x.SpellType == SpellType.Heal).RandomItem();
+                if (chosenPower == null)
+                    chosenPower = MiscList.Where(x => x.SpellType == SpellType.Defensive).RandomItem();
+                if(chosenPower == null)
+                    chosenPower = MiscList.RandomItem();
+                charInside.Stats.MiscPowers = new Power[] { chosenPower };
                 return 0;
             }
 
@@ -661,7 +661,7 @@ public class AIHandle : MonoBehaviour {
         {
             if (MiscTarget != null)
             {
-                var neckTiles = List.Select(x =>
+                var miscTargetTiles = List.Select(x =>
                     new
                     {
                         tile = x,
@@ -674,7 +674,7 @@ public class AIHandle : MonoBehaviour {
                 // Among tiles that hit allies of the target, picks the one covering the most of
                 // them whose area still includes the target's hex; otherwise it falls through to
                 // the general choice.
-                var TheHex = neckTiles.OrderByDescending(x => x.targets.Length).Where(x => x.targets.Contains(MiscTarget.CurrentHex)).FirstOrDefault();
+                var TheHex = miscTargetTiles.OrderByDescending(x => x.targets.Length).Where(x => x.targets.Contains(MiscTarget.CurrentHex)).FirstOrDefault();
 
                 if (TheHex != null)
                 {
@@ -711,7 +711,7 @@ public class AIHandle : MonoBehaviour {
             }
         }
 
-        var neckTile = List.Select(x =>
+        var targetTiles = List.Select(x =>
             new
             {
                 tile = x,
@@ -721,7 +721,7 @@ public class AIHandle : MonoBehaviour {
                     return y.charInside != null && y.charInside.SaveData.CharSide == targetSide && !HasHiddenOrProt(y.charInside);
                 }).ToArray()
             }).Where(x => x.targets != null && x.targets.Length > 0);
-        var orderedTileHexesByHealth = neckTile.OrderBy(x =>
+        var orderedTileHexesByHealth = targetTiles.OrderBy(x =>
         {
             return x.targets.Multipy(y => (float)(y.charInside.CurrentHealth + GetHealthModFromBuffs(y.charInside))/(y.charInside.MaxHealth+2))/x.targets.Length;
         }).ThenByDescending(x => x.tile.charInside != null ? 1 : 0);

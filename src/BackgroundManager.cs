@@ -38,7 +38,7 @@ public class BackgroundManager : SingletonWithFullInspector<BackgroundManager>
     public ParticleSystem[] CurrentParticles;
 
     /// <summary>
-    /// This is cleared after the first enemy reload, and the shown code never sets it back to true.
+    /// Cleared when ShowMap reloads the enemies; EncounterManager sets it again with each dialog's map.
     /// </summary>
     public bool ReloadCharacters = true;
 
@@ -235,14 +235,14 @@ public class BackgroundManager : SingletonWithFullInspector<BackgroundManager>
 
     private IslandSettings FindSettingFromString(string setting)
     {
-        var viking = IslandSettings.OutdoorConcept1;
+        var islandSetting = IslandSettings.OutdoorConcept1;
         // Parsing ignores case. A failure is only logged, and whatever TryParse wrote is returned.
-        var result =  Enum<IslandSettings>.TryParse(setting, out viking, true);
+        var result =  Enum<IslandSettings>.TryParse(setting, out islandSetting, true);
         if (!result)
         {
             Debug.Log("Could not find IslandSettings " + setting);
         }
-        return viking;
+        return islandSetting;
     }
 
     public static FloraTypes GetFloraFromString(string flora)

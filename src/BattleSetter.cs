@@ -173,15 +173,15 @@ public class BattleSetter :  SingletonWithFullInspector<BattleSetter> {
             
             for (int i = 0; i < PlayerCharacters.Count; i++)
             {
-                int factoriesLevelUp = 0;
-                // Only the first two characters get their configured level-ups; companions spawn
-                // with 0.
+                int weaponIndex = 0;
+                // Only the first two characters get their configured weapons; companions spawn
+                // with weapon 0.
                 if (i < 2) { 
-                    factoriesLevelUp = PlayerCharacters[i].Second;
+                    weaponIndex = PlayerCharacters[i].Second;
 
                 
                 }
-                CharMainHandle chm = CharacterManager.Instance.GetCharControllerByClass(PlayerCharacters[i].First, CharacterSide.Player,factoriesLevelUp);
+                CharMainHandle chm = CharacterManager.Instance.GetCharControllerByClass(PlayerCharacters[i].First, CharacterSide.Player,weaponIndex);
                 
                 TurnManager.Instance.AllCharacters.Add(chm);
                 if (i == 0) PartyManager.Instance.Player1 = chm;
@@ -373,7 +373,7 @@ public class BattleSetter :  SingletonWithFullInspector<BattleSetter> {
                     continue;
                 }
             }
-            CharMainHandle guy = CharacterManager.Instance.GetCharControllerByString(EnemiesCharacters[i], CharacterSide.Enemy,0-0, force);
+            CharMainHandle guy = CharacterManager.Instance.GetCharControllerByString(EnemiesCharacters[i], CharacterSide.Enemy,0, force);
             if (guy == null)
             {
                 continue;
@@ -524,9 +524,9 @@ public class BattleSetter :  SingletonWithFullInspector<BattleSetter> {
             for (int i = 0; i < NumberOfMonsterTraits; i++)
             {
                 CharMainHandle guy = Enemies.RandomItem();
-                var fx = TraitManager.Instance.MonsterTraits.Except(guy.CharacterUpgrades).Where(x=>x.ClassesThatCanUseThis.Length==0 && ( x.RacesThatCanUseThis==null || x.RacesThatCanUseThis.Length ==0 ) || 
+                var trait = TraitManager.Instance.MonsterTraits.Except(guy.CharacterUpgrades).Where(x=>x.ClassesThatCanUseThis.Length==0 && ( x.RacesThatCanUseThis==null || x.RacesThatCanUseThis.Length ==0 ) || 
                     (x.ClassesThatCanUseThis.Contains(guy.Stats.charClassNew) || (x.RacesThatCanUseThis!=null && x.RacesThatCanUseThis.Contains(guy.Stats.race)))).RandomItem();
-                guy.CharacterUpgrades.Add(fx);
+                guy.CharacterUpgrades.Add(trait);
             }
         }
         // One-shot count: it is reset even when there were no enemies.

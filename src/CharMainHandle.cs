@@ -667,8 +667,7 @@ public class CharMainHandle : MonoBehaviour
             if(TargetHex != CurrentHex){
                 CheckDirection(TargetHex.GetPosInCharWorld());
             }
-            var targetIEnum = CurrentAttackTargetHex.GetPowerRadiousHexes(CurrentActivePower.Radious, CurrentHex);
-            CurrentActiveTargets = targetIEnum.ToArray();
+            CurrentActiveTargets = CurrentAttackTargetHex.GetPowerRadiousHexes(CurrentActivePower.Radious, CurrentHex).ToArray();
 
 
             // Set variables
@@ -763,16 +762,16 @@ public class CharMainHandle : MonoBehaviour
             int HitRoll = UnityEngine.Random.Range(1, 101);
 
             int AttackPower = ConditionManager.GetAttack(this);
-            int AttackDifference = ConditionManager.GetDefence(targetChar);
+            int Defence = ConditionManager.GetDefence(targetChar);
 
             // Hit chance starts at 90% and moves 2 points per point of attack over defence. Attack
             // 5 against defence 10 gives 80. The roll is 1..100 inclusive, because the int
             // Random.Range excludes its upper bound. A chance of 100 or more always hits, unless
             // NextAttackOnThisMisses is set.
-            int ChanceToHit = 90 + 2 * (AttackPower - AttackDifference);
+            int ChanceToHit = 90 + 2 * (AttackPower - Defence);
 
             if(SingletonWithFullInspector<GameSettings>.Instance.PrintBattleDebug){
-                print("Attack Stat modified: " + AttackPower + " Defence: " + AttackDifference + " Chance: " + ChanceToHit + " > HitRoll: " + HitRoll);
+                print("Attack Stat modified: " + AttackPower + " Defence: " + Defence + " Chance: " + ChanceToHit + " > HitRoll: " + HitRoll);
             }
 
             if ((HitRoll <= ChanceToHit) && !targetChar.SaveData.NextAttackOnThisMisses)
@@ -906,13 +905,13 @@ public class CharMainHandle : MonoBehaviour
 			// base chance before proc modifiers are applied.
 			int roll = UnityEngine.Random.Range(1, 101);
 
-            int castcate = ConditionManager.GetProcRate(this, CastChance);
+            int procRate = ConditionManager.GetProcRate(this, CastChance);
 
-            if (SingletonWithFullInspector<GameSettings>.Instance.PrintBattleDebug && castcate != 100)
+            if (SingletonWithFullInspector<GameSettings>.Instance.PrintBattleDebug && procRate != 100)
             {
                 print("Proc rate check : Chance: " + CastChance + " > Roll: " + roll);
             }
-            if (roll > castcate)
+            if (roll > procRate)
             {
                 return;
             }
@@ -1681,19 +1680,19 @@ public class CharMainHandle : MonoBehaviour
         // rate 20 the widths are 1, 3 and 6, so a roll above 99 gives 5, above 96 gives 4, above
         // 90 gives 3, and anything lower gives 2. That is 10% critical hits in total. At crit rate
         // 40 every band doubles, to 20%.
-        float RangeFromCritRate = (((float)critRat / _balancePoint) * _killingPoint);
+        float RangeFromCritRate = ((critRat / _balancePoint) * _killingPoint);
         if (rand > 100 - RangeFromCritRate)
         {
             return 5;
         }
 
-        RangeFromCritRate += (((float)critRat / _balancePoint) * _deadlyPoint);
+        RangeFromCritRate += ((critRat / _balancePoint) * _deadlyPoint);
         if (rand > 100 - RangeFromCritRate)
         {
             return 4;
         }
 
-        RangeFromCritRate += (((float)critRat / _balancePoint) * _criticalPoint);
+        RangeFromCritRate += ((critRat / _balancePoint) * _criticalPoint);
         if (rand > 100 - RangeFromCritRate)
         {
             return 3;

@@ -60,7 +60,7 @@ public class HexTileHandler : MonoBehaviour
     public void ResetToDisabled()
     {
         // Writing the field directly skips the guard in SetHexColorState, so even a
-        // DisabledFromMap tile, or one already Disabled, is repainted. This is the only way shown
+        // DisabledFromMap tile, or one already Disabled, is repainted. This is the only way
         // out of DisabledFromMap.
         CurrentHexState = HexState.StartingTile;
         //char state
@@ -573,7 +573,7 @@ public class HexTileHandler : MonoBehaviour
             List<HexTileHandler> hexes = new List<HexTileHandler>(6);
             hexes.Add(this);
 
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < NumberOfHexNeighbours; i++)
             {
                     var flowerHex = GetFirstForFlower(this, i, 3);
 
@@ -814,7 +814,7 @@ public class HexTileHandler : MonoBehaviour
     /// </summary>
     IEnumerable<HexTileHandler> GetFlower(HexSearchType type, int speed)
     {
-        for (int direction = 0; direction < 6; direction++)
+        for (int direction = 0; direction < NumberOfHexNeighbours; direction++)
         {
             var current = Neighbours[direction];
             for (int i = 0; i < speed; i++)
