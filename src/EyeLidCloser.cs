@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using UnityEngine;
 
 
@@ -14,7 +13,7 @@ public class EyeLidCloser : MonoBehaviour
     private void Start()
     {
         // If any eye lacks a renderer, blinking is never scheduled.
-        if (this.Eyes == null || Enumerable.Any<EyeLidCloser.EyeLidHandle>(this.Eyes, (EyeLidCloser.EyeLidHandle x) => x == null || x.EyeRenderer == null))
+        if (this.Eyes == null || this.Eyes.Any(x => x == null || x.EyeRenderer == null))
         {
             Debug.LogWarning("EyeLidCloser has empty objects for eyes " + this.transform.GetPath());
             ParseHandle.SendError("EyeLidCloser : " + this.transform.GetPath());
