@@ -343,15 +343,15 @@ public class CharacterManager : SingletonWithFullInspector<CharacterManager>
         c.transform.localScale = newScale;
 
         // The listed words are stripped from the display name, which is also saved as PlayerName.
-        c.name = name.Replace("维京人",
+        c.name = name.Replace("Viking",
             string.Empty).Replace("Forsaken", string.Empty).
         Replace("Everguard", string.Empty).
-        Replace("海盗", string.Empty).
+        Replace("Pirate", string.Empty).
         Replace("Goblin", string.Empty).
-        Replace("精灵", string.Empty).
-        Replace("兽人", string.Empty).
-        Replace("矮人", string.Empty).
-        Replace("不死族", string.Empty).
+        Replace("Elf", string.Empty).
+        Replace("Orc", string.Empty).
+        Replace("Dwarf", string.Empty).
+        Replace("Undead", string.Empty).
         Trim();
 
         c.SaveData.CharSide = playerChar;

@@ -54,7 +54,7 @@ public class EditDialogMaster : MonoBehaviour
     public Transform AlignmentRoot;
     private string[] CharacterGenres =
     {
-        "精灵", "兽人", "Goblin", "矮人",  "Hollow",  "Forsaken", "Everguard", "不死族", "Vorn", "Troll", "Cultist", "海盗", "Other Humans", "Non Fighting NPC", "General Objects"
+        "Elf", "Orc", "Goblin", "Dwarf",  "Hollow",  "Forsaken", "Everguard", "Undead", "Vorn", "Troll", "Cultist", "Pirate", "Other Humans", "Non Fighting NPC", "General Objects"
     };
 
     public AlignmentHandler AlignmentPref;

@@ -164,7 +164,10 @@ public class StoryBuilderTests : SceneTest
     public void DialogSceneWritesItsCastSpeakerAndBackgroundBackToTheDialog()
     {
         Run("scene Story Builder", "type NewFile Tales", "click Start/AddChild", "type MainText The gate is shut.",
-            "click EditDialog", "wait 2", "select Character 22", "click Hex 24", "click Hex 16",
+            "click EditDialog", "wait 2");
+        // The first kind, Elf, lists the Elf class alone; Other Humans lists the Human ones.
+        Assert.Equal(new[] { "Elf Archer" }, Object.FindObjectOfType<EditDialogMaster>().CharDropdown.options.Select(x => x.text));
+        Run("select Kind 12", "select Character 22", "click Hex 24", "click Hex 16",
             "toggle Speaker", "click Hex 24", "type Speech/Text Halt!", "toggle Flip", "click Hex 16",
             "select Setting 7", "wait 2", "click Done", "wait 1");
         var dialog = Encounter.Dialogs[0];
